@@ -1,0 +1,112 @@
+/*
+ * Handles three window commands. Copy as Picture renders a page area to a bitmap, puts it on the
+ * clipboard and can also save it as PNG, but refuses documents that forbid copying. Getting an
+ * update downloads the installer, closes every tab, then starts the installer and closes the
+ * window. The stamp command gathers text, size, opacity, rotation and pages in a form and applies
+ * them as one edit.
+ */
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using WindowsPdf.Core;
+
+namespace WindowsPdf.App;
+
+internal sealed partial class MainWindow : Window
+{
+    private async Task CopyPicture(DocumentView v, int page, RectD area)
+    {
+        // Checked before any rendering, so a document that forbids copying only gets a status
+        // message.
+        if (!v.Doc.Permissions.AllowCopying)
+        {
+            SetStatus("This document does not allow copying");
+            return;
+        }
+        try
+        {
+            var bitmap = SnapshotOf(v.Doc, page, area, v.ShowComments);
+            await CopyPicture(bitmap);
+            SetStatus($"{bitmap.Width} x {bitmap.Height} to the clipboard");
+            // The clipboard copy has already happened, so declining only skips the extra PNG file.
+            if (await Dialogs.Confirm(this, "Copy as Picture", "The selection is on the clipboard as a picture, 300 dpi with transparency. Save it as a PNG file too?", "Save PNG...", "Only copy"))
+                await SavePictureAs(bitmap, "Save Selection as PNG");
+        }
+        catch (Exception ex)
+        {
+            await Dialogs.Message(this, "Copy as Picture", "Copying the selection as a picture did not work: " + ex.Message);
+        }
+    }
+
+    private async Task GetUpdate()
+    {
+        if (_updates == null || _update is not { } update)
+            return;
+        // When the installer cannot be opened here, the update's link is opened instead and
+        // nothing is downloaded.
+        if (_updates.CanInstall() != UpdateOpener.Outcome.Ready)
+        {
+            OpenLink(update.Link);
+            return;
+        }
+        if (!await Download() || _updateFile is not { } file)
+            return;
+        // Copied to a list first so that closing tabs never changes the collection the loop walks
+        // over.
+        var tabs = _docs.Items.OfType<TabItem>().ToList();
+        foreach (var tab in tabs)
+        {
+            // If any tab stays open, the update stops here, and the tabs already closed stay
+            // closed.
+            if (!await CloseTab(tab))
+                return;
+        }
+        try
+        {
+            _updates.OpenInstaller(update, file, true);
+            _updateStarted = true;
+            Close();
+        }
+        catch (UpdateCooperationException ex)
+        {
+            // The installer refused to start, so the downloaded file is forgotten and the update
+            // bar is reset before the message appears.
+            _updateFile = null;
+            ShowUpdateBar(null);
+            await Dialogs.Message(this, "Update", ex.Message);
+        }
+    }
+
+    private async Task StampDialog()
+    {
+        if (!EnsureEdit())
+            return;
+        var v = View;
+        if (v == null)
+            return;
+        var d = _settings.DefaultFor(ElementKind.Stamp);
+        var fields = new[]
+        {
+            new Field("Text", "The stamp's text.", d.Text),
+            new Field("Size", "Its size, for example Medium or S.", PropertiesPanel.SizeText(d.Size)),
+            new Field("Opacity", "0 to 100; 100 is solid.", Math.Round(d.Opacity * 100).ToString(System.Globalization.CultureInfo.InvariantCulture)),
+            new Field("Rotation", "In degrees.", Math.Round(d.Rotation).ToString(System.Globalization.CultureInfo.InvariantCulture)),
+            PagesField(),
+            ReplaceField(v, StampKind.Stamp, "Replace the stamps already on these pages"),
+        };
+        var r = await Dialogs.Form(this, "Stamp", "Put one stamp on the page, or spread it over several pages. Each sheet opens with the stamp, watermark and pages tools' last settings.", "Stamp", fields);
+        // A cancelled form (null) or empty stamp text adds nothing.
+        if (r == null || Val(r, "Text").Length == 0)
+            return;
+        DocumentSet? set = null;
+        var pages = StampPages(v, r);
+        var ok = await MutateWithScreen(v, "Add stamp", () => set = AddStampLike(v, StampKind.Stamp, pages, r), false);
+        // set stays null if the edit action never ran, and then nothing is selected.
+        if (set != null)
+            SelectNewSet(v, set);
+    }
+}

@@ -1,0 +1,56 @@
+/*
+ * Maps a file's extension to one of three document kinds and picks a converter for it. On Windows
+ * a Microsoft Office converter for that kind is tried first. When it is missing or declines the
+ * file, or on any other system, an installed LibreOffice is looked up. A null result means nothing
+ * here can convert the file, the case NothingInstalled is worded for.
+ */
+namespace WindowsPdf.Core;
+
+/// <summary>Which of the three LibreOffice/Word filters handles a given extension.</summary>
+public enum OfficeKind { None, Text, Spreadsheet, Slides }
+
+/// <summary>Finds whatever can turn an Office/ODF file into a PDF on this machine.</summary>
+/// <remarks>Prefers installed Microsoft Office on Windows (it honours the fonts and the page
+/// setup the file was built with), and falls back to LibreOffice everywhere — the only way to
+/// convert on macOS/Linux, and on Windows when Office isn't installed.</remarks>
+public static class OfficeToPdf
+{
+    /// <summary>
+    /// These are the same extensions KindOf recognises, so keep both lists in step, since anything
+    /// KindOf maps to None is never converted.
+    /// </summary>
+    public static readonly string[] Extensions = [".doc", ".docx", ".docm", ".rtf", ".odt", ".txt",
+        ".xls", ".xlsx", ".xlsm", ".csv", ".ods", ".ppt", ".pptx", ".pptm", ".odp"];
+
+    public const string NothingInstalled =
+        "Turning this file into a PDF needs Microsoft Office or the free LibreOffice on this computer, and " +
+        "neither was found. Install one of them, or open the file in the program that made it and print it " +
+        "to \"Microsoft Print to PDF\".";
+
+    public static OfficeKind KindOf(string path)
+    {
+        // Lower-casing makes "Report.DOCX" count as ".docx", and a path with no extension gives an
+        // empty string and falls to None.
+        switch (Path.GetExtension(path).ToLowerInvariant())
+        {
+            case ".doc": case ".docx": case ".docm": case ".rtf": case ".odt": case ".txt": return OfficeKind.Text;
+            case ".xls": case ".xlsx": case ".xlsm": case ".csv": case ".ods":
+                return OfficeKind.Spreadsheet;
+            case ".ppt": case ".pptx": case ".pptm": case ".odp": return OfficeKind.Slides;
+            default: return OfficeKind.None;
+        }
+    }
+
+    public static IOfficeConverter? For(string path)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            var msOffice = MicrosoftOfficeConverter.TryCreate(KindOf(path));
+            // Supports is checked as well, so an Office converter that exists but refuses this
+            // file still lets LibreOffice try.
+            if (msOffice != null && msOffice.Supports(path)) return msOffice;
+        }
+        var libre = LibreOfficeConverter.Find();
+        return libre != null && libre.Supports(path) ? libre : null;
+    }
+}

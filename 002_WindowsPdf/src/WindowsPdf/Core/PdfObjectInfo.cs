@@ -1,0 +1,5 @@
+namespace WindowsPdf.Core;
+
+/// <summary>One PDF object's summary.</summary>
+public sealed record PdfObjectInfo(
+    int Index, PdfObjectKind Kind, RectD Bounds, string Text, float FontSize);
