@@ -9,11 +9,8 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using WindowsPdf.Core.Content;
-using WindowsPdf.Core.Drawing;
-using WindowsPdf.Core.Forms;
-using WindowsPdf.Core.Geometry;
 using WindowsPdf.Core.Native;
+using static WindowsPdf.Core.Native.Pdfium;
 using WindowsPdf.Core.Signing;
 
 namespace WindowsPdf.Core;
@@ -163,7 +160,7 @@ public sealed partial class PdfDocument : IDisposable
             // An index outside the page gives an object whose type is not Image, so the result is
             // null.
             var obj = FPDFPage_GetObject(p, objectIndex);
-            return FPDFPageObj_GetType(obj) == PageObjectType.Image
+            return (PdfObjectKind)FPDFPageObj_GetType(obj) == PdfObjectKind.Image
                 ? ReadPicture(p, obj)
                 : null;
         });
@@ -300,7 +297,7 @@ public sealed partial class PdfDocument : IDisposable
                 nint obj = FPDFPage_GetObject(p, i);
                 switch (s.Type)
                 {
-                    case PageObjectType.Text:
+                    case PdfObjectKind.Text:
                     {
                         // Text is handed to RemoveInside, which reports separately whether
                         // anything was removed and whether it was removed cleanly, so one object
@@ -310,7 +307,7 @@ public sealed partial class PdfDocument : IDisposable
                         if (!clean) unclean++;
                         break;
                     }
-                    case PageObjectType.Image:
+                    case PdfObjectKind.Image:
                         // Images and all other object types are queued through Discard rather than
                         // deleted here.
                         Remove(p, obj); images++; break;

@@ -1,0 +1,6 @@
+/*
+ * Selected page text with the view-space rectangles that cover it.
+ */
+namespace WindowsPdf.Core;
+
+public sealed record TextSelection(string Text, List<RectD> Rects);
