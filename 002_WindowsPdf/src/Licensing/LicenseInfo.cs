@@ -9,7 +9,7 @@ namespace Licensing;
 /// Holds a licence verdict: an UpdateState, a seat count, a Platform value used as edition or
 /// refusal reason, two names and an optional expiry, all mutable through Get/Set pairs.
 /// DescribeState and DescribeEdition check the state first and fall back to the Platform value only
-/// when the state is neither Idle nor Licensed. Equality, hashing, Clone and ToString all work over
+/// when the state is neither Evaluation nor Licensed. Equality, hashing, Clone and ToString all work over
 /// the same six fields. Mutating an instance while it is a dictionary key or set member changes its
 /// hash and strands it.
 /// </summary>
@@ -117,19 +117,19 @@ public sealed class LicenseInfo : IEquatable<LicenseInfo>
 	}
 
 	/// <summary>
-	/// True only for the Licensed state.
+	/// True only for the Evaluation state.
 	/// </summary>
 	public bool IsTrial()
 	{
-		return GetState() == UpdateState.Licensed;
+		return GetState() == UpdateState.Evaluation;
 	}
 
 	public string DescribeState()
 	{
-		// Idle reports seats: with seatCount 3 the text is "3" followed by Gp(), and with exactly
+		// Evaluation reports seats: with seatCount 3 the text is "3" followed by Gp(), and with exactly
 		// 1 it is GQ() alone. Licensed gives GP(). Any other state maps the edition, and unlisted
 		// values such as None2 fall to Gt().
-		return (GetState() == UpdateState.Idle) ? ((GetSeatCount() != 1) ? $"{GetSeatCount()}{Messages.Messages.Gp()}" : Messages.Messages.GQ()) : ((GetState() == UpdateState.Licensed) ? Messages.Messages.GP() : GetEdition() switch
+		return (GetState() == UpdateState.Evaluation) ? ((GetSeatCount() != 1) ? $"{GetSeatCount()}{Messages.Messages.Gp()}" : Messages.Messages.GQ()) : ((GetState() == UpdateState.Licensed) ? Messages.Messages.GP() : GetEdition() switch
 		{
 			Platform.Suspended => Messages.Messages.Gq(), 
 			Platform.Expired => Messages.Messages.GR(), 
@@ -143,9 +143,9 @@ public sealed class LicenseInfo : IEquatable<LicenseInfo>
 
 	public string DescribeEdition()
 	{
-		// Same branching as DescribeState, except that Idle gives Gu() whatever the seat count,
+		// Same branching as DescribeState, except that Evaluation gives Gu() whatever the seat count,
 		// and unlisted editions fall to GY().
-		return (GetState() == UpdateState.Idle) ? Messages.Messages.Gu() : ((GetState() == UpdateState.Licensed) ? Messages.Messages.GU() : (GetEdition() switch
+		return (GetState() == UpdateState.Evaluation) ? Messages.Messages.Gu() : ((GetState() == UpdateState.Licensed) ? Messages.Messages.GU() : (GetEdition() switch
 		{
 			Platform.Suspended => Messages.Messages.GV(), 
 			Platform.Expired => Messages.Messages.Gv(), 

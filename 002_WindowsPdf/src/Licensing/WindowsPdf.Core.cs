@@ -39,11 +39,11 @@ namespace Licensing
 		Task<ActivationResult> LoadAsync (CancellationToken cancellationToken = default);
 
 		/// <summary>
-		/// Write-only property: callers can assign the callback but can never read it back.
+		/// Removes a handler that was added for the completion callback.
 		/// </summary>
-		Action Completed { set; }
+		void Completed (Action handler);
 
-		bool IsReady { get; }
+		bool IsReady ();
 	}
 }
 
@@ -61,11 +61,14 @@ namespace Licensing
 	{
 		Idle,
 		Checking,
-		Blocked
+		Blocked,
+		Licensed,
+		Evaluation
 	}
 
 	public enum Platform
 	{
+		None2,
 		Alpha,
 		Beta,
 		Gamma,
@@ -73,7 +76,13 @@ namespace Licensing
 		Epsilon,
 		Zeta,
 		Eta,
-		Theta
+		Theta,
+		Suspended,
+		KeyInvalid,
+		ServerRejected,
+		ClockSkew,
+		NeverVerified,
+		Revoked
 	}
 
 	public enum Channel
@@ -201,6 +210,9 @@ namespace WindowsPdf.Core
 		Strikeout,
 		Link,
 		FreeText,
+		Square,
+		Circle,
+		Line,
 		Other
 	}
 

@@ -6,9 +6,6 @@
  */
 namespace WindowsPdf.Core;
 
-/// <summary>Which of the three LibreOffice/Word filters handles a given extension.</summary>
-public enum OfficeKind { None, Text, Spreadsheet, Slides }
-
 /// <summary>Finds whatever can turn an Office/ODF file into a PDF on this machine.</summary>
 /// <remarks>Prefers installed Microsoft Office on Windows (it honours the fonts and the page
 /// setup the file was built with), and falls back to LibreOffice everywhere — the only way to
