@@ -13,6 +13,7 @@ namespace WindowsPdf.Core.Archive;
 /// </summary>
 internal static class SrgbProfile
 {
+    public const string ProfileName = "sRGB IEC61966-2.1";
     private static byte[]? _bytes;
 
     public static byte[] Bytes => _bytes ??= Build();

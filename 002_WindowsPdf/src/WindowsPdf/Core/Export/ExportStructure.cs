@@ -14,6 +14,10 @@ namespace WindowsPdf.Core.Export;
 /// </summary>
 internal static class ExportStructure
 {
+    /// <summary>Relationship types and the picture namespace the Word writer names.</summary>
+    public const string Hyperlink = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/hyperlink";
+    public const string Image = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image";
+    public const string Picture = "http://schemas.openxmlformats.org/drawingml/2006/picture";
     /// <summary>The page's paragraphs and tables in reading order, each with its bounds.</summary>
     public static List<Block> Blocks(PageLayout page)
     {
