@@ -12,11 +12,19 @@ using PdfSharp.Pdf.Advanced;
 
 namespace WindowsPdf.Core.Archive;
 
+using PdfDocument = PdfSharp.Pdf.PdfDocument;
+
 // Reports whether a page shows text containing code 0 while the current font is a
 // Type0 font whose /BaseFont starts with the tag. q/Q save and restore that state.
 // Form XObjects are searched recursively up to eight levels deep, each one once.
 static partial class MissingGlyphs
 {
+    /// <summary>
+    /// The /BaseFont prefix of the fonts searched. Empty, so every Type0 font is: through
+    /// Identity-H, code 0 is glyph 0, the .notdef box.
+    /// </summary>
+    private const string Tag = "";
+
     /// <summary>
     /// Follows an indirect reference to its object; anything that is not a dictionary, including
     /// null, yields null.
@@ -31,7 +39,7 @@ static partial class MissingGlyphs
         var seen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
         return doc.Pages.Cast<PdfPage>().Any(page =>
             Search(ContentReader.ReadContent(page),
-                   Dict(((PdfDictionary)page).Elements[PdfPage.Keys.Resources]), seen, 0));
+                   Dict(((PdfDictionary)page).Elements["/Resources"]), seen, 0));
     }
 
     private static bool Search(CSequence content, PdfDictionary? resources,
@@ -75,7 +83,7 @@ static partial class MissingGlyphs
                         && seen.Add(form)
                         && (form.Stream.TryUncompress() || !form.Elements.ContainsKey("/Filter"))
                         && Search(ContentReader.ReadContent(form.Stream.Value),
-                                  Dict(form.Elements[PdfPage.Keys.Resources]) ?? resources, seen, depth + 1))
+                                  Dict(form.Elements["/Resources"]) ?? resources, seen, depth + 1))
                         return true;
                     break;
             }

@@ -16,6 +16,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using PdfDictionary = PdfSharp.Pdf.PdfDictionary;
+using Strings = Messages.Messages;
 
 namespace WindowsPdf.Core.Archive;
 

@@ -121,8 +121,8 @@ public static class DocumentExport
                 var PageIndex = pages[i];
 
                 // links is indexed by the page's own index, not by its position in the list;
-                // keepLines is true only for Word.
-                var layout = copy.ExtractLayout(PageIndex, links[PageIndex], keepLines: format == ExportFormat.Word);
+                // pictures is true only for Word.
+                var layout = copy.ExtractLayout(PageIndex, links[PageIndex], pictures: format == ExportFormat.Word);
 
                 if (!layout.Lines.Any())
 

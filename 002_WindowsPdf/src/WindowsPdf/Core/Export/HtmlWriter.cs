@@ -64,7 +64,7 @@ internal sealed class HtmlWriter
                         ? Package.SerifStack : Package.SansStack;
                 // Only letters, digits, spaces and hyphens of the family name are kept before
                 // Package.Esc.
-                string style = $"font-family:\"{Package.Esc(new string(s.Family.Where(c => char.IsLetterOrDigit(c) || c == ' ' || c == '-').ToArray()))}\",{stack};"
+                string style = $"font-family:'{Package.Esc(new string(s.Family.Where(c => char.IsLetterOrDigit(c) || c == ' ' || c == '-').ToArray()))}',{stack};"
                              + $"font-size:{Package.N(s.Size)}pt;color:#{Package.Hex(s.Color)};"
                              + (s.Bold ? "font-weight:bold;" : "")
                              + (s.Italic ? "font-style:italic;" : "");

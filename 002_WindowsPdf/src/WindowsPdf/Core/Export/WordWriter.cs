@@ -46,9 +46,9 @@ internal sealed class WordWriter : IDisposable
 	{
 		// A repeated link or image returns the id it was given the first time.
 		if (_targets.TryGetValue(type + "\0" + target, out var id)) return id;
-		// The id follows the count of pairs seen so far, so the first new pair gets rId1 and the
-		// second rId2.
-		id = "rId" + (_targets.Count + 1);
+		// The id follows the count of relationships so far, so the first new pair gets rId2, after
+		// the styles.
+		id = "rId" + (_rels.Count + 1);
 		_rels.Add((id, type, target, external));
 		return _targets[type + "\0" + target] = id;
 	}
@@ -122,8 +122,8 @@ internal sealed class WordWriter : IDisposable
 		var landscape = page.Size.Width > page.Size.Height ? " w:orient=\"landscape\"" : "";
 		// Header and footer distances are fixed; only size, orientation and margins follow the
 		// page.
-		_pending = (page, $"<w:pgSz w:w=\"{Package.Twips(page.Size.Width)}\" w:h=\"{Package.Twips(page.Size.Height)}\"{landscape}/>" +
-			$"<w:pgMar w:top=\"{Package.Twips(top)}\" w:right=\"{Package.Twips(right)}\" w:bottom=\"{Package.Twips(bottom)}\" w:left=\"{Package.Twips(left)}\" w:header=\"360\" w:footer=\"360\"/>");
+		_pending = (page, $"<w:sectPr><w:pgSz w:w=\"{Package.Twips(page.Size.Width)}\" w:h=\"{Package.Twips(page.Size.Height)}\"{landscape}/>" +
+			$"<w:pgMar w:top=\"{Package.Twips(top)}\" w:right=\"{Package.Twips(right)}\" w:bottom=\"{Package.Twips(bottom)}\" w:left=\"{Package.Twips(left)}\" w:header=\"360\" w:footer=\"360\"/></w:sectPr>");
 	}
 
 	/// <summary>
@@ -232,8 +232,8 @@ internal sealed class WordWriter : IDisposable
 		var halfPoints = Math.Max(2, (int)Math.Round(span.Size * 2));
 		properties.Append($"<w:sz w:val=\"{halfPoints}\"/><w:szCs w:val=\"{halfPoints}\"/>");
 		if (span.Link is not null) properties.Append("<w:u w:val=\"single\"/>");
-		// The shade chosen for light ink is written as the run's highlight.
-		if (shade is not null) properties.Append($"<w:highlight w:val=\"{shade}\"/>");
+		// The shade chosen for light ink is written as the run's background shading.
+		if (shade is not null) properties.Append($"<w:shd w:val=\"clear\" w:color=\"auto\" w:fill=\"{shade}\"/>");
 		var run = $"<w:r><w:rPr>{properties}</w:rPr><w:t xml:space=\"preserve\">{Package.Esc(text)}</w:t></w:r>";
 		// A link carries its own run and rendition; a nested run would be malformed.
 		if (span.Link is not null)
@@ -245,7 +245,7 @@ internal sealed class WordWriter : IDisposable
 	private void Picture(PictureBlock picture, double left, double width, double space)
 	{
 		// The relation is keyed on the media name the package returns.
-		var media = _package.AddMedia("images", picture.Image);
+		var media = _package.AddMedia("word", picture.Image);
 		var relation = Relation(ExportStructure.Image, "media/" + media);
 		// A drawing wider than the frame is scaled down to fit it, keeping its
 		// proportions.
