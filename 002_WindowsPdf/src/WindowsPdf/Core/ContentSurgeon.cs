@@ -9,6 +9,7 @@
 using System.Text;
 
 namespace WindowsPdf.Core;
+using Messages = global::Messages.Messages;
 
 /// <summary>
 /// Lift is checked before Remove, so a change with both flags lifts. ReplaceWith is an index into

@@ -10,6 +10,7 @@ using System.Buffers.Binary;
 using System.Text;
 
 namespace WindowsPdf.Core;
+using Messages = global::Messages.Messages;
 
 /// <summary>
 /// The fonts available for field text: a bundled directory shipped with the

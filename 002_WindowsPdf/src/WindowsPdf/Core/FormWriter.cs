@@ -35,7 +35,7 @@ internal static class FormWriter
     private const int FlagCombo = 1 << 17;
 
     /// <summary>Opens PDF bytes for modification; failures are reported as encryption or password problems.</summary>
-    public static PdfDocument Open(byte[] pdf, string? password)
+    public static PdfSharp.Pdf.PdfDocument Open(byte[] pdf, string? password)
     {
         var stream = new MemoryStream(pdf);
         try
@@ -55,7 +55,7 @@ internal static class FormWriter
     }
 
     /// <summary>The saved document's bytes.</summary>
-    public static byte[] Save(PdfDocument doc)
+    public static byte[] Save(PdfSharp.Pdf.PdfDocument doc)
     {
         using var stream = new MemoryStream();
         // The false argument leaves the memory stream open; the using declaration disposes it
@@ -73,7 +73,7 @@ internal static class FormWriter
         item is PdfReference reference ? reference.Value as PdfArray : item as PdfArray;
 
     /// <summary>A dictionary registered as an indirect object of its own.</summary>
-    private static PdfDictionary Indirect(PdfDocument doc, PdfDictionary dictionary)
+    private static PdfDictionary Indirect(PdfSharp.Pdf.PdfDocument doc, PdfDictionary dictionary)
     {
         // Registration gives the dictionary a Reference, which the callers store with .Reference!
         // into the catalog, /Fields, /Kids, /Annots and /Parent entries.
@@ -82,7 +82,7 @@ internal static class FormWriter
     }
 
     /// <summary>The document's interactive form dictionary, created when absent and completed with fields, resources, the Helvetica font and a default appearance.</summary>
-    private static PdfDictionary AcroForm(PdfDocument doc)
+    private static PdfDictionary AcroForm(PdfSharp.Pdf.PdfDocument doc)
     {
         var catalog = doc.Internals!.Catalog;
         var form = AsDictionary(catalog.Elements["/AcroForm"]);
@@ -123,7 +123,7 @@ internal static class FormWriter
     }
 
     /// <summary>Standard Helvetica as an indirect font dictionary.</summary>
-    private static PdfDictionary Helvetica(PdfDocument doc)
+    private static PdfDictionary Helvetica(PdfSharp.Pdf.PdfDocument doc)
     {
         // A new font object is created on every call; AcroForm calls this only when /AppHelv is
         // absent.
@@ -146,7 +146,7 @@ internal static class FormWriter
     }
 
     /// <summary>The page's annotation array, created when absent.</summary>
-    private static PdfArray Annotations(PdfDocument doc, PdfPage page)
+    private static PdfArray Annotations(PdfSharp.Pdf.PdfDocument doc, PdfPage page)
     {
         var annots = AsArray(page.Elements["/Annots"]);
         if (annots is null)
@@ -157,7 +157,7 @@ internal static class FormWriter
     }
 
     /// <summary>The widget annotation at the given index of a page's annotations.</summary>
-    private static PdfDictionary Widget(PdfDocument doc, int page, int index)
+    private static PdfDictionary Widget(PdfSharp.Pdf.PdfDocument doc, int page, int index)
     {
         // The index counts every annotation on the page, not only widgets, so it must follow the
         // order of /Annots.
@@ -215,7 +215,7 @@ internal static class FormWriter
     }
 
     /// <summary>Adds a field at the given rectangle; a radio joins the radio group of the same name or creates it.</summary>
-    public static void Add(PdfDocument doc, int pageIndex, double[] rect, FieldDesign design)
+    public static void Add(PdfSharp.Pdf.PdfDocument doc, int pageIndex, double[] rect, FieldDesign design)
     {
         // Check runs before AcroForm, so a rejected design leaves the document untouched.
         Check(design);
@@ -399,7 +399,7 @@ internal static class FormWriter
     /// value as a date in the chosen pattern; an unknown pattern falls back
     /// to the first one offered.
     /// </summary>
-    private static void DateScripts(PdfDocument doc, PdfDictionary field, string format)
+    private static void DateScripts(PdfSharp.Pdf.PdfDocument doc, PdfDictionary field, string format)
     {
         // Only listed patterns reach the script text, which puts the pattern in single quotes
         // without escaping; an empty or unknown format becomes "mm/dd/yyyy".
@@ -426,7 +426,7 @@ internal static class FormWriter
     }
 
     /// <summary>Removes one widget from its page and from the field tree, together with each parent left without kids.</summary>
-    public static void Delete(PdfDocument doc, int pageIndex, int index)
+    public static void Delete(PdfSharp.Pdf.PdfDocument doc, int pageIndex, int index)
     {
         // Widget validates the index first, so a bad index throws before AcroForm or any removal
         // runs.
@@ -464,7 +464,7 @@ internal static class FormWriter
     }
 
     /// <summary>Moves and resizes a widget, redrawing its appearance when its size changed.</summary>
-    public static void Move(PdfDocument doc, int pageIndex, int index, double[] rect)
+    public static void Move(PdfSharp.Pdf.PdfDocument doc, int pageIndex, int index, double[] rect)
     {
         var widget = Widget(doc, pageIndex, index);
         var old = widget.Elements.GetRectangle("/Rect");
@@ -481,7 +481,7 @@ internal static class FormWriter
     }
 
     /// <summary>Changes a field's name, flags, length limit, options and hint, keeping its placement.</summary>
-    public static void Change(PdfDocument doc, int pageIndex, int index, FieldDesign design)
+    public static void Change(PdfSharp.Pdf.PdfDocument doc, int pageIndex, int index, FieldDesign design)
     {
         var widget = Widget(doc, pageIndex, index);
         // Edits go to the field dictionary, so for a radio kid they change the whole group's name,
@@ -560,7 +560,7 @@ internal static class FormWriter
     }
 
     /// <summary>Re-renders an existing widget's own appearance from its field properties, keeping its "on" state name.</summary>
-    private static void Redraw(PdfDocument doc, PdfDictionary widget)
+    private static void Redraw(PdfSharp.Pdf.PdfDocument doc, PdfDictionary widget)
     {
         var field = FieldOf(widget);
         var flags = field.Elements.GetInteger("/Ff");
@@ -602,7 +602,7 @@ internal static class FormWriter
     }
 
     /// <summary>Draws a widget's appearance by hand, replacing any existing one.</summary>
-    private static void Draw(PdfDocument doc, PdfDictionary form, PdfDictionary widget, PdfDictionary field, NewFieldKind kind, string onState)
+    private static void Draw(PdfSharp.Pdf.PdfDocument doc, PdfDictionary form, PdfDictionary widget, PdfDictionary field, NewFieldKind kind, string onState)
     {
         var rect = widget.Elements.GetRectangle("/Rect");
         var turn = AsDictionary(widget.Elements["/MK"])?.Elements.GetInteger("/R") ?? 0;
@@ -735,7 +735,7 @@ internal static class FormWriter
     }
 
     /// <summary>A Form XObject stream, turned by the widget's rotation.</summary>
-    private static PdfDictionary Form(PdfDocument doc, PdfDictionary acroForm, double w, double h, int turn, string content)
+    private static PdfDictionary Form(PdfSharp.Pdf.PdfDocument doc, PdfDictionary acroForm, double w, double h, int turn, string content)
     {
         var xObject = Indirect(doc, new PdfDictionary(doc));
         xObject.Elements.SetName("/Type", "/XObject");
@@ -768,7 +768,7 @@ internal static class FormWriter
     }
 
     /// <summary>An array of numbers, rounded.</summary>
-    private static PdfArray Numbers(PdfDocument doc, params double[] values)
+    private static PdfArray Numbers(PdfSharp.Pdf.PdfDocument doc, params double[] values)
     {
         var array = new PdfArray(doc);
         foreach (var v in values)

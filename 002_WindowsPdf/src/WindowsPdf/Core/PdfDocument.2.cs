@@ -12,6 +12,7 @@ using System.Text;
 using WindowsPdf.Core.Native;
 using static WindowsPdf.Core.Native.Pdfium;
 namespace WindowsPdf.Core;
+using Messages = global::Messages.Messages;
 
 public sealed partial class PdfDocument : IDisposable
 {
@@ -207,12 +208,12 @@ public sealed partial class PdfDocument : IDisposable
     /// </summary>
     private static CommentKind KindOf(int subtype) => subtype switch
     {
-        FPDF_ANNOT_TEXT => CommentKind.Note,
-        FPDF_ANNOT_HIGHLIGHT => CommentKind.Highlight,
-        FPDF_ANNOT_UNDERLINE => CommentKind.Underline,
-        FPDF_ANNOT_STRIKEOUT => CommentKind.Strikeout,
-        FPDF_ANNOT_LINK => CommentKind.Link,
-        FPDF_ANNOT_FREETEXT => CommentKind.FreeText,
+        AnnotText => CommentKind.Note,
+        AnnotHighlight => CommentKind.Highlight,
+        AnnotUnderline => CommentKind.Underline,
+        AnnotStrikeout => CommentKind.Strikeout,
+        AnnotLink => CommentKind.Link,
+        AnnotFreeText => CommentKind.FreeText,
         _ => CommentKind.Other
     };
 
@@ -234,36 +235,13 @@ public sealed partial class PdfDocument : IDisposable
     }
 
     /// <summary>
-    /// Walks every annotation on the page by position and keeps every kind except Link and Other.
-    /// Each PdfComment index is the annotation's position on the page, which is the index
+    /// Walks every annotation on the page by position and keeps every kind except popups and
+    /// widgets, in view coordinates. Each PdfComment index is the annotation's position on the page, which is the index
     /// SetCommentText, UpdateComment and DeleteComment take. Each handle is closed after it is
     /// read.
     /// </summary>
-    public List<PdfComment> GetComments(int page) => WithPage(page, p =>
-    {
-        var comments = new List<PdfComment>();
-        for (int i = 0, n = FPDFPage_GetAnnotCount(p); i < n; i++)
-        {
-            var annot = FPDFPage_GetAnnot(p, i);
-            var kind = KindOf(FPDFAnnot_GetSubtype(annot));
-            if (kind == CommentKind.Other || kind == CommentKind.Link) continue;
-            // A markup comment is placed by the first point (x1, y1) of its first quad, as a 1×1
-            // rectangle. Notes, and markup with no quads, use the annotation rectangle from
-            // ReadBounds.
-            var bounds = kind != CommentKind.Note && FPDFAnnot_GetAttachmentPoints(annot, 0,
-                out var x1, out var y1, out _, out _, out _, out _, out _, out _) != 0
-                ? new RectD(x1, y1, 1, 1) : ReadBounds(annot);
-            // The modified date M is passed as raw text, while CreationDate is parsed through
-            // DateConvert.FromPdf. Only notes get the Note icon.
-            comments.Add(new PdfComment(i, kind, DevicePoint(p, bounds.X, bounds.Bottom),
-                AnnotString(annot, "Contents"), AnnotString(annot, "T"),
-                AnnotString(annot, "M"), DateConvert.FromPdf(AnnotString(annot, "CreationDate")), Confidence.Known,
-                bounds, [bounds], ColorOf(annot),
-                kind == CommentKind.Note ? IconKind.Note : IconKind.None, AlignKind.Left, FormField.NoIndex, string.Empty));
-            FPDFPage_CloseAnnot(annot);
-        }
-        return comments;
-    });
+    public List<PdfComment> GetComments(int page)
+        => WithPage<List<PdfComment>>(page, new CommentCollector { page = page, document = this }.CollectComments);
 
     /// <summary>
     /// Indexes are per page, so comments from different pages can share an index.
@@ -277,53 +255,35 @@ public sealed partial class PdfDocument : IDisposable
 
     /// <summary>
     /// LastOrDefault picks the highest-index match, which is the annotation drawn last when several
-    /// overlap, and returns the default when none contains the point. For markup, AnchorBounds is
-    /// only the 1×1 rectangle at the first quad point.
+    /// overlap, and returns the default when none contains the point, with a two-unit margin.
     /// </summary>
     public PdfComment CommentAt(int page, PointD point)
-        => GetComments(page).LastOrDefault(c => c.AnchorBounds.Contains(point.X, point.Y));
+        => GetComments(page).LastOrDefault(new CommentHitFilter { point = point }.HitsComment);
 
     /// <summary>
-    /// Creates the annotation, gives it bounds unchanged as its rectangle, and passes setup a shift
-    /// by (-X, -Y). Example: with bounds at (100, 200), the point (110, 205) comes out as (10, 5).
-    /// PDFium appends new annotations, so the last index on the page is the new one, matching the
+    /// Creates the annotation, maps the view bounds to its page rectangle, and passes setup the
+    /// view-to-page transform. PDFium appends new annotations, so the last index on the page is the new one, matching the
     /// index GetComments reports.
     /// </summary>
     private int CreateAnnot(int page, int subtype, RectD bounds, Action<IntPtr, Affine> setup)
     {
-        var index = WithPage(page, p =>
-        {
-            var annot = FPDFPage_CreateAnnot(p, subtype);
-            if (annot == IntPtr.Zero) throw new PdfException(Messages.AnnotCannotCreate(), false);
-            if (FPDFAnnot_SetRect(annot, (float)bounds.X, (float)bounds.Y, (float)(bounds.X + bounds.Width), (float)(bounds.Y + bounds.Height)) == 0)
-                throw new PdfException(Messages.AnnotCannotPlace(), false);
-            setup(annot, new Affine(1, 0, 0, 1, -bounds.X, -bounds.Y));
-            var added = FPDFPage_GetAnnotCount(p) - 1;
-            FPDFPage_CloseAnnot(annot);
-            return added;
-        });
+        var creation = new AnnotCreation { subtype = subtype, bounds = bounds, setup = setup };
+        var index = WithPage<int>(page, creation.CreateAnnotation);
         // IsModified is set only after the annotation was created and placed without an exception.
         IsModified = true;
         return index;
     }
 
     /// <summary>
-    /// The note gets a 20×20 rectangle with its corner at the given point, in the coordinates
-    /// SetRect takes, and is yellow when no colour is given. Its flags are set to print only.
+    /// The note gets a 20×20 rectangle with its corner at the given point, in view coordinates,
+    /// and is yellow when no colour is given. Its flags are set to print only.
     /// </summary>
     public int AddNote(int page, PointD at, string text, string author = "", Rgba? color = null)
     {
         var color2 = color ?? Rgba.Yellow;
         var icon = new RectD(at.X, at.Y, 20, 20);
-        return CreateAnnot(page, FPDF_ANNOT_TEXT, icon, (a, v2p) =>
-        {
-            ValidateText(text);
-            FPDFAnnot_SetStringValue(a, "Contents", text);
-            FPDFAnnot_SetStringValue(a, "T", author);
-            WritePdfDateTime(a, "CreationDate");
-            StoreColor(a, color2);
-            FPDFAnnot_SetFlags(a, FPDF_ANNOT_FLAG_PRINT);
-        });
+        var writer = new NoteAnnotationWriter { text = text, author = author, color2 = color2, icon = icon };
+        return CreateAnnot(page, AnnotText, icon, writer.WriteNote);
     }
 
     public int AddTextMarkup(int page, CommentKind kind, IReadOnlyList<RectD> lines, Rgba color,
@@ -333,7 +293,7 @@ public sealed partial class PdfDocument : IDisposable
         if (lines.Count == 0) throw new PdfException(Messages.AnnotMarkupNeedsText(), false);
         var subtype = kind switch
         {
-            CommentKind.Highlight => FPDF_ANNOT_HIGHLIGHT,
+            CommentKind.Highlight => AnnotHighlight,
             CommentKind.Underline => AnnotUnderline,
             CommentKind.Strikeout => AnnotStrikeout,
             _ => throw new PdfException(Messages.AnnotNotMarkup(), false)
@@ -342,28 +302,8 @@ public sealed partial class PdfDocument : IDisposable
         // that line.
         var bounds = lines[0];
         foreach (var r in lines) bounds = Union(bounds, r);
-        return CreateAnnot(page, subtype, bounds, (a, v2p) =>
-        {
-            ValidateText(text);
-            foreach (var line in lines)
-            {
-                var p0 = v2p.Apply(line.X, line.Y);
-                var p1 = v2p.Apply(line.Right, line.Bottom);
-                // The x1/y1 and x2/y2 points take the Y of the Bottom corner, and x3/y3 and x4/y4
-                // take the Y of the top-left corner. Example: a line with X 10, Y 20, Right 60 and
-                // Bottom 30, shifted for a bounds origin of (10, 20), gives p0 (0, 0) and p1 (50,
-                // 10), so the quad is (0,10), (50,10), (0,0), (50,0).
-                var quad = new FS_QUADPOINTSF { x1 = (float)p0.X, y1 = (float)p1.Y, x2 = (float)p1.X, y2 = (float)p1.Y,
-                    x3 = (float)p0.X, y3 = (float)p0.Y, x4 = (float)p1.X, y4 = (float)p0.Y };
-                // Every line becomes one quad, and the first quad that the engine refuses aborts
-                // the call.
-                if (FPDFAnnot_AppendAttachmentPoints(a, ref quad) == 0) throw new PdfException(Messages.AnnotCannotDraw(), false);
-            }
-            FPDFAnnot_SetStringValue(a, "Contents", text);
-            FPDFAnnot_SetStringValue(a, "T", author);
-            WritePdfDateTime(a, "CreationDate");
-            StoreColor(a, color);
-        });
+        var writer = new MarkupAnnotationWriter { lines = lines, color = color, author = author, text = text };
+        return CreateAnnot(page, subtype, bounds, writer.WriteMarkup);
     }
 
     /// <summary>Normalises and checks the address of a new link: a scheme is
@@ -389,38 +329,21 @@ public sealed partial class PdfDocument : IDisposable
     }
 
     /// <summary>
-    /// The address is normalised and checked before anything is created. Setup expects the new link
-    /// annotation to have a link object but no action yet, and then sets the URI action on it.
+    /// The address is normalised and checked before anything is created. Setup then sets the URI
+    /// action on the new link annotation.
     /// </summary>
     public int AddLink(int page, RectD area, string uri)
     {
         uri = CheckLinkAddress(uri);
-        return CreateAnnot(page, FPDF_ANNOT_LINK, area, (a, v2p) =>
-        {
-            ValidateText(uri);
-            var link = FPDFAnnot_GetLink(a);
-            if (link == IntPtr.Zero) throw new PdfException(Messages.AnnotLinkNoAction(), false);
-            var action = FPDFLink_GetAction(link);
-            if (action != IntPtr.Zero) throw new PdfException(Messages.AnnotLinkUnexpectedAction(), false);
-            if (FPDFAnnot_SetURI(a, uri) == 0) throw new PdfException(Messages.AnnotLinkCannotSet(), false);
-            WritePdfDateTime(a, "CreationDate");
-        });
+        return CreateAnnot(page, AnnotLink, area, new LinkAnnotationWriter { uri = uri }.WriteLink);
     }
 
     /// <summary>
-    /// Writes only Contents and writes a date into M through WritePdfDateTime; colour, flags and
-    /// rectangle stay as they are.
+    /// Writes only the text; colour, flags and rectangle stay as they are.
     /// </summary>
     public void SetCommentText(int page, int index, string text)
     {
-        WithPage(page, p =>
-        {
-            var annot = GetAnnot(p, index);
-            ValidateText(text);
-            FPDFAnnot_SetStringValue(annot, "Contents", text);
-            WritePdfDateTime(annot, "M");
-            FPDFPage_CloseAnnot(annot);
-        });
+        WithPage(page, new CommentTextUpdate { index = index, text = text }.WriteText);
         IsModified = true;
     }
 
@@ -438,41 +361,12 @@ public sealed partial class PdfDocument : IDisposable
         // The address is normalised before the page is opened, so a bad address leaves the comment
         // unchanged.
         var uri = change.Uri == null ? null : CheckLinkAddress(change.Uri);
-        WithPage(page, p =>
-        {
-            var annot = GetAnnot(p, index);
-            // Text is always written, so a caller that only recolours must pass the current text
-            // to keep it.
-            ValidateText(change.Text);
-            FPDFAnnot_SetStringValue(annot, "Contents", change.Text);
-            // The flag set is replaced by exactly one flag: print when shown, hidden otherwise.
-            FPDFAnnot_SetFlags(annot, change.Shown ? FPDF_ANNOT_FLAG_PRINT : FPDF_ANNOT_FLAG_HIDDEN);
-            if (change.Color is { } color)
-                StoreColor(annot, color);
-            if (uri != null)
-            {
-                var link = FPDFAnnot_GetLink(annot);
-                if (link == IntPtr.Zero) throw new PdfException(Messages.AnnotLinkNoAction(), false);
-                var action = FPDFLink_GetAction(link);
-                // The URI is replaced only when the existing action has type value 3; any other
-                // action is left as it is.
-                if (action != IntPtr.Zero && FPDFAction_GetType(action).Value == 3)
-                {
-                    if (FPDFAnnot_SetURI(annot, uri) == 0) throw new PdfException(Messages.AnnotLinkCannotSet(), false);
-                }
-            }
-            // Bounds are handed to SetRect without conversion, in the same coordinates CreateAnnot
-            // uses.
-            if (change.Bounds is { } b)
-                if (FPDFAnnot_SetRect(annot, (float)b.X, (float)b.Y, (float)(b.X + b.Width), (float)(b.Y + b.Height)) == 0)
-                    throw new PdfException(Messages.AnnotCannotPlace(), false);
-            WritePdfDateTime(annot, "M");
-            FPDFPage_CloseAnnot(annot);
-        });
+        var update = new CommentUpdate { index = index, change = change, uri = uri, current = current };
+        WithPage(page, update.ApplyChange);
         IsModified = true;
         // The comment is read back, so the caller gets the values as stored, such as the colour
         // parsed from /C.
-        return GetComments(page).First(c => c.Index == index);
+        return GetComments(page).First(update.HasIndex);
     }
 
     /// <summary>
@@ -481,12 +375,7 @@ public sealed partial class PdfDocument : IDisposable
     /// </summary>
     public void DeleteComment(int page, int index)
     {
-        WithPage(page, p =>
-        {
-            var annot = GetAnnot(p, index);
-            FPDFPage_RemoveAnnot(p, index);
-            FPDFPage_CloseAnnot(annot);
-        });
+        WithPage(page, new AnnotationRemover { index = index }.RemoveAnnotation);
         IsModified = true;
     }
     /// <summary>
@@ -837,6 +726,9 @@ public sealed partial class PdfDocument : IDisposable
         lock (Pdfium.Sync)
             return FPDF_GetPageSizeByIndex(_doc, index, out var w, out var h) != 0 ? new SizeD(w, h) : new SizeD(595, 842);
     }
+
+    /// <summary>Info-dictionary keys that GetMetadata takes.</summary>
+    public const string MetaTitle = "Title", MetaAuthor = "Author", MetaSubject = "Subject", MetaKeywords = "Keywords";
 
     public string GetMetadata(string tag)
     {

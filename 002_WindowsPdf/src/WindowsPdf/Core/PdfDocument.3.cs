@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using System.Linq;
 using System.Text;
 using WindowsPdf.Core.Native;
+using Strings = Messages.Messages;
 
 namespace WindowsPdf.Core;
 

@@ -47,8 +47,8 @@ public sealed partial class PdfDocument : IDisposable
         var p = doc.Pages[page];
         // Contents may be a reference, a direct array or a single stream; each is resolved before
         // its shape is checked.
-        var content = p.Elements[PdfPage.Keys.Contents] is PdfReference reference
-            ? reference.Value : p.Elements[PdfPage.Keys.Contents];
+        var content = p.Elements["/Contents"] is PdfReference reference
+            ? reference.Value : p.Elements["/Contents"];
         var streams = new List<PdfDictionary>();
         if (content is PdfArray array)
         {
@@ -81,7 +81,7 @@ public sealed partial class PdfDocument : IDisposable
         // stream throws here, and the catch below turns that into null.
         foreach (var d in streams) next.Elements.Add(d.Reference ?? throw new FormatException(Strings.FH()));
         next.Elements.Add(Stream("Q \n").Reference);
-        p.Elements[PdfPage.Keys.Contents] = next;
+        p.Elements["/Contents"] = next;
 
         using var o = new MemoryStream();
         // The rewritten file is returned as bytes; the caller reloads from them, and this method

@@ -17,7 +17,7 @@ public static class PdfOutlines
         var stream = new MemoryStream(pdf);
         try
         {
-            PdfDocument doc = string.IsNullOrEmpty(password) ? PdfReader.Open(stream) : PdfReader.Open(stream, password);
+            PdfSharp.Pdf.PdfDocument doc = string.IsNullOrEmpty(password) ? PdfReader.Open(stream) : PdfReader.Open(stream, password, PdfDocumentOpenMode.Modify);
             try
             {
                 doc.Outlines.Clear();
