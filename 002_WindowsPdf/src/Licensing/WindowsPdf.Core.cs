@@ -199,7 +199,8 @@ namespace WindowsPdf.Core
 	{
 		Watermark,
 		HeaderFooter,
-		Bates
+		Bates,
+		Highlight
 	}
 
 	public enum CommentKind

@@ -433,7 +433,7 @@ public static class Batch
 
         var run = OcrService.ReadPages(
             f.Document, All(f.Document), engine, language, threads,
-            cancel: f.Cancel);
+            stop: f.Cancel);
 
         if (run.Stopped)
         {

@@ -85,7 +85,7 @@ public sealed partial class PdfDocument
                 // the wings are (92.80,3.48) and (92.80,-3.48).
                 PointD left = new PointD(tip.X - length * Math.Cos(angle - spread), tip.Y - length * Math.Sin(angle - spread));
                 PointD right = new PointD(tip.X - length * Math.Cos(angle + spread), tip.Y - length * Math.Sin(angle + spread));
-                nint head = PolyPath(viewToPage, new ArraySequence<PointD>(new PointD[] { tip, left, right }), true);
+                nint head = PolyPath(viewToPage, new PointD[] { tip, left, right }, true);
                 // The head is filled in the stroke colour and has no outline of its own.
                 StylePath(head, stroke, null, 0d, null);
                 Document.Insert(p, head);

@@ -57,7 +57,7 @@ public sealed partial class PdfDocument : IDisposable
                 }
 
                 var o = Pdfium.FPDFPage_GetObject(p, i);
-                if (Pdfium.FPDFPageObj_GetType(o) != Pdfium.FPDF_PAGEOBJ_TEXT || IsHiddenText(o))
+                if (Pdfium.FPDFPageObj_GetType(o) != FPDF_PAGEOBJ_TEXT || IsHiddenText(o))
                 {
                     continue;
                 }
@@ -117,8 +117,8 @@ public sealed partial class PdfDocument : IDisposable
             for (var i = 0; i < aligned.Count; i++)
             {
                 var st = aligned[i];
-                var key = (st.Font, st.SizeParam, st.M.a, st.M.b, st.M.c, st.M.d, st.R,
-                    (st.G, st.B, st.A, st.Mode, state.rise.GetValueOrDefault(st)));
+                var key = (st.Font, st.SizeParam, st.Matrix.a, st.Matrix.b, st.Matrix.c, st.Matrix.d, st.Red,
+                    (st.Green, st.Blue, st.Alpha, st.Mode, state.rise.GetValueOrDefault(st)));
                 if (!dedup.TryGetValue(key, out var twin))
                 {
                     dedup[key] = twin = st;
@@ -603,5 +603,159 @@ public sealed partial class PdfDocument : IDisposable
             // bounds.
             return new ParagraphEdit(box2 ?? rows[0].View, planned.Count, rows.Count, reloaded, created, false);
         }
+    }
+
+    /// <summary>
+    /// The working state of one paragraph rebuild: the selection, the typed text with one style per
+    /// character, the old layout (baselines, pitch, ink edges) and the new objects drawn so far.
+    /// Widths are in page units; a style's matrix scale is applied to its font size.
+    /// </summary>
+    private sealed class EditState
+    {
+        public CoreParagraphEditRequest painter;
+        public HashSet<int> wanted;
+        public List<Run> twins;
+        public string typed;
+        public Run[] styles;
+        public Dictionary<Run, double> rise;
+        public Dictionary<Row, double> lineBase;
+        public double firstBaseline;
+        public double pitch;
+        public List<double> rowLeft;
+        public List<double> rowRight;
+        public double edge;
+        public double inkLeft;
+        public double inkRight;
+        public Dictionary<(Run, string), double> inkCache;
+        /// <summary>The substitute font chosen for each style, when one is used.</summary>
+        public Dictionary<Run, string> barOf;
+        public List<nint> fresh;
+
+        internal bool IsWanted(Run r) => wanted.Contains(r.Index);
+        internal bool IsOutsideSelection(Run r) => !wanted.Contains(r.Index);
+        internal double GetLineBase(Row row) => lineBase[row];
+        internal bool NearInkLeft(double x) => Math.Abs(x - inkLeft) <= edge;
+        internal bool NearInkRight(double x) => Math.Abs(x - inkRight) <= edge;
+        internal bool RowNearInkRight(int row) => NearInkRight(rowRight[row]);
+        internal bool RowCentered(int row) => Math.Abs((rowLeft[row] + rowRight[row]) / 2 - (inkLeft + inkRight) / 2) <= edge;
+
+        /// <summary>Cuts typed[start..end) into pieces of one style each, in order.</summary>
+        internal List<(Run Style, string Fragment)> SplitRuns(int start, int end)
+        {
+            var parts = new List<(Run Style, string Fragment)>();
+            for (var i = start; i < end;)
+            {
+                var j = i + 1;
+                while (j < end && ReferenceEquals(styles[j], styles[i])) j++;
+                parts.Add((styles[i], typed.Substring(i, j - i)));
+                i = j;
+            }
+            return parts;
+        }
+
+        internal double MeasureRange(int start, int end) => MeasureParts(SplitRuns(start, end));
+        internal double MeasureParts(List<(Run Style, string Fragment)> parts) => parts.Sum(MeasurePart);
+        internal double MeasurePart((Run Style, string Fragment) part) => MeasureWidth(part.Style, part.Fragment);
+
+        /// <summary>Advance width of the piece: the sum of its glyph widths, or its bounds when a glyph has none.</summary>
+        internal double MeasureWidth(Run style, string fragment)
+        {
+            if (fragment.Length == 0) return 0;
+            var obj = Probe(style, fragment);
+            try
+            {
+                var font = FPDFTextObj_GetFont(obj);
+                double advance = 0;
+                foreach (var rune in fragment.EnumerateRunes())
+                {
+                    if (FPDFFont_GetGlyphWidth(font, (uint)rune.Value, style.SizeParam, out var w) == 0) { advance = -1; break; }
+                    advance += w;
+                }
+                if (advance < 0)
+                    advance = Pdfium.FPDFPageObj_GetBounds(obj, out var l, out _, out var r, out _) != 0 ? r - l : fragment.Length * style.SizeParam * 0.5;
+                return advance * style.Matrix.a;
+            }
+            finally { Pdfium.FPDFPageObj_Destroy(obj); }
+        }
+
+        /// <summary>Width of the piece's visible ink, without the space around it.</summary>
+        internal double MeasureInk(Run style, string fragment)
+        {
+            if (fragment.Trim().Length == 0) return 0;
+            if (inkCache.TryGetValue((style, fragment), out var cached)) return cached;
+            var obj = Probe(style, fragment);
+            try
+            {
+                return inkCache[(style, fragment)] = Pdfium.FPDFPageObj_GetBounds(obj, out var l, out _, out var r, out _) != 0
+                    ? (r - l) * style.Matrix.a : MeasureWidth(style, fragment);
+            }
+            finally { Pdfium.FPDFPageObj_Destroy(obj); }
+        }
+
+        /// <summary>Draws one piece on line n (0 = the first baseline) with its origin at left, in the piece's style.</summary>
+        internal void DrawPiece(Run style, string fragment, double left, int line)
+        {
+            if (fragment.Trim().Length == 0) return;
+            var obj = Probe(style, fragment);
+            var m = style.Matrix;
+            m.e = (float)left;
+            m.f = (float)(firstBaseline - line * pitch + rise.GetValueOrDefault(style));
+            Pdfium.FPDFPageObj_SetMatrix(obj, ref m);
+            Pdfium.FPDFPageObj_SetFillColor(obj, style.Red, style.Green, style.Blue, style.Alpha);
+            if (style.Mode > 0) Pdfium.FPDFTextObj_SetTextRenderMode(obj, style.Mode);
+            if (painter.substituteFont == null) painter.Document.Expect(obj, fragment);
+            fresh.Add(obj);
+        }
+
+        /// <summary>
+        /// A text object for the piece that is not on any page yet: in the style's own font, or
+        /// in the substitute font when the request names one.
+        /// </summary>
+        private nint Probe(Run style, string text)
+        {
+            var document = painter.Document;
+            if (painter.substituteFont != null)
+            {
+                if (!barOf.TryGetValue(style, out var font))
+                    barOf[style] = font = painter.substituteFont == Messages.Messages.SW() ? document.MatchFor(style.Font) : painter.substituteFont;
+                return document.NewTextObject(text, style.SizeParam, font);
+            }
+            var obj = Pdfium.FPDFPageObj_CreateTextObj(document._doc, style.Font, style.SizeParam);
+            if (obj != IntPtr.Zero && Pdfium.FPDFText_SetText(obj, text) != 0) return obj;
+            if (obj != IntPtr.Zero) Pdfium.FPDFPageObj_Destroy(obj);
+            throw new FontUnusableException();
+        }
+    }
+
+    /// <summary>Whether another run starts (leading) or ends (trailing) where the box does, within a point.</summary>
+    private sealed class EdgeMatcher
+    {
+        public RectD box;
+
+        internal bool IsLeadingEdge(Run r) => Math.Abs(r.View.X - box.X) < 1;
+        internal bool IsTrailingEdge(Run r) => Math.Abs(r.View.Right - box.Right) < 1;
+    }
+
+    private sealed class FontFilter
+    {
+        public Run style;
+
+        internal bool SameFont(Run r) => r.Font == style.Font;
+    }
+
+    private sealed class HandleFilter
+    {
+        public nint handle;
+
+        internal bool SameHandle(Run r) => r.Handle == handle;
+    }
+
+    /// <summary>A run whose view box lies within a point of this box on every side.</summary>
+    private sealed class BoxMatcher
+    {
+        public RectD box;
+
+        internal bool MatchesBox(Run r) => Math.Abs(r.View.X - box.X) < 1 && Math.Abs(r.View.Y - box.Y) < 1
+            && Math.Abs(r.View.Right - box.Right) < 1 && Math.Abs(r.View.Bottom - box.Bottom) < 1;
     }
 }

@@ -20,6 +20,15 @@ public sealed partial class PdfDocument : IDisposable
     private sealed partial class ChangeSet
     {
         /// <summary>
+        /// The edits by object index, how many objects were inserted at the end of the page, the
+        /// indices that stand in for replaced objects, and the view-space areas the rebuild touched.
+        /// </summary>
+        public List<(int, UnitChange)> changes;
+        public int inserted;
+        public HashSet<int> standIns;
+        public List<RectD> touched;
+
+        /// <summary>
         /// Re-applies this change set to an open page and adds to touched the view-space bounds of
         /// every object it inserts, moves, restyles or deletes, then regenerates the page content.
         /// </summary>

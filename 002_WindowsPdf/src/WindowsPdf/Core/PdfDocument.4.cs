@@ -1,8 +1,8 @@
 /*
  * Edits the objects on a PDF page through PDFium, and manages tagged elements that are drawn from
  * a stored description. Page objects are read, hit-tested, deleted, resized and retyped by index,
- * with each operation running inside WithPage; edits pass dirty: true and most end with
- * GraphicsEditor.RevisionEnd. An element is one or more page objects that carry a mark with a
+ * with each operation running inside WithPage; edits pass generate: true, so WithPage regenerates
+ * the page content afterwards. An element is one or more page objects that carry a mark with a
  * shared id, and one of them also carries a Base64 JSON payload of its ElementProps. ScanElements
  * groups marked objects by id to rebuild elements. EmitElement lays out, draws and tags them, so
  * adding, updating and deleting an element are scans followed by object removal and re-emission.
@@ -49,42 +49,20 @@ public sealed partial class PdfDocument : IDisposable
     public int CountObjects(int page) => WithPage(page, Pdfium.FPDFPage_CountObjects);
 
     public PdfObjectInfo GetObject(int page, int index) =>
-        WithPage(page, p =>
-        {
-            var obj = RequireObject(p, index);
-            // The descriptor is built from the raw object, its extracted text, and the hidden and
-            // right-aligned flags worked out above.
-            return PdfObjectInfo.Parse(obj, index, PdfiumText.Read(p, obj), IsHiddenText(obj), IsRightAligned(p, obj));
-        });
+        WithPage(page, new ObjectInfoReader { index = index }.ReadObjectInfo);
 
     public PdfObjectInfo HitTest(int page, PointD point, bool textOnly) =>
-        WithPage(page, p =>
-        {
-            var toPage = GeometryFor(p).ViewToPage;
-            // Objects are walked from the highest index down, so the object painted last (on top)
-            // wins when several overlap the point.
-            for (var i = Pdfium.FPDFPage_CountObjects(p) - 1; i >= 0; i--)
-            {
-                var obj = Pdfium.FPDFPage_GetObject(p, i);
-                // With textOnly set, paths, images and other non-text objects are skipped even
-                // when they lie under the point.
-                if (textOnly && Pdfium.FPDFPageObj_GetType(obj) != Pdfium.Type.Text) continue;
-                if (!PdfObjectInfo.HitTest(obj, toPage, point)) continue;
-                return PdfObjectInfo.Parse(obj, i, PdfiumText.Read(p, obj), IsHiddenText(obj), IsRightAligned(p, obj));
-            }
-            // No object under the point gives null.
-            return null;
-        });
+        WithPage(page, new HitTestQuery { textOnly = textOnly, point = point }.FindObjectAt);
 
     public void DeleteObject(int page, int index) =>
         WithPage(page, p =>
         {
-            var obj = RequireObject(p, index);
-            if (!Pdfium.FPDFPage_RemoveObject(p, obj)) throw new PdfException("The object could not be deleted.");
+            var obj = FPDF_GetObjectChecked(p, index);
+            if (Pdfium.FPDFPage_RemoveObject(p, obj) == 0) throw new PdfException("The object could not be deleted.");
             // The content stream is regenerated only after a successful removal, so the saved page
             // matches the object list.
-            if (!Pdfium.FPDFPage_GenerateContent(p)) throw new PdfException("The page could not be updated.");
-        }, dirty: true);
+            if (Pdfium.FPDFPage_GenerateContent(p) == 0) throw new PdfException("The page could not be updated.");
+        }, generate: true);
 
     /// <summary>
     /// Whether a text object on an unrotated page shares its right edge with more text objects
@@ -125,14 +103,14 @@ public sealed partial class PdfDocument : IDisposable
             // Remove from the highest index down so earlier indices stay valid.
             foreach (var i in indices.Distinct().OrderByDescending(i => i))
             {
-                // An index that does not resolve makes RequireObject fail before later removals,
+                // An index that does not resolve makes FPDF_GetObjectChecked fail before later removals,
                 // but objects removed earlier in this loop stay removed.
-                var obj = RequireObject(p, i);
-                if (!Pdfium.FPDFPage_RemoveObject(p, obj)) throw new PdfException("The object could not be deleted.");
+                var obj = FPDF_GetObjectChecked(p, i);
+                if (Pdfium.FPDFPage_RemoveObject(p, obj) == 0) throw new PdfException("The object could not be deleted.");
             }
             // The content is generated once after all removals rather than once per object.
-            if (!Pdfium.FPDFPage_GenerateContent(p)) throw new PdfException("The page could not be updated.");
-        }, dirty: true);
+            if (Pdfium.FPDFPage_GenerateContent(p) == 0) throw new PdfException("The page could not be updated.");
+        }, generate: true);
 
     /// <summary>
     /// Moves and resizes an object to the given bounds and returns the object's index afterwards.
@@ -143,51 +121,9 @@ public sealed partial class PdfDocument : IDisposable
         // _renumbered carries an index mapping out of the WithPage callback. It is cleared first
         // so that a mapping left over from an earlier call is never used.
         _renumbered = null;
-        WithPage(page, p =>
-        {
-            var obj = RequireObject(p, index);
-            var t = PdfiumText.Of(p, obj);
-            // Text flagged with IsPdfXchangeLayout is repositioned through SetPlacedTextBounds and
-            // keeps its index.
-            if (t.IsPdfXchangeLayout)
-            {
-                SetPlacedTextBounds(p, obj, newBounds, t.Value);
-                GraphicsEditor.RevisionEnd(p);
-                return;
-            }
-
-            if (Pdfium.FPDFPageObj_GetType(obj) == Pdfium.Type.Text)
-            {
-                // Text is resized directly in two cases. The first is a half-height OCR layout
-                // shrunk below three quarters of its current height: a current height of 20 and a
-                // new height of 14, which is below 15, takes this path. The second is text whose
-                // glyph text is a single surrogate pair.
-                if ((OcrLayout.HalfHeightOf(p, t.Value) && newBounds.Height < NewBounds(obj).Height * 0.75) ||
-                    t.GlyphText(IndirectResourceBytes) is { Length: 2 } glyph &&
-                        char.IsSurrogatePair(glyph[0], glyph[1]))
-                {
-                    var geom = GeometryFor(p);
-                    // The new bounds are clamped to the page in view space, then mapped to page
-                    // space.
-                    ResizeObject(p, obj, geom.ViewToPage.Apply(geom.ClampToPage(newBounds)));
-                    GraphicsEditor.RevisionEnd(p);
-                    return;
-                }
-                // Redrawable paragraphs are moved with ApplyBounds but leave no mapping, so the
-                // caller gets back the same index.
-                if (TextParagraphEditor.IsRedrawable(obj, out _))
-                {
-                    ApplyBounds(p, obj, newBounds);
-                    GraphicsEditor.RevisionEnd(p);
-                    return;
-                }
-            }
-            ApplyBounds(p, obj, newBounds);
-            GraphicsEditor.RevisionEnd(p);
-            // Only this general path sets a mapping. It is called after WithPage returns, to turn
-            // the passed index into the object's current one.
-            _renumbered = a => OldIndexOfObjectNow(p, a);
-        }, dirty: true);
+        // The move is queued through ObjectReshaper and applied when the page is generated; a
+        // rewrite of the page's content may leave a mapping for the object's new index.
+        WithPage(page, new ObjectReshaper { index = index, newBounds = newBounds, Document = this }.Reshape2, generate: true);
         var renumber = _renumbered;
         // With no mapping, the index passed in is returned unchanged.
         var after = renumber is null ? index : renumber(index);
@@ -229,57 +165,10 @@ public sealed partial class PdfDocument : IDisposable
 
     /// <summary>Replaces the text of one object on a page, optionally through a substitute font.</summary>
     private void SetObjectTextCore(int page, int index, string text, bool substituteFont, string font) =>
-        WithPage(page, p =>
+        WithPage(page, new SetObjectTextCoreAction
         {
-            var obj = RequireObject(p, index);
-            // Later checks and in-place edits work on the object that TextTargetObject picks,
-            // which may differ from the indexed object.
-            var target = TextTargetObject(p, obj);
-            // Glyphs that decode to U+00FF or U+FFFD have no usable characters. The edit is
-            // refused before anything changes.
-            if (Pdfium.FPDFPageObj_GetType(target) == Pdfium.Type.Text &&
-                PdfiumText.Of(p, target).GlyphText(IndirectResourceBytes) is { } glyphs &&
-                glyphs.Any(c => c is '\u00FF' or '\uFFFD'))
-            {
-                throw new PdfException("This text has no extractable characters to edit.",
-                    CannotEditCause.UntranscribableText);
-            }
-            // The IsCocoaLayoutText flag both keeps text away from the paragraph rewriter and
-            // allows a redraw of visible text further down.
-            var coco = PdfiumText.Of(p, obj).IsCocoaLayoutText;
-            // The strategies are tried in order: paragraph rewrite, single-line block edit,
-            // redraw, then in-place SetText. The first one that applies ends the edit.
-            if (TextParagraphEditor.IsRedrawable(obj, out _) && !coco)
-            {
-                if (!TextParagraphEditor.TrySetParagraphText(_doc, p, obj, text, substituteFont, out _))
-                    throw new PdfException(
-                        "This paragraph's font layout could not be rewritten. Select one line instead.",
-                        CannotEditCause.ParagraphRewriteFailed);
-                GraphicsEditor.RevisionEnd(p);
-                return;
-            }
-            if (PlainTextBlockEditor.TrySetLineText(_doc, p, page, obj, text, substituteFont))
-            {
-                GraphicsEditor.RevisionEnd(p);
-                return;
-            }
-            if (IsRedrawable(target) || (coco && Pdfium.FPDFText_GetTextRenderMode(target) != Pdfium.TextRenderMode.Invisible))
-            {
-                RedrawReplacedText(p, target, text);
-                GraphicsEditor.RevisionEnd(p);
-                return;
-            }
-            // When the font cannot encode the new text, SubstituteEditedObject may replace the
-            // target object. If that also fails, the edit is refused with a message about the
-            // target.
-            if (!Pdfium.FPDFText_SetText(target, PdfiumText.Utf16Units(text)))
-            {
-                if (SubstituteEditedObject(p, ref target, text)) return;
-                throw new PdfException(EditRefusalMessage(target), CannotEditCause.TextReplaceRefused);
-            }
-            if (!Pdfium.FPDFPage_GenerateContent(p)) throw new PdfException("The page could not be updated.");
-            GraphicsEditor.RevisionEnd(p);
-        }, dirty: true);
+            index = index, substituteFont = substituteFont, Document = this, text = text, font = font,
+        }.ReplaceText, generate: true);
 
     /// <summary>
     /// Five random bytes give a 10-character lowercase hex id, unique for practical purposes across
@@ -320,7 +209,7 @@ public sealed partial class PdfDocument : IDisposable
     private static (string Id, string? Payload, nint Mark)? ReadElementMark(nint obj)
     {
         // The loop variable i holds the mark count, while m walks the marks.
-        for (var i = Pdfium.FPDFPageObj_CountMarks(obj), m = 0; m < i; m++)
+        for (int i = Pdfium.FPDFPageObj_CountMarks(obj), m = 0; m < i; m++)
         {
             var mark = Pdfium.FPDFPageObj_GetMark(obj, Pdfium.CreateCULong(m));
             // Marks with any other name are skipped, but only the first "ZalraVio.Element" mark is
@@ -416,7 +305,7 @@ public sealed partial class PdfDocument : IDisposable
     }
 
     public IReadOnlyList<ElementInfo> GetElements(int page) =>
-        WithPage(page, p => ScanElements(p).ConvertAll(f => Info(p, GeometryFor(p).PageToView, f, page)));
+        WithPage(page, p => ScanElements(p).ConvertAll(f => Info(p, ViewToPage(p).Invert(), f, page)));
 
     public ElementInfo? GetElement(int page, string id) =>
         GetElements(page).FirstOrDefault(e => e.Id == id);
@@ -426,7 +315,7 @@ public sealed partial class PdfDocument : IDisposable
 
     public ElementInfo? ElementOfObject(int page, int objectIndex) =>
         WithPage(page, p => ScanElements(p).FirstOrDefault(f => f.Indices.Contains(objectIndex)) is { } f
-            ? Info(p, GeometryFor(p).PageToView, f, page) : null);
+            ? Info(p, ViewToPage(p).Invert(), f, page) : null);
 
     /// <summary>Counts the tagged elements of a kind across the whole document.</summary>
     public int CountElements(ElementKind kind) =>
@@ -767,11 +656,9 @@ public sealed partial class PdfDocument : IDisposable
         var id = NewElementId();
         WithPage(page, p =>
         {
-            var toView = GeometryFor(p);
-            var stored = EmitElement(p, toView.ViewToPage, id, props, page, topLeft);
-            GraphicsEditor.RevisionEnd(p);
+            var stored = EmitElement(p, ViewToPage(p), id, props, page, topLeft);
             return stored;
-        }, dirty: true);
+        }, generate: true);
         // The element is read back by id, so the returned bounds are measured from the drawn
         // objects rather than taken from the requested props.
         var info = GetElement(page, id);
@@ -793,7 +680,6 @@ public sealed partial class PdfDocument : IDisposable
             ordinal = Math.Max(0, GetElementSet(set).FindIndex(e => e.Id == id));
         WithPage(page, p =>
         {
-            var toView = GeometryFor(p);
             var element = ScanElements(p).FirstOrDefault(f => f.Id == id)
                 ?? throw new PdfException("The element could not be found.");
             // Object handles are collected before any removal, because removing objects shifts the
@@ -801,13 +687,12 @@ public sealed partial class PdfDocument : IDisposable
             var toRemove = element.Indices.Select(i => Pdfium.FPDFPage_GetObject(p, i)).ToList();
             // Only the first removal is checked. If it fails, the page is left untouched and the
             // update fails.
-            if (!Pdfium.FPDFPage_RemoveObject(p, toRemove[0])) throw new PdfException("The element could not be replaced.");
+            if (Pdfium.FPDFPage_RemoveObject(p, toRemove[0]) == 0) throw new PdfException("The element could not be replaced.");
             foreach (var extra in toRemove.Skip(1)) Pdfium.FPDFPage_RemoveObject(p, extra);
             // `id` is kept so external handles stay valid.
-            _ = EmitElement(p, toView.ViewToPage, id,
+            _ = EmitElement(p, ViewToPage(p), id,
                 props with { Set = element.Props!.Set ?? props.Set }, page, null, ordinal);
-            GraphicsEditor.RevisionEnd(p);
-        }, dirty: true);
+        }, generate: true);
         return GetElement(page, id) ?? throw new PdfException("The element could not be updated.");
     }
 
@@ -821,6 +706,6 @@ public sealed partial class PdfDocument : IDisposable
             // at the same objects.
             foreach (var index in element.Indices.OrderByDescending(i => i))
                 Pdfium.FPDFPage_RemoveObject(p, Pdfium.FPDFPage_GetObject(p, index));
-            if (!Pdfium.FPDFPage_GenerateContent(p)) throw new PdfException("The page could not be updated.");
-        }, dirty: true);
+            if (Pdfium.FPDFPage_GenerateContent(p) == 0) throw new PdfException("The page could not be updated.");
+        }, generate: true);
 }

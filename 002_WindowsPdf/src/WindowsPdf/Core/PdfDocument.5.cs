@@ -50,12 +50,12 @@ public sealed partial class PdfDocument : IDisposable
             }
             // Placement and marking happen before insertion, so the object enters the page already
             // positioned and tagged with its kind, id and props.
-            PlaceImage(img, ViewToPage(page), props);
-            MarkElement(img, ElementKind.Image, id, props);
-            Pdfium.FPDFPage_InsertObject(p, img).OrThrow(LocaleRes.bcp());
+            PlaceImage(img, ViewToPage(p), props);
+            TagElement(img, id, Encode(props), ElementKind.Image);
+            Pdfium.FPDFPage_InsertObject(p, img);
             // Rewrites the page content stream so the inserted object is kept in the document.
-            GenerateContent(p);
-        }, modify: true);
+            Pdfium.FPDFPage_GenerateContent(p);
+        }, generate: true);
         // Reads the element back through the normal element lookup and throws if the mark cannot
         // be found.
         return GetElement(page, id) ?? throw new PdfException(Messages.Messages.eu());
@@ -99,7 +99,7 @@ public sealed partial class PdfDocument : IDisposable
         var img = FPDF_GetObjectChecked(page, found.Indices[0]);
         PlaceImage(img, ViewToPage(page), p);
         var existing = ReadElementMark(img);
-        if (existing is not { } mark || Pdfium.FPDFPageObjMark_SetStringParam(_doc, img, mark.Item3, Messages.Messages.aW(), Encode(p)) == 0)
+        if (existing is not { } mark || Pdfium.FPDFPageObjMark_SetStringParam(_doc, img, mark.Item3, "ZalraVio.Props", Encode(p)) == 0)
             throw new PdfException(Messages.Messages.eV());
     }
 
@@ -128,23 +128,13 @@ public sealed partial class PdfDocument : IDisposable
         if (distinct.Any(p => p < 0 || p >= PageCount))
             throw new PdfException(Messages.Messages.eX());
         var set = NewElementId();
+        var context = new ElementSetContext { Document = this, template = template, @set = set, list = distinct };
         for (var o = 0; o < distinct.Count; o++)
         {
             // The loop variable is copied into index so the callback uses the value from its own
-            // iteration.
+            // iteration. Every member shares the one set id and is drawn with its own ordinal.
             var index = o;
-            WithPage(distinct[index], p =>
-            {
-                // Every member shares the one set id. Its ElementIndex is the next free index on
-                // its own page.
-                var props = (template with
-                {
-                    Set = set,
-                    ElementIndex = NextElementIndexOn(p),
-                }).Normalized();
-                CreateDrawingObject(p, props);
-                return props;
-            }, modify: true);
+            WithPage(distinct[index], new ElementSetPageContext { Ordinal = index, Context = context }.EmitPage, generate: true);
         }
         return set;
     }
@@ -172,25 +162,11 @@ public sealed partial class PdfDocument : IDisposable
     public int UpdateElementSet(string set, ElementProps template)
     {
         var items = GetElementSet(set);
+        var context = new CopyContext { Document = this, template = template, @set = set };
+        // Each member is drawn again from the template under its own id and kind, with its
+        // position in the set list as its ordinal, and its old objects are removed.
         foreach (var (o, item) in items.Select((item, o) => (o, item)))
-            WithPage(item.Page, p =>
-            {
-                // Each member's new props come from the template. The creator and border style are
-                // kept from the old member, the creator falls back to the document's Creator, and
-                // ElementIndex becomes the member's position in the set list.
-                var next = template with
-                {
-                    Set = set,
-                    ElementIndex = o,
-                    Creator = item.Props.Creator ?? Creator,
-                    ModificationDate = DateTime.Now,
-                    BorderStyle = item.Props.BorderStyle,
-                };
-                var (img, _) = CreateDrawingObject(p, next, textCapable: IsTextKind(item.Props.Kind));
-                Pdfium.FPDFPage_RemoveObject(p, item.Indices[0]);
-                Pdfium.FPDFPageObj_Destroy(img);
-                GenerateContent(p);
-            }, modify: true);
+            WithPage(item.Page, new ElementCopier { item = item, Ordinal = o, Context = context }.CopyElement, generate: true);
         // Returns the number of members found before the update.
         return items.Count;
     }
@@ -304,17 +280,11 @@ public sealed partial class PdfDocument : IDisposable
     public bool HasForm { get { lock (Pdfium.Sync) return _doc != IntPtr.Zero && FPDF_GetFormType(_doc) != 0; } }
 
     /// <summary>
-    /// Tries every annotation on the page. FromIndex returns null for annotations that are not
-    /// fields, and each wrapper is disposed after its field is taken.
+    /// Tries every annotation on the page. FormFieldReader skips annotations that are not fields,
+    /// and each annotation is closed after its field is taken.
     /// </summary>
-    public List<FormField> GetFormFields(int page) => WithPage(page, p =>
-    {
-        var fields = new List<FormField>();
-        for (var i = 0; i < Pdfium.FPDFPage_GetAnnotCount(p); i++)
-            using (var annot = FormFieldAnnotation.FromIndex(this, page, i))
-                if (annot != null) fields.Add(annot.Field);
-        return fields;
-    });
+    public List<FormField> GetFormFields(int page) =>
+        WithPage(page, new FormFieldReader { Document = this, page = page }.ReadFormFields);
 
     /// <summary>
     /// When field bounds overlap, the last field in annotation order wins.
@@ -323,52 +293,31 @@ public sealed partial class PdfDocument : IDisposable
         GetFormFields(page).LastOrDefault(f => f.Bounds.Contains(point));
 
     /// <summary>
-    /// Runs a change on one field after checking that its subtype is supported and its kind is one
-    /// of the allowed kinds. The field's appearance is then regenerated and the annotation is
-    /// always closed.
+    /// Runs a change on one field through ActionContext, which checks that the annotation is a
+    /// widget of one of the allowed kinds and not read-only, and always closes the annotation.
     /// </summary>
     private void WithField(int page, int index, FormFieldKind[] allowed, Action<nint, nint> action)
     {
-        WithPage(page, p =>
-        {
-            var annot = Pdfium.FPDFPage_GetAnnot(p, index).OrThrow(LocaleRes.bcx());
-            try
-            {
-                if (!Pdfium.FPDFAnnot_IsSupportedSubtype(Pdfium.FPDFAnnot_GetSubtype(annot)) ||
-                    (int)FormField.GetType(annot) is not { } type ||
-                    Array.IndexOf(allowed, (FormFieldKind)type) < 0)
-                    throw new PdfException(LocaleRes.bcy(page, index));
-                action(p, annot);
-                FormField.GenerateContent(annot);
-            }
-            finally { Pdfium.FPDFPage_CloseAnnot(annot); }
-        }, modify: false);
+        WithPage(page, new ActionContext { Document = this, index = index, allowed = allowed, action = action }.ApplyToAnnotation, generate: false);
         // The document is marked modified only after the change succeeds, because the page pass
-        // itself is run without the modify flag.
+        // itself is run without the generate flag.
         IsModified = true;
     }
 
     public void SetFieldText(int page, int index, string text) => WithField(page, index,
         [FormFieldKind.Text, FormFieldKind.ComboBox],
-        (_, annot) => Pdfium.FPDFAnnot_SetStringValue(annot, FormField.KeyV, Encode(text))
-            .OrThrow(LocaleRes.bcz(index)));
+        new SetFieldTextContext { TextFieldDocument = this, text = text }.FillText);
 
     public void SetFieldChecked(int page, int index, bool isChecked) => WithField(page, index,
         [FormFieldKind.CheckBox, FormFieldKind.RadioButton],
-        (form, annot) => ToggleCheck(form, annot, isChecked));
+        new CheckBoxToggle { CheckBoxDocument = this, isChecked = isChecked }.ToggleCheck);
 
-    /// Sets a combo box's or list box's selection, named by its option index.
+    /// Sets a combo box's or list box's selection, named by its option index. The option index
+    /// must lie within the field's option count, or a PdfException is thrown before the selection
+    /// changes.
     public void SetFieldChoice(int page, int index, int optionIndex) => WithField(page, index,
         [FormFieldKind.ComboBox, FormFieldKind.ListBox],
-        (form, annot) =>
-        {
-            // The option index must lie within the field's option count, or a PdfException is
-            // thrown before the selection changes.
-            if (optionIndex < 0 || optionIndex >= Pdfium.FPDFAnnot_GetOptionCount(form, annot))
-                throw new PdfException(LocaleRes.bda(index));
-            Pdfium.FORM_SetIndexSelected(Pdfium.CreateCULong(index), Pdfium.CreateCULong(optionIndex), Pdfium.Bool(true))
-                .OrThrow(LocaleRes.bdb(index));
-        });
+        new ChoiceOptionSelect { optionIndex = optionIndex, ChoiceDocument = this }.SelectOption);
 
     /// <summary>
     /// Adds one Glyph per usable PDFium character to the run that owns its text object. At most
@@ -582,7 +531,7 @@ public sealed partial class PdfDocument : IDisposable
         // The object count fills the high 32 bits, so pages with different counts never share a
         // mark.
         return ((long)count << 32) ^ (uint)h.ToHashCode();
-    });
+    }, false);
 
     private void RememberSafe(int index)
     {

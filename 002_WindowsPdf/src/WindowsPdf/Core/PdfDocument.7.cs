@@ -41,7 +41,7 @@ public sealed partial class PdfDocument : IDisposable
         // A picture that is already JPEG and needs no downscaling would only lose quality by being
         // encoded again, so it is left alone.
         if (factor >= 1 && alreadyJpeg) return null;
-        nint bitmap = Pdfium.FPDFImageObj_GetBitmap(image);
+        nint bitmap = FPDFImageObj_GetBitmap(image);
         if (bitmap == 0) return null;
         try
         {
@@ -141,7 +141,7 @@ public sealed partial class PdfDocument : IDisposable
                 double vectorScale = Math.Min(1, 700.0 / Math.Max(1, Math.Max(size.Width, size.Height)));
                 // A baseline rendering is made only in the first pass, so changes made in the
                 // second pass are not compared again.
-                RenderedPage? original = pass == 0 ? Render(p, vectorScale, pdfOnly: true) : null;
+                RenderedPage? original = pass == 0 ? Render(p, vectorScale, annotations: false, forms: false) : null;
                 List<RectD> touched = [];
                 WithPage(p, page =>
                 {
@@ -159,7 +159,7 @@ public sealed partial class PdfDocument : IDisposable
                         ImageMetadata meta = GetImageMetadata(obj);
                         // DCTDecode and JPXDecode are the JPEG and JPEG 2000 filters; such
                         // pictures are only re-encoded when they also need downscaling.
-                        bool already = meta.Filters.Any(f => f == "DCTDecode" || f == "JPXDecode");
+                        bool already = ImageFilters(obj).Any(f => f == "DCTDecode" || f == "JPXDecode");
                         byte[]? jpeg = ReducedJpeg(obj, meta, already, o);
                         // The new JPEG replaces the image data inside the object itself. If
                         // loading fails, the picture is neither counted nor recorded.
@@ -168,6 +168,8 @@ public sealed partial class PdfDocument : IDisposable
                         if (FPDFPageObj_GetBounds(obj, out float l, out float b, out float r, out float t) != 0)
                             touched.Add(toView.MapBounds(l, b, r, t));
                     }
+                    // The new image streams reach the file only through regenerated page content.
+                    if (changedHere > 0) { TouchOwnObjects(page); FPDFPage_GenerateContent(page); }
                     return 0;
                 });
                 reencoded += changedHere;
@@ -177,7 +179,7 @@ public sealed partial class PdfDocument : IDisposable
             }
             // Each queued page is rendered again at its baseline scale and compared with the
             // baseline, together with the areas whose pictures changed.
-            List<int> mismatches = rasterized.Where(item => !Render(item.Page, item.Scale, pdfOnly: true).Matches(item.Raster, item.Touched))
+            List<int> mismatches = rasterized.Where(item => PageGuard.Damaged(item.Raster, Render(item.Page, item.Scale, annotations: false, forms: false), item.Touched, item.Scale))
                 .Select(item => item.Page).ToList();
             if (mismatches.Count > 0)
             {
@@ -475,7 +477,7 @@ public sealed partial class PdfDocument : IDisposable
         HashSet<Row> narrow = new();
         // A row under 40% of that span is marked narrow when it overlaps another row not yet
         // marked. The result therefore depends on row order.
-        foreach (Row row in rows) if (row.View.Width < pageWidth * 0.4 && rows.Any(other => !ReferenceEquals(other, row) && !narrow.Contains(other) && OverlapsHorizontally(row, other))) narrow.Add(row);
+        foreach (Row row in rows) if (row.View.Width < pageWidth * 0.4 && rows.Any(other => !ReferenceEquals(other, row) && !narrow.Contains(other) && new RowNeighborTest { row = row }.IsSideBySide(other))) narrow.Add(row);
         List<List<Row>> groups = new();
         // Rows are visited top to bottom, and each joins the first paragraph whose last row fits
         // it.
@@ -622,7 +624,7 @@ public sealed partial class PdfDocument : IDisposable
     {
         // An empty selection is rejected before the page is opened.
         if (objectIndices.Count == 0) throw new PdfException(Messages.Messages.Fr());
-        return WithPage(page, current => BuildParagraphEdit(current, objectIndices, text, substituteFont), true);
+        return WithPage(page, new CoreParagraphEditRequest { objectIndices = objectIndices, Document = this, text = text, substituteFont = substituteFont }.BuildParagraphEdit, true);
     }
 
     /// <summary>Lists the pictures drawn on a page.</summary>

@@ -36,7 +36,7 @@ public sealed partial class PdfDocument : IDisposable
                 // Passing null as the page range imports every page, starting at index 0 of the
                 // new document.
                 if (Pdfium.FPDF_ImportPages(saved, _doc, null, 0) == 0)
-                    throw new PdfException("Could not copy the pages.", pageOriented: false);
+                    throw new PdfException("Could not copy the pages.", false);
 
                 using (var stream = new MemoryStream())
                 {
@@ -48,7 +48,7 @@ public sealed partial class PdfDocument : IDisposable
                     {
                         var writer = new FPDF_FILEWRITE { version = 1, WriteBlock = s_writePtr };
                         var ok = Pdfium.FPDF_SaveAsCopy(saved, ref writer, Pdfium.CreateCULong(2));
-                        if (ok == 0) throw new PdfException("Could not write the sanitized file.", pageOriented: false);
+                        if (ok == 0) throw new PdfException("Could not write the sanitized file.", false);
                     }
                     finally
                     {
@@ -270,11 +270,10 @@ public sealed partial class PdfDocument : IDisposable
                 if (annot == IntPtr.Zero) continue;
                 try
                 {
-                    SolidPath(annot);
                     // An annotation counts as hit when its rectangle intersects any of the areas.
                     // A failed rectangle read means it is not removed.
-                    bool hit = FPDFAnnot_GetRect(annot, out FS_RECTF r) != 0
-                               && areas.Any(a => Intersects(new Box(r.left, r.bottom, r.right, r.top), new Box(a.Left, a.Top, a.Right, a.Bottom)));
+                    bool hit = FPDFAnnot_GetRect(annot, out RectF r) != 0
+                               && areas.Any(a => new Box(r.Left, r.Bottom, r.Right, r.Top).Intersects(new Box(a.Left, a.Top, a.Right, a.Bottom)));
                     if (hit && FPDFPage_RemoveAnnot(p, i) != 0) annots++;
                 }
                 finally { FPDFPage_CloseAnnot(annot); }
@@ -291,7 +290,7 @@ public sealed partial class PdfDocument : IDisposable
                 // Objects whose bounds could not be measured are never removed.
                 if (!s.HasBounds) continue;
                 var b = new Box(s.Left3, s.Bottom3, s.Right3, s.Top3);
-                bool overlap = areas.Any(a => Intersects(b, new Box(a.Left, a.Top, a.Right, a.Bottom)));
+                bool overlap = areas.Any(a => b.Intersects(new Box(a.Left, a.Top, a.Right, a.Bottom)));
                 if (!overlap) continue;
 
                 nint obj = FPDFPage_GetObject(p, i);
@@ -317,8 +316,8 @@ public sealed partial class PdfDocument : IDisposable
             }
 
             // Something that was shown under other content would show again.
-            if (ownFonts) CleanUp(p, areas);
-        }, changed: true);
+            if (ownFonts) CleanUp(p, areas, color);
+        }, generate: true);
 
         return new RedactionReport(page, removedText, trimmed, images, removedOther, annots, unclean);
     }
@@ -495,7 +494,7 @@ public sealed partial class PdfDocument : IDisposable
         var size = GetPageSize(page);
         // The dpi is clamped to 72..400 and turned into a scale. The default of 200 gives about
         // 2.78, so a page 612 points wide renders about 1700 pixels wide.
-        var image = Render(page, Math.Clamp(dpi, 72, 400) / 72.0, alpha: true);
+        var image = Render(page, Math.Clamp(dpi, 72, 400) / 72.0);
         // Opaque throughout, so the empty parts of the page are white and not a second layer.
         for (var i = 3; i < image.Pixels.Length; i += 4) image.Pixels[i] = 255;
 
@@ -518,7 +517,7 @@ public sealed partial class PdfDocument : IDisposable
     /// </remarks>
     public List<PdfObjectInfo> TextObjectsIn(int page, IReadOnlyList<RectD> areas)
         => ListTextObjects(page, 3000).Where(o => areas.Any(a =>
-               o.X >= a.Left && o.X + o.Width <= a.Right && o.Y >= a.Top && o.Y + o.Height <= a.Bottom)).ToList();
+               o.Bounds.X >= a.Left && o.Bounds.Right <= a.Right && o.Bounds.Y >= a.Top && o.Bounds.Bottom <= a.Bottom)).ToList();
 
     /// <summary>Changes a text object's font, size and colour. Returns the object's new index.</summary>
     /// <remarks>
@@ -532,7 +531,7 @@ public sealed partial class PdfDocument : IDisposable
         _renumbered = null;
         // A true result from RestyleObject is taken to mean the object now sits last on the page,
         // so its index is the object count minus one.
-        if (WithPage(page, p => RestyleObject(p, index, font, size, color), changed: true))
+        if (WithPage(page, p => RestyleObject(p, index, font, size, color), generate: true))
             return CountObjects(page) - 1;
         var afterwards = _renumbered;
         // Otherwise a mapping set during the restyle gives the new index. Without one, the index
@@ -732,7 +731,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             // A failed removal throws before Destroy is called, so an object still owned by the
             // page is never freed.
-            if (Pdfium.FPDFPage_RemoveObject(page, obj) == 0) throw new PdfException("Could not remove the object.", pageOriented: false);
+            if (Pdfium.FPDFPage_RemoveObject(page, obj) == 0) throw new PdfException("Could not remove the object.", false);
             Pdfium.FPDFPageObj_Destroy(obj);
             return;
         }

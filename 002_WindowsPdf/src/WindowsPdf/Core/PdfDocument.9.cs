@@ -102,11 +102,11 @@ public sealed partial class PdfDocument : IDisposable
     /// </summary>
     private static bool Compatible(DrawKind unit, int pdfiumKind) => unit switch
     {
-        DrawKind.Text => pdfiumKind == Pdfium.FPDF_PAGEOBJ_TEXT,
-        DrawKind.Path => pdfiumKind == Pdfium.FPDF_PAGEOBJ_PATH,
-        DrawKind.Shading => pdfiumKind == Pdfium.FPDF_PAGEOBJ_SHADING,
-        DrawKind.InlineImage => pdfiumKind == Pdfium.FPDF_PAGEOBJ_IMAGE,
-        _ => pdfiumKind == Pdfium.FPDF_PAGEOBJ_IMAGE || pdfiumKind == Pdfium.FPDF_PAGEOBJ_FORM,
+        DrawKind.Text => pdfiumKind == FPDF_PAGEOBJ_TEXT,
+        DrawKind.Path => pdfiumKind == FPDF_PAGEOBJ_PATH,
+        DrawKind.Shading => pdfiumKind == FPDF_PAGEOBJ_SHADING,
+        DrawKind.InlineImage => pdfiumKind == FPDF_PAGEOBJ_IMAGE,
+        _ => pdfiumKind == FPDF_PAGEOBJ_IMAGE || pdfiumKind == FPDF_PAGEOBJ_FORM,
     };
 
     /// <summary>
@@ -423,7 +423,7 @@ public sealed partial class PdfDocument : IDisposable
             int count = Pdfium.FPDFPage_CountObjects(p);
             int found = 0;
             for (int i = 0; i < count; i++)
-                if (Pdfium.FPDFPageObj_GetType(Pdfium.FPDFPage_GetObject(p, i)) == Pdfium.FPDF_PAGEOBJ_FORM)
+                if (Pdfium.FPDFPageObj_GetType(Pdfium.FPDFPage_GetObject(p, i)) == FPDF_PAGEOBJ_FORM)
                     found++;
             return found;
         });

@@ -37,6 +37,21 @@ internal static class Pdfium
     /// </summary>
     private static bool _initialized;
 
+    // ---- constants (C macros in the pdfium headers) --------------------------
+
+    /// <summary>
+    /// Page-object types that FPDFPageObj_GetType returns (FPDF_PAGEOBJ_* in fpdf_edit.h).
+    /// </summary>
+    public const int FPDF_PAGEOBJ_TEXT = 1, FPDF_PAGEOBJ_PATH = 2, FPDF_PAGEOBJ_IMAGE = 3, FPDF_PAGEOBJ_SHADING = 4, FPDF_PAGEOBJ_FORM = 5;
+    /// <summary>
+    /// The same page-object types, read as Pdfium.Type.Text.
+    /// </summary>
+    public static class Type { public const int Text = FPDF_PAGEOBJ_TEXT; }
+    /// <summary>
+    /// Bitmap format for FPDFBitmap_CreateEx: four bytes per pixel in B, G, R, A order.
+    /// </summary>
+    public const int FPDFBitmap_BGRA = 4;
+
     // ---- core ----------------------------------------------------------------
 
     [DllImport(L, CallingConvention = C)] public static extern void FPDF_InitLibrary();
@@ -265,6 +280,15 @@ internal static class Pdfium
     /// may be zero and 0.
     /// </summary>
     [DllImport(L, CallingConvention = C)] public static extern int FPDFImageObj_SetBitmap(nint pages, int count, nint imageObj, nint bitmap);
+    /// <summary>
+    /// The same call with the pages to refresh passed as an array of page handles.
+    /// </summary>
+    [DllImport(L, CallingConvention = C)] public static extern int FPDFImageObj_SetBitmap(nint[] pages, int count, nint imageObj, nint bitmap);
+    /// <summary>
+    /// A copy of the image's decoded bitmap, without its matrix or masks, or zero on failure. The
+    /// caller destroys it with FPDFBitmap_Destroy.
+    /// </summary>
+    [DllImport(L, CallingConvention = C)] public static extern nint FPDFImageObj_GetBitmap(nint imageObj);
 
     // ---- bookmarks ----------------------------------------------------------
 
@@ -290,4 +314,16 @@ internal static class Pdfium
     /// 64-bit unsigned long platforms. For example, CreateCULong(3) yields a CULong of 3.
     /// </summary>
     public static CULong CreateCULong(long v) => new((nuint)v);
+
+    /// <summary>
+    /// A zero handle means the pdfium call failed: it becomes a PdfException with the message.
+    /// </summary>
+    public static nint OrThrow(this nint handle, string message) =>
+        handle != nint.Zero ? handle : throw new PdfException(message);
+
+    /// <summary>
+    /// A zero FPDF_BOOL means the pdfium call failed: it becomes a PdfException with the message.
+    /// </summary>
+    public static int OrThrow(this int result, string message) =>
+        result != 0 ? result : throw new PdfException(message);
 }

@@ -53,7 +53,7 @@ namespace WindowsPdf.Core.Signing
                 System.Text.Encoding.Latin1.GetString(original, Math.Max(0, original.Length - 4096),
                     Math.Min(original.Length, 4096)),
                 @"startxref\s+(\d+)").LastOrDefault()
-                ?? throw new PdfException("no startxref found", print: false);
+                ?? throw new PdfException("no startxref found", false);
             // The number comes from only the final 4096 bytes, or the whole file when it is
             // shorter, and the last match in that window is used.
             PreviousXref = long.Parse(startxref.Groups[1].Value, CultureInfo.InvariantCulture);
@@ -61,7 +61,7 @@ namespace WindowsPdf.Core.Signing
             // Offset 0 and positions at or past the end are rejected before the offset is used as
             // a start index and cast to int below.
             if (PreviousXref <= 0 || PreviousXref >= original.Length)
-                throw new PdfException("startxref points outside the file", print: false);
+                throw new PdfException("startxref points outside the file", false);
 
             // A traditional table starts with the literal token; anything else at that offset is an
             // xref stream object (compressed or otherwise).
@@ -224,7 +224,7 @@ namespace WindowsPdf.Core.Signing
             // Depth grows by one for each dictionary or array level, so only nested containers
             // count toward the limit of 40.
             if (depth > 40)
-                throw new PdfException("object graph too deep", print: false);
+                throw new PdfException("object graph too deep", false);
 
             switch (item)
             {
@@ -274,7 +274,7 @@ namespace WindowsPdf.Core.Signing
                     // other text throws.
                     if (uint.TryParse(text, out _) || long.TryParse(text, out _))
                         return text;
-                    throw new PdfException($"unsupported object value type {item.GetType().Name}", print: false);
+                    throw new PdfException($"unsupported object value type {item.GetType().Name}", false);
             }
         }
 
