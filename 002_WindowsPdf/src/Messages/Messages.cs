@@ -203,7 +203,9 @@ internal static class Messages
     internal static string CU() => nameof(CU);
     internal static string CX() => nameof(CX);
     internal static string CY() => nameof(CY);
-    internal static string CZ() => nameof(CZ);
+    // FontLibrary keys its standard fonts case-insensitively, so this hidden name stays apart from its
+    // other-case twin.
+    internal static string CZ() => nameof(CZ) + "_";
     internal static string Ca() => nameof(Ca);
     internal static string Cb() => nameof(Cb);
     internal static string Cc() => nameof(Cc);
@@ -215,8 +217,12 @@ internal static class Messages
     internal static string Ci() => nameof(Ci);
     internal static string Cj() => nameof(Cj);
     internal static string Cm() => nameof(Cm);
-    internal static string Cx() => nameof(Cx);
-    internal static string Cy() => nameof(Cy);
+    // FontLibrary keys its standard fonts case-insensitively, so this hidden name stays apart from its
+    // other-case twin.
+    internal static string Cx() => nameof(Cx) + "_";
+    // FontLibrary keys its standard fonts case-insensitively, so this hidden name stays apart from its
+    // other-case twin.
+    internal static string Cy() => nameof(Cy) + "_";
     internal static string Cz() => nameof(Cz);
     internal static string Dn() => nameof(Dn);
     internal static string Ev() => nameof(Ev);
