@@ -615,9 +615,8 @@ public sealed partial class PdfDocument : IDisposable
         if (OcrLanguages.IsComplexScript(text)) throw new PdfException(Messages.Messages.eo());
         // An explicit substitute font is used directly, with no fallback attempt.
         if (substituteFont != null) return SetParagraphTextCore(page, objectIndices, text, substituteFont);
-        return WithFontFallback(
-            () => SetParagraphTextCore(page, objectIndices, text, null),
-            () => SetParagraphTextCore(page, objectIndices, text, fallbackFont));
+        var request = new ParagraphEditRequest { ParagraphDocument = this, page = page, objectIndices = objectIndices, text = text, fallbackFont = fallbackFont };
+        return WithFontFallback(request.Apply, request.ApplyWithFallbackFont);
     }
 
     private ParagraphEdit SetParagraphTextCore(int page, IReadOnlyList<int> objectIndices, string text, string? substituteFont)

@@ -38,7 +38,7 @@ public static class PdfSigner
         using (doc)
         {
             var catalog = doc.Internals.Catalog;
-            int highest = doc.Internals.AllObjects.Select(o => o.Reference?.ObjectNumber ?? 0).DefaultIfEmpty(0).Max();
+            int highest = doc.Internals.GetAllObjects().Select(o => o.Reference?.ObjectNumber ?? 0).DefaultIfEmpty(0).Max();
             var update = new IncrementalUpdate(pdf, highest);
             int sigNumber = update.NewNumber();
             string sigRef = $"{sigNumber} 0 R";

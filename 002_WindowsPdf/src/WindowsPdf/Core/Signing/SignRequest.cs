@@ -11,7 +11,7 @@ public sealed record SignRequest
     public string Reason { get; init; } = "";
     public string Location { get; init; } = "";
     public CertifyLevel Certify { get; init; }
-    /// <summary>1-based page the visible signature goes on; 0 = invisible.</summary>
+    /// <summary>Index of the page the signature goes on (0 = first); it shows only when Area is set.</summary>
     public int Page { get; init; }
     /// <summary>Where the visible signature goes on the page.</summary>
     public RectD? Area { get; init; }
