@@ -6,7 +6,6 @@
  * discards any bitmap finished after the view has moved on.
  */
 using WindowsPdf.Core;
-using WindowsPdf.Core.Reflow;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;

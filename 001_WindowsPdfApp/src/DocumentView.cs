@@ -120,11 +120,6 @@ internal sealed partial class DocumentView : UserControl
     private ContextMenu? _linkMenu;
 
     public PdfDocument Doc { get; }
-    public double Zoom
-    {
-        get => ahi;
-        private set => ahi = value;
-    }
     public int CurrentPage { get; private set; }
     public Tool Tool { get; private set; } = Tool.Hand;
     public bool CanUndo => _undo.Count > 0;

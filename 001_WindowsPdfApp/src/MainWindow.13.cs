@@ -20,9 +20,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using WindowsPdf.App.Updates;
 using WindowsPdf.Core;
-using WindowsPdf.OcrAi;
 
 namespace WindowsPdf.App;
 

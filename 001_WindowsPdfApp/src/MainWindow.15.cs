@@ -17,7 +17,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using WindowsPdf.Core;
-using WindowsPdf.Core.Rendering;
 using S = WindowsPdf.App.UiStrings;
 
 namespace WindowsPdf.App;

@@ -318,7 +318,8 @@ internal sealed partial class MainWindow : Window
 	}
 
 	/// <summary>Close a tab, prompting to save when it has changes.</summary>
-	private async Task<bool> CloseTab(TabItem tab)
+	// Renamed from CloseTab (the other copy is in MainWindow.Dialogs.cs); the two are to be joined.
+	private async Task<bool> CloseTabWithSave(TabItem tab)
 	{
 		if (tab.Content is not DocumentView v) { _docs.Items.Remove(tab); return true; }
 		if (v.Doc.IsModified)

@@ -76,14 +76,11 @@ internal sealed partial class MainWindow : Window
     private readonly ListBox _attachmentList;
     bool _syncingComments;
 
-    /// <summary>Opens a file, no matter how it came to be given.</summary>
-    internal Action<string>? OpenFile { get; set; }
-
     internal Func<string, IOfficeConverter>? ChooseOfficeSave { get; set; }
     IScanService _scan = BuiltInScanService.Shared;
 
     private readonly ToolSettings _settings;
-    private readonly LicenseCache _license;
+    private readonly ILicenceService _license;
     private Chip _activateChip = null!;
     private readonly Dictionary<Tool, List<Chip>> _toolChips = new();
     private readonly List<(Chip Tab, Control Band)> _ribbonTabs = new();
@@ -115,8 +112,6 @@ internal sealed partial class MainWindow : Window
     private Action<int>? _selectLeftPanel;
     private PropertiesPanel _panel = null!;
     private Tool _currentTool = Tool.Select;
-
-    private string? _statusKey;
 
     // Licence check state, with its own timer.
     private bool _checkingLicence;
@@ -174,7 +169,7 @@ internal sealed partial class MainWindow : Window
     Func<List<X509Certificate2>> _certificatesInMyStore = WindowsPdf.Core.Securing.CertificatesInMyStore;
 
     // The automatic updater.
-    private Updates? _updates;
+    private IUpdateService? _updates;
     private Avalonia.Threading.DispatcherTimer? _updateTimer;
     private UpdateInfo? _update;
     private string? _updateFile;

@@ -234,8 +234,6 @@ internal sealed partial class MainWindow : Window
 
 	// ------------------------------------------------------------- brand bar
 
-	private StackPanel? _brandTabs;
-
 	private Control BuildBrandBar()
 	{
 		var icon = new Image

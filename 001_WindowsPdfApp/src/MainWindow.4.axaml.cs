@@ -6,7 +6,6 @@
  * stored value. The licence and premium prompts use a field or flag so that only one copy is open
  * at a time.
  */
-using A;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -216,7 +215,7 @@ internal sealed partial class MainWindow : Window {
 		if (await Dialogs.Confirm(this, Loc.Text("about.premiumTitle"),
 				Loc.Text("about.premiumInfo"),
 				Loc.Text("button.ok"), Loc.Text("about.premiumActionButton")))
-			OpenLink(A.Licence.StoreUri);
+			OpenLink(LicenceDialog.StoreUri);
 	}
 
 	private async Task WhyNotPremium() {
@@ -228,7 +227,7 @@ internal sealed partial class MainWindow : Window {
 			if (await Dialogs.Confirm(this, Loc.Text("about.premiumTitle"),
 					Loc.Text("about.premiumBody"),
 					Loc.Text("button.ok"), Loc.Text("about.premiumActionButton")))
-				OpenLink(A.Licence.StoreUri);
+				OpenLink(LicenceDialog.StoreUri);
 		} finally { _premiumDialog = false; }
 	}
 }

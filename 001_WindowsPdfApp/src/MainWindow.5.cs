@@ -317,7 +317,7 @@ internal sealed partial class MainWindow : Window
         };
     }
 
-    private void Offer(A.F found)
+    private void Offer(UpdateInfo found)
     {
         // An update different from the current one clears the downloaded file and the dismissal,
         // so it is offered again even after Later. Offering the same update again keeps both.

@@ -13,7 +13,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using WindowsPdf.Core;
 using WindowsPdf.Core.Archive;
-using MupdfSearch = WindowsPdf.Core.Search.TextSearch;
 
 namespace WindowsPdf.App;
 

@@ -17,14 +17,8 @@ using Avalonia.Platform.Storage;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using WindowsPdf.Core;
-using WindowsPdf.Core.About;
-using WindowsPdf.Core.Sessions;
-using WindowsPdf.Core.Shell;
 using WindowsPdf.Core.Signing;
-using WindowsPdf.Core.Text;
-using WindowsPdf.Core.Updates;
 using Sky = SkiaSharp;
-using WorkspaceCommand = WindowsPdf.Core.Shell.WorkspaceCommand;
 
 namespace WindowsPdf.App;
 
