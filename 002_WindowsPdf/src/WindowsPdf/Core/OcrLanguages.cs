@@ -29,6 +29,9 @@ public static class OcrLanguages
         ["dan"] = "Danish", ["fin"] = "Finnish", ["isl"] = "Icelandic",
     };
 
+    /// <summary>The code of the system's own language, such as "deu" under German.</summary>
+    public static string SystemTag => System.Globalization.CultureInfo.CurrentUICulture.ThreeLetterISOLanguageName;
+
     /// <summary>
     /// An unlisted code comes back bare, with no parentheses, so Code later returns it trimmed.
     /// </summary>

@@ -38,6 +38,36 @@ public static class OfficeToPdf
         }
     }
 
+    /// <summary>
+    /// Converts the files in order into the work folder and returns one document holding all
+    /// their pages. A file nothing here can convert stops the run with NothingInstalled.
+    /// </summary>
+    public static PdfDocument Convert(IReadOnlyList<string> files, string work, CancellationToken cancel = default)
+    {
+        PdfDocument? result = null;
+        try
+        {
+            for (int i = 0; i < files.Count; i++)
+            {
+                cancel.ThrowIfCancellationRequested();
+                var converter = For(files[i]) ?? throw new InvalidOperationException(NothingInstalled);
+                // Each file gets its own target, named by its place in the list.
+                var target = Path.Combine(work, i + ".pdf");
+                converter.Convert(files[i], target, cancel);
+                var converted = PdfDocument.FromBytes(File.ReadAllBytes(target));
+                // The first document becomes the result; each later one is appended and closed.
+                if (result == null) result = converted;
+                else using (converted) result.Append(converted);
+            }
+            return result!;
+        }
+        catch
+        {
+            result?.Dispose();
+            throw;
+        }
+    }
+
     public static IOfficeConverter? For(string path)
     {
         if (OperatingSystem.IsWindows())

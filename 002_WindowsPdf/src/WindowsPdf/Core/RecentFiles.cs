@@ -52,6 +52,13 @@ public sealed class RecentFiles
         Save();
     }
 
+    /// <summary>Drops the file (case-insensitively) from the list and saves.</summary>
+    public void Remove(string path)
+    {
+        path = Path.GetFullPath(path);
+        if (_paths.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase)) > 0) Save();
+    }
+
     public void Clear()
     {
         _paths.Clear();

@@ -7,4 +7,5 @@ namespace WindowsPdf.Core;
 public static class StandardFont
 {
     public const string Helvetica = "Helvetica";
+    public const string TimesItalic = "Times-Italic";
 }
