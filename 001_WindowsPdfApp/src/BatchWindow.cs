@@ -53,7 +53,7 @@ internal sealed class BatchWindow : Window
         MinWidth = 520;
         MinHeight = 360;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Operation.ItemsSource = Enumerable.ToArray(Enumerable.Select(operations, Loc.T));
+        Operation.ItemsSource = Enumerable.ToArray(Enumerable.Select(operations, o => Loc.T(o)));
         Operation.SelectedIndex = 0;
 
         Button Small(string text, Action click)

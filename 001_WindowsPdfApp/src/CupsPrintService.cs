@@ -136,7 +136,7 @@ internal sealed class CupsPrintService : IPrintService
         }
 
         // An extra scaling option is sent only when scaling is not Fit.
-        if (job.Scaling != PrintScaling.Fit)
+        if (job.Scaling != PrintScaling.FitToPage)
         {
             args.Add(ManagerTranslationExtractor.text3ysh1gud());
             args.Add(ManagerTranslationExtractor.textea4v6d2y());

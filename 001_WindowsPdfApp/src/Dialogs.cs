@@ -197,7 +197,7 @@ internal static class Dialogs
                     // 1, and a Default that is not listed gives -1, so nothing is selected.
                     var combo = new ComboBox
                     {
-                        ItemsSource = options.Select(Loc.T).ToArray(),
+                        ItemsSource = options.Select(o => Loc.T(o)).ToArray(),
                         SelectedIndex = System.Array.IndexOf(options, f.Default),
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                     };

@@ -40,7 +40,7 @@ internal sealed partial class DocumentView : UserControl
     private List<PointD> _points = new();
     private int _selPage = -1;
 
-    private readonly List<(int page, RectD rect)> _redactions = new();
+    private readonly List<(int Page, RectD Area)> _redactions = new();
 
     // ---- search highlighting ----
     private List<SearchHit> _hits = new();
@@ -56,10 +56,10 @@ internal sealed partial class DocumentView : UserControl
 
     private readonly Dictionary<string, List<ScanLine>> _scanLines = new();
     private readonly Dictionary<string, List<RectD>> _scanDrawings = new();
-    private readonly Dictionary<int, (int Gen, string Key, List<RectD> Track)> _scanPieces = new();
+    private readonly Dictionary<int, (int Rev, string Key, List<RectD> Lines)> _scanPieces = new();
 
-    private readonly Dictionary<int, (int Gen, string Key)> _scanKeys = new();
-    private readonly Dictionary<int, (int Gen, string Key, List<ScanLine> Lines)> _scanFree = new();
+    private readonly Dictionary<int, (int Rev, string? Key)> _scanKeys = new();
+    private readonly Dictionary<int, (int Rev, string Key, List<ScanLine> Free)> _scanFree = new();
 
     private Func<bool> _panDisabled = () => true;
 
@@ -111,9 +111,9 @@ internal sealed partial class DocumentView : UserControl
             };
             var host = new PageHost { Index = i, Size = size, Frame = frame, Image = img, HitLayer = hit, MarkLayer = marks, Overlay = over };
             // host is declared inside the loop, so each lambda captures its own page.
-            over.PointerPressed += (_, e) => OnPagePressed(host, e);
-            over.PointerMoved += (_, e) => OnPageMoved(host, e);
-            over.PointerReleased += (_, e) => OnPageReleased(host, e);
+            over.PointerPressed += (_, e) => OnPressed(host, e);
+            over.PointerMoved += (_, e) => OnMoved(host, e);
+            over.PointerReleased += (_, e) => OnReleased(host, e);
             _hosts.Add(host);
             _stack.Children.Add(frame);
         }
@@ -166,7 +166,7 @@ internal sealed partial class DocumentView : UserControl
         if (current != CurrentPage)
         {
             CurrentPage = current;
-            PageChanged?.Invoke();
+            CurrentPageChanged?.Invoke();
         }
     }
 
@@ -214,7 +214,7 @@ internal sealed partial class DocumentView : UserControl
         _hitVersion++;
         _markVersion++;
         ZoomChanged?.Invoke();
-        Dispatcher.UIThread.Post(() => _scroll.Offset = _scroll.Offset with { Y = ratio * _scroll.Extent.Height }, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(() => _scroll.Offset = new Vector(_scroll.Offset.X, ratio * _scroll.Extent.Height), DispatcherPriority.Background);
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ internal sealed partial class DocumentView : UserControl
         Dispatcher.UIThread.Post(() =>
         {
             var b = _hosts[index].Frame.Bounds;
-            _scroll.Offset = _scroll.Offset with { Y = Math.Max(0, b.Top + viewY * Zoom) };
+            _scroll.Offset = new Vector(_scroll.Offset.X, Math.Max(0, b.Top + viewY * Zoom));
         }, DispatcherPriority.Background);
     }
 
@@ -322,7 +322,7 @@ internal sealed partial class DocumentView : UserControl
         if (tool == Tool.EditText && _hosts.Count > 0 && ScanKeyOf(Math.Clamp(CurrentPage, 0, _hosts.Count - 1)) == null)
         {
             string why = Doc.WhyTextIsNotEditable(Math.Clamp(CurrentPage, 0, _hosts.Count - 1));
-            if (why != null) TextEditingSkipped?.Invoke(why);
+            if (why != null) Status?.Invoke(why);
         }
     }
 
@@ -334,7 +334,8 @@ internal sealed partial class DocumentView : UserControl
             Tool.Select => StandardCursorType.Arrow,
             Tool.AddText or Tool.EditText or Tool.Highlight or Tool.Underline or Tool.Strikeout
                 => StandardCursorType.Ibeam,
-            Tool.FillForm or Tool.EditField or Tool.AddField
+            Tool.FillForm or Tool.EditField or Tool.NewTextField or Tool.NewDateField or Tool.NewCheckBox
+                or Tool.NewRadio or Tool.NewDropDown or Tool.NewListBox or Tool.NewSignatureBox
                 => StandardCursorType.Hand,
             _ => StandardCursorType.Cross,
         });

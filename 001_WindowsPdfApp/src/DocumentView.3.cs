@@ -37,7 +37,7 @@ sealed partial class DocumentView : UserControl
         var pr = e.GetCurrentPoint(h.Overlay).Properties;
         // With no tool, Select or Link, a right click commits any open editor and shows the page
         // menu. The event is marked handled only when the menu was actually shown.
-        if (pr.IsRightButtonPressed && Tool is Tool.None or Tool.Select or Tool.Link)
+        if (pr.IsRightButtonPressed && Tool is Tool.Hand or Tool.Select or Tool.Link)
         {
             if (_editor != null) CommitEditor();
             if (ShowPageMenu(h, ToView(h, e))) e.Handled = true;
@@ -56,19 +56,19 @@ sealed partial class DocumentView : UserControl
         }
         Focus();
         _lastEdited = null;
-        if (Tool != Tool.None && _textSel != null)
+        if (Tool != Tool.Hand && _textSel != null)
             ClearTextSelection();
-        if (Tool == Tool.None)
+        if (Tool == Tool.Hand)
         {
             var v = ToView(h, e);
-            // Only a single click opens a Note or FreeText comment through ahu, so a double click
+            // Only a single click opens a Note or FreeText comment through CommentClicked, so a double click
             // goes on to the text and edit checks below.
             if (e.ClickCount == 1)
             {
                 var c = Doc.CommentAt(h.Index, v);
                 if (c is { Kind: CommentKind.Note or CommentKind.FreeText })
                 {
-                    ahu?.Invoke(c);
+                    CommentClicked?.Invoke(c);
                     return;
                 }
             }
@@ -131,8 +131,8 @@ sealed partial class DocumentView : UserControl
             return;
         }
         // Every tool below changes the document, so a locked document stops here and passes
-        // LockedMessage to ahp.
-        if (!_canEdit()) { ahp?.Invoke(LockedMessage!); return; }
+        // LockedMessage to Status.
+        if (!_canEdit()) { Status?.Invoke(LockedMessage!); return; }
         var pv = ToView(h, e);
         _dragHost = h;
         _dragStart = pv;
@@ -160,7 +160,7 @@ sealed partial class DocumentView : UserControl
             // ignore the rest of the gesture.
             case Tool.EditText: _dragging = false; BeginEditExisting(h, pv); break;
             case Tool.AddText: _dragging = false; BeginAddText(h, pv); break;
-            case Tool.AddImage: _dragging = false; PlaceImage(h, pv); break;
+            case Tool.AddImage: _dragging = false; _ = AddImage(h, pv); break;
             case Tool.FillForm: _dragging = false; ActivateField(h, pv); break;
             case Tool.Redact:
                 // If the press selected an existing redaction mark, no preview is made and the
@@ -199,8 +199,8 @@ sealed partial class DocumentView : UserControl
                 _points = [pv];
                 SetPreview(h, new Polyline
                 {
-                    Stroke = PenBrush(ElementKind.Path),
-                    StrokeThickness = PenWidth(ElementKind.Path),
+                    Stroke = PenBrush(ElementKind.Freehand),
+                    StrokeThickness = PenWidth(ElementKind.Freehand),
                     Points = [pease],
                 });
                 break;
@@ -227,18 +227,18 @@ sealed partial class DocumentView : UserControl
                 });
                 break;
             case Tool.Rect:
-                var sr = _settings.DefaultFor(ElementKind.Rect).Fill;
+                var sr = _settings.DefaultFor(ElementKind.Rectangle).Fill;
                 SetPreview(h, new Rectangle
                 {
-                    Stroke = PenBrush(ElementKind.Rect),
-                    StrokeThickness = PenWidth(ElementKind.Rect),
+                    Stroke = PenBrush(ElementKind.Rectangle),
+                    StrokeThickness = PenWidth(ElementKind.Rectangle),
                     Fill = sr is { } fr ? Ui.Brush(fr, fr.A / 255.0) : null
                 });
                 break;
             case Tool.Whiteout:
                 SetPreview(h, new Rectangle
                 {
-                    Fill = Ui.Brush(_settings.DefaultFor(ElementKind.Cover).Color, 1),
+                    Fill = Ui.Brush(_settings.DefaultFor(ElementKind.Whiteout).Color, 1),
                     Stroke = Ui.Muted, StrokeThickness = 1,
                     StrokeDashArray = new AvaloniaList<double> { 4, 3 },
                 });
@@ -282,7 +282,7 @@ sealed partial class DocumentView : UserControl
     void OnMoved(PageHost h, PointerEventArgs e)
     {
         // Link hover feedback is shown only when no tool is active.
-        if (Tool == Tool.None) HoverLinks(h, ToView(h, e));
+        if (Tool == Tool.Hand) HoverLinks(h, ToView(h, e));
         if (IsMeasureTool(Tool))
         {
             MeasureMoved(h, ToView(h, e));
@@ -367,7 +367,7 @@ sealed partial class DocumentView : UserControl
             // The character count is reported only when the selection holds something other than
             // whitespace. The count replaces the "|||" placeholder.
             if (_textSel != null && _textSel.Text.Trim().Length > 0)
-                ahp?.Invoke(Loc.T(Lk.CharsSelected).Replace("|||", _textSel.Text.Length.ToString()));
+                Status?.Invoke(Loc.T(Lk.CharsSelected).Replace("|||", _textSel.Text.Length.ToString()));
             return;
         }
         if (!_dragging || _dragHost != h) return;
@@ -394,15 +394,15 @@ sealed partial class DocumentView : UserControl
                 else FinishSelectionDrag();
                 break;
             case Tool.Snapshot:
-                // A snapshot needs at least 4 by 4 units. Anything smaller passes the hint to ahp
+                // A snapshot needs at least 4 by 4 units. Anything smaller passes the hint to Status
                 // instead.
                 if (rect.Width >= 4 && rect.Height >= 4)
-                    ahr?.Invoke(i, rect);
+                    SnapshotTaken?.Invoke(i, rect);
                 else
-                    ahp?.Invoke(Loc.T(Lk.SnapshotHint));
+                    Status?.Invoke(Loc.T(Lk.SnapshotHint));
                 break;
             case Tool.Whiteout when !click:
-                PlaceBox(h, ElementKind.Cover, rect);
+                PlaceBox(h, ElementKind.Whiteout, rect);
                 break;
             case Tool.Redact when !click:
                 MarkForRedaction(i, [rect]);
@@ -412,16 +412,16 @@ sealed partial class DocumentView : UserControl
                 // in inches at 72 units each, so a width of 612 shows as 8.5.
                 if (!Mutate(() =>
                     {
-                        Doc.Page(i).CropBox = rect;
+                        Doc.CropPage(i, rect);
                     }, -1, true, null))
                     break;
-                ahp?.Invoke(
+                Status?.Invoke(
                     Loc.T(Lk.Cropped).Replace("|||", (i + 1).ToString())
                         .Replace("{w}", (rect.Width / 72).ToString("0.##"))
                         .Replace("{h}", (rect.Height / 72).ToString("0.##")));
                 break;
             case Tool.Crop:
-                ahp?.Invoke(Loc.T(Lk.CropHint));
+                Status?.Invoke(Loc.T(Lk.CropHint));
                 break;
             // A drag of at least 6 by 6 defines the link area. A click under 4 by 4 uses the
             // target found under the pointer. Sizes in between, such as 5 by 5, only show the
@@ -434,7 +434,7 @@ sealed partial class DocumentView : UserControl
                 RequestLink(i, [target]);
                 break;
             case Tool.Link:
-                ahp?.Invoke(Loc.T(Lk.LinkHint));
+                Status?.Invoke(Loc.T(Lk.LinkHint));
                 break;
             case Tool.AreaHighlight when !click:
                 PlaceBox(h, ElementKind.Highlight, rect);
@@ -446,13 +446,13 @@ sealed partial class DocumentView : UserControl
                 var quads = Doc.TextRectsIn(i, sel);
                 if (quads.Count == 0)
                 {
-                    ahp?.Invoke(Loc.T(Lk.NoTextInArea));
+                    Status?.Invoke(Loc.T(Lk.NoTextInArea));
                     break;
                 }
                 ApplyTextMarkup(i, Tool, quads);
                 break;
             case Tool.Rect when !click:
-                PlaceBox(h, ElementKind.Rect, rect);
+                PlaceBox(h, ElementKind.Rectangle, rect);
                 break;
             case Tool.Ellipse when !click:
                 PlaceBox(h, ElementKind.Ellipse, rect);
@@ -485,7 +485,7 @@ sealed partial class DocumentView : UserControl
         };
         var color = _settings.MarkupColor(kind);
         var author = _settings.Author;
-        return Mutate(() => Doc.AddMarkup(page, kind, rects, color, author), page, false, null);
+        return Mutate(() => Doc.AddTextMarkup(page, kind, rects, color, author), page, false, null);
     }
 
     void BeginNote(PageHost h, PointD v)

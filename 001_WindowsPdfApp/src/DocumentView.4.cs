@@ -151,8 +151,8 @@ internal sealed partial class DocumentView : UserControl
             {
                 // When no whole text object restyles at that point, the individual items there are
                 // tried instead, and those are only counted, not collected.
-                if (Doc.RestyleTextAt(page, at, font, size, color) is { } obj) restyled.Add((page, obj));
-                else viaItems += Doc.RestyleItemsAt(page, at, font, size, color);
+                if (Doc.HitTest(page, at, true) is { } obj) restyled.Add((page, Doc.GetObject(page, Doc.RestyleText(page, obj.Index, font, size, color))));
+                else viaItems += RestyleElementAt(page, at, font, size, color) ? 1 : 0;
             }
         })) return 0;
         // Only items changed, so there is no object to reselect. The pages are redrawn and the
@@ -196,14 +196,14 @@ internal sealed partial class DocumentView : UserControl
         if (f is null || f.Kind == FormFieldKind.Signature)     // not a field, or signed
         {
             // An empty result may be a failed enumeration, not an unfilled page — say which.
-            ahp?.Invoke(Doc.GetFormFields(h.Index).Count == 0
+            Status?.Invoke(Doc.GetFormFields(h.Index).Count == 0
                 ? Strings.FormFieldsCouldNotRead
                 : Strings.PdfNoFieldHint);
             return;
         }
         // The message is the field name placed between two fixed strings.
-        if (f.ReadOnly) { ahp?.Invoke(Strings.PdfFieldReadOnly + f.Name + Strings.PdfFieldReadOnly2); return; }
-        if (f.Kind == FormFieldKind.Buttons) { aic?.Invoke(f.Name); return; }      // a push button runs its action
+        if (f.ReadOnly) { Status?.Invoke(Strings.PdfFieldReadOnly + f.Name + Strings.PdfFieldReadOnly2); return; }
+        if (f.Kind == FormFieldKind.PushButton) { SignatureBoxClicked?.Invoke(f.Name); return; }      // a push button runs its action
         // Any field with a date format gets the date picker before its kind is looked at, so this
         // applies even to text or choice fields.
         if (f.DateFormat is not null) { ShowDatePicker(h, f); return; }
@@ -218,7 +218,7 @@ internal sealed partial class DocumentView : UserControl
             Mutate(() => Doc.SetFieldChecked(page, index, on), page);
             return;
         }
-        if (f.Kind is FormFieldKind.Choice or FormFieldKind.ListBox)
+        if (f.Kind is FormFieldKind.ComboBox or FormFieldKind.ListBox)
         {
             // A dropdown over the field (ISO 32000-2:2020 §12.7.4.4); picking an option commits.
             if (f.Options.Count > 0)
@@ -242,7 +242,7 @@ internal sealed partial class DocumentView : UserControl
                 combo.SelectionChanged += (_, _) =>
                 {
                     CloseChoiceEditor();
-                    if (combo.SelectedItem is string s) Mutate(() => Doc.SetFieldValue(page, index, s), page);   // the value, not on/off
+                    if (combo.SelectedItem is string s) Mutate(() => Doc.SetFieldChoice(page, index, f.Options.ToList().IndexOf(s)), page);   // the value, not on/off
                 };
                 _choiceEditor = combo;
                 h.Overlay.Children.Add(combo);
@@ -267,7 +267,7 @@ internal sealed partial class DocumentView : UserControl
         Canvas.SetLeft(tb, f.Bounds.X * Zoom); Canvas.SetTop(tb, f.Bounds.Y * Zoom);
         // Only a change in trimmed text writes anything, so leading or trailing spaces alone never
         // change the field. A null original counts as empty.
-        ShowEditor(h, tb, text => { if (text.Trim() != (original ?? "").Trim()) Mutate(() => Doc.SetFieldValue(page, index, text), page); });
+        ShowEditor(h, tb, text => { if (text.Trim() != (original ?? "").Trim()) Mutate(() => Doc.SetFieldText(page, index, text), page); });
     }
 
     /// <summary>Closes an open dropdown. Safe to leave the choice as-is.</summary>
@@ -296,7 +296,7 @@ internal sealed partial class DocumentView : UserControl
         // than skipping on its stamp.
         _markVersion++;
         UpdateVisible();
-        ahp?.Invoke($"{_redactions.Count} mark(s) — Ctrl+S removes and redraws the boxed text for good");
+        Status?.Invoke($"{_redactions.Count} mark(s) — Ctrl+S removes and redraws the boxed text for good");
     }
     public void ClearRedactions()
     {
@@ -322,27 +322,29 @@ internal sealed partial class DocumentView : UserControl
         var all = _redactions.ToList();
         var byPage = all.GroupBy(r => r.Item1).ToDictionary(g => g.Key, g => g.Select(r => r.Item2).ToList());
 
-        // The per-page step handed to FinaliseRedactionsAsync. rp is assigned inside the action,
+        // The per-page step run for each marked page below. rp is assigned inside the action,
         // so it stays null unless run actually executed the change.
         async Task<int> RemoveAreasOnPage(int page, List<RectD> areas, string? subject = null)
         {
             RedactionReport? rp = null;
             // Resumes on the captured context, since the continuation updates the report list and
             // the status text.
-            var ok = await run(() => rp = Doc.RedactAreas(page, areas)).ConfigureAwait(true);
+            var ok = await run(() => rp = Doc.Redact(page, areas)).ConfigureAwait(true);
             // A declined change or a null report counts as zero removals and adds no report.
             if (!ok || rp is null) return 0;
             reports.Add(rp);
-            ahp?.Invoke((subject is null
-                ? $"Redacted: {rp.Removed} object(s) removed, {rp.Echars} character(s) blanked"
-                : $"Removed {subject}: {rp.Removed} object(s), {rp.Echars} character(s) blanked") + " — ✎ = rule" + (rp.PlainBitmaps > 0 ? $" · {rp.PlainBitmaps} scanned/boxed image(s) rewritten"
-                : rp.Flagged ? " · flagged a scanned bitmap for you" : ""));
+            int removed = rp.RemovedText + rp.Images + rp.Other + rp.Annots;
+            Status?.Invoke((subject is null
+                ? $"Redacted: {removed} object(s) removed, {rp.Trimmed} text object(s) trimmed"
+                : $"Removed {subject}: {removed} object(s), {rp.Trimmed} text object(s) trimmed") + " — ✎ = rule" + (rp.Images > 0 ? $" · {rp.Images} image(s) removed"
+                : rp.Unclean > 0 ? $" · {rp.Unclean} text object(s) could not be removed cleanly" : ""));
             // Only the removed-object count goes back to the caller. Character and bitmap counts
             // stay in the report.
-            return rp.Removed;
+            return removed;
         }
 
-        await FinaliseRedactionsAsync(byPage, RemoveAreasOnPage).ConfigureAwait(true);
+        // The pages are redacted one after another, in page order.
+        foreach (var (page, areas) in byPage.OrderBy(p => p.Key)) await RemoveAreasOnPage(page, areas).ConfigureAwait(true);
         // The marks are cleared once finalising finishes, whatever the per-page counts were, and
         // the version bump makes the tints disappear.
         _redactions.Clear();
@@ -381,7 +383,7 @@ internal sealed partial class DocumentView : UserControl
             { _selMode = SelMode.Move; _selOrig = _selRect; return; }
         }
         // Character-level text is excluded here, so a hit is a whole object.
-        var hit = Doc.HitTest(h.Index, v, includeTextCharacters: false);
+        var hit = Doc.HitTest(h.Index, v, textOnly: false);
         // An empty hit, or the full-page background of a scan, lets a scanned text piece claim the
         // click instead.
         if (hit is null || IsScanBackground(h, hit))
@@ -397,7 +399,7 @@ internal sealed partial class DocumentView : UserControl
         // nothing to move.
         _sel = hit; _selHost = h; _selRect = _selOrig = hit.Bounds; _selMode = SelMode.Move;
         ShowSelectionBox(h);
-        ahp?.Invoke($"{hit.Kind} (drag to move/resize · drag outside to marquee · Ctrl+Z undoes · Del deletes)");
+        Status?.Invoke($"{hit.Kind} (drag to move/resize · drag outside to marquee · Ctrl+Z undoes · Del deletes)");
     }
 
     /// <summary>Shows the move/resize outline for the current selection on its page host.</summary>
@@ -464,7 +466,8 @@ internal sealed partial class DocumentView : UserControl
         RectD target = _selRect;
         // After a successful move, the object is fetched again by index, since the document
         // decides its final bounds.
-        if (Mutate(() => Doc.MoveObject(page, index, target.X, target.Y, target.Width, target.Height), page))
+        // The object's index can change with the move, so the new one is kept.
+        if (Mutate(() => index = Doc.SetObjectBounds(page, index, target), page))
         {
             // Re-find the object at its new place.
             _sel = Doc.GetObject(page, index);
@@ -518,7 +521,7 @@ internal sealed partial class DocumentView : UserControl
             // knows which rule to remove.
             int rpg = rule.Page;
             ClearSelection();
-            Mutate(() => Doc.DeleteElement(rpg, rule.Index), rpg);
+            Mutate(() => Doc.DeleteElement(rpg, rule.Id), rpg);
             return;
         }
         if (_sel is null || _selHost is null) return;
@@ -600,7 +603,7 @@ internal sealed partial class DocumentView : UserControl
         tb.MinHeight = para.Bounds.Height * Zoom + 6;              // the box covers all of the block's lines
         Canvas.SetLeft(tb, para.Bounds.X * Zoom - 3); Canvas.SetTop(tb, para.Bounds.Y * Zoom - 2);
         _editingExisting = (page, AnchorOf(para.Bounds));          // style changes target this paragraph
-        if (multiline) ahp?.Invoke(Strings.PdfMultilineParagraph);
+        if (multiline) Status?.Invoke(Strings.PdfMultilineParagraph);
         // The commit writes the whole paragraph through SetParagraph, using the index snapshot.
         // The click is passed in view pixels so the caret lands where the user pointed.
         ShowEditor(h, tb, v => { if (v.Trim() != original.Trim()) SetParagraph(page, indexes, v); }, new Avalonia.Point(clicked.X * Zoom, clicked.Y * Zoom));
@@ -615,16 +618,16 @@ internal sealed partial class DocumentView : UserControl
         var para = Doc.ParagraphAt(h.Index, v);
         // Complex-script text is refused before any editor opens, for paragraphs and single
         // objects alike.
-        if (para is not null && OcrLanguages.IsComplexScript(para.EditText)) { ahp?.Invoke(Strings.PdfComplexScriptBlocked); return; }
+        if (para is not null && OcrLanguages.IsComplexScript(para.EditText)) { Status?.Invoke(Strings.PdfComplexScriptBlocked); return; }
         if (para is not null && (para.LineCount > 1 || para.ObjectIndices.Count > 1))
         { BeginEditParagraph(h, para, v); return; }             // a paragraph only when it's more than one object
         // Character-level hit testing is used here, so a single text run can be picked even inside
         // larger content.
-        var picked = Doc.HitTest(h.Index, v, includeTextCharacters: true);
+        var picked = Doc.HitTest(h.Index, v, textOnly: true);
         // With no text under the pointer, a scan edit is tried. If that does not open either, a
         // hint is shown.
-        if (picked is null || string.IsNullOrEmpty(picked.Text)) { if (TryEditScan(h, v)) return; ahp?.Invoke(Strings.PdfNoEditableHint); return; }
-        if (OcrLanguages.IsComplexScript(picked.Text)) { ahp?.Invoke(Strings.PdfComplexScriptBlocked); return; }   // don't type over complex scripts
+        if (picked is null || string.IsNullOrEmpty(picked.Text)) { if (TryEditScan(h, v)) return; Status?.Invoke(Strings.PdfNoEditableHint); return; }
+        if (OcrLanguages.IsComplexScript(picked.Text)) { Status?.Invoke(Strings.PdfComplexScriptBlocked); return; }   // don't type over complex scripts
         string original = picked.Text ?? "";
         var tb = MakeEditor((float)(picked.FontSize > 1 ? picked.FontSize : 12), Ui.Ink, multiline: false);
         tb.Text = original;

@@ -37,10 +37,10 @@ internal sealed partial class DocumentView
     public bool Mutate(Action action, int page = -1, bool relayout = false, string? coalesce = null)
     {
         // Checked before any snapshot is taken, so a locked document costs no serialization and
-        // leaves no undo step; the locked message goes to ahp.
+        // leaves no undo step; the locked message goes to Status.
         if (!_canEdit())
         {
-            ahp?.Invoke(LockedMessage);
+            Status?.Invoke(LockedMessage);
             return false;
         }
         // Declared outside the try so the catch can tell whether the snapshot was taken before the
@@ -60,7 +60,7 @@ internal sealed partial class DocumentView
                 try { Doc.Reload(snapshot); Revision++; Invalidate(page); }
                 catch (PdfException) { /* the document stays failed; it cannot be made better */ }
             }
-            ahp?.Invoke(UiT.FSaveFailed + failure.Message);
+            Status?.Invoke(UiT.FSaveFailed + failure.Message);
             return false;
         }
         // Only reached when action returned, so snapshot is non-null here because ToBytes ran
@@ -69,22 +69,22 @@ internal sealed partial class DocumentView
         return true;
     }
 
-    /// <summary>Like <see cref="Mutate"/>, but <paramref name="action"/> runs on the thread pool, through <see cref="PdfDocument.Sync"/>.
+    /// <summary>Like <see cref="Mutate"/>, but <paramref name="action"/> runs on the thread pool.
     /// The undo step is recorded afterwards, back on the calling thread.</summary>
     public async Task<bool> MutateInBackground(Action action, bool relayout = false)
     {
         // The same lock check as Mutate, made on the calling thread before any work is queued.
         if (!_canEdit())
         {
-            ahp?.Invoke(LockedMessage);
+            Status?.Invoke(LockedMessage);
             return false;
         }
         byte[]? snapshot = null;
         try
         {
-            // The snapshot and the action run together inside one Doc.Sync call on a pool thread,
-            // and the snapshot comes back only when the action completes.
-            snapshot = await Task.Run(Doc.Sync(() => { var snapshot = Doc.ToBytes(); action(); return snapshot; }));
+            // The snapshot and the action run together on a pool thread, and the snapshot comes
+            // back only when the action completes.
+            snapshot = await Task.Run(() => { var before = Doc.ToBytes(); action(); return before; });
         }
         catch (Exception failure)
         {
@@ -93,7 +93,7 @@ internal sealed partial class DocumentView
                 try { Doc.Reload(snapshot); Revision++; Invalidate(-1); }
                 catch (PdfException) { /* the document stays failed; it cannot be made better */ }
             }
-            ahp?.Invoke(UiT.FSaveFailed + failure.Message);
+            Status?.Invoke(UiT.FSaveFailed + failure.Message);
             return false;
         }
         // Recorded with page -1 and no coalescing key, so every background edit is its own undo
@@ -128,8 +128,8 @@ internal sealed partial class DocumentView
         _redo.Clear();
         Doc.IsModified = true;
         if (relayout) { Relayout(); } else { Invalidate(page); }
-        // After a relayout ahm gets -1 rather than the single page.
-        ahm?.Invoke(relayout ? -1 : page);
+        // After a relayout Changed gets -1 rather than the single page.
+        Changed?.Invoke(relayout ? -1 : page);
     }
 
     /// <summary>
@@ -171,18 +171,18 @@ internal sealed partial class DocumentView
             Doc.Reload(from[^1]);
             from.RemoveAt(from.Count - 1);
         }
-        // In the background case the whole swap runs inside Doc.Sync on a pool thread; the view
-        // updates below run after the await.
-        if (background) { await Task.Run(Doc.Sync(Restore)); }
+        // In the background case the whole swap runs on a pool thread; the view updates below
+        // run after the await.
+        if (background) { await Task.Run(Restore); }
         else { Restore(); }
         // The selected element may have changed or vanished in the restored document, so it is
         // re-read, or cleared, before anything is redrawn.
         RefreshSelectedElement();
-        Renderer.Flush();
+        _generation++;   // renders started before the swap are not shown
         Revision++;
         Invalidate(-1);
-        ahm?.Invoke(-1);
-        ahp?.Invoke(done);
+        Changed?.Invoke(-1);
+        Status?.Invoke(done);
     }
 
     public ElementInfo? SelectedElement => _selEl;
@@ -229,7 +229,7 @@ internal sealed partial class DocumentView
         // Only reached when Mutate succeeded and AddElement returned an element; a failed add
         // leaves the previous selection alone.
         SelectElement(h, info);
-        ahp?.Invoke(message ?? UiT.PlacedElement);
+        Status?.Invoke(message ?? UiT.PlacedElement);
         return true;
     }
 
@@ -267,17 +267,17 @@ internal sealed partial class DocumentView
             var page = h.Index;
             // The element is added and filled with the picture in the same mutation, so both form
             // one undo step and a failure in either rolls both back.
-            if (Mutate(() => { info = Doc.AddElement(page, props); SignatureImages.Apply(Doc, info, picture); }, page) && info is not null)
+            if (Mutate(() => info = Doc.AddImageElement(page, picture.Bgra, picture.Width, picture.Height, props), page) && info is not null)
             {
                 SelectElement(h, info);
-                ahp?.Invoke(UiT.PlacedSignature);
+                Status?.Invoke(UiT.PlacedSignature);
             }
             return;
         }
         // Without a picture the Text kind's defaults are used; if their text is blank, only the
-        // message goes to ahp and nothing is placed.
+        // message goes to Status and nothing is placed.
         var settings = Defaults(ElementKind.Text);
-        if (settings.Text.Trim().Length == 0) { ahp?.Invoke(UiT.FNoSignatureImportFirst); return; }
+        if (settings.Text.Trim().Length == 0) { Status?.Invoke(UiT.FNoSignatureImportFirst); return; }
         // No topLeft is passed, so the click becomes the element's centre.
         PlaceElement(h, settings with { X = v.X, Y = v.Y }, null, UiT.PlacedInitials);
     }
@@ -304,10 +304,10 @@ internal sealed partial class DocumentView
     /// <summary>An inline editor at the click, styled like the new text; the text is placed with its top-left at the click if accepted.</summary>
     private void BeginAddText(PageHost h, PointD v)
     {
-        var settings = Defaults(ElementKind.FreeText);
+        var settings = Defaults(ElementKind.Text);
         // Font size and colour come from the FreeText defaults, so the editor previews the text as
         // it will be placed.
-        var editor = MakeEditor(settings.Size, Ui.Brush(settings.Color, 1), wrap: true);
+        var editor = MakeEditor(settings.Size, Ui.Brush(settings.Color, 1), multiline: true);
         editor.MinWidth = 140;
         editor.Watermark = Loc.T(UiT.WAddText);
         // v is in page units, and multiplying by Zoom gives canvas pixels; the small offsets line
@@ -333,12 +333,12 @@ internal sealed partial class DocumentView
         });
         if (files.Count == 0) { return; }
         byte[] bytes;
-        // The whole file is read into memory first; a read failure goes to ahp and nothing is
+        // The whole file is read into memory first; a read failure goes to Status and nothing is
         // placed.
         try { await using var input = await files[0].OpenReadAsync(); using var ms = new MemoryStream(); await input.CopyToAsync(ms); bytes = ms.ToArray(); }
         catch (Exception failure)
         {
-            ahp?.Invoke(UiT.FImportFailed + failure.Message);
+            Status?.Invoke(UiT.FImportFailed + failure.Message);
             return;
         }
         // Decoding tests that SkiaSharp can read the bytes and gives the pixel size; the bitmap is
@@ -346,14 +346,15 @@ internal sealed partial class DocumentView
         using var bitmap = SKBitmap.Decode(bytes);
         if (bitmap is null)
         {
-            ahp?.Invoke(Loc.F(UiT.FCannotUseFile, SysPath.GetFileName(files[0].Path.LocalPath)));
+            Status?.Invoke(Loc.F(UiT.FCannotUseFile, SysPath.GetFileName(files[0].Path.LocalPath)));
             return;
         }
         // The size is half the pixel dimensions in page units, so a 600×400 image is placed
         // 300×200, centred on the click.
-        var element = Doc.AddElement(h.Index, Defaults(ElementKind.Image) with { X = v.X, Y = v.Y, Width = bitmap.Width * 0.5, Height = bitmap.Height * 0.5, ImageMime = "image/jpeg", ImageBytes = bytes });
+        var (bgra, width, height) = ImageIO.Load(new MemoryStream(bytes));
+        var element = Doc.AddImageElement(h.Index, bgra, width, height, Defaults(ElementKind.Image) with { X = v.X, Y = v.Y, Width = bitmap.Width * 0.5, Height = bitmap.Height * 0.5 });
         SelectElement(h, element);
-        ahp?.Invoke(UiT.PlacedImage);
+        Status?.Invoke(UiT.PlacedImage);
     }
 
     private void SelectElement(PageHost h, ElementInfo info)
@@ -378,8 +379,8 @@ internal sealed partial class DocumentView
 
     private bool HasElementSelection => _selEl is not null && _selElHost is not null;
 
-    /// <summary>Whether the selection can be grabbed by handles: a path and an SVG map to no single rectangle.</summary>
-    private static bool CanGrip(ElementProps p) => p.Kind != ElementKind.Path && p.Kind != ElementKind.Svg;
+    /// <summary>Whether the selection can be grabbed by handles: a freehand path maps to no single rectangle.</summary>
+    private static bool CanGrip(ElementProps p) => p.Kind != ElementKind.Freehand;
 
     /// <summary>Draws the outline, and — for an element with a rectangle — the four corner handles and the rotation handle.
     /// No-op without a selected element.</summary>
@@ -541,7 +542,7 @@ internal sealed partial class DocumentView
         // The new element is grabbed for a move at once, so pressing and dragging an unselected
         // element moves it in one gesture.
         _grabStart = info.Props;
-        ahp?.Invoke(StatusFor(info));
+        Status?.Invoke(StatusFor(info));
         if (clicks >= 2 && info.Props.IsTextKind) { BeginEditElementText(h, info); _grab = Grab.None; }
         return true;
     }
@@ -692,7 +693,9 @@ internal sealed partial class DocumentView
         var page = sel.Page;
         // A set change is recorded with page -1, a single element with its own page; coalesce is
         // passed on to Applied's merging.
-        if (!Mutate(() => updated = Doc.SetProps(page, sel.Id, next, wholeSet), wholeSet ? -1 : page, false, coalesce)
+        if (!Mutate(() => updated = wholeSet
+                ? Doc.UpdateElementSet(sel.Props.Set!, next) > 0 ? Doc.GetElement(page, sel.Id) : null
+                : Doc.UpdateElement(page, sel.Id, next), wholeSet ? -1 : page, false, coalesce)
             || updated is null) { RefreshSelectedElement(); return false; }
         _selEl = updated;
         // The adorner is rebuilt rather than moved, so it matches the updated element.
@@ -708,9 +711,9 @@ internal sealed partial class DocumentView
     }
 
     /// <summary>A drawing tool's own previous values, kept for its next element: position, size and points are cleared.
-    /// A text element's `Text` is put back to the placeholder.</summary>
+    /// A text element's `Text` is emptied, as a fresh text element's is.</summary>
     internal static ElementProps ForNextTime(ElementProps p)
-        => p with { X = 0, Y = 0, Width = 0, Height = 0, Points = [], Set = null, Text = p.Kind == ElementKind.FreeText ? ElementSpec.FreeTextDefault : p.Text };
+        => p with { X = 0, Y = 0, Width = 0, Height = 0, Points = [], Set = null, Text = p.Kind == ElementKind.Text ? "" : p.Text };
 
     /// <summary>Re-reads the selected element from the document and rebuilds its adorner; clears the selection if it is gone.</summary>
     private void RefreshSelectedElement()
@@ -744,6 +747,6 @@ internal sealed partial class DocumentView
         }
         // Every copy of the set goes in one mutation, recorded with page -1, so one undo restores
         // them all.
-        return Mutate(() => Doc.DeleteSet(set), -1);
+        return Mutate(() => Doc.DeleteElementSet(set), -1);
     }
 }

@@ -39,7 +39,7 @@ internal sealed partial class DocumentView : UserControl
         // The copy is built from the original's properties offset by 14 and 14, so it does not sit
         // exactly on top of the source.
         var moved = ElementGeometry.Moved(el.Props, 14, 14);
-        return PlaceElement(_selElHost, moved, at: null, SpecStrings.DuplicateText);
+        return PlaceElement(_selElHost, moved, topLeft: null, SpecStrings.DuplicateText);
     }
 
     public bool NudgeSelection(double dx, double dy)
@@ -49,10 +49,10 @@ internal sealed partial class DocumentView : UserControl
         if (_selNote != null || _selMark >= 0) return NudgeAnnotation(dx, dy);
         if (_selEl != null)
         {
-            // Set elements carry their position in SetX and SetY, all others in X and Y, so the
+            // Set elements carry their position in OffsetX and OffsetY, all others in X and Y, so the
             // offset goes to whichever pair the element uses.
             return ChangeSelected(p => p.IsSetKind
-                ? p with { SetX = p.SetX + dx, SetY = p.SetY + dy }
+                ? p with { OffsetX = p.OffsetX + dx, OffsetY = p.OffsetY + dy }
                 : p with { X = p.X + dx, Y = p.Y + dy }, SpecStrings.MoveText);
         }
         if (_piece.HasValue)
@@ -65,8 +65,8 @@ internal sealed partial class DocumentView : UserControl
             int page = _selHost.Index, index = _sel.Index;
             var target = _selRect with { X = _selRect.X + dx, Y = _selRect.Y + dy };
             // Returns false without touching the selection when the move is refused or fails.
-            if (!Mutate(() => Doc.MoveObject(page, index, target), page, false, SpecStrings.MoveText)) return false;
-            // The object is fetched again by page and index, and both _selOrig and _selRect take
+            if (!Mutate(() => index = Doc.SetObjectBounds(page, index, target), page, false, SpecStrings.MoveText)) return false;
+            // The object is fetched again by page and its index after the move, and both _selOrig and _selRect take
             // its new bounds, so the next nudge starts from where this one ended.
             _sel = Doc.GetObject(page, index);
             if (_sel != null) _selOrig = _selRect = _sel.Bounds;
@@ -76,8 +76,8 @@ internal sealed partial class DocumentView : UserControl
         return false;
     }
 
-    // Double-clicking a text element (SPEC 7.10) opens an editor over it. Checkboxes have
-    // nothing to type in.
+    // Double-clicking a text element (SPEC 7.10) opens an editor over it. Elements without
+    // text have nothing to type in.
     private void BeginEditElementText(PageHost h, ElementInfo el)
     {
         // Locked documents only get a status message; no editor opens.
@@ -87,7 +87,7 @@ internal sealed partial class DocumentView : UserControl
             return;
         }
         var props = el.Props;
-        if (props.Kind == ElementKind.Checkbox)
+        if (!props.IsTextKind)
         {
             Status?.Invoke(SpecStrings.CheckboxTextUnsupported);
             return;
@@ -95,7 +95,7 @@ internal sealed partial class DocumentView : UserControl
         string original = props.Text!;
         // The editor's font size follows the element but stays between 7 and 40, so tiny or huge
         // text still gets a usable box.
-        var tb = MakeEditor(Math.Clamp(props.Size, 7f, 40f), Ui.Ink, multiLine: true);
+        var tb = MakeEditor(Math.Clamp(props.Size, 7f, 40f), Ui.Ink, multiline: true);
         tb.Text = original;
         tb.TextWrapping = TextWrapping.Wrap;
         // Width is the element width plus 40, capped at the page width less 12 and never under
@@ -114,7 +114,7 @@ internal sealed partial class DocumentView : UserControl
             if (value == original) return;
             // The edited text is placed through PlaceElement with the element's other properties
             // kept.
-            PlaceElement(h, props with { Text = value }, at: null, SpecStrings.EditText);
+            PlaceElement(h, props with { Text = value }, topLeft: null, SpecStrings.EditText);
         });
     }
 
@@ -183,7 +183,7 @@ internal sealed partial class DocumentView : UserControl
         Tool.NewDateField => NewFieldKind.Date,
         Tool.NewCheckBox => NewFieldKind.CheckBox,
         Tool.NewRadio => NewFieldKind.Radio,
-        Tool.NewDropDown => NewFieldKind.Dropdown,
+        Tool.NewDropDown => NewFieldKind.DropDown,
         Tool.NewListBox => NewFieldKind.ListBox,
         Tool.NewSignatureBox => NewFieldKind.Signature,
         _ => null,
@@ -306,7 +306,7 @@ internal sealed partial class DocumentView : UserControl
         // move example: X 100, width 50, dragged 600 right on a 612-wide page clamps to X 562;
         // resize example: width 50 dragged 60 left clamps to 8.
         var to = DraggedField(h, field, v);
-        if (Mutate(() => Doc.MoveFormField(field.Page, field.Name, field.Value, to),
+        if (Mutate(() => Doc.MoveFormField(field.Page, field.Index, to),
             field.Page, false, null))
         {
             // The field is looked up again by name, since the old instance still holds the old
@@ -336,7 +336,7 @@ internal sealed partial class DocumentView : UserControl
         // The selection is dropped before the removal, so a stale field is never kept selected
         // even when the removal fails.
         _selField = null;
-        if (Mutate(() => Doc.RemoveFormField(field.Page, field.Name), field.Page, false, null))
+        if (Mutate(() => Doc.DeleteFormField(field.Page, field.Index), field.Page, false, null))
             Status?.Invoke(SpecStrings.FieldPrefix + field.Name + SpecStrings.FieldDeletedSuffix);
         return true;
     }
@@ -502,6 +502,10 @@ internal sealed partial class DocumentView : UserControl
         // The caret is put in the text box once the picker is on screen.
         Dispatcher.UIThread.Post(() => typed.Focus(), DispatcherPriority.Background);
     }
+
+    // Writes a typed or picked date into the field as one undo step; false when it was refused.
+    private bool ApplyFieldValue(int page, int index, string value) =>
+        Mutate(() => Doc.SetFieldText(page, index, value), page);
 
     // The date picker drawn for a Date field by the last ShowDatePicker, for closing and tests.
     internal Border? DatePicker => _choiceEditor as Border;

@@ -87,7 +87,7 @@ internal sealed partial class DocumentView : UserControl
 
     /// <summary>A picture covering more than half of an image-only page is the scan itself.</summary>
     bool IsScanBackground(PageHost h, PdfObjectInfo hit) =>
-        hit.Kind is PdfObjectKind.Image or PdfObjectKind.XObject &&
+        hit.Kind is PdfObjectKind.Image or PdfObjectKind.Form &&
         ScanKeyOf(h.Index) is not null && hit.Bounds.Width * hit.Bounds.Height > h.Size.Width * h.Size.Height * 0.5;
 
     /// <summary>Select the smallest scan piece under the point. Without an OCR licence, or with
@@ -134,7 +134,7 @@ internal sealed partial class DocumentView : UserControl
         _selRect = _selOrig = rect;
         _selMode = SelMode.Move;
         ShowSelectionBox(h);
-        StatusMessage?.Invoke(AppText.ScanPieceSelectedStatus());
+        Status?.Invoke(AppText.ScanPieceSelectedStatus());
         RaiseSelectionChanged();
         return true;
     }
@@ -157,8 +157,70 @@ internal sealed partial class DocumentView : UserControl
         var line = ScanLinesOn(h.Index).Where(l => l.Bounds.Contains(v))
             .OrderBy(l => l.Bounds.Height).FirstOrDefault();
         // A miss only shows a status message, and the click is still consumed.
-        if (line is null) StatusMessage?.Invoke(AppText.NoScanLineStatus());
-        else BeginEditScanLine(h, line);
+        if (line is null) Status?.Invoke(AppText.NoScanLineStatus());
+        else EditLine(h, line);
+        return true;
+    }
+
+    /// <summary>Recognises the text of every scan page not read yet, so its lines and pieces can be
+    /// selected and edited. Without an OCR licence it only says so; <paramref name="asked"/> false
+    /// keeps it quiet when there is nothing to do.</summary>
+    public async void PrepareScanEditing(int page, bool asked = true)
+    {
+        if (ScanKeyOf(page) is null || _readingScan) return;
+        if (HasOcrLicence?.Invoke() != true) { if (asked) Status?.Invoke(ScanLockedNote); return; }
+        var pages = UnreadScanPages();
+        if (pages.Count > 0 && OcrProvider is not null && BusyRunner is not null)
+        {
+            var choice = await OcrProvider(pages.Count);
+            if (choice.Engine is null) { Status?.Invoke(choice.Unavailable); return; }
+            _readingScan = true;
+            try
+            {
+                // Each page is read and planned on the thread pool; its lines and graphic pieces are
+                // kept under the page's scan key.
+                await BusyRunner("Reading the scanned text", true, async busy =>
+                {
+                    for (int i = 0; i < pages.Count && !busy.IsCancelled; i++)
+                    {
+                        busy.Report("Reading the scanned text", i, pages.Count);
+                        int p = pages[i];
+                        var plan = await Task.Run(() => OcrService.PlanPage(Doc, p,
+                            OcrService.RecognizePage(Doc, p, choice.Engine, choice.Language, skipIfText: false).Words));
+                        if (ScanKeyOf(p) is { } key) { _scanLines[key] = plan.Lines; _scanDrawings[key] = plan.Graphics; }
+                    }
+                });
+            }
+            catch (Exception ex) { Status?.Invoke("The scanned text could not be read: " + ex.Message); }
+            finally { _readingScan = false; }
+            _markVersion++;
+            UpdateVisible();
+        }
+        if (UnreadScanPages().Count == 0 && (asked || pages.Count > 0))
+            Status?.Invoke(Tool == Tool.Select ? ScanPiecesNote : ScanReadyNote);
+    }
+
+    /// <summary>Moves or resizes the selected scan piece: it is cut out of the scan into a picture of
+    /// its own, which is then placed at <paramref name="target"/> and selected as an object.</summary>
+    bool MoveScanPiece(RectD target, string? coalesce = null)
+    {
+        if (_piece is not { } piece || _selHost is null) return false;
+        int page = _selHost.Index, index = -1;
+        if (!Mutate(() => index = Doc.SetObjectBounds(page, Doc.LiftScanPiece(page, piece), target), page, false, coalesce))
+            return false;
+        _piece = null;
+        _sel = Doc.GetObject(page, index);
+        _selRect = _selOrig = _sel.Bounds;
+        return true;
+    }
+
+    /// <summary>Covers the selected scan piece with paper colour; false when no piece is selected.</summary>
+    bool DeleteScanPiece()
+    {
+        if (_piece is not { } piece || _selHost is null) return false;
+        int page = _selHost.Index;
+        ClearSelection();
+        Mutate(() => Doc.EraseScanPiece(page, piece), page);
         return true;
     }
 
@@ -166,15 +228,15 @@ internal sealed partial class DocumentView : UserControl
     /// These brushes all use shared palette colours at fixed opacities. Being static, each is
     /// created once for all views.
     /// </summary>
-    static readonly IBrush s_selectionBrush = new SolidColorBrush(Color.Parse(Theme.Palette.Accent), 0.32);
-    static readonly IBrush s_editableFill = new SolidColorBrush(Color.Parse(Theme.Palette.Accent), 0.1);
-    static readonly IBrush s_editableStroke = new SolidColorBrush(Color.Parse(Theme.Palette.Accent), 0.55);
-    static readonly IBrush s_fieldFill = new SolidColorBrush(Color.Parse(Theme.Palette.Accent), 0.14);
+    static readonly IBrush s_selectionBrush = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.Accent), 0.32);
+    static readonly IBrush s_editableFill = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.Accent), 0.1);
+    static readonly IBrush s_editableStroke = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.Accent), 0.55);
+    static readonly IBrush s_fieldFill = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.Accent), 0.14);
     static readonly IBrush s_redactFill = new SolidColorBrush(Colors.Black, 0.45);
-    static readonly IBrush s_measure = new SolidColorBrush(Color.Parse(Theme.Palette.Measure), 1);
-    static readonly IBrush s_measureFill = new SolidColorBrush(Color.Parse(Theme.Palette.Measure), 0.12);
-    static readonly IBrush s_grid = new SolidColorBrush(Color.Parse(Theme.Palette.Accent), 0.22);
-    static readonly IBrush s_rulerBack = new SolidColorBrush(Color.Parse(Theme.Palette.RulerBack), 0.88);
+    static readonly IBrush s_measure = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.Measure), 1);
+    static readonly IBrush s_measureFill = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.Measure), 0.12);
+    static readonly IBrush s_grid = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.Accent), 0.22);
+    static readonly IBrush s_rulerBack = new SolidColorBrush(Color.Parse(WindowsPdf.App.Theme.Palette.RulerBack), 0.88);
 
     /// <summary>One page in the stack: its rendered image and the canvases layered over it.</summary>
     sealed class PageHost

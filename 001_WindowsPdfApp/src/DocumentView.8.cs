@@ -2,7 +2,7 @@
  * Commits in-place text edits on a PDF page. Edit positions the caret in the overlay text box.
  * EditParagraphText and EditPageTextObject open EditInPlace and, in its commit callback, either
  * leave the document unchanged, delete the edited objects, or rewrite them through Mutate, then
- * report the result through StatusText. Both set _editingExisting before the editor opens and
+ * report the result through Status. Both set _editingExisting before the editor opens and
  * clear it when the callback runs. EditInFrame adds typed text as a new element.
  */
 using System;
@@ -10,6 +10,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using WindowsPdf.Core;
 
@@ -43,13 +44,13 @@ internal sealed partial class DocumentView : UserControl
     private void EditParagraphText(PageHost h, TextParagraph para)
     {
         if (!_settings.EditText) return;
-        ResetEditState();
+        CommitEditor();
         ClearSelection();
-        var original = para.Text;
+        var original = para.EditText;
         var page = h.Index;
         var indices = para.ObjectIndices;
         _editingExisting = (h.Index, para.Bounds.Center);
-        EditInPlace(h, para.Bounds, para.Font, para.FontSize, para.Color, para.Text, false, null,
+        EditInPlace(h, para.Bounds, _settings.Font, para.FontSize, null, para.EditText, false, null,
             typed =>
             {
                 _editingExisting = null;
@@ -85,17 +86,17 @@ internal sealed partial class DocumentView : UserControl
                 if (result.ContentBelowMoved) message += delta > 0 ? ", ostatní text se posunul" : ", ostatní text se pøisunul";
                 if (result.MayOverlap) message += ", nechá se pøekrýt";
                 if (result.FontReplaced) message += ", písmo bylo nahrazeno nejbližším dostupným";
-                StatusText?.Invoke(message);
+                Status?.Invoke(message);
             },
             () => Doc.DeleteObjects(page, indices));
     }
 
     /// <summary>Edits the text of a single text object on the page in place.</summary>
-    private void EditPageTextObject(PageHost h, PageObject info)
+    private void EditPageTextObject(PageHost h, PdfObjectInfo info)
     {
         if (!_settings.EditText) return;
-        if (!info.IsText) { StatusText?.Invoke(Loc.T("To je vektorová grafika nebo obrázek — nepíše se jako text.")); return; }
-        ResetEditState();
+        if (info.Kind != PdfObjectKind.Text) { Status?.Invoke(Loc.T("To je vektorová grafika nebo obrázek — nepíše se jako text.")); return; }
+        CommitEditor();
         ClearSelection();
         var page = h.Index;
         var index = info.Index;
@@ -103,9 +104,7 @@ internal sealed partial class DocumentView : UserControl
         // The anchor is captured so that _lastEdited can point at this object after the commit.
         var anchor = (page, info.Bounds.Center);
         _editingExisting = anchor;
-        var font = Doc.ObjectFont(h.Index, info.Index);
-        EditInPlace(h, info.Bounds, font.Name, font.Size,
-            font.HasColor ? font.Color : (System.Drawing.Color?)null, original, true, null, text =>
+        EditInPlace(h, info.Bounds, _settings.Font, info.FontSize, null, original, true, null, text =>
         {
             _editingExisting = null;
             _lastEdited = anchor;
@@ -119,8 +118,41 @@ internal sealed partial class DocumentView : UserControl
             // The message shows only when Mutate succeeds and SetObjectText reports a font
             // replacement.
             if (Mutate(() => replaced = Doc.SetObjectText(page, index, text, substitute, font0), page) && replaced)
-                StatusText?.Invoke("Písmo chybìlo — použilo se nejbližší dostupné.");
+                Status?.Invoke("Písmo chybìlo — použilo se nejbližší dostupné.");
         }, () => Doc.DeleteObject(page, index));
+    }
+
+    /// <summary>Opens the inline editor over <paramref name="bounds"/> in the given font, size and
+    /// colour; <paramref name="commit"/> gets the typed text, and an empty text is left to it.</summary>
+    private void EditInPlace(PageHost h, RectD bounds, string font, double size, System.Drawing.Color? color,
+        string text, bool singleLine, Point? caretAt, Action<string> commit, Action delete)
+    {
+        var tb = MakeEditor(size > 1 ? size : 12,
+            color is { } c ? new SolidColorBrush(Color.FromArgb(c.A, c.R, c.G, c.B)) : Ui.Ink, !singleLine);
+        tb.FontFamily = new FontFamily(font);
+        tb.Text = text;
+        tb.MinWidth = bounds.Width * Zoom + 40;
+        Canvas.SetLeft(tb, bounds.X * Zoom - 3); Canvas.SetTop(tb, bounds.Y * Zoom - 2);
+        ShowEditor(h, tb, commit, caretAt);
+    }
+
+    /// <summary>Writes a revised paragraph back as one undo step; blank text removes the paragraph.</summary>
+    private void SetParagraph(int page, IReadOnlyList<int> indices, string text)
+    {
+        var substitute = _settings.SubstituteFont ? _settings.Font : null;
+        ParagraphEdit? result = null;
+        if (text.Trim().Length == 0) Mutate(() => Doc.DeleteObjects(page, indices), page);
+        else if (Mutate(() => result = Doc.SetParagraphText(page, indices, text, substitute), page) && result is { FontReplaced: true })
+            Status?.Invoke(FontReplacedNote);
+    }
+
+    /// <summary>Writes a text object's new text as one undo step; an empty text removes the object.</summary>
+    private void EditObjectText(int page, int index, string text)
+    {
+        var replaced = false;
+        if (text.Length == 0) Mutate(() => Doc.DeleteObject(page, index), page);
+        else if (Mutate(() => replaced = Doc.SetObjectText(page, index, text, _settings.SubstituteFont, _settings.Font), page) && replaced)
+            Status?.Invoke(FontReplacedNote);
     }
 
     /// <summary>Puts the typed text on the page as a new element; blank text adds nothing.</summary>

@@ -1,6 +1,6 @@
 /*
  * Pending redactions, image insertion, scanned-line text edits, page rendering and undo/redo all
- * work on the shared Doc and report outcomes through OnStatus. Edits run on a worker thread after
+ * work on the shared Doc and report outcomes through Status. Edits run on a worker thread after
  * the whole document is saved as bytes, so a failure can reload that snapshot. Undo and redo move
  * such byte snapshots between two stacks. Pages render off the UI thread, and a generation counter
  * discards any bitmap finished after the view has moved on.
@@ -64,10 +64,10 @@ sealed partial class DocumentView : UserControl
                 && created is not null)
             {
                 SelectElement(h, created);
-                OnStatus?.Invoke(Strings.ImageAdded);
+                Status?.Invoke(Strings.ImageAdded);
             }
         }
-        catch (Exception ex) { OnStatus?.Invoke(Strings.ImageInsertFailed + ex.Message); }
+        catch (Exception ex) { Status?.Invoke(Strings.ImageInsertFailed + ex.Message); }
     }
     /// <summary>
     /// The snapshot is taken on the worker thread just before the action; if taking it throws,
@@ -78,7 +78,7 @@ sealed partial class DocumentView : UserControl
     {
         if (!_canEdit())
         {
-            OnStatus?.Invoke(LockedMessage);
+            Status?.Invoke(LockedMessage);
             return false;
         }
         byte[]? snapshot = null;
@@ -93,7 +93,7 @@ sealed partial class DocumentView : UserControl
                 try { Doc.Reload(snapshot); Revision++; Invalidate(); }
                 catch (PdfException) { }
             }
-            OnStatus?.Invoke(Strings.OperationFailed + ex.Message);
+            Status?.Invoke(Strings.OperationFailed + ex.Message);
             return false;
         }
 
@@ -116,12 +116,12 @@ sealed partial class DocumentView : UserControl
             if (text == original) return;
             if (!HasOcrLicence())
             {
-                OnStatus?.Invoke(Strings.OcrRequiresLicence);
+                Status?.Invoke(Strings.OcrRequiresLicence);
                 return;
             }
             var font = _settings.SubstituteFont ? _settings.Font : DefaultFont;
             if (Mutate(() => Doc.ReplaceScanLine(page, line.Replacement with { Text = text }, font), page, false))
-                OnStatus?.Invoke(Strings.ScannedTextEdited);
+                Status?.Invoke(Strings.ScannedTextEdited);
         };
     }
     async void Render(PageHost h)
@@ -169,7 +169,7 @@ sealed partial class DocumentView : UserControl
         if (from.Count == 0)
         {
             // Identity with _undo picks the message, so the same method serves undo and redo.
-            OnStatus?.Invoke(ReferenceEquals(from, _undo) ? Strings.NothingToUndo : Strings.NothingToRedo);
+            Status?.Invoke(ReferenceEquals(from, _undo) ? Strings.NothingToUndo : Strings.NothingToRedo);
             return;
         }
         OnReconstructing?.Invoke();
@@ -188,11 +188,11 @@ sealed partial class DocumentView : UserControl
             else { to.Add(Doc.ToBytes()); Doc.Reload(previous); }
             Doc.IsModified = true;
         }
-        catch (Exception ex) { OnStatus?.Invoke(Strings.ReconstructionFailed + ex.Message); }
+        catch (Exception ex) { Status?.Invoke(Strings.ReconstructionFailed + ex.Message); }
         // Relayout and the progress reset run even after a failed reload.
         Relayout();
         OnProgress?.Invoke(-1);
-        OnStatus?.Invoke(done);
+        Status?.Invoke(done);
     }
     enum Grab { None, Move, Rotate, Corner }
     enum SelMode { None, Move, Resize }

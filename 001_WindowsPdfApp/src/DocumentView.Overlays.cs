@@ -87,7 +87,7 @@ internal sealed partial class DocumentView
     {
         // With another tool, or while panning or selecting, the result is forced to null, so
         // starting a drag hides any open tip.
-        PageLink? to = Tool == Tool.Select && !_panning && !_selecting ? LinkAt(h.Index, at) : null;
+        PageLink? to = Tool == Tool.Hand && !_panning && !_selecting ? LinkAt(h.Index, at) : null;
         // Moving within the same link changes nothing, so the tip and cursor are not reset on
         // every pointer move.
         if (Equals(to, _hoverLink)) return;
@@ -97,9 +97,9 @@ internal sealed partial class DocumentView
         {
             ToolTip.SetIsOpen(h.Overlay, false);
             ToolTip.SetTip(h.Overlay, null);
-            // The cursor goes back to the arrow only under the Select tool, so the cursor of
+            // The cursor goes back to the arrow only under the Hand tool, so the cursor of
             // another tool is left alone.
-            if (Tool == Tool.Select) h.Overlay.Cursor = new Cursor(StandardCursorType.Arrow);
+            if (Tool == Tool.Hand) h.Overlay.Cursor = new Cursor(StandardCursorType.Arrow);
             return;
         }
 
@@ -115,7 +115,7 @@ internal sealed partial class DocumentView
         // An address takes precedence over a target page when a link has both.
         if (link.Uri is not null)
         {
-            LinkActivated?.Invoke(link.Uri);
+            LinkClicked?.Invoke(link.Uri);
         }
         else if (link.TargetPage >= 0)
         {

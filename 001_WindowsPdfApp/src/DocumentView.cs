@@ -89,6 +89,11 @@ internal sealed partial class DocumentView : UserControl
     private (int, PointD)? _editingExisting;
     private Control? _choiceEditor;
     private int _hitVersion;
+    // Backing fields of UntitledName, Revision, SignaturePicture and the three selection events.
+    private string ahl = "Untitled.pdf";
+    private int ahv;
+    private SignaturePicture? ahz;
+    private Action? ahw, ahx, ahy;
 
     private const string FontReplacedNote =
         "The text's own font does not contain these characters, so a matching font was used.";
@@ -241,7 +246,7 @@ internal sealed partial class DocumentView : UserControl
         if (comment is null)
             return false;
         // A stamp over a page element lets the element take the click, unless the stamp is already selected.
-        if (comment.Kind == CommentKind.Stamp && Doc.ElementAt(h.Index, v, 3) is not null
+        if (comment.Kind == CommentKind.Other && Doc.ElementAt(h.Index, v, 3) is not null
             && _selNote?.Index != comment.Index)
             return false;
         // Only a different comment or page reselects, which keeps the adorner already shown and
@@ -423,7 +428,7 @@ internal sealed partial class DocumentView : UserControl
         // marks changed.
         _markVersion++;
         UpdateVisible();
-        SelectionChanged?.Invoke();
+        RaiseSelectionChanged();
         return true;
     }
 
@@ -439,7 +444,7 @@ internal sealed partial class DocumentView : UserControl
         // The key, for example note:2:5:nudge, ties coalescing to one comment and one kind of
         // change; a refused Mutate or a null result returns false and leaves the selection
         // untouched.
-        if (!Mutate(() => updated = Doc.Annotations.SetComment(sel.Page, sel.Index, change),
+        if (!Mutate(() => updated = Doc.UpdateComment(sel.Page, sel.Index, change),
             sel.Page, false, coalesceKey) || updated is null)
             return false;
         // The selection takes the comment SetComment returned, and the adorner follows its bounds,
@@ -449,10 +454,10 @@ internal sealed partial class DocumentView : UserControl
         UpdateAnnotationAdorner();
         // A colour chosen while a markup tool is active becomes that markup kind's next default.
         if (change.Color is { } shade
-            && (Tool is Tool.Highlight or Tool.Underline or Tool.Strikethrough or Tool.Note)
+            && (Tool is Tool.Highlight or Tool.Underline or Tool.Strikeout or Tool.Note)
             && updated.CanRecolor)
             _settings.SetMarkupColor(updated.Kind, shade);
-        SelectionChanged?.Invoke();
+        RaiseSelectionChanged();
         return true;
     }
 
@@ -481,7 +486,7 @@ internal sealed partial class DocumentView : UserControl
             // The comment is captured before the selection is cleared; true is returned even when
             // Mutate refuses, and only a successful deletion reports it.
             ClearSelection();
-            if (Mutate(() => { _ = Doc.Annotations.DeleteComment(note.Page, note.Index); }, note.Page))
+            if (Mutate(() => Doc.DeleteComment(note.Page, note.Index), note.Page))
                 Status?.Invoke("The comment was deleted.");
             return true;
         }

@@ -130,6 +130,10 @@ internal sealed class FontPicker : Button
     public IEnumerable<string> ListedFontNames
         => _list.Items.OfType<ListBoxItem>().Select(i => (string)i.Tag!);
 
+    /// A size as the size list writes it ("10.5"), read with the invariant culture; 0 when unreadable.
+    public static float Size(string text) =>
+        float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 0;
+
     /// Filters the list as if the user had typed into the search field.
     public void Search(string text) => _filter.Text = text;
 
@@ -159,9 +163,9 @@ internal sealed class FontPicker : Button
 
             string origin = f.Source switch
             {
-                FontSource.Document => "no documento",
-                FontSource.BuiltIn => "da WindowsPDF",
-                FontSource.ViaGhostscript => "via Ghostscript",
+                FontSource.Imported => "importada",
+                FontSource.Bundled => "da WindowsPDF",
+                FontSource.Standard => "via Ghostscript",
                 _ => "do sistema"
             };
 

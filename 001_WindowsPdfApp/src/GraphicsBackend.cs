@@ -95,6 +95,23 @@ internal static partial class Graphics
             .With(new Win32PlatformOptions { RenderingMode = WindowsOrder(mode) })
             .With(new X11PlatformOptions { RenderingMode = LinuxOrder(mode) });
 
+    /// The engines Avalonia tries on Windows, in order: the processor alone, Vulkan first, or
+    /// Avalonia's own GPU order; the processor always comes last as the fallback.
+    private static IReadOnlyList<Win32RenderingMode> WindowsOrder(string mode) => mode switch
+    {
+        Processor => [Win32RenderingMode.Software],
+        Vulkan => [Win32RenderingMode.Vulkan, Win32RenderingMode.AngleEgl, Win32RenderingMode.Software],
+        _ => [Win32RenderingMode.AngleEgl, Win32RenderingMode.Software],
+    };
+
+    /// The same choice on X11.
+    private static IReadOnlyList<X11RenderingMode> LinuxOrder(string mode) => mode switch
+    {
+        Processor => [X11RenderingMode.Software],
+        Vulkan => [X11RenderingMode.Vulkan, X11RenderingMode.Glx, X11RenderingMode.Software],
+        _ => [X11RenderingMode.Glx, X11RenderingMode.Software],
+    };
+
     /// How the running backend is reported in Settings — including when it is
     /// not what was asked for, which is the whole point of the recovery.
     public static string InUse()

@@ -20,6 +20,7 @@ internal interface ILicenceService : ILicensingService
 internal sealed class LicenceService : ILicenceService, ILicenseProvider, IDisposable
 {
     private readonly LicenseClient _client;
+    private string? _error;
 
     public LicenceService(string appVersion) => _client = new LicenseClient(appVersion);
 
@@ -28,14 +29,15 @@ internal sealed class LicenceService : ILicenceService, ILicenseProvider, IDispo
 
     public string? Account => _client.LicenseKey;
     public LicensePlan Status => GetStatus();
-    public LicensePlan GetStatus() => Plan(null);
+    public LicensePlan GetStatus() => Plan(_error);
 
     public async Task<LicensePlan> VerifyAsync() => _client.IsReady() ? await RefreshAsync() : GetStatus();
 
     public async Task<LicensePlan> RefreshAsync()
     {
         var result = await _client.Refresh();
-        return Plan(result.GetIsActive() ? null : result.GetMessage());
+        _error = result.GetIsActive() ? null : result.GetMessage();
+        return Plan(_error);
     }
 
     // An order number goes to the server as the key, with the e-mail as its label; an e-mail alone

@@ -34,7 +34,7 @@ internal sealed partial class MainWindow : Window
         // the view after its editor has been committed.
         v.CommitEditor();
 
-        if (!_license.Status.Professional)
+        if (!_license.GetStatus().IsValid)
         {
             SetStatus(Str.Jp);
             return;
@@ -132,6 +132,22 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Signs the document's bytes (the signed file's own bytes when it has one) off the UI thread,
+    /// writes them to <paramref name="path"/> and opens the signed copy; a failure is shown.
+    /// </summary>
+    private async Task SignWithCertificate(DocumentView v, System.Security.Cryptography.X509Certificates.X509Certificate2 cert, SignRequest request, string path)
+    {
+        try
+        {
+            var working = v.Doc.SignedFile ?? v.Doc.ToFileBytes();
+            if (!await RunBusy("Signing…", false, _ => Task.Run(() => PdfDocument.WriteAtomic(path, PdfSigner.Sign(working, cert, request, null))))) return;
+            SetStatus("Signed copy saved as " + Path.GetFileName(path));
+            OpenPath(path);
+        }
+        catch (Exception ex) { await Dialogs.Message(this, Str.Ft, ex.Message); }
+    }
+
+    /// <summary>
     /// Downloads the pending update's installer once, showing progress in the
     /// update bar. Returns whether the installer is on disk; a download that
     /// is already running, or no pending update, returns false.
@@ -159,7 +175,7 @@ internal sealed partial class MainWindow : Window
         try
         {
             // On success the busy flag is cleared and the bar is hidden before returning true.
-            _updateFile = await _updates.Download(_update, progress);
+            _updateFile = await _updates.DownloadFile(_update, progress);
             _updateBusy = false;
             ShowUpdateBar(null);
             return true;
@@ -174,6 +190,9 @@ internal sealed partial class MainWindow : Window
             return false;
         }
     }
+
+    /// <summary>The formats BeginSaveCopyAsync offers, in ExportFormat order (s_exportKinds lists picture kinds).</summary>
+    static readonly string[] s_exportFormats = { "Word", "Excel", "PowerPoint", "HTML" };
 
     /// <summary>
     /// Exports the chosen pages in the chosen format, but only if the document allows copying.
@@ -191,12 +210,12 @@ internal sealed partial class MainWindow : Window
             SetStatus(Str.Je);
             return;
         }
-        var opts = await Dialogs.Form(this, Str.Sb, Str.Sc, Str.MA, new Field(Str.Sd, Str.MA, s_exportKinds[0], FieldKind.Choice, s_exportKinds),
+        var opts = await Dialogs.Form(this, Str.Sb, Str.Sc, Str.MA, new Field(Str.Sd, Str.MA, s_exportFormats[0], FieldKind.Choice, s_exportFormats),
             new Field(Str.Eq, Str.Se, Str.Tl, FieldKind.Text));
         if (opts == null) return;
-        // The format is the entry's index in s_exportKinds, with an unmatched entry taken as 0, so
+        // The format is the entry's index in s_exportFormats, with an unmatched entry taken as 0, so
         // that array must list formats in ExportFormat order.
-        var fmt = (ExportFormat)Math.Max(0, Array.IndexOf(s_exportKinds, Val(opts, Str.Sd)));
+        var fmt = (ExportFormat)Math.Max(0, Array.IndexOf(s_exportFormats, Val(opts, Str.Sd)));
         List<int>? pages;
         // A page range that cannot be parsed throws, and its message is shown in a dialogue
         // instead of exporting.
@@ -204,12 +223,12 @@ internal sealed partial class MainWindow : Window
         catch (Exception ex) { await Dialogs.Message(this, Str.Fp, ex.Message); return; }
 
         var ext = DocumentExport.Extension(fmt);
-        // The file type filter reuses s_exportKinds by format index, and its pattern is Sf
+        // The file type filter reuses s_exportFormats by format index, and its pattern is Sf
         // followed by the format's extension.
         var path = await Dialogs.SaveFile(this, Str.Fp, Path.GetFileNameWithoutExtension(v.Title) + Str.PageNumSep + ext, ext,
-            new FilePickerFileType(s_exportKinds[(int)fmt]) { Patterns = new[] { Str.Sf + ext } });
+            new FilePickerFileType(s_exportFormats[(int)fmt]) { Patterns = new[] { Str.Sf + ext } });
         if (path == null) return;
-        await ExportTo(v, fmt, path, pages);
+        await ExportDocumentAsync(v, fmt, path, pages);
     }
 
     /// <summary>
@@ -234,7 +253,7 @@ internal sealed partial class MainWindow : Window
             if (link != null && Val(link, Str.Kn) != c.Uri)
             {
                 // The panel is refreshed only when Mutate reports success.
-                if (v.Mutate(() => v.ReplaceLinkUri(c, Val(link, Str.Kn)), c.Page))
+                if (v.Mutate(() => v.Doc.UpdateComment(c.Page, c.Index, new CommentChange { Uri = Val(link, Str.Kn) }), c.Page))
                 {
                     SetStatus(Str.Rd);
                     _panel.Refresh();
@@ -246,7 +265,7 @@ internal sealed partial class MainWindow : Window
             Str.BL, new Field(Str.Hh, Str.IM, c.Text, FieldKind.Text));
         // Cancelling or leaving the text unchanged skips the mutation.
         if (vals == null || vals[Str.Hh] == c.Text) return;
-        if (v.Mutate(() => v.ReplaceComment(c, vals[Str.Hh]), c.Page))
+        if (v.Mutate(() => v.Doc.SetCommentText(c.Page, c.Index, vals[Str.Hh]), c.Page))
         {
             SetStatus(Str.Rg);
             // If the selection still points at the same page and index, it is set again so that it
@@ -308,7 +327,7 @@ internal sealed partial class MainWindow : Window
                 ? Math.Min(len, 32000) : 0
         };
         // The status message is shown only when the update succeeds.
-        if (await MutateWithScreen(v, Str.EditField, () => v.UpdateSelectedField(design)))
+        if (await MutateWithScreen(v, Str.EditField, () => v.Doc.ChangeFormField(field.Page, field.Index, design)))
             SetStatus(Str.Jy + design.Name + Str.Up);
     }
 }

@@ -61,7 +61,7 @@ internal sealed partial class MainWindow : Window
                     if (ctx.IsCancelled) { stopped = true; return; }
                     // The name is the title stem plus the one-based page, so index 0 of "report"
                     // gives "report p1.png".
-                    v.Doc.Page(p).SaveImage(Path.Combine(folder, stem + " p" + (p + 1) + (jpeg ? ".jpg" : ".png")), scale, jpeg);
+                    ImageIO.Save(v.Doc.Render(p, scale), Path.Combine(folder, stem + " p" + (p + 1) + (jpeg ? ".jpg" : ".png")), jpeg);
                     saved++;
                 }
             }));
@@ -91,7 +91,7 @@ internal sealed partial class MainWindow : Window
                 for (var i = 0; i < v.Doc.PageCount; i++)
                 {
                     if (ctx.IsCancelled) { stopped = true; return; }
-                    v.Doc.Page(i).AppendText(sb);
+                    sb.Append(v.Doc.GetPageText(i));
                     // The separator goes only between pages, so three pages get two blank-line
                     // breaks and none follows the last page.
                     if (i < v.Doc.PageCount - 1) sb.Append("\n\n");
@@ -118,7 +118,7 @@ internal sealed partial class MainWindow : Window
             ExportResult result = null;
             // If Save never runs to assign result, it stays null, and that is reported as a
             // cancel.
-            await RunBusy("Exporting…", true, _ => Task.Run(() => { result = ExportDocument.Save(v.Doc, format, path, pages); }));
+            await RunBusy("Exporting…", true, _ => Task.Run(() => { result = DocumentExport.Save(v.Doc, format, path, pages); }));
             if (result == null) { SetStatus("Export cancelled."); return; }
             var name = Path.GetFileName(path);
             // Pages without text give a warning instead of the plain page count.
@@ -159,13 +159,13 @@ internal sealed partial class MainWindow : Window
                 for (var i = 0; i < v.Doc.PageCount; i++)
                 {
                     if (ctx.IsCancelled) { stopped = true; return; }
-                    foreach (var picture in v.Doc.Page(i).Pictures())
+                    foreach (var picture in v.Doc.GetPictures(i))
                     {
-                        if (!seen.Add(Convert.ToHexString(SHA256.HashData(picture.Data)))) { repeats++; continue; }
+                        if (!seen.Add(Convert.ToHexString(SHA256.HashData(picture.Image.Pixels)))) { repeats++; continue; }
                         saved++;
                         // saved grows before naming, so numbers run on across pages: "report p2-3"
                         // is the third unique picture, found on page 2.
-                        File.WriteAllBytes(Path.Combine(folder, stem + " p" + (i + 1) + "-" + saved + picture.Extension), picture.Data);
+                        ImageIO.SaveTransparent(picture.Image, Path.Combine(folder, stem + " p" + (i + 1) + "-" + saved + ".png"));
                     }
                 }
             }));

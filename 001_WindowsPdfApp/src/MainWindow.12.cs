@@ -26,18 +26,18 @@ sealed partial class MainWindow : Window
     /// </summary>
     async Task DoApplyRedactions(DocumentView v, bool? flattenUncleanPages)
     {
-        var reports = await v.ApplyRedactions((act) => ShowBusy(act, cancellable: true));
+        var reports = await v.ApplyRedactions((act) => MutateWithScreen(v, "Applying redactions…", act));
         // A null report list means nothing was applied, so no status is set.
         if (reports is null)
             return;
-        int secs = reports.Sum(x => x.TextObjectsRemoved + x.TextObjectsTrimmed),
-            imgs = reports.Sum(x => x.ImagesCleaned),
-            cov = reports.Sum(x => x.ObjectsRemoved),
-            ann = reports.Sum(x => x.AnnotationsRemoved);
+        int secs = reports.Sum(x => x.RemovedText + x.Trimmed),
+            imgs = reports.Sum(x => x.Images),
+            cov = reports.Sum(x => x.Other),
+            ann = reports.Sum(x => x.Annots);
         string message = $"Applied {secs} text-layer redaction(s) on this page"
             + $" and in {imgs} image(s) — {cov} underlying object(s), {ann} annotation(s) removed (irreversible).";
         // Page numbers are zero-based; the dialog adds one, so pages 0 and 2 read as "1, 3".
-        var unclean = reports.Where(x => x.NeedsFlattening).Select(x => x.Page).ToList();
+        var unclean = reports.Where(x => x.Unclean > 0).Select(x => x.Page).ToList();
         if (unclean.Count > 0)
         {
             bool proceed = flattenUncleanPages ?? await Dialogs.Confirm(this, "Flatten affected pages?",
@@ -51,7 +51,7 @@ sealed partial class MainWindow : Window
             if (proceed && v.Mutate(() =>
                 {
                     foreach (int p in unclean)
-                        v.Doc.FlattenPage(p);
+                        v.Doc.FlattenPageToImage(p);
                 }))
                 message += $" Flattened {unclean.Count} page(s).";
             else if (!proceed)
@@ -61,9 +61,8 @@ sealed partial class MainWindow : Window
     }
     async Task DoFlattenPage(DocumentView v)
     {
-        // Passes whole: true, presumably so the busy screen covers the whole window while the page
-        // is rasterised.
-        if (await MutateWithScreen(v, "Flattening page…", v.Doc.Flatten, whole: true))
+        // Passes relayout: true, since the rasterised pages are laid out again.
+        if (await MutateWithScreen(v, "Flattening page…", v.Doc.Flatten, relayout: true))
             SetStatus("Page flattened (rasterised at 300 dpi).");
     }
     async Task OpenUrl(string uri)
@@ -88,9 +87,9 @@ sealed partial class MainWindow : Window
     }
     async Task DoScan()
     {
-        if (!_license.Load().IsSigned())
+        if (!_license.GetStatus().IsValid)
         {
-            await ShowLicense();
+            await Licence();
             return;
         }
         var files = await Dialogs.OpenFiles(this, "Scan to PDF — select image(s) (PNG/JPEG)", multiple: true, Dialogs.Images);
@@ -102,9 +101,9 @@ sealed partial class MainWindow : Window
             bool stopped = false;
             // Reading and converting the chosen images runs on the thread pool inside the busy
             // screen. The result is assigned to doc from inside the lambda.
-            await RunBusy("Converting…", true, _ => Task.Run(() =>
+            await RunBusy("Converting…", true, ctx => Task.Run(() =>
             {
-                doc = PdfValidator.Validate(FileUtil.ReadLocked(files, "ConvertImages"));
+                doc = PictureDocument(files, null, ctx.Token);
             }));
             // If no document was produced, any partial one is disposed and the scan is treated as
             // cancelled.
@@ -120,12 +119,13 @@ sealed partial class MainWindow : Window
     }
     async Task DoScanFromScanner()
     {
-        if (!_license.Load().IsSigned())
+        if (!_license.GetStatus().IsValid)
         {
-            await ShowLicense();
+            await Licence();
             return;
         }
-        var service = ScanService;
+        // A service set from outside comes first, then the window's own.
+        var service = ScanService ?? _scan;
         if (service is null)
         {
             await Dialogs.Message(this, "Scan", "The image-scanning service is not available on this computer.");
@@ -138,7 +138,7 @@ sealed partial class MainWindow : Window
             // with a message.
             await RunBusy("Finding scanners…", false, _ => Task.Run(() =>
             {
-                scanners.AddRange(service.GetScanners());
+                scanners.AddRange(service.Scanners());
             }));
         }
         catch (Exception ex) { await Dialogs.Message(this, "Scan", ex.Message); return; }
@@ -173,13 +173,13 @@ sealed partial class MainWindow : Window
             int.Parse(Val(result, "Resolution").Split(' ')[0]),
             (ScanColour)Math.Max(0, Array.IndexOf(s_scanColours, Val(result, "Colour"))),
             Val(result, "Source") == s_scanSources[1]);
-        await ScanToDocument(service, scanner, settings);
+        await OnScan(service, scanner, settings);
     }
     async Task DoPdfFromOffice()
     {
-        if (!_license.Load().IsSigned())
+        if (!_license.GetStatus().IsValid)
         {
-            await ShowLicense();
+            await Licence();
             return;
         }
         // Each office extension gets a leading asterisk, turning it into a file-picker glob
@@ -190,6 +190,6 @@ sealed partial class MainWindow : Window
         });
         if (files.Length == 0)
             return;
-        await PdfFromOffice(files);
+        await ConvertOffice(files, null);
     }
 }

@@ -37,9 +37,9 @@ internal sealed partial class MainWindow : Window
         if (!_ocrProbed)
         {
             string why = qt.afi.u();
-            // The lambda captures why, so after the await it holds whatever TryCreate wrote to its
+            // The lambda captures why, so after the await it holds whatever Detect wrote to its
             // out parameter on the pool thread.
-            IOcrEngine? engine = await Task.Run(() => OcrAiEngine.TryCreate(out why));
+            IOcrEngine? engine = await Task.Run(() => OcrEngines.Detect(out why));
             _ocr = engine;
             _ocrUnavailable = why;
             _ocrProbed = true;
@@ -67,7 +67,7 @@ internal sealed partial class MainWindow : Window
             new Field(qt.afi.hH(), qt.afi.fm(), d.Text),
             new Field(qt.afi.kX(), qt.afi.ib(), s_positions[(int)d.Position], FieldKind.Choice, s_positions),
             new Field(qt.afi.kv(), qt.afi.Lv(), PropertiesPanel.SizeText(d.Size), FieldKind.Text),
-            PagesField(), ReplaceField(v, StampKind.Text, qt.afi.Nl()),
+            PagesField(), ReplaceField(v, StampKind.HeaderFooter, qt.afi.Nl()),
         ]);
         // A null result means the dialog was dismissed; an empty stamp text also ends the command
         // without a change.
@@ -78,43 +78,39 @@ internal sealed partial class MainWindow : Window
 
         string? set = null;
         // The target pages are worked out before the mutation, outside the busy screen.
-        int[] pages = StampPages(v, r);
+        List<int> pages = StampPages(v, r);
         await MutateWithScreen(v, qt.afi.NM(), () =>
         {
-            // Start from the last-used style; layer any change made in the dialog on top of it.
-            StampElement se = StampElement.New(v.Doc, 72, 72, Val(r, qt.afi.hH()));
-            // Last-used values are copied only when the default is a StampElement; otherwise the
-            // new stamp keeps its own initial values.
-            if (d is StampElement last)
-            {
-                se.Size = last.Size; se.HAlign = last.HAlign; se.VAlign = last.VAlign; se.MarginX = last.MarginX; se.MarginY = last.MarginY;
-                se.Position = last.Position; se.Color = last.Color; se.X = last.X; se.Y = last.Y; se.Placed = last.Placed;
-            }
-            // A negative pos leaves the copied alignment alone; a non-negative one selects one of
-            // the presets below.
-            int pos = ApplyPosition(se, Get(r, qt.afi.kX()));
-            // A size that does not parse, or is below 4, keeps the current size; "3.5" is ignored
+            // The corner comes from the dialog; a label missing from s_positions gives the first.
+            var position = (StampPosition)Math.Max(0, Array.IndexOf(s_positions, Val(r, qt.afi.kX())));
+            // A size that does not parse, or is below 4, keeps the last-used size; "3.5" is ignored
             // and "12" is applied.
-            if (double.TryParse(Get(r, qt.afi.kv()), out double sz) && sz >= 4.0)
-            {
-                se.Size = sz;
-            }
-
-            if (pos >= 0)
-            {
-                (se.HAlign, se.VAlign, se.Offset) = pos switch { 1 => (0, 0, 18), 2 => (1, 0, 18), 3 => (0, 1, 18), 4 => (1, 1, 18), 5 => (2, 0, 24), _ => (2, 1, 24) };
-            }
-
-            ApplyReplace(r, StampKind.Text, se);
-            set = FinishStamp(v, se, pages);
+            float size = double.TryParse(Val(r, qt.afi.kv()), out double sz) && sz >= 4.0 ? (float)sz : d.Size;
+            ApplyReplace(r, StampKind.HeaderFooter, v);
+            // Colour, margin, font and opacity are the last-used ones.
+            set = PageStamper.HeaderFooter(v.Doc, Val(r, qt.afi.hH()), position, size, d.Color, d.Margin, pages, d.Font, d.Opacity);
         }, false);
 
-        // set stays null when FinishStamp returns null or the change never runs, and then nothing
-        // new is selected.
+        // set stays null when the change never runs, and then nothing new is selected.
         if (set != null)
         {
             SelectNewSet(v, set);
         }
+    }
+
+    /// <summary>When the form's replace box is ticked, removes the stamps of this kind first, so
+    /// the new ones take their place instead of stacking.</summary>
+    private static void ApplyReplace(Dictionary<string, string> r, StampKind kind, DocumentView v)
+    {
+        if (Val(r, ReplaceField(v, kind, "").Key) == "true") v.Doc.RemoveStamps(kind);
+    }
+
+    /// <summary>Selects the new set's element on the current page, or else its first element.</summary>
+    private static void SelectNewSet(DocumentView v, string set)
+    {
+        var members = v.Doc.GetElementSet(set);
+        if ((members.FirstOrDefault(e => e.Page == v.CurrentPage) ?? members.FirstOrDefault()) is { } first)
+            v.SelectElement(first.Page, first.Id);
     }
 
     /// <summary>Saves a cropped-out picture as a file, or puts it on the clipboard.</summary>
@@ -126,7 +122,7 @@ internal sealed partial class MainWindow : Window
         {
             if (save)
             {
-                await SavePictureAs(image, qt.afi.Nm());
+                await SaveRenderedImage(image, qt.afi.Nm());
             }
             else
             {
@@ -197,7 +193,7 @@ internal sealed partial class MainWindow : Window
             return;
         }
 
-        var update = (await _updates.CheckAsync(default)).Available();
+        var update = (await _updates.FetchLatestInfo(default)) is { IsAvailable: true } found ? found.Release : null;
         if (update == null)
         {
             return;
@@ -205,18 +201,18 @@ internal sealed partial class MainWindow : Window
 
         // The update is offered first; in automatic mode the download then starts as well.
         Offer(update);
-        if (_updates.Mode() == UpdateMode.Automatic)
+        if (_prefs.AutoInstallUpdates)
         {
-            await Download();
+            await EnsureUpdateDownloaded();
         }
     }
 
     private async Task Activate()
     {
         // Without a usable license session, only the license screen is shown.
-        if (!_license.SessionResult().CanWork)
+        if (!_license.GetStatus().IsValid)
         {
-            await ShowLicense();
+            await Licence();
             return;
         }
 
@@ -250,7 +246,7 @@ internal sealed partial class MainWindow : Window
                         }
 
                         ctx.Token.ThrowIfCancellationRequested();
-                        merged = await PdfMerger.MergeAsync(sources, ctx.Token, ctx.Progress);
+                        merged = await PdfMerger.MergeAsync(sources, ctx.Token, (text, share) => ctx.Progress(text, share));
                     }
                     catch (OperationCanceledException)
                     {
@@ -298,6 +294,9 @@ internal sealed partial class MainWindow : Window
             await Dialogs.Message(this, qt.afi.No(), qt.afi.NP());
         }
     }
+
+    /// <summary>The bytes of one merge input, read without blocking the window.</summary>
+    private static Task<byte[]> PreparedInputAsync(string path, BusyContext busy) => File.ReadAllBytesAsync(path, busy.Token);
 
     /// <summary>Applies a change directly, or behind the busy screen when the document is large.</summary>
     private async Task<bool> MutateWithScreen(DocumentView v, string title, Action change, bool relayout = false)

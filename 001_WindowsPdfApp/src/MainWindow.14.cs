@@ -25,13 +25,13 @@ sealed partial class MainWindow : Window
     /// <summary>Asks for the new field's properties and places it over <paramref name="area"/> on the page.</summary>
     async Task PlaceFieldAtAsync(DocumentView v, int page, RectD area, NewFieldKind kind)
     {
-        bool group = kind == NewFieldKind.RadioButton;
+        bool group = kind == NewFieldKind.Radio;
 
         // A radio button reuses the last group name only if this page already holds a radio field
         // in that group; otherwise, and for every other kind, the document supplies an unused name
         // built from the kind's word.
         string name = (group && _lastRadioGroup != null
-                       && v.Doc.GetFormFields(page).Any(f => f is RadioField && f.Group == _lastRadioGroup))
+                       && v.Doc.GetFormFields(page).Any(f => f.Kind == FormFieldKind.RadioButton && f.Name == _lastRadioGroup))
             ? _lastRadioGroup
             : v.Doc.UnusedFieldName(FieldWord(kind));
 
@@ -43,19 +43,19 @@ sealed partial class MainWindow : Window
         {
             // The suggested option value numbers past the radio fields already on the page, so
             // with two there the suffix is 3.
-            fields.Add(new(S.FieldOptionValue, S.FieldOptionValueName, $"{S.FieldPlaceholder}{v.Doc.GetFormFields(page).Count(f => f is RadioField) + 1}"));
+            fields.Add(new(S.FieldOptionValue, S.FieldOptionValueName, $"{S.FieldPlaceholder}{v.Doc.GetFormFields(page).Count(f => f.Kind == FormFieldKind.RadioButton) + 1}"));
         }
-        if (kind is NewFieldKind.ListBox or NewFieldKind.ComboBox)
+        if (kind is NewFieldKind.ListBox or NewFieldKind.DropDown)
         {
             fields.Add(new(S.FieldOptions, S.FieldOptionsName, S.Empty));
         }
-        if (kind == NewFieldKind.DateField)
+        if (kind == NewFieldKind.Date)
         {
             fields.Add(new(S.FieldDateFormat, S.FieldDateFormatName, s_dateFormats[0], FieldKind.Choice, s_dateFormats));
         }
         // Check boxes and radio buttons get a checked box instead of a value, and combo boxes and
         // signatures get no starting value.
-        if (kind is NewFieldKind.Text or NewFieldKind.DateField or NewFieldKind.ListBox)
+        if (kind is NewFieldKind.Text or NewFieldKind.Date or NewFieldKind.ListBox)
         {
             fields.Add(new(S.FieldValue, S.FieldValueName, S.Empty));
         }
@@ -64,7 +64,7 @@ sealed partial class MainWindow : Window
             fields.Add(new(S.FieldMultiline, S.FieldMultilineName, S.PdfFalse, FieldKind.Check));
             fields.Add(new(S.FieldMaxLength, S.FieldMaxLengthName, S.Empty));
         }
-        if (kind is NewFieldKind.CheckBox or NewFieldKind.RadioButton)
+        if (kind is NewFieldKind.CheckBox or NewFieldKind.Radio)
         {
             fields.Add(new(S.FieldChecked, S.FieldCheckedName, S.PdfFalse, FieldKind.Check));
         }
@@ -87,7 +87,7 @@ sealed partial class MainWindow : Window
             Choice = Val(r, S.FieldOptionValue),
             Options = ReadOptions(Val(r, S.FieldOptions)),
             DateFormat = formatValue != null && formatValue.Length > 0 ? formatValue : s_dateFormats[0],
-            Value = kind is NewFieldKind.CheckBox or NewFieldKind.RadioButton
+            Value = kind is NewFieldKind.CheckBox or NewFieldKind.Radio
                 ? Val(r, S.FieldChecked) == S.PdfTrue ? S.Yes : S.Empty
                 : Val(r, S.FieldValue),
             Multiline = Val(r, S.FieldMultiline) == S.PdfTrue,
@@ -100,7 +100,7 @@ sealed partial class MainWindow : Window
         // A typed date is parsed with the chosen format and rewritten through
         // PdfDocument.NetDateFormat with the invariant culture, so the stored text does not depend
         // on the user's locale. A date that fails to parse becomes an error instead.
-        if (kind == NewFieldKind.DateField && design.Value.Length > 0)
+        if (kind == NewFieldKind.Date && design.Value.Length > 0)
         {
             var date = DocumentView.ReadDate(design.Value, design.DateFormat);
             if (date.HasValue) { design = design with { Value = date.Value.ToString(PdfDocument.NetDateFormat(design.DateFormat), CultureInfo.InvariantCulture) }; }
@@ -114,7 +114,7 @@ sealed partial class MainWindow : Window
         // Any error is shown and the method returns before the document is touched.
         if (error != null) { await Dialogs.Message(this, S.FieldPlaceTitle, error); return; }
 
-        if (await MutateWithScreen(v, S.OpFieldPlace, () => v.Doc.AddField(design, page, area), false))
+        if (await MutateWithScreen(v, S.OpFieldPlace, () => v.Doc.AddFormField(page, area, design), false))
         {
             // The group name is remembered only after the field was actually added, so a failed
             // placement does not steer the next radio button into a group that doesn't exist.
@@ -175,29 +175,29 @@ sealed partial class MainWindow : Window
             case LinkCommand.Keep:
                 // Mutate's false result skips the status message, and so do a refused edit and a
                 // link without a URI.
-                if (!EnsureEdit() || link.Uri == null || !v.Mutate(() => v.Doc.KeepLink(page, link), page, false, null)) { break; }
+                if (!EnsureEdit() || link.Uri == null || !v.Mutate(() => v.Doc.AddLink(page, link.Bounds, link.Uri), page, false, null)) { break; }
                 SetStatus(S.StatusLinkKept);
                 break;
             case LinkCommand.Remove:
             {
                 if (!EnsureEdit()) { break; }
-                var found = v.Doc.FindLink(page, link);
+                var found = v.Doc.GetComments(page).FirstOrDefault(c => c.Kind == CommentKind.Link && c.Index == link.AnnotationIndex);
                 if (found == null) { break; }
                 v.ClearSelection();
-                if (!v.Mutate(() => v.Doc.RemoveLink(page, found), page, false, null)) { break; }
+                if (!v.Mutate(() => v.Doc.DeleteComment(page, found.Index), page, false, null)) { break; }
                 SetStatus(S.StatusLinkRemoved);
                 break;
             }
             case LinkCommand.Edit:
             {
                 if (!EnsureEdit()) { break; }
-                var found = v.Doc.FindLink(page, link);
+                var found = v.Doc.GetComments(page).FirstOrDefault(c => c.Kind == CommentKind.Link && c.Index == link.AnnotationIndex);
                 if (found == null) { break; }
                 var edited = await Dialogs.Form(this, S.EditLinkTitle, $"{S.PageLabel}{page + 1}", S.SaveButton,
                     new Field(S.LinkTarget, S.LinkTargetName, found.Uri ?? S.LinkTargetDefault, FieldKind.Text));
                 // A cancelled dialog or an unchanged target returns without mutating.
                 if (edited == null || Val(edited, S.LinkTarget) == found.Uri) { return; }
-                if (v.Mutate(() => v.Doc.SetLinkUri(page, found, Val(edited, S.LinkTarget)), page, false, null))
+                if (v.Mutate(() => v.Doc.UpdateComment(page, found.Index, new CommentChange { Uri = Val(edited, S.LinkTarget) }), page, false, null))
                 {
                     SetStatus(S.StatusLinkChanged);
                 }
@@ -233,9 +233,9 @@ sealed partial class MainWindow : Window
             new Field(S.OwnerPassword, S.OwnerPasswordName, S.Empty, FieldKind.Password));
         if (r == null) { return; }
         var opts = new SecurityOptions(
-            Val(r, S.DisallowPrinting) == S.PdfTrue,
-            Val(r, S.DisallowModifying) == S.PdfTrue,
-            Val(r, S.DisallowExtracting) == S.PdfTrue);
+            AllowPrinting: Val(r, S.DisallowPrinting) != S.PdfTrue,
+            AllowChanges: Val(r, S.DisallowModifying) != S.PdfTrue,
+            AllowCopying: Val(r, S.DisallowExtracting) != S.PdfTrue);
         // The checks run in order and the first that fails wins. Mismatched passwords come first,
         // then the case of no open password and no restriction. Then comes any password of one to
         // three characters, and last an owner password equal to the open password while
@@ -256,7 +256,7 @@ sealed partial class MainWindow : Window
             byte[] data = v.Doc.ToFileBytes();
             string pw = r[S.OpenPassword], owner = r[S.OwnerPassword];
             await RunBusy(S.ProgressEncrypting, false, _ => Task.Run(
-                () => PdfDocument.Save(data, target, new PdfSaveMetadata { UserPassword = pw, OwnerPassword = owner, Security = opts }), NoCancel));
+                () => PdfDocument.WriteAtomic(target, PdfSecurity.Encrypt(data, pw, owner, opts)), CancellationToken.None));
             SetStatus($"{S.StatusSavedCopyAs}{Path.GetFileName(target)}");
         }
         catch (Exception ex) { await Dialogs.Message(this, S.SecurityCopy, $"{S.CouldNotSaveCopy}{ex.Message}"); }

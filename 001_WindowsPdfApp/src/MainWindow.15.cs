@@ -127,7 +127,7 @@ internal sealed partial class MainWindow : Window
             // PrintService is read into a local on the UI thread, so the background task uses that
             // captured value.
             var service = PrintService;
-            await RunBusy(S.Printing(), false, ctx => Task.Run(() => service.Print(v.Doc, job, ctx.Token)));
+            await RunBusy(S.Printing(), false, ctx => Task.Run(() => service.Print(v.Doc, job), ctx.Token));
             SetStatus($"{S.Printed()}{job.Pages.Count}{S.PrintPages()}"
                 + $"{(job.Copies <= 1 ? S.NoCopies() : $"{S.CopiesA()}{job.Copies}{S.CopiesB()}")}"
                 + $"{S.ArrowTo()}{job.Printer}{S.Period()}");
@@ -176,7 +176,7 @@ internal sealed partial class MainWindow : Window
                 made = null;
                 byte[] bytes = [];
                 await RunBusy(S.OptimizeBusy(), false, ctx => Task.Run(() =>
-                { made = copy.OptimizeTo(opts, ctx.Token); bytes = made.Bytes; }));
+                { made = copy.Optimize(opts); bytes = copy.ToBytes(); }, ctx.Token));
 
                 optimized = bytes;
             }
@@ -192,7 +192,7 @@ internal sealed partial class MainWindow : Window
         // The optimized bytes are dropped if the document was edited meanwhile, or if it is no
         // longer active and no open tab still holds it.
         if (v.Revision != kept || (View != v
-            && !_docs.Items.OfType<TabItem>().Any(x => ReferenceEquals(TabItems.PdfView(x), v))))
+            && !_docs.Items.OfType<TabItem>().Any(x => ReferenceEquals(x.Content as DocumentView, v))))
         {
             await Dialogs.Message(this, S.OptimizeTitle(), S.OptimizeSwitched());
             return;
@@ -210,7 +210,7 @@ internal sealed partial class MainWindow : Window
             return;
         }
 
-        var mutated = await MutateWithScreen(v, S.OptimizeApply(), () => v.Doc.ApplyOptimized(optimized), true);
+        var mutated = await MutateWithScreen(v, S.OptimizeApply(), () => v.Doc.Reload(optimized), true);
         // A false result from MutateWithScreen leaves the document unmarked and reports nothing.
         if (!mutated) return;
 
@@ -232,7 +232,7 @@ internal sealed partial class MainWindow : Window
         if (!EnsureEdit() || View is not { } v) return;
         // counts is indexed in parallel with s_stampKinds and is reused below to build the form
         // fields.
-        var counts = s_stampKinds.Select(s => v.Doc.CountStamps(s.Kind)).ToArray();
+        var counts = s_stampKinds.Select(s => v.Doc.CountStamps(s.Item1)).ToArray();
         if (counts.Sum() == 0)
         {
             await Dialogs.Message(this, S.RemoveStampsTitle(), S.NoStamps());
@@ -241,15 +241,15 @@ internal sealed partial class MainWindow : Window
 
         // Each checkbox shows its kind's count and starts ticked only when that kind has stamps.
         var fields = s_stampKinds.Select((s, i) =>
-            new Field(s.Label, counts[i].ToString(), (counts[i] > 0).ToString(), FieldKind.Check)).ToArray();
+            new Field(s.Item2, counts[i].ToString(), counts[i] > 0 ? "true" : "false", FieldKind.Check)).ToArray();
         var r = await Dialogs.Form(this, S.RemoveStampsTitle(), S.RemoveStampsNote(), S.BtnRemove(), fields);
         if (r is null) return;
 
         int removed = 0;
-        // A kind is selected when its field's value equals bool.TrueString. The lambda captures
-        // removed, and it is read only after the mutation succeeds.
-        if (!await MutateWithScreen(v, S.Removing(), () => removed = v.Doc.RemoveStamps(
-                s_stampKinds.Where(s => Val(r, s.Label) == bool.TrueString).Select(s => s.Kind).ToArray()), false))
+        // A kind is selected when its field's value is "true", as a ticked box gives. The lambda
+        // captures removed, and it is read only after the mutation succeeds.
+        if (!await MutateWithScreen(v, S.Removing(), () => removed =
+                s_stampKinds.Where(s => Val(r, s.Item2) == "true").Sum(s => v.Doc.RemoveStamps(s.Item1)), false))
             return;
         SetStatus(removed != 0 ? $"{S.RemovedA()}{removed}{S.RemovedB()}" : S.NothingRemoved());
     }

@@ -38,7 +38,7 @@ internal sealed partial class MainWindow : Window
             // The scale fits the page width to 190 units, so a 595-point-wide page renders at
             // about 0.319. Math.Max keeps a zero width from dividing by zero.
             double scale = 190 / Math.Max(1, v.Doc.GetPageSize(index).Width);
-            RenderedPage page = await System.Threading.Tasks.Task.Run(() => v.Doc.RenderPage(index, scale));
+            RenderedPage page = await System.Threading.Tasks.Task.Run(() => v.Doc.Render(index, scale));
             // The index bound matters because a newer thumbnail set may have fewer images than
             // this one.
             if (gen == _thumbGen && index < _thumbImages.Count) _thumbImages[index].Source = Ui.ToBitmap(page);
@@ -55,14 +55,14 @@ internal sealed partial class MainWindow : Window
         Dictionary<string, string>? r = await Dialogs.Form(this, qt.afi.OM(),
             qt.afi.aF() + (v.CurrentPage + 1) + qt.afi.Om() + (sz.Width * 25.4 / 72).ToString(qt.afi.p()) + qt.afi.ag() + (sz.Height * 25.4 / 72).ToString(qt.afi.p()) + qt.afi.ON(),
             qt.afi.On(),
-            new Field(qt.afi.kv(), qt.afi.OO(), s_paperSizes[0].Name, FieldKind.Choice, s_paperSizes.Select(s => s.Name).ToArray()),
+            new Field(qt.afi.kv(), qt.afi.OO(), s_paperSizes[0].Item1, FieldKind.Choice, s_paperSizes.Select(s => s.Item1).ToArray()),
             new Field(qt.afi.Oo(), qt.afi.OP(), (sz.Width * 25.4 / 72).ToString(qt.afi.p())),
             new Field(qt.afi.Op(), qt.afi.OQ(), (sz.Height * 25.4 / 72).ToString(qt.afi.p())),
             new Field(qt.afi.Hj(), qt.afi.Oq(), sz.Width > sz.Height ? qt.afi.eB() : qt.afi.ea(), FieldKind.Check),
             new Field(qt.afi.OR(), qt.afi.Or(), qt.afi.eB(), FieldKind.Check),
             new Field(qt.afi.OS(), qt.afi.Os(), qt.afi.ea(), FieldKind.Check));
         if (r is null) return;
-        var s = s_paperSizes.First(s => s.Name == Val(r, qt.afi.kv()));
+        (string Name, double W, double H) s = s_paperSizes.First(s => s.Item1 == Val(r, qt.afi.kv()));
         // Presets with positive W and H set the size directly. Otherwise the typed millimetres are
         // read through Num with 210 (297 for height) as the default and bounds of 13 and 5000.
         // They are then converted to points, so 210 mm becomes about 595.3.
@@ -74,10 +74,11 @@ internal sealed partial class MainWindow : Window
         bool scale = Val(r, qt.afi.OR()) == qt.afi.eB();
         // The pages are either every page index or just the current page.
         List<int> pages = Val(r, qt.afi.OS()) == qt.afi.eB() ? [.. Enumerable.Range(0, v.Doc.PageCount)] : [v.CurrentPage];
-        // The status line is written only when Mutate returns true.
+        // The status line is written only when Mutate returns true. Each earlier insertion moves
+        // the later pages down one, hence + i.
         if (v.Mutate(() =>
         {
-            for (int i = 0; i < pages.Count; i++) v.Doc.InsertNotePage(pages[i] + 1, pw, ph, scale);
+            for (int i = 0; i < pages.Count; i++) v.Doc.InsertBlankPage(pages[i] + 1 + i, pw, ph);
         }))
             SetStatus(qt.afi.OT() + pages.Count + qt.afi.LA() + (pw * 25.4 / 72).ToString(qt.afi.p()) + qt.afi.ag() + (ph * 25.4 / 72).ToString(qt.afi.p()) + qt.afi.Ot() + (scale ? qt.afi.OU() : qt.afi.u()) + qt.afi.X());
     }
@@ -88,13 +89,17 @@ internal sealed partial class MainWindow : Window
         {
             // Cancel is offered, and BatchRunner runs on the thread pool with the busy context. If
             // another busy task is already running, RunBusy skips the work and results stays null.
-            await RunBusy(qt.afi.j(), true, async (BusyContext ctx) => results = await Task.Run(() => BatchRunner.Run(files, folder, step, ctx)));
+            await RunBusy(qt.afi.j(), true, async (BusyContext ctx) => results = await Task.Run(() => Batch.Run(files, folder!, step,
+                (i, name) => ctx.Report($"{i + 1}{qt.afi.fi()}{files.Count}{qt.afi.ep()}{name}", i, files.Count), ctx.Token)));
             // The status shows how many results are Ok out of the total.
             if (results is not null) SetStatus(qt.afi.Ou() + results.Count(r => r.Ok) + qt.afi.fi() + results.Count + qt.afi.OV());
             return results;
         }
         catch (Exception ex) { await Dialogs.Message(this, qt.afi.j(), ex.Message); return null; }
     }
+
+    /// <summary>The shade over the window once the busy card shows.</summary>
+    static readonly IBrush s_busyShade = new SolidColorBrush(Colors.Black, 0.35);
 
     /// <summary>Modal progress layer: blocks the UI while <paramref name="work"/> runs; optional Cancel cancels the token it receives.</summary>
     internal async System.Threading.Tasks.Task<bool> RunBusy(string title, bool canCancel, Func<BusyContext, System.Threading.Tasks.Task> work)
@@ -120,9 +125,19 @@ internal sealed partial class MainWindow : Window
         // Reports update visual fields, so they must run on the UI thread even when the work runs elsewhere.
         BusyContext ctx = new((text, done, total) =>
         {
-            if (!UiThread) Dispatcher.UIThread.Post(() => Report(text, done, total));
+            if (!Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.Post(() => Report(text, done, total));
             else Report(text, done, total);
         }, stop.Token);
+        // Drops late reports from a job that has ended or been cancelled. No count or a single
+        // step spins the bar; done 3 of total 8 fills it to 37.5 and shows 37%.
+        void Report(string detail, int done, int total)
+        {
+            if (_busy != stop || stop.IsCancellationRequested) return;
+            _busyDetail.Text = Loc.T(detail);
+            _busyBar.IsIndeterminate = total <= 0 || (done <= 0 && total == 1);
+            _busyBar.Value = total > 0 ? Math.Clamp(done * 100.0 / total, 0, 100) : 0;
+            _busyCount.Text = total > 0 ? $"{Math.Min(done, total)}{qt.afi.kp()}{total}{qt.afi.en()}{Math.Clamp(done * 100 / total, 0, 100)}{qt.afi.kQ()}" : qt.afi.u();
+        }
         // True is returned only when work completes. An exception still runs the finally block and
         // then propagates.
         try { await work(ctx); return true; }

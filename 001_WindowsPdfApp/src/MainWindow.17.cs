@@ -25,15 +25,15 @@ internal sealed partial class MainWindow : Avalonia.Controls.Window
         // or engine work. The pattern binds the current View to a local, so every later await
         // works on this one view.
         if (!EnsureEdit() || View is not { } view) return;
-        if (!_license.Current().Premium)
+        if (!_license.GetStatus().IsValid)
         {
-            await ShowPremiumOcr();
+            await WhyNotPremium();
             return;
         }
         // _ocrBusy is set only after the form closes, so this check stops a second run started
         // while recognition is still going; IsBusy is checked as well.
         if (_ocrBusy || IsBusy) return;
-        var engine = await GetOcrEngine();
+        var engine = await ProbeOcrAsync();
         if (engine is null)
         {
             await Dialogs.Message(this, "Extract text (OCR)", _ocrUnavailable);
@@ -115,72 +115,17 @@ internal sealed partial class MainWindow : Avalonia.Controls.Window
             }
             await RunBusy("Recognizing text", true, async context =>
             {
-                // More render threads keep the recognizer busy on a many-core machine.
-                var threads = Math.Clamp(Environment.ProcessorCount / 4 + 1, 1, 3);
-                // Every slot has its own copy of the engine: RapidOCR's ONNX
-                // sessions are documented thread-unsafe, so a shared engine corrupts
-                // results-or-hangs at scale. Copies are heavy (each holds the model
-                // sessions), so only as many are made as slots, and they are copied
-                // up front from the primary (its sessions are proven loaded); a
-                // session is never built on a render thread.
-                threads = Math.Min(threads, PageRender.MaxConcurrent);
-                // Worked thread counts: 8 processors give 8/4+1 = 3, 16 give 5, which is clamped
-                // to 3, and 2 give 1; PageRender.MaxConcurrent can lower the result further.
-                var slotCount = threads;
-                // The primary engine fills one slot and copies fill the rest, so slotCount threads
-                // can each take an engine of their own from the bag.
-                var slots = new ConcurrentBag<IOcrEngine> { choice.Engine };
-                for (var s = 1; s < slotCount; s++)
-                    slots.Add(await choice.Engine.CopyForThreadAsync());
-                // The run's weak path, for reports: span counts, the exact-dot
-                // share, and resource use beside the throughput reports show.
-                var stats = new RunStats(pages.Count, false);
-                // The factory takes a ready engine from the bag and makes a new copy synchronously
-                // only when the bag is empty. The per-page callback posts SetOcrMarks to the UI
-                // thread without awaiting it, and it passes the results list, which is filled only
-                // after Run returns.
-                await OcrPages.Run(view.Doc, pages, choice.Options,
-                    () => slots.TryTake(out var e) ? e : choice.Engine.CopyForThreadAsync().GetAwaiter().GetResult(),
-                    context, threads, skip,
-                    page => _ = Dispatcher.UIThread.InvokeAsync(() => view.SetOcrMarks(page, results)),
-                    stats);
-                // The toggle write failed (its worker is gone): say so once,
-                // not once per converted page.
-                if (stats.AsyncToggleFailures > 0)
-                    await PageRender.EarlyModel.Invoke(
-                        $"The toggle-annotation path degraded {stats.AsyncToggleFailures} time(s) this run — a worker died; affected pages used the editable fallback or the discarded document");
-                // Results, unreadable pages and the stop flag are copied out of stats into locals
+                // The chosen engine reads choice.AtOnce pages at a time, each on a thread of its
+                // own, and every finished page is reported with the running count.
+                var run = await Task.Run(() => OcrService.ReadPages(view.Doc, pages, choice.Engine, lang, choice.AtOnce, true,
+                    done => context.Report("Recognizing text", done, pages.Count), context.Token));
+                // Results, unreadable pages and the stop flag are copied out of the run into locals
                 // declared outside the busy callback, so the code after the try can read them.
-                results.AddRange(stats.Results);
-                unreadable.AddRange(stats.Unreadable);
-                // The native intra-op thread count that the run settled on is stored on the
-                // primary engine.
-                choice.Engine.KeepNativeThreads = stats.Config.NativeIntraOpThreads;
-                stopped = stats.Stopped;
-                // One log event sums up the run's statistics; its pages are written one-based and
-                // its code counts as four-digit hex keys.
-                await RunLog.Event("ocr-exact-weak-run",
-                    $"{stats.Threads} threads; config {stats.Config.PrimaryProfile}/{stats.Config.FallbackProfile}; " +
-                    $"{stats.Config.NativeIntraOpThreads} intra-op; {stats.Config.RapidProcesses} rapid process(es); " +
-                    $"{stats.Units.Count} unit(s); {stats.ExactDotSeconds:0.###}s OCR; cap {stats.ExactSoftCapHits}; " +
-                    $"{stats.FirstEvidenceSeconds:0.###}s first evidence; " +
-                    $"RSS {stats.PeakRssBytes}; child CPU {stats.ChildCpuSeconds:0.###}s; " +
-                    $"spans {stats.Spans}; {stats.ExactDotSpans} exact; mean stroke width {stats.MeanStrokeWidth:0.###}; " +
-                    $"zero-advance splits {stats.ZeroAdvanceSplits}; {stats.StrokeFilterSpans} stroke-filtered; " +
-                    $"{stats.SpliceAlignments} aligned splices; {stats.EarlyDropRuns} early drop(s); " +
-                    $"{stats.RapidFallbackSpans} rapid spans; {stats.SnapshotsSaved} snapshot(s); " +
-                    $"{stats.ReplaySnapshots} replay snapshot(s); {stats.ReplayWins} win(s); {stats.Units.Count} unit(s); {stats.ExactUnits} exact; " +
-                    $"{stats.ExactDotGlyphCount} dot glyphs; {stats.UnitGlyphCount} actual; {stats.EstimatedUnitGlyphCount} estimated; " +
-                    $"{stats.SplitUnits} split; {stats.RapidUnits} rapid; {stats.DenserUnits} denser; " +
-                    $"{stats.DroppedUnits} dropped; {stats.DegradedUnits} degraded;{(stats.Cancelled ? " cancelled;" : "")} " +
-                    $"pages {string.Join(';', pages.Select(page => (page + 1).ToString()))};" +
-                    $" aspect {string.Join(';', stats.Units.Select(unit => unit.AspectKind))};" +
-                    $" longest {string.Join(';', stats.Units.Select(unit => unit.LongestGlyphSeconds.ToString("0.###")))};" +
-                    $" finish {string.Join(';', stats.SlowPages.Select(unit => unit.FinishSeconds.ToString("0.###")))};" +
-                    $" render {string.Join(';', stats.SlowPages.Select(unit => unit.RenderSeconds.ToString("0.###")))};" +
-                    $" code {string.Join(';', stats.CodeCounts.Select(code => $"0x{code.Key:X4}:{code.Value}"))};" +
-                    $" drops {string.Join(';', stats.DropCounts.Select(item => $"{item.Key}:{item.Value}"))}",
-                    [("operation", "ocr-exact-weak")]);
+                results.AddRange(pages.Where(run.Pages.ContainsKey).Select(page => run.Pages[page]));
+                unreadable.AddRange(run.Failed);
+                stopped = run.Stopped;
+                // Without "Skip the page" the first error ends the run before anything is written.
+                if (!skip && run.FirstProblem is { } problem) throw new InvalidOperationException(problem);
             });
         }
         catch (Exception ex)
@@ -215,18 +160,13 @@ internal sealed partial class MainWindow : Avalonia.Controls.Window
         {
             if (editable)
             {
-                var child = view.Doc.AddOcrChild(lang, done);
-                // Words are summed over the child's Children that have a Static value, and the
-                // others count as zero.
-                words = child.Children.Select(c => c.Static is { } c0 ? c0.WordCount : 0).Sum();
+                // The recognized lines are drawn over their own pixels as editable text.
+                words = OcrService.ApplyEditable(view.Doc, done).Lines;
             }
             else
             {
-                // LastOutcome is read right after ApplyOcr, and a non-null outcome switches the
-                // status below to its fallback wording.
-                words = view.Doc.ApplyOcr(done, lang);
-                // Host-ignored toggle spans degrade to editable pages, loudly.
-                outcome = view.Doc.LastOutcome;
+                // The words go in as an invisible, searchable layer over the page images.
+                words = OcrService.Apply(view.Doc, done);
             }
         }, false))
             return;
@@ -279,7 +219,7 @@ internal sealed partial class MainWindow : Avalonia.Controls.Window
         {
             // Off the UI thread: a large document loads, so a few seconds stay
             // responsive instead of freezing the window.
-            _hits = await Task.Run(() => view.Doc.Find(text, matchCase));
+            _hits = await Task.Run(() => view.Doc.Search(text, matchCase));
         }
         catch (Exception ex) { _searchInfo.Text = Loc.T(ex.Message); return; }
         // If Find throws, the old hits stay and only the message is shown. A non-empty result

@@ -1,10 +1,11 @@
 /*
  * Shows page details, prepares a typed or picture signature, splits the current document into
  * fixed-size files, and steps through undo/redo history, all for the active view. Long jobs run
- * inside RunBusy, which supplies a context for progress and cancellation, and each document change
- * goes through the view's WorkAsync. The signature setup keeps every open view's SignaturePicture
- * and _pendingSignature in step before SetTool(Tool.Signature) arms signing. A typed signature is
- * stored as the signature default in _settings instead.
+ * inside RunBusy, which supplies a context for progress and cancellation; the split writes each
+ * part on the thread pool, and history steps reload through the view's UndoInBackground. The
+ * signature setup keeps every open view's SignaturePicture and _pendingSignature in step before
+ * SetTool(Tool.Signature) arms signing. A typed signature is stored as the signature default in
+ * _settings instead.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -38,6 +39,13 @@ internal sealed partial class MainWindow : Window
         await Dialogs.Message(this, qt.afi.PX(),
             $"{qt.afi.Px()}{v.Doc.FilePath ?? v.Title}{qt.afi.aK()}{qt.afi.PY()}{v.Doc.PageCount}{qt.afi.aK()}{qt.afi.Py()}{(size.Width / 72.0).ToString(qt.afi.aG())}{qt.afi.ag()}{(size.Height / 72.0).ToString(qt.afi.aG())}{qt.afi.PZ()}{((size.Width * 25.4) / 72.0).ToString(qt.afi.p())}{qt.afi.ag()}{((size.Height * 25.4) / 72.0).ToString(qt.afi.p())}{qt.afi.Pz()}{qt.afi.pA()}{RectText(v, qt.afi.LC())}{qt.afi.pa()}{RectText(v, qt.afi.im())}{qt.afi.pB()}{RectText(v, qt.afi.pb())}{qt.afi.pC()}{RectText(v, qt.afi.pc())}{qt.afi.aK()}{qt.afi.pD()}{RectText(v, qt.afi.pd())}{qt.afi.pE()}{RectText(v, qt.afi.pe())}");
     }
+
+    /// <summary>The current page's box of that PDF name as left, bottom, width and height in points, or a
+    /// dash when the page does not set it.</summary>
+    private static string RectText(DocumentView v, string box) =>
+        v.Doc.PageBox(v.CurrentPage, box) is { } r
+            ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.##}, {1:0.##}, {2:0.##} × {3:0.##}", r.X, r.Y, r.Width, r.Height)
+            : "–";
 
     private async Task SetUpSignature()
     {
@@ -168,35 +176,26 @@ internal sealed partial class MainWindow : Window
             // 1-4, 5-8 and 9-10.
             int expected = (total + per - 1) / per;
             var stopped = false;
-            await RunBusy(qt.afi.pQ(), true, async context =>
+            await RunBusy(qt.afi.pQ(), true, context => Task.Run(() =>
             {
-                await v.WorkAsync(async () =>
+                for (var first = 1; first <= total; first += per)
                 {
-                    for (var first = 1; first <= total; first += per)
-                    {
-                        var last = Math.Min(total, first + per - 1);
-                        var plan = PdfOperations.Plan(PdfOp.Extract, total, first, last);
-                        // Each chunk opens a new copy from FilePath, which must be non-null, and
-                        // disposes of it after saving.
-                        using var part = Document.Open(v.Doc.FilePath!);
-                        // The fraction is the share of pages before this chunk, so the second
-                        // chunk of 10 at 4 per file reports 0.4.
-                        await context.Progress(Stage(qt.afi.pq(), first, last, expected),
-                            (double)(first - 1) / total);
-                        // A single output file gets no suffix; otherwise the suffix is files+1,
-                        // formatted with qt.afi.M().
-                        var target = UniquePath(folder, stem, qt.afi.mk().ToLowerInvariant(), expected == 1 ? "" : qt.afi.Gv() + (files + 1).ToString(qt.afi.M()));
-                        // The extract plan for first..last is passed into the save options for
-                        // this copy.
-                        part.Save(target, PdfEditor.SaveOptions(part.Structured, ApplyToCopy(plan, true)));
-                        files++;
-                    }
-                    return 0;
-                });
-                // This is read after the work finishes, so the status can report how many files
-                // were saved before a stop.
-                stopped = context.IsCancellationRequested;
-            });
+                    // Cancellation is checked before each chunk, so the status can report how many
+                    // files were saved before a stop.
+                    if (stopped = context.Token.IsCancellationRequested) break;
+                    var last = Math.Min(total, first + per - 1);
+                    // The count is the files done before this chunk, so the second chunk of 10 at
+                    // 4 per file reports 1 of 3.
+                    context.Report($"{qt.afi.pq()}{first}-{last}", files, expected);
+                    // Each chunk is a copy of pages first..last, disposed once it is saved.
+                    using var part = v.Doc.ExtractPages(Enumerable.Range(first - 1, last - first + 1).ToList());
+                    // A single output file gets no suffix; otherwise the suffix is files+1,
+                    // formatted with qt.afi.M().
+                    var target = UniquePath(folder, stem, qt.afi.mk().ToLowerInvariant(), expected == 1 ? "" : qt.afi.Gv() + (files + 1).ToString(qt.afi.M()));
+                    part.Save(target);
+                    files++;
+                }
+            }));
             SetStatus(stopped ? qt.afi.mI() + files + qt.afi.pr() + folder
                 : qt.afi.pq() + files + qt.afi.pR() + folder);
         }
@@ -204,6 +203,15 @@ internal sealed partial class MainWindow : Window
         {
             await Dialogs.Message(this, qt.afi.pN(), ex.Message);
         }
+    }
+
+    /// <summary>A path in the folder named stem, suffix and extension, with " (2)", " (3)" and so on
+    /// added while a file of that name exists.</summary>
+    private static string UniquePath(string folder, string stem, string extension, string suffix)
+    {
+        var path = Path.Combine(folder, $"{stem}{suffix}.{extension}");
+        for (var n = 2; File.Exists(path); n++) path = Path.Combine(folder, $"{stem}{suffix} ({n}).{extension}");
+        return path;
     }
 
     private async Task StepHistory(bool redo)
@@ -229,15 +237,9 @@ internal sealed partial class MainWindow : Window
                 // remains, and it reports each change's text.
                 while (!context.IsCancellationRequested && v.CanStepBack(redo))
                 {
-                    await v.WorkAsync(() =>
-                    {
-                        if (redo)
-                            v.Redo();
-                        else
-                            v.Undo();
-                        return 0;
-                    });
-                    await context.Progress(qt.afi.pS() + v.CurrentChangeText());
+                    // The reload of each step runs on the thread pool.
+                    await v.UndoInBackground(redo);
+                    await context.Progress(qt.afi.pS());
                 }
             });
         }

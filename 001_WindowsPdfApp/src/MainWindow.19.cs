@@ -18,6 +18,20 @@ namespace WindowsPdf.App;
 
 internal sealed partial class MainWindow : Window
 {
+    /// <summary>Puts a picture on the clipboard as a PNG that keeps its transparency, through the
+    /// test hook when one is set.</summary>
+    private async Task CopyPicture(RenderedPage image)
+    {
+        if (PictureClipboard != null) { await PictureClipboard(image); return; }
+        if (Clipboard is not { } clipboard) return;
+        var png = ImageIO.Png(image);
+        var data = new DataObject();
+        // "image/png" is the name X11 and macOS read; "PNG" is the format Windows registers.
+        data.Set("image/png", png);
+        data.Set("PNG", png);
+        await clipboard.SetDataObjectAsync(data);
+    }
+
     private async Task CopyPicture(DocumentView v, int page, RectD area)
     {
         // Checked before any rendering, so a document that forbids copying only gets a status
@@ -34,7 +48,7 @@ internal sealed partial class MainWindow : Window
             SetStatus($"{bitmap.Width} x {bitmap.Height} to the clipboard");
             // The clipboard copy has already happened, so declining only skips the extra PNG file.
             if (await Dialogs.Confirm(this, "Copy as Picture", "The selection is on the clipboard as a picture, 300 dpi with transparency. Save it as a PNG file too?", "Save PNG...", "Only copy"))
-                await SavePictureAs(bitmap, "Save Selection as PNG");
+                await SaveRenderedImage(bitmap, "Selection.png");
         }
         catch (Exception ex)
         {
@@ -48,12 +62,12 @@ internal sealed partial class MainWindow : Window
             return;
         // When the installer cannot be opened here, the update's link is opened instead and
         // nothing is downloaded.
-        if (_updates.CanInstall() != UpdateOpener.Outcome.Ready)
+        if (_updates.CurrentChannel != global::Licensing.Channel.Stable)
         {
-            OpenLink(update.Link);
+            OpenLink(update.DownloadUri);
             return;
         }
-        if (!await Download() || _updateFile is not { } file)
+        if (!await EnsureUpdateDownloaded() || _updateFile is not { } file)
             return;
         // Copied to a list first so that closing tabs never changes the collection the loop walks
         // over.
@@ -67,11 +81,11 @@ internal sealed partial class MainWindow : Window
         }
         try
         {
-            _updates.OpenInstaller(update, file, true);
+            _updates.SaveAs(update, file, true);
             _updateStarted = true;
             Close();
         }
-        catch (UpdateCooperationException ex)
+        catch (global::Licensing.UpdateException ex)
         {
             // The installer refused to start, so the downloaded file is forgotten and the update
             // bar is reset before the message appears.
@@ -96,15 +110,22 @@ internal sealed partial class MainWindow : Window
             new Field("Opacity", "0 to 100; 100 is solid.", Math.Round(d.Opacity * 100).ToString(System.Globalization.CultureInfo.InvariantCulture)),
             new Field("Rotation", "In degrees.", Math.Round(d.Rotation).ToString(System.Globalization.CultureInfo.InvariantCulture)),
             PagesField(),
-            ReplaceField(v, StampKind.Stamp, "Replace the stamps already on these pages"),
+            ReplaceField(v, StampKind.Watermark, "Replace the stamps already on these pages"),
         };
         var r = await Dialogs.Form(this, "Stamp", "Put one stamp on the page, or spread it over several pages. Each sheet opens with the stamp, watermark and pages tools' last settings.", "Stamp", fields);
         // A cancelled form (null) or empty stamp text adds nothing.
         if (r == null || Val(r, "Text").Length == 0)
             return;
-        DocumentSet? set = null;
+        string? set = null;
         var pages = StampPages(v, r);
-        var ok = await MutateWithScreen(v, "Add stamp", () => set = AddStampLike(v, StampKind.Stamp, pages, r), false);
+        var ok = await MutateWithScreen(v, "Add stamp", () =>
+        {
+            ApplyReplace(r, StampKind.Watermark, v);
+            // Opacity is a percent, so 20 becomes 0.2; the angle is negated because Watermark turns
+            // it back into the element's rotation.
+            set = PageStamper.Watermark(v.Doc, Val(r, "Text"), (float)Num(r, "Size", d.Size, 6, 300), d.Color,
+                Num(r, "Opacity", Math.Round(d.Opacity * 100), 1, 100) / 100.0, -Num(r, "Rotation", d.Rotation, -360, 360), pages, d.Font);
+        }, false);
         // set stays null if the edit action never ran, and then nothing is selected.
         if (set != null)
             SelectNewSet(v, set);

@@ -52,84 +52,15 @@ internal sealed partial class MainWindow : Window
 		_hitIndex = -1;
 		_searchInfo.Text = "";
 		UpdateChrome();
-		LoadThumbnails();
+		RenderThumbGridAsync();
 		LoadBookmarks();
 		RefreshComments();
 		_panel.Refresh();
 	}
 
 	// ── Thumbnails & bookmarks ──
-	private async void LoadThumbnails()
-	{
-		// Placeholders are created for every page first, so a page's image can later replace its
-		// Border at the same index.
-		_thumbs.Items.Clear();
-		var v = View;
-		if (v == null) return;
-		// Each call bumps the view's ThumbGeneration. A render loop started earlier sees the
-		// mismatch after its next await and stops, so only the newest loop fills the list.
-		var gen = ++v.ThumbGeneration;
-		for (var i = 0; i < v.Doc.PageCount; i++)
-		{
-			var item = new Border
-			{
-				Width = 110, Height = 138, CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(2),
-				BorderBrush = Brushes.Transparent, ClipToBounds = false, Child = new TextBlock
-				{
-					Text = "…", Foreground = Ui.Muted, FontSize = 11,
-					HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
-				}
-			};
-			ToolTip.SetTip(item, $"Page {i + 1}");
-			// Right-clicking a thumbnail works on it directly, not on the
-			// pre-sync selection.
-			var index = i;
-			item.PointerPressed += (s, e) =>
-			{
-				if (!e.GetCurrentPoint(item).Properties.IsRightButtonPressed) return;
-				_thumbs.SelectedIndex = index;
-				// The target offset is the page top minus 35% of the viewport height in document
-				// units. For example, a viewport of 800 at zoom 2 gives PageTop(index) − 140.
-				v.GoToPage(index, View?.Doc.PageTop(index) - View!.ViewportHeight / View.Zoom * 0.35 ?? 0);
-				e.Handled = true;
-			};
-			_thumbs.Items.Add(item);
-		}
-		for (var i = 0; i < v.Doc.PageCount; i++)
-		{
-			// Pages render one at a time. The generation is checked before each render so a tab
-			// switch or reload ends this loop early.
-			if (gen != v.ThumbGeneration) return;
-			await RenderThumb(v, i, gen);
-		}
-	}
-
-	private async Task RenderThumb(DocumentView v, int index, int gen)
-	{
-		var bmp = await v.Runner.RunAsync(pvt => v.Doc.RenderPage(index, new WindowsPdf.Core.RenderOptions { MaxSize = Ui.ThumbWidth, Background = 0xFFFFFFFF }));
-		// The render is awaited, so the list may have been rebuilt meanwhile. A stale generation
-		// or an index past the current item count discards the bitmap.
-		if (gen != v.ThumbGeneration || index >= _thumbs.Items.Count) return;
-		var img = new Image
-		{
-			Source = BitmapBridge.ToAvalonia(bmp), Stretch = Stretch.Uniform,
-			Width = 110, Height = 138
-		};
-		// The page-number badge sits in the top-right corner, 116 down inside the 138-high cell,
-		// so it rests near the bottom edge.
-		var badge = new Border
-		{
-			Background = new SolidColorBrush(Color.FromArgb(0xD0, 0x21, 0x21, 0x21)), Padding = new Thickness(4, 1),
-			CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 116, 2, 0),
-			HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
-			Child = new TextBlock { Text = $"{index + 1}", Foreground = Brushes.White, FontSize = 10 }
-		};
-		var overlay = new Grid();
-		overlay.Children.Add(img);
-		overlay.Children.Add(badge);
-		overlay.Width = 110; overlay.Height = 138;
-		((Border)_thumbs.Items[index]!).Child = overlay;
-	}
+	/// <summary>Renders one page of the grid RenderThumbGridAsync builds.</summary>
+	private Task RenderThumb(DocumentView v, int index, int gen) => LoadThumb(v, index, gen);
 
 	private void SyncThumbSelection()
 	{
@@ -153,7 +84,7 @@ internal sealed partial class MainWindow : Window
 		// If reading bookmarks throws, the tree stays empty with no placeholder row.
 		try { _bookmarkNodes = v.Doc.GetBookmarks(); }
 		catch (Exception) { return; }
-		Fill(_bookmarks.Items, _bookmarkNodes);
+		AddBookmarkNodes(_bookmarks.Items, _bookmarkNodes);
 		// The "No bookmarks" row appears only when the document was read and had none.
 		if (_bookmarkNodes.Count != 0) return;
 		_bookmarks.Items.Add(new TreeViewItem { Header = Loc.T("No bookmarks"), FontSize = 12, Foreground = Ui.Muted });
@@ -166,15 +97,13 @@ internal sealed partial class MainWindow : Window
 		// no-document and licence checks as the ribbon.
 		var view = new DocumentView(doc, _settings, () => EnsureEdit())
 		{
-			HasOcrLicence = () => _license.A().d(),
+			HasOcrLicence = () => _license.GetStatus().IsValid,
 			OcrProvider = ChooseOcr,
 			BusyRunner = RunBusy
 		};
 		// A pending signature picture and the current tool carry over, so a new tab starts in the
 		// same mode as the others.
 		view.SignaturePicture = _pendingSignature;
-		view.ScanLocked += () => ShowLicense();
-		view.ScanReadingStopped += () => UpdateScanBar();
 		if (untitledName != null) view.UntitledName = untitledName;
 		view.SetTool(_currentTool);
 		var tab = new TabItem { Content = view };
@@ -194,14 +123,14 @@ internal sealed partial class MainWindow : Window
 		// Handlers that start async dialogs discard their Task with "_ =", so exceptions inside
 		// them are not observed here.
 		view.LinkRequested += (page, rects, target) => _ = NewLink(view, page, rects, target);
-		view.LinkCommandRequested += (page, link, command) => _ = RunLinkCommand(view, page, link, command);
+		view.LinkCommandRequested += (page, link, command) => _ = RunLink(view, page, link, command);
 		view.CopyRequested += CopySelection;
-		view.SnapshotTaken += (page, area) => _ = CopySnapshot(view, page, area);
-		view.FieldRequested += (page, area, kind) => _ = NewFormField(view, page, area, kind);
-		view.FieldSettingsRequested += field => _ = EditFormField(view, field);
-		view.SignatureBoxClicked += name => _ = SignField(view, name);
-		view.PictureRequested += (page, replace) => _ = PlacePicture(view, page, replace);
-		view.LinkClicked += uri => OpenLink(uri);
+		view.SnapshotTaken += (page, area) => _ = CopyPicture(view, page, area);
+		view.FieldRequested += (page, area, kind) => _ = PlaceFieldAtAsync(view, page, area, kind);
+		view.FieldSettingsRequested += field => _ = EditFieldAsync(view, field);
+		view.SignatureBoxClicked += name => _ = BeginSignAsync(name);
+		view.PictureRequested += (image, save) => _ = ExportPicture(image, save);
+		view.LinkClicked += uri => _ = OpenUrl(uri);
 		view.CommentClicked += ShowComment;
 		view.ZoomChanged += UpdateChrome;
 		view.SelectionChanged += () => _panel.Refresh();
@@ -217,6 +146,18 @@ internal sealed partial class MainWindow : Window
 		// Focus is posted at Background priority, so it runs after higher-priority dispatcher work
 		// for the new tab has been handled.
 		Dispatcher.UIThread.Post(() => view.Focus(), DispatcherPriority.Background);
+	}
+
+	/// <summary>Asks for the address of a new link over the given areas of a page and adds it
+	/// there; the address found in the selected text, if any, is offered first.</summary>
+	private async Task NewLink(DocumentView v, int page, IReadOnlyList<RectD> areas, string? target)
+	{
+		var r = await Dialogs.Form(this, "Add link", "The web or e-mail address the link opens.", "Add link",
+			new Field("Address", "Address", target ?? ""));
+		if (r is null) return;
+		// AddLink checks the address; a refused one is reported by Mutate and changes nothing.
+		if (v.Mutate(() => { foreach (var area in areas) v.Doc.AddLink(page, area, Val(r, "Address")); }, page))
+			SetStatus("Link added.");
 	}
 
 	// ── Opening, creating, saving ──
@@ -244,25 +185,16 @@ internal sealed partial class MainWindow : Window
 		{
 			// Big files load off the UI thread so the window stays live
 			// while the document parses.
-			var doc = new PdfDocument();
-			var lic = _license;
+			PdfDocument doc;
 			// Only files strictly larger than LargeFileBytes parse on the thread pool; smaller
-			// ones parse inline. The calls on _license run on the UI thread between Open and
-			// LoadAll in both paths.
+			// ones parse inline.
 			if (new FileInfo(path).Length > LargeFileBytes)
 			{
-				await Task.Run(() => doc.Open(path));
-				lic.A().e(0u);
-				// LoadAll gets softOnly = true when _license.A().d() returns false.
-				var softOnly = !lic.A().d();
-				await Task.Run(() => doc.LoadAll(softOnly));
+				doc = await Task.Run(() => PdfDocument.Open(path));
 			}
 			else
 			{
-				doc.Open(path);
-				lic.A().e(0u);
-				var softOnly = !lic.A().d();
-				doc.LoadAll(softOnly);
+				doc = PdfDocument.Open(path);
 			}
 			// Any failure, including a missing file in FileInfo, goes to the status bar, and no
 			// tab is added.
@@ -280,102 +212,18 @@ internal sealed partial class MainWindow : Window
 		AddDocument(doc, $"Untitled-{++_untitled}.pdf");
 	}
 
-	private async Task<bool> Save(bool saveAs)
-	{
-		var v = View;
-		if (v == null) return false;
-		try
-		{
-			var path = v.Path;
-			// A document with no path always goes through the picker, even on a plain save.
-			if (saveAs || path == null)
-			{
-				var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-				{
-					Title = "Save PDF",
-					SuggestedFileName = v.Title,
-					DefaultExtension = "pdf",
-					FileTypeChoices = [new FilePickerFileType("PDF") { Patterns = ["*.pdf"] }]
-				});
-				// Cancelling the picker, or picking a location with no local path, returns false
-				// so callers such as CloseTab abort.
-				if (file == null) return false;
-				path = file.TryGetLocalPath();
-				if (path == null) return false;
-			}
-			// The last rendered image is captured before the background save and handed to
-			// Doc.Save.
-			var img = v.LastRendered;
-			await v.Runner.RunAsync(p => v.Doc.Save(path, null, true, img, false, true));
-			// Re-renders when no rendered image is held after the save.
-			if (v.LastRendered == null) v.Render();
-			v.UntitledName = null;
-			SetStatus($"Saved → {Path.GetFileName(path)}");
-			UpdateChrome();
-			return true;
-		}
-		catch (Exception ex) { SetStatus($"Save failed: {ex.Message}"); return false; }
-	}
-
-	/// <summary>Close a tab, prompting to save when it has changes.</summary>
-	// Renamed from CloseTab (the other copy is in MainWindow.Dialogs.cs); the two are to be joined.
-	private async Task<bool> CloseTabWithSave(TabItem tab)
-	{
-		if (tab.Content is not DocumentView v) { _docs.Items.Remove(tab); return true; }
-		if (v.Doc.IsModified)
-		{
-			var answer = await new MessageWindow("Save changes?",
-				$"Save your changes to {v.Title} before closing?",
-				"Save", "Discard", "Cancel").ShowDialog<string?>(this);
-			// Closing the prompt window yields null, which counts as Cancel and keeps the tab
-			// open.
-			if (answer == null || answer == "Cancel") return false;
-			if (answer == "Save")
-			{
-				// Save works on View, so an untitled document's tab is selected first so the
-				// picker and save apply to it.
-				if (v.Path == null) _docs.SelectedItem = tab;
-				// An untitled document always gets the Save-As picker; a cancelled or failed save
-				// keeps the tab.
-				if (!await Save(v.Path == null)) return false;
-			}
-		}
-		_docs.Items.Remove(tab);
-		return true;
-	}
+	private Task<bool> Save(bool saveAs) => SaveAsync(saveAs);
 
 	/// <summary>Undo or redo on the current document.</summary>
-	private async Task StepBack(bool redo)
-	{
-		var v = View;
-		if (v == null) return;
-		// Undo and redo run through MutateAsync. did is false when there was nothing to undo or
-		// redo, and the status says so.
-		var did = await v.MutateAsync(p => redo ? v.Doc.Redo() : v.Doc.Undo());
-		SetStatus((redo ? "Redo" : "Undo") + (did ? "" : " — nothing to do"));
-		v.Render();
-	}
+	private Task StepBack(bool redo) => StepHistory(redo);
 
 	/// <summary>Documents past this size load on a background thread.</summary>
 	internal static long LargeFileBytes
 	{
-		// Backed by awp. OpenPath compares FileInfo.Length against it, so a file of exactly this
-		// size still loads inline.
-		get => awp;
-		set => awp = value;
-	}
-
-	private async void OnClosing(object? sender, WindowClosingEventArgs e)
-	{
-		// Give each dirty tab its own decision (Cancel aborts the close).
-		while (_docs.SelectedItem is TabItem dirty && View?.Doc.IsModified == true)
-		{
-			if (!await CloseTab(dirty))
-			{
-				e.Cancel = true;
-				return;
-			}
-		}
+		// Backed by s_largeFileBytes. OpenPath compares FileInfo.Length against it, so a file of
+		// exactly this size still loads inline.
+		get => s_largeFileBytes;
+		set => s_largeFileBytes = value;
 	}
 
 	private void OnDrop(object? sender, DragEventArgs e)
@@ -427,7 +275,7 @@ internal sealed partial class MainWindow : Window
 				// Shift turns Ctrl+S into Save As and Ctrl+Z into redo.
 				case Key.S: _ = Save(shift); break;
 				case Key.N: NewBlank(); break;
-				case Key.P: Print(); break;
+				case Key.P: _ = DoPrint(); break;
 				case Key.F: _selectLeftPanel?.Invoke(2); break;
 				case Key.C: if (typing) return; CopySelection(); break;
 				case Key.D: if (typing || View?.SelectedElement == null) return; View.DuplicateSelected(); break;
@@ -490,22 +338,6 @@ internal sealed partial class MainWindow : Window
 
 
 	// ── Find & replace ──
-	/// <summary>Run (or re-run) a search for the find box's query.</summary>
-	private async Task RunSearch()
-	{
-		var v = View;
-		_hits = [];
-		_hitIndex = -1;
-		// An empty query leaves the hit list cleared and shows nothing.
-		if (v == null || string.IsNullOrEmpty(_searchInfo.Text)) return;
-		var whole = false;
-		// The search runs on the view's Runner, and _hits is replaced only when it completes.
-		_hits = await v.Runner.RunAsync(p => v.Doc.SearchText(_searchInfo.Text!, false, whole));
-		// The first hit is reached by stepping from -1 to 0.
-		if (_hits.Count > 0) StepHit(1);
-		else ShowHitInfo();
-	}
-
 	private void StepHit(int delta)
 	{
 		var v = View;
@@ -527,8 +359,8 @@ internal sealed partial class MainWindow : Window
 		if (View == null) { SetStatus("Open a document first."); return false; }
 		// Edits proceed only when _license.A().d() returns true; otherwise the licence view is
 		// shown and false is returned.
-		if (_license.A().d()) return true;
-		ShowLicense();
+		if (_license.GetStatus().IsValid) return true;
+		_ = Licence();
 		return false;
 	}
 
@@ -576,87 +408,17 @@ internal sealed partial class MainWindow : Window
 	}
 
 
-	/// <summary>Create a fillable field of <paramref name="kind"/> by dragging
-	/// its area: choose name, flags and the kind's own settings.</summary>
-	private async Task NewFormField(DocumentView v, int page, RectD area, NewFieldKind kind)
-	{
-		// The default name counts the existing fields, so with three fields a text field becomes
-		// "Text field_4". It can repeat a name that already exists.
-		var name = $"{FieldWord(kind)}_{v.Doc.FormFields().Count + 1}";
-		var tooltip = "";
-		var options = "";
-		var exportValue = "";
-		// The settings closures below write into these locals, and the Add step reads them after
-		// the dialog closes.
-		var caption = "Press";
-		var on = new SettingsItem.Check("Required", Ui.IsTrue);
-		var ro = new SettingsItem.Check("Read only", Ui.NoTrue);
-		var prog = new SettingsItem.Check("No export", Ui.NoTrue);
-		List<SettingsItem> own;
-		switch (kind)
-		{
-			case NewFieldKind.Signature:
-				own = [new SettingsItem.Text("Name", "", () => name, s => name = s), on, ro, prog];
-				break;
-			case NewFieldKind.Text or NewFieldKind.Multiline or NewFieldKind.Password:
-			{
-				var multi = kind == NewFieldKind.Multiline;
-				// Text kinds replace the shared Required check with one built from Ui.NoTrue
-				// instead of Ui.IsTrue.
-				on = new("Required", Ui.NoTrue);
-				own = [new SettingsItem.Text(multi ? "Field name" : "Name", "", () => name, s => name = s),
-					new SettingsItem.Text("Tooltip", "Hint shown on hover", () => tooltip, s => tooltip = s),
-					on, ro, prog, new SettingsItem.Check("Don't spell-check", Ui.NoTrue)];
-				break;
-			}
-			case NewFieldKind.Checkbox:
-				own = [new SettingsItem.Text("Export value", "Value when checked, e.g. Yes", () => exportValue, s => exportValue = s),
-					new SettingsItem.Text("Caption", "Text shown inside the box", () => caption, s => caption = s),
-					new SettingsItem.Text("Name", "", () => name, s => name = s), on, ro, prog];
-				break;
-			// Dropdown and List fall here, along with any kind not matched above, and get the
-			// Options box.
-			default:
-				own = [new SettingsItem.Text("Options", "Separated by semicolons", () => options, s => options = s),
-					new SettingsItem.Text("Name", "", () => name, s => name = s), on, ro, prog];
-				break;
-		}
-		var dlg = new SettingsDialog($"New {FieldWord(kind).ToLowerInvariant()}", Ui.TextGlyph, "Add",
-		[
-			new SettingsCard($"New {FieldWord(kind).ToLowerInvariant()}", "", own.ToArray())
-		]);
-		// Anything but the "Add" result, including closing the dialog, creates nothing.
-		if (await dlg.ShowDialog<string?>(this) != "Add") return;
-		v.Mutate(() =>
-		{
-			// Font size is 60% of the field height with a floor of 8: a 20-high box gets 12 and a
-			// 10-high box gets 8. Options are parsed only for Dropdown and List; other kinds get
-			// null.
-			v.Doc.AddFormField(page, area, kind, name, tooltip, false, multi: kind == NewFieldKind.Multiline,
-				password: kind == NewFieldKind.Password, required: on.IsChecked, readOnly: ro.IsChecked,
-				noExport: prog.IsChecked, caption: caption,
-				fontSize: Math.Max(8, area.Height * 0.6), exportValue: exportValue,
-				options: kind is NewFieldKind.Dropdown or NewFieldKind.List ? ReadOptions(options) : null);
-			// After adding, the Select tool is active and the panel targets the new field's page
-			// and area.
-			SetTool(Tool.Select);
-			_panel.Selected = (page, area);
-			_panel.Refresh();
-			v.Fields.Refresh();
-			SetStatus(Loc.T($"Added {name} — style it and writers edit it in place"));
-		});
-	}
-
 	/// <summary>
 	/// The default arm covers Password and any kind not listed above.
 	/// </summary>
 	private static string FieldWord(NewFieldKind kind) => kind switch
 	{
 		NewFieldKind.Text => "Text field",
-		NewFieldKind.Multiline => "Text area",
-		NewFieldKind.Checkbox => "Check box",
-		NewFieldKind.Dropdown => "Dropdown list",
-		NewFieldKind.List => "List box",
+		NewFieldKind.Date => "Date field",
+		NewFieldKind.CheckBox => "Check box",
+		NewFieldKind.Radio => "Radio button",
+		NewFieldKind.DropDown => "Dropdown list",
+		NewFieldKind.ListBox => "List box",
 		NewFieldKind.Signature => "Signature field",
 		_ => "Password field"
 	};
@@ -665,47 +427,6 @@ internal sealed partial class MainWindow : Window
 	/// (so a label may itself contain commas).</summary>
 	private static IReadOnlyList<string> ReadOptions(string text)
 		=> text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().ToList();
-
-	/// <summary>Edit a fillable field's name, tooltip, options and flags.</summary>
-	private async Task EditFormField(DocumentView v, FormField field)
-	{
-		var name = field.Name;
-		var tooltip = field.TooltipText;
-		var exportValue = field.ExportValue;
-		var caption = field.Caption;
-		var required = new SettingsItem.Check("Required", Ui.IsTrue);
-		var readOnly = new SettingsItem.Check("Read only", Ui.NoTrue);
-		var noExport = new SettingsItem.Check("No export", Ui.NoTrue);
-		// Fields with no Options fall back to RadioOptions, so radio groups show their buttons'
-		// values.
-		var opts = string.Join(";", field.Options.Count == 0 ? field.RadioOptions : field.Options);
-		var opsText = new SettingsItem.Text("Options", "Separated by semicolons", () => opts, s => opts = s);
-		// Only radio buttons, list boxes and combo boxes get an editable Options box. Others show
-		// a note and pass null options.
-		var hasOps = field.Kind is FormFieldKind.RadioButton or FormFieldKind.ListBox or FormFieldKind.ComboBox;
-		var isCheck = field.Kind == FormFieldKind.CheckBox;
-		var dlg = new SettingsDialog("Edit field", Ui.TextGlyph, "Apply",
-			[new SettingsCard($"{field.Kind} — {field.Name}", "",
-				new SettingsItem.Text("Name", "", () => name, s => name = s),
-				new SettingsItem.Text("Tooltip", "Hint shown on hover", () => tooltip, s => tooltip = s),
-				hasOps ? opsText : new SettingsItem.Note("Options", Loc.T(isCheck ? "Check boxes hold no options" : "Text fields hold no options")),
-				isCheck ? new SettingsItem.Text("Export value", "Value when checked, e.g. Yes", () => exportValue, s => exportValue = s) : new SettingsItem.Note("Export value", ""),
-				new SettingsItem.Text("Caption", "Text shown inside a check box", () => caption, s => caption = s),
-				required, readOnly, noExport)]);
-		if (await dlg.ShowDialog<string?>(this) != "Apply") return;
-		v.Mutate(() =>
-		{
-			// The field is found by its page and its old name, so a rename passes both the old
-			// field.Name and the new name.
-			v.Doc.EditFormField(field.PageIndex, field.Name, name, tooltip,
-				hasOps ? ReadOptions(opts) : null, isCheck ? exportValue : null, caption,
-				required.IsChecked, readOnly.IsChecked, noExport.IsChecked);
-			_panel.Selected = (field.PageIndex, field.Area);
-			_panel.Refresh();
-			v.Fields.Refresh();
-			SetStatus(Loc.T("Field updated"));
-		});
-	}
 
 	// ── Measure tools ──
 	/// <summary>Measure ribbon: the three measuring tools, scale, page
@@ -718,7 +439,7 @@ internal sealed partial class MainWindow : Window
 		[
 			ToolChip("Distance", Tool.MeasureDistance), ToolChip("Perimeter", Tool.MeasurePerimeter),
 			ToolChip("Area", Tool.MeasureArea), null,
-			Cmd("Set scale", () => SetMeasureScale()),
+			Cmd("Set scale", () => SetScale()),
 			Cmd("Clear this page", () => View?.ClearMeasurements()),
 			null,
 			Cmd("Ruler", () => ToggleView(v => v.ShowRuler = !v.ShowRuler, v => v.ShowRuler, "Ruler")),

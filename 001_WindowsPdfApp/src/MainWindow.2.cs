@@ -72,29 +72,29 @@ internal sealed partial class MainWindow : Window
 
     private bool _optimizing;
 
-    private readonly ListBox _commentList;
-    private readonly ListBox _attachmentList;
+    private readonly ListBox _commentList = new();
+    private readonly ListBox _attachmentList = new();
     bool _syncingComments;
 
     internal Func<string, IOfficeConverter>? ChooseOfficeSave { get; set; }
-    IScanService _scan = BuiltInScanService.Shared;
+    IScanService _scan = ScanServices.Create();
 
-    private readonly ToolSettings _settings;
+    private readonly ToolSettings _settings = new();
     private readonly ILicenceService _license;
     private Chip _activateChip = null!;
     private readonly Dictionary<Tool, List<Chip>> _toolChips = new();
     private readonly List<(Chip Tab, Control Band)> _ribbonTabs = new();
-    private readonly Border _ribbonHost;
-    private readonly TabControl _docs;
+    private readonly Border _ribbonHost = new();
+    private readonly TabControl _docs = new();
     private readonly Control _welcome;
-    private readonly TextBlock _status, _pageCount, _zoomLabel, _trialLabel;
-    private readonly TextBox _pageBox;
-    private readonly ListBox _thumbs;
+    private readonly TextBlock _status = new(), _pageCount = new(), _zoomLabel = new(), _trialLabel = new();
+    private readonly TextBox _pageBox = new();
+    private readonly ListBox _thumbs = new();
     private readonly List<Image> _thumbImages = new();
-    private readonly TreeView _bookmarks;
-    private readonly TextBox _searchBox;
-    private readonly CheckBox _matchCase;
-    private readonly TextBlock _searchInfo;
+    private readonly TreeView _bookmarks = new();
+    private readonly TextBox _searchBox = new();
+    private readonly CheckBox _matchCase = new();
+    private readonly TextBlock _searchInfo = new();
     private List<SearchHit> _hits = new();
     /// <summary>
     /// Starts at -1, before the first entry of _hits.
@@ -104,9 +104,9 @@ internal sealed partial class MainWindow : Window
     private int _untitled;
     private bool _syncing;
     private readonly RecentFiles _recent;
-    private readonly StackPanel _recentPanel;
+    private readonly StackPanel _recentPanel = new();
 
-    private IPrintService _print = BuiltInPrintService.Shared;
+    private IPrintService _print = PrintServices.Create();
     private readonly AppSettings _prefs;
     private StackPanel _brandTabs = null!;
     private Action<int>? _selectLeftPanel;
@@ -177,13 +177,13 @@ internal sealed partial class MainWindow : Window
     private bool _updateDismissed;
     private bool _updateStarted;
     private Border? _updateBar;
-    private readonly TextBlock _updateText;
+    private readonly TextBlock _updateText = new();
     private Button? _updateNow, _updateNotes, _updateLater;
 
     private Task _pendingWork = null!;
 
     /// <summary>How long a job runs before the busy screen covers the document.</summary>
-    internal static TimeSpan BusyDelay { get => awf; set => awf = value; }
+    internal static TimeSpan BusyDelay { get => s_settleDelay; set => s_settleDelay = value; }
 
     /// <summary>
     /// True from the moment a job owns _busy, even before BusyDelay has passed and the screen
@@ -264,7 +264,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>The page count above which recognition reports a deadline, or 0 for none.</summary>
-    internal static int LargeDocumentPages { get => awg; set => awg = value; }
+    internal static int LargeDocumentPages { get => s_pageBatch; set => s_pageBatch = value; }
 
     /// <summary>
     /// Does nothing unless editing is allowed and a document view is open.
@@ -274,7 +274,7 @@ internal sealed partial class MainWindow : Window
         if (!EnsureEdit() || View is not { } v) return;
         // FlattenAll is started and not awaited, so Flatten returns at once. Its progress and
         // errors are left to FlattenAll.
-        _ = FlattenAll(v);
+        _ = DoFlattenPage(v);
     }
 
     /// <summary>

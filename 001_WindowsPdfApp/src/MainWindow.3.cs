@@ -105,7 +105,7 @@ internal sealed partial class MainWindow : Window
 		Close();
 	}
 
-	internal IPrintService PrintService { get => _printService; set => _printService = value; }
+	internal IPrintService PrintService { get => _print; set => _print = value; }
 
 	internal IReadOnlyList<string> RecentPaths => _recent.Paths;
 
@@ -180,9 +180,9 @@ internal sealed partial class MainWindow : Window
 		UpdateChrome();
 		_panel.Refresh();
 
-		// Ctrl+F reaches the search box from anywhere in the window; it runs in the
-		// tunnelling phase so nothing else gets the key first.
-		AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel, handledEventsToo: true);
+		// While a job runs, keys stop here in the tunnelling phase so nothing else gets them
+		// first; Esc cancels the job.
+		AddHandler(KeyDownEvent, OnBusyKeyDown, RoutingStrategies.Tunnel, handledEventsToo: true);
 		KeyDown += OnKeyDown;
 		// The arrowing that isn't typing (#9).
 		AddHandler(KeyDownEvent, OnArrowKeys, RoutingStrategies.Tunnel, handledEventsToo: false);
@@ -193,34 +193,38 @@ internal sealed partial class MainWindow : Window
 		// any child.
 		AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-		Closing += OnClosing;
+		Closing += OnWindowClosing;
 		StartLicenceWatch();
 		StartUpdateWatch();
 		// Runs on every Opened event. The licence subscription and the routines below start only
 		// once the window is shown.
 		Opened += (_, _) =>
 		{
-			_license.Changed += _ => NotifyChange();
+			_license.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(UpdateLicenseUi);
 
-			RunTests();
-			RunMarkupSmoke();
-			RunComplianceSmoke();
-			RunPasswordSmoke();
-			RunTypewriterSmoke();
-			RunImageToolSmoke();
-			RunCropSmoke();
-			RunChromeSmoke();
-			RunActivation();
-			RunLocalizationCheck();
-			RunInternationalSmoke();
-			RunSmoke(args);
-			RunFontSmoke(args);
-			RunSignPageSmoke(args);
-			RunLicenceSmoke();
-			RunUpdatesSmoke();
-			RunUpgradeSmoke();
+			// The window has appeared: the graphics marker goes a little later, once drawing has
+			// held up.
+			Avalonia.Threading.DispatcherTimer.RunOnce(() => Graphics.Succeeded(AppData.Folder), TimeSpan.FromSeconds(3));
+			_ = CheckLicenceAtStart();
+			if (Graphics.Recovered) SetStatus(qt.afi.kO());
+			// Every argument that names an existing file is opened; the others are skipped.
+			foreach (var file in args)
+				if (File.Exists(file)) OpenPath(file);
 		};
 	}
+
+	/// <summary>
+	/// While a job runs every key is swallowed, and Escape also cancels the job; otherwise keys
+	/// go on as normal.
+	/// </summary>
+	private void OnBusyKeyDown(object? sender, KeyEventArgs e)
+	{
+		if (!IsBusy) return;
+		if (e.Key == Key.Escape) CancelBusy();
+		e.Handled = true;
+	}
+
+	private const string AppDisplayName = "WindowsPDF";
 
 	/// <summary>
 	/// Row and column are set before adding, so the child is placed in the right cell from the
@@ -253,7 +257,7 @@ internal sealed partial class MainWindow : Window
 		_activateChip = new Chip("Buy / Activate",
 			Brushes.White, Ui.GreenDark, Ui.GreenDark, null, Ui.Green, 12.5, new Thickness(14, 6), null)
 		{ Margin = new Thickness(12, 0, 14, 0) };
-		_activateChip.Click += () => ShowLicense();
+		_activateChip.Click += () => Licence();
 
 		var trial = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
 		trial.Children.Add(_trialLabel);
@@ -345,12 +349,12 @@ internal sealed partial class MainWindow : Window
 		blank.Click += NewBlank;
 
 		var jobs = new WrapPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 640 };
-		jobs.Children.Add(Job("Merge files…", () => Merge()));
-		jobs.Children.Add(Job("From images…", () => FromImages()));
-		jobs.Children.Add(Job("From Office files…", () => FromOfficeFiles()));
-		jobs.Children.Add(Job("Scan…", () => FromScanner()));
-		jobs.Children.Add(Job("Export…", () => ExportDocument()));
-		jobs.Children.Add(Job("Batch…", () => ShowBatch()));
+		jobs.Children.Add(Job("Merge files…", () => Activate()));
+		jobs.Children.Add(Job("From images…", () => DoScan()));
+		jobs.Children.Add(Job("From Office files…", () => DoPdfFromOffice()));
+		jobs.Children.Add(Job("Scan…", () => DoScanFromScanner()));
+		jobs.Children.Add(Job("Export…", () => BeginSaveCopyAsync()));
+		jobs.Children.Add(Job("Batch…", () => RunBatch()));
 		// Applied after all jobs are added so every chip gets the same spacing in the wrap.
 		foreach (var c in jobs.Children) c.Margin = new Thickness(4);
 

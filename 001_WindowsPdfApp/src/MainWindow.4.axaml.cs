@@ -79,7 +79,7 @@ internal sealed partial class MainWindow : Window {
 		int op = Math.Max(0, window.Operation.SelectedIndex);
 		// Collects the chosen operation's own settings. A null result means the user cancelled, so
 		// no folder is asked for.
-		var apply = await BatchStep(op);
+		var apply = await RunBatchOperation(op);
 		if (apply is null) return;
 		var folder = await Dialogs.PickFolder(this, Loc.Text("batch.pickDest"));
 		if (folder is null) return;
@@ -119,7 +119,7 @@ internal sealed partial class MainWindow : Window {
 		// Keeps the saved font selectable even when it is not among the library's fonts. The
 		// form's default then still matches a choice.
 		if (!fontChoices.Contains(_prefs.DefaultFont)) fontChoices = [_prefs.DefaultFont, .. fontChoices];
-		var ocr = await GetOcrEngine();
+		var ocr = await ProbeOcrAsync();
 		// When no OCR engine is available the list is empty, and the language field is skipped
 		// below.
 		string[] langChoices = ocr?.Languages.Select(OcrLanguages.Display).OrderBy(static n => n).ToArray() ?? [];
@@ -137,37 +137,39 @@ internal sealed partial class MainWindow : Window {
 			fields.Add(new(Loc.Text("options.ocrLanguage"), Loc.Text("options.ocrLanguageHint"), current, FieldKind.Choice, langChoices));
 		}
 		string[] deviceLabels = [Loc.Text("options.ocrDevice"), Loc.Text("options.ocrDeviceCpu"), Loc.Text("options.ocrDeviceGpu")];
-		string[] deviceValues = ["", "cpu", "gpu"];
+		string[] deviceValues = [MarkClassifier.Auto, MarkClassifier.CPU, MarkClassifier.Neural];
 		string[] graphicsChoices = [Loc.Text("options.ocrDevice"), Loc.Text("options.graphicsSoftware"), Loc.Text("options.graphicsGpu")];
-		string[] graphicsValues  = ["", "software", "gpu"];
+		string[] graphicsValues  = [MarkClassifier.Auto, MarkClassifier.CPU, MarkClassifier.GPU];
+		fields.Add(new(Loc.Text("options.ocrDeviceName"), Loc.Text("options.ocrDeviceName"), deviceLabels[Math.Max(0, Array.IndexOf(deviceValues, _prefs.OcrDevice))], FieldKind.Choice, deviceLabels));
 		// IndexOf returns -1 for an unknown saved value. Math.Max turns that into index 0.
 		int graphicsIndex    = Math.Max(0, Array.IndexOf(graphicsValues, _prefs.Graphics));
 		fields.Add(new(Loc.Text("options.graphicsName"), Loc.Text("options.graphicsHint"), graphicsChoices[graphicsIndex], FieldKind.Choice, graphicsChoices));
-		string[] languageChoices = [Loc.Text("language.systemOption"), .. Loc.Available.Select(static a => a.label)];
+		string[] languageChoices = [Loc.Text("language.systemOption"), .. Loc.Available.Select(static a => a.Name)];
 		// FirstOrDefault on the tuples gives a default tuple whose label is null when the code is
 		// not found. An empty code therefore shows the system option.
-		string languageCurrent   = Loc.Available.FirstOrDefault(a => a.code == _prefs.Language).label ?? Loc.Text("language.systemOption");
+		string languageCurrent   = Loc.Available.FirstOrDefault(a => a.Code == _prefs.Language).Name ?? Loc.Text("language.systemOption");
 		fields.Add(new(Loc.Text("options.languageName"), Loc.Text("options.languageHint"), languageCurrent, FieldKind.Choice, languageChoices));
+		fields.Add(new("associations", "Create file associations", Loc.Text("field.off"), FieldKind.Check));
 		// Offered only while it means something: a build not under the Store manager neither
 		// ships nor disables anything, so a toggle over it would be two way to say nothing.
 		var updatesNow = _updates;
-		if (updatesNow is not null && updatesNow.Management() != UpdatePolicy.Unmanaged) {
+		if (updatesNow is not null && updatesNow.CurrentChannel != global::Licensing.Channel.Beta) {
 			fields.Add(new(Loc.Text("options.autoCheckUpdatesName"), Loc.Text("options.autoCheckUpdatesHint"),
 				_prefs.AutoCheckUpdates ? Loc.Text("field.on") : Loc.Text("field.off"), FieldKind.Check));
 			// The install toggle is added only under ManualInstall. Under other managed policies
 			// just the check toggle appears.
-			if (updatesNow.Management() == UpdatePolicy.ManualInstall) {
+			if (updatesNow.CurrentChannel == global::Licensing.Channel.Stable) {
 				fields.Add(new(Loc.Text("options.autoInstallUpdatesName"), Loc.Text("options.autoInstallUpdatesHint"),
 					_prefs.AutoInstallUpdates ? Loc.Text("field.on") : Loc.Text("field.off"), FieldKind.Check));
 			}
 		}
-		var r = await Dialogs.Form(this, Loc.Text("options.title"), Loc.Text("options.apply"), Loc.Text("button.cancel"), [.. fields]);
+		var r = await Dialogs.Form(this, Loc.Text("options.title"), Loc.Text("options.apply"), Loc.Text("button.ok"), [.. fields]);
 		if (r is null) return;
 
 		string previousLanguage      = _prefs.Language;
 		// The label is mapped back to its code. The system option is stored as an empty string.
 		_prefs.Language = Val(r, Loc.Text("options.languageName")) == Loc.Text("language.systemOption")
-			? "" : Loc.Available.First(a => a.label == Val(r, Loc.Text("options.languageName"))).code;
+			? "" : Loc.Available.First(a => a.Name == Val(r, Loc.Text("options.languageName"))).Code;
 		_prefs.Author          = Val(r, Loc.Text("options.author"));
 		_prefs.DefaultFont     = Val(r, Loc.Text("options.defaultFont")).Length > 0 ? Val(r, Loc.Text("options.defaultFont")) : _prefs.DefaultFont;
 		// Parsed with the invariant culture so that a choice like "14.5" reads the same under any
@@ -196,6 +198,8 @@ internal sealed partial class MainWindow : Window {
 		// The in-memory settings below are applied even when saving fails. Only the status text
 		// reports the failure.
 		bool saved             = _prefs.Save();
+		// Installed only when ticked; not awaited, so the settings apply straight away.
+		if (Val(r, "associations") == Loc.Text("field.on")) _ = AppAssociations.Install();
 		_settings.Author       = _prefs.Author;
 		_settings.Font         = _prefs.DefaultFont;
 		_settings.FontSize     = _prefs.DefaultFontSize;
@@ -214,7 +218,7 @@ internal sealed partial class MainWindow : Window {
 		// opened.
 		if (await Dialogs.Confirm(this, Loc.Text("about.premiumTitle"),
 				Loc.Text("about.premiumInfo"),
-				Loc.Text("button.ok"), Loc.Text("about.premiumActionButton")))
+				Loc.Text("about.premiumActionButton"), Loc.Text("button.ok")))
 			OpenLink(LicenceDialog.StoreUri);
 	}
 
@@ -226,7 +230,7 @@ internal sealed partial class MainWindow : Window {
 		try {
 			if (await Dialogs.Confirm(this, Loc.Text("about.premiumTitle"),
 					Loc.Text("about.premiumBody"),
-					Loc.Text("button.ok"), Loc.Text("about.premiumActionButton")))
+					Loc.Text("about.premiumActionButton"), Loc.Text("button.ok")))
 				OpenLink(LicenceDialog.StoreUri);
 		} finally { _premiumDialog = false; }
 	}

@@ -13,11 +13,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using WindowsPdf.Core;
+using WindowsPdf.Licensing;
 
 namespace WindowsPdf.App;
 
@@ -41,40 +43,37 @@ internal sealed partial class MainWindow : Window
         // those fields sees the state of this pane.
         var searchBox = _searchBox; var matchCase = _matchCase; var searchInfo = _searchInfo;
         // Choosing a thumbnail scrolls to its page and reduces the page selection to that one
-        // page. Clearing comes before selecting so no earlier pages stay selected. Selections that
-        // are not a ThumbnailItem, such as null, are ignored.
+        // page. A selection set from code while following the view (_syncing), or none, is ignored.
         _thumbs.SelectionChanged += (_, _) =>
         {
-            if (_thumbs.SelectedItem is ThumbnailItem item)
-            { View?.GoToPage(item.PageIndex); View?.ClearPageSelection(); View?.SelectPage(item.PageIndex); }
+            if (!_syncing && _thumbs.SelectedIndex >= 0) View?.GoToPage(_thumbs.SelectedIndex);
         };
         SetUpPageDragging();
         var thumbMenu = new ContextMenu
         {
             Items =
             {
-                Item("Rotate left", () => RotateSelectedPage(-1)),
-                Item("Rotate right", () => RotateSelectedPage(1)),
-                new Separator(), Item("Insert blank page after", InsertBlank),
+                Item("Rotate left", () => PageOp(v => v.Doc.RotatePage(v.CurrentPage, -1))),
+                Item("Rotate right", () => PageOp(v => v.Doc.RotatePage(v.CurrentPage, 1))),
+                new Separator(), Item("Insert blank page after", () => AddNotePage()),
                 Item("Replace page...", () => ReplaceSelectedPage()),
-                new Separator(), Item("Move up", () => MoveSelectedThumb(-1)),
-                Item("Move down", () => MoveSelectedThumb(1)),
+                new Separator(), Item("Move up", () => MovePage(-1)),
+                Item("Move down", () => MovePage(1)),
             },
         };
         _thumbs.ContextMenu = thumbMenu;
-        // An outline entry carries its target page in Tag. When the selection is empty or the tag
-        // is not an int, the current page is used instead. If View is null, the whole call,
-        // argument included, is skipped, so View.CurrentPage is never read on null.
-        _bookmarks.SelectionChanged += (_, _) => View?.JumpTo(((TreeViewItem?)_bookmarks.SelectedItem)?.Tag as int? ?? View.CurrentPage);
+        // An outline entry carries its BookmarkNode in Tag. When the selection is empty or the
+        // bookmark has no page, the view stays where it is.
+        _bookmarks.SelectionChanged += (_, _) => { if (SelectedBookmark is { PageIndex: >= 0 } b) View?.GoToPage(b.PageIndex); };
         // Enter in the search box runs the same search as the Search button.
-        searchBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) RunSearch(); };
+        searchBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = RunSearchAsync(); };
         var searchButton = new Button { Content = Loc.T("Search"), Classes = { "primary" }, HorizontalAlignment = HorizontalAlignment.Left, HorizontalContentAlignment = HorizontalAlignment.Center };
-        searchButton.Click += (_, _) => RunSearch();
+        searchButton.Click += (_, _) => _ = RunSearchAsync();
         var prevButton = new Button { Content = Loc.T("Previous"), HorizontalAlignment = HorizontalAlignment.Left, HorizontalContentAlignment = HorizontalAlignment.Center };
         var nextButton = new Button { Content = Loc.T("Next"), HorizontalAlignment = HorizontalAlignment.Left, HorizontalContentAlignment = HorizontalAlignment.Center };
         // Previous and Next step through the hits in direction -1 and +1.
-        prevButton.Click += (_, _) => View?.JumpToSearchHit(-1);
-        nextButton.Click += (_, _) => View?.JumpToSearchHit(1);
+        prevButton.Click += (_, _) => StepHit(-1);
+        nextButton.Click += (_, _) => StepHit(1);
         // The two star columns split the width evenly and the empty Auto column between them takes
         // no space. Previous starts the left half and Next starts the right half.
         var searchNav = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,*") };
@@ -150,12 +149,12 @@ internal sealed partial class MainWindow : Window
         // The Search command shows left pane 2, the search pane.
         AddRibbonTab("File",
             Cmd("OpenEllipsis", () => OpenDialog()), Cmd("Save action", () => Save(false)),
-            Cmd("Save As...", () => Save(true)), Cmd("Print...", () => Print()), null,
+            Cmd("Save As...", () => Save(true)), Cmd("Print...", () => DoPrint()), null,
             ToolChip("Pan", Tool.Hand), ToolChip("Selection", Tool.Select), null,
             Cmd("Copy Selected Text to Clipboard", CopySelection), Cmd("Back", () => StepBack(false)),
             Cmd("Forward", () => StepBack(true)), null,
-            Cmd("Search", () => _selectLeftPanel(2)), Cmd("Properties", () => ShowProperties()),
-            Cmd("Preferences...", () => ShowPreferences()),
+            Cmd("Search", () => _selectLeftPanel(2)), Cmd("Properties", () => ShowPageInfo()),
+            Cmd("Preferences...", () => Options()),
             Cmd("Show/Hide Comments", ToggleComments));
         AddRibbonTab("Markup",
             ToolChip("Highlight", Tool.Highlight), ToolChip("Underline", Tool.Underline),
@@ -164,32 +163,32 @@ internal sealed partial class MainWindow : Window
             ToolChip("Draw line", Tool.Line), ToolChip("Add arrow", Tool.Arrow),
             ToolChip("Draw rectangle", Tool.Rect), ToolChip("Draw ellipse", Tool.Ellipse), null,
             ToolChip("Add stamp...", Tool.Stamp), null, ToolChip("Add note", Tool.Note),
-            ToolChip("Add link", Tool.Link), Cmd("Add file attachment...", () => AttachFile()));
+            ToolChip("Add link", Tool.Link), Cmd("Add file attachment...", () => AddAttachments()));
         AddRibbonTab("Edit",
             ToolChip("Edit text", Tool.EditText), ToolChip("Add text box", Tool.AddText),
             ToolChip("Add image", Tool.AddImage), null, ToolChip("Selection", Tool.Select),
             Cmd("Delete", () => View?.DeleteSelection()), ToolChip("Whiteout", Tool.Whiteout), null,
-            Cmd("Add watermark...", () => Watermark()), Cmd("Header/footer/background...", () => HeaderFooter()),
-            Cmd("Bates numbering...", () => Bates()), Cmd("Remove added stamps", () => RemoveStamps()),
+            Cmd("Add watermark...", () => StampDialog()), Cmd("Header/footer/background...", () => StampTextAsync()),
+            Cmd("Bates numbering...", () => InsertBates()), Cmd("Remove added stamps", () => DoRemoveStamps()),
             Cmd("Add web links", () => DetectWebLinks()));
         AddMeasureTab();
         AddRibbonTab("Pages",
-            Cmd("Insert blank page", InsertBlank), Cmd("Delete current page", () => DeletePage()),
+            Cmd("Insert blank page", () => AddNotePage()), Cmd("Delete current page", () => PageOp(v => v.Doc.DeletePage(v.CurrentPage))),
             null, Cmd("Rotate left", () => PageOp(v => v.Doc.RotatePage(v.CurrentPage, -1))),
             Cmd("Rotate right", () => PageOp(v => v.Doc.RotatePage(v.CurrentPage, 1))), null,
             Cmd("Page up (page)", () => MovePage(-1)), Cmd("Page down (page)", () => MovePage(1)),
             null, ToolChip("Crop", Tool.Crop), Cmd("Set media box...", () => ResizePage()), null,
-            Cmd("Extract pages...", () => ExtractPages()), Cmd("Split...", () => Split()),
-            Cmd("Merge documents...", () => Merge()));
-        AddRibbonTab("Start", Cmd("New blank document", NewBlank), Cmd("From image", () => FromImages()),
-            Cmd("From document", () => FromOfficeFiles()), Cmd("From scanner", () => FromScanner()),
-            Cmd("Merge documents...", () => Merge()), null, Cmd("Flatten markup", Flatten),
-            Cmd("Reduce file size", () => ReduceFileSize()), Cmd("Batch jobs...", () => ShowBatch()));
+            Cmd("Extract pages...", () => ExtractPageTextAsync()), Cmd("Split...", () => SplitEvery()),
+            Cmd("Merge documents...", () => Activate()));
+        AddRibbonTab("Start", Cmd("New blank document", NewBlank), Cmd("From image", () => DoScan()),
+            Cmd("From document", () => DoPdfFromOffice()), Cmd("From scanner", () => DoScanFromScanner()),
+            Cmd("Merge documents...", () => Activate()), null, Cmd("Flatten markup", Flatten),
+            Cmd("Reduce file size", () => DoOptimize()), Cmd("Batch jobs...", () => RunBatch()));
         AddRibbonTab("Export",
-            Cmd("Export as Word/Excel/PowerPoint/HTML...", () => ExportDocument()),
-            Cmd("Export as images...", () => ExportImages()), Cmd("Export as text...", () => ExportText()),
-            Cmd("Save as PDF/A...", () => SaveAsPdfA()), null, ToolChip("Snapshot", Tool.Snapshot),
-            Cmd("Extract pictures...", () => ExtractPictures()));
+            Cmd("Export as Word/Excel/PowerPoint/HTML...", () => BeginSaveCopyAsync()),
+            Cmd("Export as images...", () => ExportImagesAsync()), Cmd("Export as text...", () => ExportTextAsync()),
+            Cmd("Save as PDF/A...", () => OnSign(null, new RoutedEventArgs())), null, ToolChip("Snapshot", Tool.Snapshot),
+            Cmd("Extract pictures...", () => ExtractPicturesAsync()));
         AddRibbonTab("Forms",
             ToolChip("Fill form", Tool.FillForm), Cmd("Flatten form", Flatten), null,
             ToolChip("New Text Field...", Tool.NewTextField),
@@ -201,14 +200,14 @@ internal sealed partial class MainWindow : Window
             ToolChip("Signature Field...", Tool.NewSignatureBox),
             null, ToolChip("Edit Field", Tool.EditField));
 
-        AddRibbonTab("Scans", Cmd("Enhance and convert to text...", () => RunOcr()));
-        AddRibbonTab("Protect", Cmd("Encrypt...", () => PasswordProtect()),
-            Cmd("Sign...", () => Sign()), Cmd("Sign with an Adobe-compatible digital signature...", () => DigitalSignature(null)),
-            Cmd("Validate signatures", () => CheckSignatures()), null, ToolChip("Mark areas to redact", Tool.Redact),
-            Cmd("Search and redact...", () => SearchAndRedact()), Cmd("Apply redactions", () => ApplyRedactions()),
+        AddRibbonTab("Scans", Cmd("Enhance and convert to text...", () => RunOcrAsync()));
+        AddRibbonTab("Protect", Cmd("Encrypt...", () => SecurityCopyAsync()),
+            Cmd("Sign...", () => SetUpSignature()), Cmd("Sign with an Adobe-compatible digital signature...", () => BeginSignAsync(null)),
+            Cmd("Validate signatures", () => VerifySignatures()), null, ToolChip("Mark areas to redact", Tool.Redact),
+            Cmd("Search and redact...", () => OnSearch(null, new RoutedEventArgs())), Cmd("Apply redactions", () => Redaction()),
             Cmd("Clear redaction marks", ClearRedactionMarks), null, ToolChip("Whiteout", Tool.Whiteout));
-        AddRibbonTab("Help", Cmd("About WindowsPDF", () => ShowAbout()), Cmd("License", () => ShowLicense()),
-            Cmd("Check for updates", () => CheckForUpdates()), Cmd("Keyboard shortcuts", () => ShowShortcuts()));
+        AddRibbonTab("Help", Cmd("About WindowsPDF", () => ShowAbout()), Cmd("License", () => Licence()),
+            Cmd("Check for updates", () => CheckForUpdate()), Cmd("Keyboard shortcuts", () => ShowShortcuts()));
         // Shows the File strip. At least one tab must already exist, or the index is out of range.
         SelectRibbonTab(0);
     }
@@ -267,7 +266,7 @@ internal sealed partial class MainWindow : Window
         // Exactly the chosen tab is active. An index outside the list makes the indexer below
         // throw.
         for (int i = 0; i < _ribbonTabs.Count; i++) _ribbonTabs[i].Tab.IsActive = i == index;
-        _ribbonHost.Child = _ribbonTabs[index].Strip;
+        _ribbonHost.Child = _ribbonTabs[index].Band;
     }
 
     private void SetTool(Tool tool)
@@ -325,6 +324,51 @@ internal sealed partial class MainWindow : Window
         if (tool == Tool.EditText) View.PrepareScanEditing(View.CurrentPage, true);
     }
 
+    /// <summary>Moves the current page up (-1) or down (+1) by one place.</summary>
+    private void MovePage(int by) { if (View is { } v) MovePageTo(v.CurrentPage, v.CurrentPage + by); }
+
+    /// <summary>Puts the first page of a chosen PDF in place of the current page.</summary>
+    private async Task ReplaceSelectedPage()
+    {
+        if (!EnsureEdit() || View is not { } v) return;
+        var files = await Dialogs.OpenFiles(this, "Replace page", false, Dialogs.Pdf);
+        if (files.Length == 0) return;
+        int page = v.CurrentPage;
+        try
+        {
+            using var source = PdfDocument.Open(files[0]);
+            using var first = source.ExtractPages([0]);
+            if (v.Mutate(() => { v.Doc.Append(first, page + 1); v.Doc.DeletePage(page); }, -1, true))
+                SetStatus($"Page {page + 1} replaced by the first page of {Path.GetFileName(files[0])}");
+        }
+        catch (Exception e) { await Dialogs.Message(this, "Replace page", e.Message); }
+    }
+
+    /// <summary>Sets the current page's media box to a size in millimetres, scaling its content or not.</summary>
+    private async Task ResizePage()
+    {
+        if (!EnsureEdit() || View is not { } v) return;
+        int page = v.CurrentPage;
+        var size = v.Doc.GetPageSize(page);
+        string Mm(double pt) => (pt * 25.4 / 72).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+        var r = await Dialogs.Form(this, "Set media box", $"Page {page + 1}: the new size in millimetres.", "Apply",
+            new Field("Width", "Width (mm)", Mm(size.Width)), new Field("Height", "Height (mm)", Mm(size.Height)),
+            new Field("Scale", "Scale the content to the new size", "false", FieldKind.Check));
+        if (r is null) return;
+        double w = Num(r, "Width", size.Width * 25.4 / 72, 13, 5000) * 72 / 25.4, h = Num(r, "Height", size.Height * 25.4 / 72, 13, 5000) * 72 / 25.4;
+        if (v.Mutate(() => v.Doc.ResizePage(page, w, h, Val(r, "Scale") == "true"), -1, true))
+            SetStatus($"Page {page + 1} is now {Mm(w)} × {Mm(h)} mm");
+    }
+
+    /// <summary>Turns the web addresses written in the pages' text into links.</summary>
+    private void DetectWebLinks()
+    {
+        if (!EnsureEdit() || View is not { } v) return;
+        int added = 0;
+        if (v.Mutate(() => added = v.Doc.AddLinksFromText(Enumerable.Range(0, v.Doc.PageCount))))
+            SetStatus($"{added} web link(s) added");
+    }
+
     // ------------------------------------------------------------------ panels whose content changes (same from the panel and from the ribbon)
     internal PropertiesPanel Panel => _panel;
     /// <summary>
@@ -339,7 +383,7 @@ internal sealed partial class MainWindow : Window
         // The with expression copies the FreeText default and replaces only Color; font and size
         // are not remembered as defaults.
         if (color is { } col)   // the choice in the panel is remembered right away, so that the tools that are used later also make use of it
-            _settings.SetDefault(ElementKind.FreeText, _settings.DefaultFor(ElementKind.FreeText) with { Color = col });
+            _settings.SetDefault(ElementKind.Text, _settings.DefaultFor(ElementKind.Text) with { Color = col });
         // ApplyStyle returns how many items changed. With no view the count is 0, and nothing is
         // reported.
         int changed = View?.ApplyStyle(font, size, color) ?? 0;
@@ -353,7 +397,7 @@ internal sealed partial class MainWindow : Window
     private async void CopySelection()
     {
         if (View == null) return;
-        string text = await View.SelectedText();
+        string text = View.SelectedText;
         // Empty or null selected text stops here, before the clipboard is touched.
         if (string.IsNullOrEmpty(text)) { SetStatus(Loc.T("Nothing is selected")); return; }
         var window = TopLevel.GetTopLevel(this);
@@ -389,7 +433,7 @@ internal sealed partial class MainWindow : Window
         foreach (var p in paths.Take(8))
         {
             string path = p;
-            var chip = new Chip(Path.GetFileName(path), Ui.Ink, Ui.Hover, Ui.Hover, size: 13)
+            var chip = new Chip(Path.GetFileName(path), Ui.Ink, Ui.Hover, Ui.Hover, fontSize: 13)
             { HorizontalAlignment = HorizontalAlignment.Center };
             ToolTip.SetTip(chip, path);
             // The path is removed from the recent list whether or not the file still exists, and
@@ -408,19 +452,19 @@ internal sealed partial class MainWindow : Window
         if (_scanBar != null) UpdateScanBar();   // the scan bar also brings the state of the licence
         // While the startup check runs and the licence is not yet valid, the checking text
         // replaces the summary.
-        _trialLabel.Text = Loc.T(_checkingLicence && !s.IsValid ? "Checking licence…" : s.SummaryText);
+        _trialLabel.Text = Loc.T(_checkingLicence && !s.IsValid ? "Checking licence…" : s.TitleKey);
         // A full version shows "License". A Checking status outside the startup check offers to
         // reconnect. Every other case offers activation.
         if (_activateChip != null)
-            _activateChip.Text = s.Kind == LicenseKind.FullVersion ? "License"
-                               : s.Status == LicenseStatus.Checking && !_checkingLicence ? "To reconnect it"
+            _activateChip.Text = s.State == LicenseState.Licensed ? "License"
+                               : s.ServerUnreachable && !_checkingLicence ? "To reconnect it"
                                : "Activate the license";
     }
 
     private void StartLicenceWatch()
     {
         // Only an online licence is watched; any other licence gets no timer and no notifications.
-        if (_license is not OnlineLicense online) return;
+        if (_license is not LicenceService online) return;
         // le notifiche del server si rispediscono al thread della UI; alla chiusura dell’app ci si sgancia
         Action onChanged = () => Dispatcher.UIThread.Post(UpdateLicenseUi);
         // The delegate is held in a local so the same instance can be unsubscribed when the window
@@ -433,7 +477,7 @@ internal sealed partial class MainWindow : Window
         _licenceTimer.Start();
         // On close, the timer stops, the handler is detached and disposal is started without
         // waiting for it.
-        Closed += (_, _) => { _licenceTimer.Stop(); online.Changed -= onChanged; _ = online.DisposeAsync(); };
+        Closed += (_, _) => { _licenceTimer.Stop(); online.Changed -= onChanged; online.Dispose(); };
     }
 
     /// <summary>La licenza si controlla all’avvio e non a ogni utilizzo, e l’esito consultando il server resta ricordato.</summary>
@@ -444,29 +488,28 @@ internal sealed partial class MainWindow : Window
 
         // Prima volta, senza nessuna copia dell’esito: va fatta una consultazione vera del server prima
         // di dare un esito.
-        if (status.Status == LicenseStatus.Checking && _license is OnlineLicense { FirstCheckPending: true } online)
+        if (status.ServerUnreachable && _license is LicenceService online)
         {
             // The flag is set before the label update so that it shows the checking text. It is
             // cleared once the server answers.
             _checkingLicence = true;
             UpdateLicenseUi();
-            status = await online.CheckNowAsync();   // aspetta il server
+            status = await online.RefreshAsync();   // aspetta il server
             _checkingLicence = false;
         }
 
         // Only an unreachable server goes on to the dialog; every other status ends the check
         // here.
-        if (status.Status != LicenseStatus.ServerUnreachable) return;
+        if (!status.ServerUnreachable) return;
 
         // Repeats until the user declines or a refresh returns something else. For example,
         // choosing retry while the server is still unreachable shows the dialog again.
         while (true)
         {
-            Window dialog = new LicensingServerWindow(_license);
-            bool? retry = await dialog.ShowDialog<bool?>(this);
+            bool? retry = await Dialogs.Confirm(this, "Licence server", "The licence server could not be reached. Check the connection and try again.", "Retry", "Skip for now");
             if (retry != true) break;  // "Skip for now": application usable with the limitations of an unlicensed version
             status = await _license.RefreshAsync();
-            if (status.Status != LicenseStatus.ServerUnreachable) break;
+            if (!status.ServerUnreachable) break;
         }
         // Updates the label once, with whatever state the loop ended in.
         UpdateLicenseUi();

@@ -121,7 +121,7 @@ internal sealed partial class MainWindow : Window
 
     internal Control? ThumbContainer(int index) => _thumbs.ContainerFromIndex(index);
 
-    internal Func<RenderedPage, Task>? PictureClipboard { get => awq; set => awq = value; }
+    internal Func<RenderedPage, Task>? PictureClipboard { get; set; }
 
 
     /// <summary>
@@ -156,10 +156,10 @@ internal sealed partial class MainWindow : Window
     internal Button ScanNoticeButton => _scanAction;
     private Control BuildScanBar()
     {
-        _scanText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = new SolidColorBrush(Color.Parse(Ui.Ink), 1), VerticalAlignment = VerticalAlignment.Center };
-        _scanAction = new Button { Classes = { Ui.Primary }, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        _scanText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Ui.Ink, VerticalAlignment = VerticalAlignment.Center };
+        _scanAction = new Button { Classes = { "primary" }, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         _scanAction.Click += (_, _) => {
-            if (!_license.A().E()) { OpenLink(A.A.atx); return; }
+            if (!_license.GetStatus().IsValid) { OpenLink(LicenceDialog.StoreUri); return; }
             SelectRibbonTab(0);
             // The first ribbon tab is selected before the tool, so text editing starts on that
             // tab.
@@ -187,8 +187,8 @@ internal sealed partial class MainWindow : Window
             Child = bar,
             IsVisible = false,
             Padding = new Thickness(14, 8),
-            Background = new SolidColorBrush(Color.Parse(Ui.Paper), 1),
-            BorderBrush = new SolidColorBrush(Color.Parse(Ui.Rule), 1),
+            Background = Ui.Panel,
+            BorderBrush = Ui.Line,
             BorderThickness = new Thickness(0, 0, 0, 1),
         };
         return _scanBar;
@@ -204,7 +204,7 @@ internal sealed partial class MainWindow : Window
         _scanBar.IsVisible = show;
         if (!show) return;
 
-        var premium = _license.A().E();
+        var premium = _license.GetStatus().IsValid;
         _scanText.Text = Loc.T(premium
             ? "This page is a scanned image, so there is no text on it to find or fix. Fix wrong words and typos now."
             : "This page is a scanned image, so there is no text on it to find or fix. Fix wrong words and typos now.");
@@ -213,7 +213,7 @@ internal sealed partial class MainWindow : Window
         _scanAction.Content = Loc.T(premium ? "Edit words" : "Get the way to change text");
     }
 
-    internal Func<List<X509Certificate2>>? InstalledCertificates { get => awr; set => awr = value; }
+    internal Func<List<X509Certificate2>>? InstalledCertificates { get => _certificatesInMyStore; set => _certificatesInMyStore = value!; }
 
     private static RectD SignatureArea(SizeD page, bool left)
     {
@@ -245,7 +245,7 @@ internal sealed partial class MainWindow : Window
                 text.AppendLine(report.Trusted ? "" + report.Issuer + "" : "");
                 if (report.Certification == CertifyLevel.NoChanges) text.AppendLine("");
                 else if (report.Certification != CertifyLevel.None)
-                    text.AppendLine("" + (report.Certification == CertifyLevel.FormFillingAndAnnotations ? "" : "") + "");
+                    text.AppendLine("" + (report.Certification == CertifyLevel.FormFillingAndComments ? "" : "") + "");
                 if (report.Problem != null) text.AppendLine("" + report.Problem);
             }
             if (report.SignedAt is { } signedAt) text.AppendLine($"{signedAt.LocalDateTime}");
@@ -263,17 +263,17 @@ internal sealed partial class MainWindow : Window
     internal Button UpdateNowButton => _updateNow;
     internal Button UpdateNotesButton => _updateNotes;
     internal Button UpdateLaterButton => _updateLater;
-    internal Task? UpdateWork { get => aws; private set => aws = value; }
+    internal Task? UpdateWork { get; private set; }
 
     private Control BuildUpdateBar()
     {
         // Now keeps its task in UpdateWork so it can be awaited later, while the notes task is
         // discarded.
-        _updateNow = baf("", () => { UpdateWork = TakeUpdate(); }, true);
-        _updateNotes = baf("", () => { _ = ShowReleaseNotes(); }, false);
+        _updateNow = Button("", () => { UpdateWork = GetUpdate(); }, true);
+        _updateNotes = Button("", () => { _ = ShowReleaseNotes(); }, false);
         // Later sets _updateDismissed, which keeps the bar hidden until Offer receives a different
         // update.
-        _updateLater = baf("", () => {
+        _updateLater = Button("", () => {
             _updateDismissed = true;
             ShowUpdateBar(null);
         }, false);
@@ -303,11 +303,11 @@ internal sealed partial class MainWindow : Window
         _updateTimer.Tick += (_, _) => {
             // Timer checks are skipped while update work is busy. The check on open does not test
             // that flag.
-            if (_prefs.AutoCheckUpdates && !_updateBusy) UpdateWork = LookForUpdate();
+            if (_prefs.AutoCheckUpdates && !_updateBusy) UpdateWork = CheckForUpdatesAsync();
         };
         _updateTimer.Start();
         Opened += (_, _) => {
-            if (_prefs.AutoCheckUpdates) UpdateWork = LookForUpdate();
+            if (_prefs.AutoCheckUpdates) UpdateWork = CheckForUpdatesAsync();
         };
         Closed += (_, _) => {
             _updateTimer.Stop();
@@ -321,7 +321,7 @@ internal sealed partial class MainWindow : Window
     {
         // An update different from the current one clears the downloaded file and the dismissal,
         // so it is offered again even after Later. Offering the same update again keeps both.
-        if (_update?.a() != found.a())
+        if (_update?.Version != found.Version)
         {
             _updateFile = null!;
             _updateDismissed = false;
@@ -336,17 +336,17 @@ internal sealed partial class MainWindow : Window
         // text replaces the normal message, Now is disabled while work is busy, and the notes
         // button shows only when notes text exists.
         if (_updateBar == null || _updates == null || _update == null) return;
-        var version = _update.a().ToString(3);
+        var version = _update.Version.ToString(3);
         _updateText.Text = Loc.T(progress ?? (_updateFile != null ? "" + version + "" : "" + version + ""));
-        _updateNow.Content = Loc.T(_updates.a() != default(A.e) ? "" : _updateFile != null ? "" : "");
+        _updateNow.Content = Loc.T(_updates.CurrentChannel != global::Licensing.Channel.Stable ? "" : _updateFile != null ? "" : "");
         _updateNow.IsEnabled = !_updateBusy;
-        _updateNotes.IsVisible = _update.c().Length > 0;
+        _updateNotes.IsVisible = _update.FileName.Length > 0;   // the checker keeps the release notes there
         _updateBar.IsVisible = !_updateDismissed;
     }
 
     private Task ShowReleaseNotes()
     {
-        if (_update != null) return Dialogs.Message(this, "", _update.a().ToString(3) + "" + _update.c());
+        if (_update != null) return Dialogs.Message(this, "", _update.Version.ToString(3) + "" + _update.FileName);
         return Task.CompletedTask;
     }
 
@@ -355,15 +355,15 @@ internal sealed partial class MainWindow : Window
         // Runs at most once, needs auto install to be on, and requires an offered, downloaded, not
         // dismissed update.
         if (_updateStarted || !_prefs.AutoInstallUpdates) return;
-        if (_updates is not { } updates || updates.a() != default(A.e)) return;
+        if (_updates is not { } updates || updates.CurrentChannel != global::Licensing.Channel.Stable) return;
         if (_update is not { } update || _updateFile is not { } file || _updateDismissed) return;
         try
         {
-            _updates.A(update, file, false);
+            _updates.SaveAs(update, file, false);
             // The flag is set only after the call returns, so an A.g failure is only traced and
             // leaves it unset.
             _updateStarted = true;
         }
-        catch (A.g e) { Trace.WriteLine(e.Message); }
+        catch (global::Licensing.UpdateException e) { Trace.WriteLine(e.Message); }
     }
 }

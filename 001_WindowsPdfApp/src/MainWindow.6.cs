@@ -21,16 +21,16 @@ sealed partial class MainWindow : Window
 
     static readonly (StampKind, string, string)[] s_stampKinds =
     {
-        (StampKind.Approved, "Approved", "Marks the page as approved"),
-        (StampKind.Draft, "Draft", "Marks the page as a draft"),
-        (StampKind.Confidential, "Confidential", "Marks the page as confidential"),
+        (StampKind.Watermark, "Watermark", "Text or a picture across the page"),
+        (StampKind.HeaderFooter, "Header and footer", "Text at the top or bottom of the page"),
+        (StampKind.Bates, "Bates number", "A numbered mark on each page"),
     };
 
     /// <summary>
     /// Width and height are in PDF points of 1/72 inch, so A4's 595.28 by 841.89 equals 210 by 297
     /// mm.
     /// </summary>
-    static readonly (string, double, double)[] s_paperSizes =
+    internal static readonly (string Name, double W, double H)[] s_paperSizes =
     {
         ("A4", 595.28, 841.89),
         ("Letter", 612, 792),

@@ -12,6 +12,7 @@ using Avalonia.Controls;
 using WindowsPdf.Core;
 using WindowsPdf.Core.Archive;
 using WindowsPdf.Core.Export;
+using WindowsPdf.Core.Signing;
 
 namespace WindowsPdf.App;
 
@@ -31,22 +32,22 @@ internal sealed partial class MainWindow : Window
         // Covers stamp, watermark, Bates, protection, size reduction, signing and OCR, while 0 to
         // 6 skip the licence check; returning null after the message means the caller runs
         // nothing.
-        if (operation >= 7 && !_license.Current().IsPremium()) { await Dialogs.Message(this, Tr.Premium.Title, Tr.Premium.FeatureBody); return null; }
+        if (operation >= 7 && !_license.GetStatus().IsValid) { await Dialogs.Message(this, Tr.Premium.Title, Tr.Premium.FeatureBody); return null; }
         switch (operation)
         {
             // The Office and text exports ask nothing, because the format alone picks the
-            // converter.
-            case 0: return Batch.ToOffice(ExportFormat.Docx);
-            case 1: return Batch.ToOffice(ExportFormat.Xlsx);
-            case 2: return Batch.ToOffice(ExportFormat.Pptx);
-            case 3: return Batch.ToOffice(ExportFormat.Rtf);
+            // converter. The core writes no RTF, so the fourth export is its HTML.
+            case 0: return Batch.ToOffice(ExportFormat.Word);
+            case 1: return Batch.ToOffice(ExportFormat.Excel);
+            case 2: return Batch.ToOffice(ExportFormat.PowerPoint);
+            case 3: return Batch.ToOffice(ExportFormat.Html);
             case 4: return Batch.ToText();
             case 5:
             {
                 // Renders the file's pages to images and saves them as JPGs or PNGs next to the original.
                 Dictionary<string, string>? picked = await Dialogs.Form(this, Tr.RenderTitle, null, Tr.Apply,
-                    new Field(Tr.Format, Tr.FormatIntro, Tr.PngCode, FieldKind.Choice, Tr.PngCode, Tr.JpgCode),
-                    new Field(Tr.Resolution, Tr.RenderResIntro, "200 dpi", FieldKind.Choice, "150 dpi", "200 dpi", "300 dpi", "600 dpi"));
+                    new Field(Tr.Format, Tr.FormatIntro, Tr.PngCode, FieldKind.Choice, [Tr.PngCode, Tr.JpgCode]),
+                    new Field(Tr.Resolution, Tr.RenderResIntro, "200 dpi", FieldKind.Choice, ["150 dpi", "200 dpi", "300 dpi", "600 dpi"]));
                 if (picked is null) return null;
                 // The lambda below captures this flag, so every rendered page is saved in the
                 // chosen format.
@@ -54,7 +55,7 @@ internal sealed partial class MainWindow : Window
                 // Each resolution choice has the form number, space, "dpi", so "300 dpi" splits to
                 // "300" and parses as 300 under the invariant culture.
                 return Batch.ToImages(int.Parse(Val(picked, Tr.Resolution).Split(' ')[0], CultureInfo.InvariantCulture),
-                    jpeg ? Tr.ImageJpgCode.ImageJpg : Tr.ImagePngCode.ImagePng, (RenderedPage page, string path) => page.Save(path, jpeg));
+                    jpeg ? Tr.ImageJpgCode.ImageJpg : Tr.ImagePngCode.ImagePng, (RenderedPage page, string path) => ImageIO.Save(page, path, jpeg));
             }
             case 6:
             {
@@ -88,7 +89,7 @@ internal sealed partial class MainWindow : Window
                 float size = (float)Num(picked, Tr.SizeColumn, defaults.Size, 4, 100);
                 // The lambda captures text, position, size and defaults, so the same stamp is
                 // built for each file's document.
-                return Batch.Stamp(document => Document.Add(document, CaptionStamp.Elements(text, position, size, defaults)), Tr.Stamp.Caption);
+                return Batch.Stamp(document => PageStamper.HeaderFooter(document, text, position, size, defaults.Color, defaults.Margin, null, defaults.Font, defaults.Opacity), Tr.Stamp.Caption);
             }
             case 8:
             {
@@ -108,12 +109,12 @@ internal sealed partial class MainWindow : Window
                 // The sign is flipped, so an entry of 45 gives -45 and the fallback of -45 gives
                 // 45.
                 double angle = -Num(picked, Tr.Rotation, -45, -360, 360);
-                return Batch.Stamp(document => Document.Add(document, DiagonalWatermark.Elements(text, size, opacity, angle, defaults)), Tr.Watermark.Diagonal);
+                return Batch.Stamp(document => PageStamper.Watermark(document, text, size, defaults.Color, opacity, angle, null, defaults.Font), Tr.Watermark.Diagonal);
             }
             case 9:
             {
                 // Numbers the pages with a Bates label.
-                ElementProps defaults = _settings.DefaultFor(ElementKind.Pagination);
+                ElementProps defaults = _settings.DefaultFor(ElementKind.Bates);
                 // Start "1", six digits, an empty suffix and s_positions[5] are fixed here; only
                 // the prefix and size come from the saved pagination settings.
                 var form = Dialogs.Form(this, Tr.BatchBates.Title, Tr.BatchBates.Intro, Tr.Apply,
@@ -146,7 +147,7 @@ internal sealed partial class MainWindow : Window
                 string password = picked.GetValueOrDefault(Tr.Password, "");
                 string owner = picked.GetValueOrDefault(Tr.OwnerPassword, "");
                 // Each lock is on only when its check box answer equals Tr.Yes.
-                var security = new SecurityOptions(Val(picked, Tr.LockPrinting) == Tr.Yes, Val(picked, Tr.LockModifying) == Tr.Yes, Val(picked, Tr.LockCopying) == Tr.Yes);
+                var security = new SecurityOptions(AllowPrinting: Val(picked, Tr.LockPrinting) != Tr.Yes, AllowChanges: Val(picked, Tr.LockModifying) != Tr.Yes, AllowCopying: Val(picked, Tr.LockCopying) != Tr.Yes);
                 // The first failing check wins: a mismatch first, then an empty password with no
                 // locks set, then an owner password equal to the user password. An empty password
                 // with printing locked passes, and an empty owner password skips the last check.
@@ -173,7 +174,7 @@ internal sealed partial class MainWindow : Window
             default:
             {
                 // Recognizes the file's text with the chosen OCR provider.
-                if (!_license.Current().AllowsOcr()) { await ShowPremiumOcr(); return null; }
+                if (!_license.GetStatus().IsValid) { await WhyNotPremium(); return null; }
 
                 // The default case handles 13 and any number not listed above.
                 OcrChoice choice = await ChooseOcr(10);
@@ -194,9 +195,36 @@ internal sealed partial class MainWindow : Window
 
                 // The page index is ignored, so every page gets the same engine, language and GPU
                 // flag.
-                return Batch.Ocr((int index) => (choice.Engine, language, choice.Gpu));
+                return Batch.Ocr((int index) => (choice.Engine, language, choice.AtOnce));
             }
         }
+    }
+
+    /// <summary>Where a batch signature shows: nowhere, on the first page or on the last page.</summary>
+    static readonly string[] s_batchSignPlaces = { "No visible signature", "On the first page", "On the last page" };
+
+    /// <summary>
+    /// Asks for the certificate, the reason, the location and where the signature shows, and
+    /// returns the step that signs each file with them, or null when cancelled.
+    /// </summary>
+    private async Task<Func<BatchFile, string>?> BatchSigning()
+    {
+        var cert = await ChooseCertificate();
+        if (cert is null) return null;
+        Dictionary<string, string>? picked = await Dialogs.Form(this, Str.Ds + PdfSigner.SignerName(cert), Str.En, Tr.Apply,
+            new Field(Str.Hp, Str.Jq, ""),
+            new Field(Str.Hq, Str.Jr, ""),
+            new Field(Str.GF6, Str.Jl, s_batchSignPlaces[0], FieldKind.Choice, s_batchSignPlaces));
+        if (picked is null) return null;
+        // 0 leaves the signature invisible, 1 puts it on the first page and 2 on the last.
+        int place = Math.Max(0, Array.IndexOf(s_batchSignPlaces, Val(picked, Str.GF6)));
+        var request = new SignRequest { Reason = Val(picked, Str.Hp).Trim(), Location = Val(picked, Str.Hq).Trim() };
+        return Batch.Sign(cert, request, (document, q) =>
+        {
+            if (place == 0) return q;
+            int page = place == 1 ? 0 : document.PageCount - 1;
+            return q with { Page = page, Area = SignatureArea(document.GetPageSize(page), false) };
+        });
     }
 
     // ============================================================
@@ -213,7 +241,7 @@ internal sealed partial class MainWindow : Window
         if (!EnsureEdit() || View is not { } view) return;
         // Unlike the batch form, this one takes start, digits, suffix and corner from the saved
         // pagination settings.
-        ElementProps defaults = _settings.DefaultFor(ElementKind.Pagination);
+        ElementProps defaults = _settings.DefaultFor(ElementKind.Bates);
         var form = Dialogs.Form(this, Tr.BatchBates.Title, Tr.BatesPanel.Intro, Tr.Add,
             new Field(Tr.BatesPrefix, Tr.BatesPrefixIntro, defaults.Prefix),
             new Field(Tr.BatesStart, Tr.BatesPanel.StartIntro, defaults.Start.ToString(CultureInfo.InvariantCulture)),
@@ -223,17 +251,18 @@ internal sealed partial class MainWindow : Window
             PagesField(), ReplaceField(view, StampKind.Bates, Tr.BatesPanel.ReplaceIntro));
         Dictionary<string, string>? picked = await form;
         if (picked is null) return;
-        StampSet? set = null;
+        string? set = null;
         // The page selection is read from the answers before the view is changed.
         var pages = StampPages(view, picked);
         // AddBates runs inside MutateWithScreen, and set stays null unless the closure assigns it.
         await MutateWithScreen(view, Tr.BatesPanel.Screen, () =>
         {
-            // The flag is true when the replacement answer is Tr.RadioAlwaysCreate or is missing;
-            // the size is always the saved one.
-            set = view.AddBates(Val(picked, Tr.BatesPrefix), (int)Num(picked, Tr.BatesStart, defaults.Start, 0, 999999999), (int)Num(picked, Tr.BatesDigits, defaults.Digits, 1, 15),
-                Val(picked, Tr.BatesSuffix), (StampPosition)Math.Max(0, Array.IndexOf(s_positions, Val(picked, Tr.Corner))), defaults.Size, pages,
-                picked.GetValueOrDefault(Tr.Replace, Tr.RadioAlwaysCreate) == Tr.RadioAlwaysCreate, defaults.Color);
+            // The replace box of ReplaceField removes the Bates numbers already there first; the
+            // size is always the saved one.
+            ApplyReplace(picked, StampKind.Bates, view);
+            set = PageStamper.Bates(view.Doc, Val(picked, Tr.BatesPrefix), (int)Num(picked, Tr.BatesStart, defaults.Start, 0, 999999999), (int)Num(picked, Tr.BatesDigits, defaults.Digits, 1, 15),
+                Val(picked, Tr.BatesSuffix), (StampPosition)Math.Max(0, Array.IndexOf(s_positions, Val(picked, Tr.Corner))), defaults.Size, defaults.Color,
+                defaults.Margin, pages, defaults.Font, defaults.Opacity);
         }, false);
         // The new set is selected only when the closure produced one.
         if (set is not null) SelectNewSet(view, set);

@@ -57,6 +57,22 @@ internal sealed partial class MainWindow
         await Dialogs.Message(this, qt.afi.Lh() + Path.GetFileName(path), string.Join(qt.afi.GJ(), lines));
     }
 
+    /// <summary>Writes the view's document to an archival PDF behind the busy screen. Null when the
+    /// user stopped it or it failed, after the failure has been shown.</summary>
+    private async Task<PdfAResult?> ArchiveTo(DocumentView view, string path, PdfAMethod method)
+    {
+        PdfAResult? result = null;
+        try
+        {
+            // The converter's done count is zero-based, so the label adds one.
+            await RunBusy(qt.afi.cg(), true, busy => Task.Run(() => result = PdfAConverter.Save(view.Doc, path, method,
+                (done, total) => busy.Report($"{qt.afi.aF()}{done + 1}{qt.afi.kP()}", done, total), busy.Token)));
+        }
+        catch (OperationCanceledException) { result = null; }
+        catch (Exception ex) { await Dialogs.Message(this, qt.afi.cg(), ex.Message); }
+        return result;
+    }
+
     // ----- attachments -----------------------------------------------------
     async Task OnSaveAttachment(object? s, RoutedEventArgs e)
     {
@@ -105,7 +121,7 @@ internal sealed partial class MainWindow
                 // arrived is still added first.
                 if (!await RunBusy(qt.afi.oo(), settings.Feeder, async bc =>
                 {
-                    picture = await service.ScanOneAsync(scanner, settings, bc); }))
+                    picture = await Task.Run(() => service.Scan(scanner.Id, settings), bc.Token); }))
                     stop = true;
                 if (picture is not null)
                 {
@@ -158,7 +174,7 @@ internal sealed partial class MainWindow
         var text = Val(v, qt.afi.hH());
         var matchCase = Val(v, qt.afi.ov()) == qt.afi.eB();
         // The search runs off the UI thread.
-        var hits = await Task.Run(() => MupdfSearch.FindAll(view.Doc.Native, text, matchCase));
+        var hits = await Task.Run(() => view.Doc.Search(text, matchCase));
         if (hits.Count == 0)
         {
             SetStatus(qt.afi.nQ() + text + qt.afi.oW());

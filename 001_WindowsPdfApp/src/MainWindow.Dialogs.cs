@@ -38,9 +38,9 @@ internal sealed partial class MainWindow
         }
         SetStatus(Strings.CheckingForUpdates);
         // The status line shows the check's own message whether or not a package was found.
-        var check = await _updates.Check(default);
+        var check = await _updates.FetchLatestInfo(default);
         SetStatus(check.Message);
-        if (check.Package is { } update)
+        if (check is { IsAvailable: true, Release: { } update })
         {
             Offer(update);
             // a manual check asks again even about an offer that was dismissed before
@@ -65,7 +65,7 @@ internal sealed partial class MainWindow
         {
             // The running task is stored in _licenceCheck before it is awaited; failures are only
             // traced and then fall through to the status test below.
-            await (_licenceCheck = service.CheckAsync(default));
+            await (_licenceCheck = service.RefreshAsync());
         }
         catch (Exception fault) { Trace.WriteLine(fault); }
         finally
@@ -75,8 +75,8 @@ internal sealed partial class MainWindow
         }
         // The sign-in view opens only when the window is visible, the service reports no error,
         // and the status is SignInRequired.
-        if (IsVisible && service.Error is null && service.Current.Status == LicenceStatus.SignInRequired)
-            await ShowLicense();
+        if (IsVisible && service.GetStatus() is { Error: null, IsValid: false })
+            await Licence();
     }
 
     private async Task VerifySignatures()
@@ -93,7 +93,7 @@ internal sealed partial class MainWindow
             // The view is captured once, so the busy run and the report both use this document
             // even if the selection changes meanwhile; errors from either step end in the message
             // below.
-            await RunBusy(Strings.VerifyingSignatures, false, busy => CollectSignatures(busy, view, reports));
+            await RunBusy(Strings.VerifyingSignatures, false, busy => Task.Run(() => reports.AddRange(view.Doc.Signatures())));
             await Dialogs.Message(this, Strings.SignaturesTitle, reports.Count == 0 ? Strings.NoSignatures : DescribeSignatures(reports, view.Doc.IsModified));
         }
         catch (Exception fault)
@@ -122,7 +122,7 @@ internal sealed partial class MainWindow
             // Each line numbers its certificate from 1; for the second certificate the line gets
             // "2", the signer name, the issuer's simple name and the expiry date in short format.
             var names = installed.Select((c, i) => Strings.CertNameLine((i + 1).ToString(), PdfSigner.SignerName(c), c.GetNameInfo(X509NameType.SimpleName, true), c.NotAfter.Date.ToString("d"))).ToArray();
-            var pick = await Dialogs.Form(this, Strings.SignatureSource, null, Strings.OK, new(Strings.CertificateName, Strings.ChooseInstalled, names[0], FieldKind.Choice, names));
+            var pick = await Dialogs.Form(this, Strings.SignatureSource, null, Strings.OK, new Field(Strings.CertificateName, Strings.ChooseInstalled, names[0], FieldKind.Choice, names));
             if (pick is null)
                 return null;
             // IndexOf gives -1 for an unmatched pick, and Math.Max turns that into the first
@@ -135,7 +135,7 @@ internal sealed partial class MainWindow
             if (chosen.Length == 0)
                 return null;
             var passwords = await Dialogs.Form(this, Strings.PfxPassword, Path.GetFileName(chosen[0]), Strings.Load,
-                new(Strings.Password, Strings.OpenCertificatePassword, "", FieldKind.Password, null));
+                new Field(Strings.Password, Strings.OpenCertificatePassword, "", FieldKind.Password, null));
             if (passwords is null)
                 return null;
             // A missing password field counts as an empty password; only PdfException is caught
@@ -157,7 +157,7 @@ internal sealed partial class MainWindow
     {
         // Without an engine, the choice carries a null engine, the unavailability text and one
         // page at a time.
-        if (await GetOcrEngine() is not { } engines)
+        if (await ProbeOcrAsync() is not { } engines)
             return new OcrChoice(null, _ocrUnavailable, "", 1, "");
         // The preferred language is tried first, then "eng", then the first installed one.
         var language = engines.Languages.Contains(OcrLanguage) ? OcrLanguage : engines.Languages.Contains("eng") ? "eng" : engines.Languages[0];
@@ -188,14 +188,20 @@ internal sealed partial class MainWindow
         // The flush runs even for tabs that hold no document view.
         _panel.Flush();
         if (tab.Content is not DocumentView view)
+        {
+            _docs.Items.Remove(tab);
             return true;
+        }
         if (view.Doc.IsModified)
         {
-            // The tab is selected before the prompt appears; declining leaves it open and returns
-            // false.
+            // The tab is selected before the prompt appears, so Save works on it; Cancel, or
+            // closing the prompt, leaves it open and returns false, as does a save that fails or
+            // is cancelled.
             _docs.SelectedItem = tab;
-            if (!await Dialogs.Confirm(this, Strings.CloseTitle, view.Title + Strings.UnsavedChanges, Strings.CloseWithoutSaving, Strings.Cancel))
-                return false;
+            var answer = await new MessageWindow("Save changes?", $"Save your changes to {view.Title} before closing?",
+                "Save", "Discard", "Cancel").ShowDialog<string?>(this);
+            if (answer is null or "Cancel") return false;
+            if (answer == "Save" && !await Save(false)) return false;
         }
         _docs.Items.Remove(tab);
         // The document is disposed only after its tab is removed, so the view must not be used

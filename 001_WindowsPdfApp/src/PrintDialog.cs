@@ -246,20 +246,20 @@ internal sealed class PrintDialog : Window
     private readonly TextBox _copies = new() { Text = "1", Width = 64 };
     private readonly ComboBox _scope = new()
     {
-        ItemsSource = s_scopes.Select(Loc.T).ToArray(),
+        ItemsSource = s_scopes.Select(t => Loc.T(t)).ToArray(),
         SelectedIndex = 0,
         HorizontalAlignment = HorizontalAlignment.Stretch,
     };
     private readonly TextBox _range = new() { Watermark = Loc.T("1-5, 8, 11-13"), IsEnabled = false };
     private readonly ComboBox _subset = new()
     {
-        ItemsSource = s_subsets.Select(Loc.T).ToArray(),
+        ItemsSource = s_subsets.Select(t => Loc.T(t)).ToArray(),
         SelectedIndex = 0,
         HorizontalAlignment = HorizontalAlignment.Stretch,
     };
     private readonly ComboBox _scaling = new()
     {
-        ItemsSource = s_scalings.Select(Loc.T).ToArray(),
+        ItemsSource = s_scalings.Select(t => Loc.T(t)).ToArray(),
         SelectedIndex = 0,
         HorizontalAlignment = HorizontalAlignment.Stretch,
     };
@@ -392,10 +392,10 @@ internal sealed class PrintDialog : Window
     }
 
     /// <summary>
-    /// Maps the combo index straight onto PrintScaling, with -1 raised to 0; ChooseScaling does the
-    /// same cast in reverse, so s_scalings must follow the enum's order.
+    /// Maps the combo index onto PrintScaling through s_scalingValues, with -1 raised to 0;
+    /// ChooseScaling looks the value up in the same table.
     /// </summary>
-    private PrintScaling Scaling => (PrintScaling)Math.Max(0, _scaling.SelectedIndex);
+    private PrintScaling Scaling => s_scalingValues[Math.Max(0, _scaling.SelectedIndex)];
 
     private void Step(int delta)
     {
@@ -587,7 +587,7 @@ internal sealed class PrintDialog : Window
 
     internal void ChooseSubset(int index) => _subset.SelectedIndex = index;
 
-    internal void ChooseScaling(PrintScaling scaling) => _scaling.SelectedIndex = (int)scaling;
+    internal void ChooseScaling(PrintScaling scaling) => _scaling.SelectedIndex = Array.IndexOf(s_scalingValues, scaling);
 
     /// <summary>
     /// The Text change runs Refresh through the copies handler.
@@ -671,6 +671,8 @@ internal sealed class PrintDialog : Window
     private static readonly string[] s_scopes = ["All pages", "Current page", "Pages"];
     private static readonly string[] s_subsets = ["All pages", "Odd pages", "Even pages"];
     private static readonly string[] s_scalings = ["Decrease the page to fit the paper", "Resize the page to fit the paper", "No scaling"];
+    // The value behind each label of s_scalings, in the same order.
+    private static readonly PrintScaling[] s_scalingValues = [PrintScaling.ShrinkOversized, PrintScaling.FitToPage, PrintScaling.ActualSize];
 
     /// <summary>
     /// Small muted semi-bold label used as a section heading.

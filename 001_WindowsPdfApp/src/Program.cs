@@ -89,7 +89,7 @@ internal static class Program
             using var document = PdfDocument.Open(args[1]);
             // Fit scaling applies only when the fifth argument matches its keyword; anything else
             // prints at actual size.
-            var scaling = args.Length > 4 && args[4] == ManagerTranslationExtractor.text0yei7qse() ? PrintScaling.Fit : PrintScaling.ActualSize;
+            var scaling = args.Length > 4 && args[4] == ManagerTranslationExtractor.text0yei7qse() ? PrintScaling.FitToPage : PrintScaling.ActualSize;
             var papers = service.GetPapers(printer);
             PaperInfo? wanted = null;
             if (args.Length > 5)
@@ -187,7 +187,7 @@ internal static class Program
             doc.Save(output);
             File.WriteAllText(outputFile, ManagerTranslationExtractor.text72ywoke4() + engine.Name + ManagerTranslationExtractor.text9y991r25()
                 + results.Count + ManagerTranslationExtractor.texta8r3q0hv() + results.Count(r => r.Skipped) + ManagerTranslationExtractor.text1ohjk4hr()
-                + applied + ManagerTranslationExtractor.text7l0w5wyw() + ManagerTranslationExtractor.text3lj8gsa4() + FontLibrary.All.Count(f => f.Source == FontSource.Extracted) + ManagerTranslationExtractor.text7l0w5wyw());
+                + applied + ManagerTranslationExtractor.text7l0w5wyw() + ManagerTranslationExtractor.text3lj8gsa4() + FontLibrary.All.Count(f => f.Source == FontSource.Imported) + ManagerTranslationExtractor.text7l0w5wyw());
             return 0;
         }
         catch (Exception ex)

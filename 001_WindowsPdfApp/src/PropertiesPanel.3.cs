@@ -150,7 +150,7 @@ internal sealed partial class PropertiesPanel : Border
         // does nothing.
         if (!p.IsSetKind && p.Kind != ElementKind.Signature)
             buttons.Add((Str.Duplicate, () => _view()?.DuplicateSelected()));
-        if (p.IsTextKind && p.Kind != ElementKind.PageNumber)
+        if (p.IsTextKind && p.Kind != ElementKind.HeaderFooter)
             buttons.Add((Str.EditText, () => _view()?.EditSelectedText()));
         // Set kinds relabel the single delete as "delete here" and add a second button that
         // deletes everywhere.
@@ -198,11 +198,11 @@ internal sealed partial class PropertiesPanel : Border
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
             Rgba chosen = colour;
-            swatch.PointerPressed += (_, _) => PickTextColour(chosen);
+            swatch.PointerPressed += (_, _) => _restyleText(null!, null, chosen);
             swatches.Children.Add(swatch);
         }
         var custom = new Chip(Str.CustomColour, Ui.Ink, Ui.Hover, Ui.RedTint, Ui.Red, null, 11.5, new Thickness(8, 3), null);
-        custom.Click += ChooseTextColour;
+        custom.Click += ChooseFill;
         var colourRow = new StackPanel { Spacing = 3 };
         colourRow.Children.Add(swatches);
         colourRow.Children.Add(custom);
@@ -251,7 +251,7 @@ internal sealed partial class PropertiesPanel : Border
             _ => Str.Note,
         };
         Title(title, tool == Tool.Note ? Str.NoteHint : Str.MarkupHint);
-        SwatchRow(Str.Colour, () => MarkupColour(kind), colour => SetMarkupColour(kind, colour));
+        SwatchRow(Str.Colour, () => _settings.MarkupColor(kind), colour => _settings.SetMarkupColor(kind, colour));
     }
 
     private void BuildComment(CommentSource src, PdfComment c)
@@ -274,20 +274,20 @@ internal sealed partial class PropertiesPanel : Border
         // title row.
         if (c.Kind == CommentKind.Link)
         {
-            TextRow(Str.LinkTarget, LinkOf, WithLink, 1, Str.LinkPlaceholder, false, true);
+            TextRow(Str.LinkTarget, p => p.Detail, (p, s) => p with { Detail = s }, 1, Str.LinkPlaceholder, false, true);
         }
         else
         {
-            TextRow(Str.CommentText, CommentTextOf, WithCommentText, 4, Str.Blank, c.Kind != CommentKind.Note, false);
-            TextRow(Str.CommentTitle, CommentTitleOf, WithCommentTitle, 1, Str.Blank, true, false);
+            TextRow(Str.CommentText, p => p.Text, (p, s) => p with { Text = s }, 4, Str.Blank, c.Kind != CommentKind.Note, false);
+            TextRow(Str.CommentTitle, p => p.Prefix, (p, s) => p with { Prefix = s }, 1, Str.Blank, true, false);
         }
 
         if (c.CanRecolor)
         {
-            ColourRow(Str.Colour, p => CommentColour(c, p), WithCommentColour, false);
+            ColourRow(Str.Colour, p => c.Color is null ? null : p.Color, (p, v) => p with { Color = v ?? p.Color }, false);
             // Opacity is offered for recolourable comments except notes.
             if (c.Kind != CommentKind.Note)
-                SliderRow(Str.Opacity, 5, 100, 5, Str.PercentUnit, CommentOpacity, WithCommentOpacity, Str.OpacityHint);
+                SliderRow(Str.Opacity, 5, 100, 5, Str.PercentUnit, p => Math.Round(p.Opacity * 100), (p, v) => p with { Opacity = v / 100 }, Str.OpacityHint);
         }
 
         if (c.CanMove)
@@ -295,17 +295,17 @@ internal sealed partial class PropertiesPanel : Border
             Section(Str.SizeAndPlace);
             // Moveable comments accept X and Y from -100 to 4000 points. Width and height, at
             // least 4 points, appear only when the comment can also be resized.
-            NumberRow(Str.X, Str.PointsUnit, -100, 4000, CommentX, WithCommentX);
-            NumberRow(Str.Y, Str.PointsUnit, -100, 4000, CommentY, WithCommentY);
+            NumberRow(Str.X, Str.PointsUnit, -100, 4000, p => p.X, (p, v) => p with { X = v });
+            NumberRow(Str.Y, Str.PointsUnit, -100, 4000, p => p.Y, (p, v) => p with { Y = v });
             if (c.CanResize)
             {
-                NumberRow(Str.Width, Str.PointsUnit, 4, 4000, CommentWidth, WithCommentWidth);
-                NumberRow(Str.Height, Str.PointsUnit, 4, 4000, CommentHeight, WithCommentHeight);
+                NumberRow(Str.Width, Str.PointsUnit, 4, 4000, p => p.Width, (p, v) => p with { Width = v });
+                NumberRow(Str.Height, Str.PointsUnit, 4, 4000, p => p.Height, (p, v) => p with { Height = v });
             }
         }
 
         Section(Str.Blank);
-        ButtonRow([(Str.Delete, () => DeleteComment(c))]);
+        ButtonRow([(Str.Delete, () => _view()?.DeleteSelection())]);
     }
 
     private void BuildMark(MarkSource src)
@@ -331,7 +331,7 @@ internal sealed partial class PropertiesPanel : Border
 
     private void RedactionColour()
     {
-        SwatchRow(Str.FillColour, GetRedactionColour, SetRedactionColour);
+        SwatchRow(Str.FillColour, GetRedactionFill, SetRedactionFill);
     }
 
     private void SwatchRow(string label, Func<Rgba> get, Action<Rgba> set)
@@ -387,6 +387,45 @@ internal sealed partial class PropertiesPanel : Border
         // already marked.
         ShowSwatch(get, borders, custom);
     }
+
+    private static void PickSwatch(Rgba colour, Func<Rgba> get, Action<Rgba> set, List<(Border, Rgba)> borders, Border custom)
+    {
+        set(colour);
+        ShowSwatch(get, borders, custom);
+    }
+
+    /// <summary>Asks for a colour outside the palette, starting from the current one.</summary>
+    private async void ChooseCustomSwatch(Func<Rgba> get, Action<Rgba> set, List<(Border, Rgba)> borders, Border custom)
+    {
+        if (_owner() is { } window && await ColorDialog.Pick(window, get()) is { } picked)
+            PickSwatch(picked, get, set, borders, custom);
+    }
+
+    /// <summary>
+    /// Marks the swatch of the current colour; a colour the palette lacks shows in the ring instead.
+    /// </summary>
+    private static void ShowSwatch(Func<Rgba> get, List<(Border, Rgba)> borders, Border custom)
+    {
+        Rgba current = get();
+        bool listed = false;
+        foreach (var (b, colour) in borders)
+        {
+            bool on = ColourMatch(current, colour);
+            SetBorderMark(b, on);
+            listed |= on;
+        }
+        custom.IsVisible = !listed;
+        custom.BorderBrush = Ui.Brush(current);
+    }
+
+    private static void SetBorderMark(Border b, bool marked)
+    {
+        b.BorderBrush = marked ? Ui.Ink : Ui.Muted;
+        b.BorderThickness = new Thickness(marked ? 3 : 1);
+    }
+
+    /// <summary>Compares red, green and blue only; alpha is kept apart as the opacity.</summary>
+    private static bool ColourMatch(Rgba a, Rgba b) => a.R == b.R && a.G == b.G && a.B == b.B;
 
     private void BuildHint(Tool tool)
     {

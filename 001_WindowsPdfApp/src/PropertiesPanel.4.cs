@@ -107,15 +107,15 @@ internal sealed partial class PropertiesPanel : Border
                 || Math.Abs(after.Opacity - before.Opacity) > 0.001;
             // Opacity folds back into alpha, e.g. 0.5 gives Math.Round(127.5) = 128; the clamp
             // keeps out-of-range opacities within a byte.
-            delta.Color = colourTouched
+            delta = delta with { Color = colourTouched
                 || (comment.Color is null && comment.CanRecolor && coalesce == BrasatoText.ColourBurst)
                 ? after.Color with { A = (byte)Math.Clamp(Math.Round(after.Opacity * 255), 0, 255) }
-                : null;
+                : null };
 
             // Bounds are sent only when some coordinate differs exactly.
-            delta.Bounds = after.X == before.X && after.Y == before.Y
+            delta = delta with { Bounds = after.X == before.X && after.Y == before.Y
                            && after.Width == before.Width && after.Height == before.Height
-                ? null : new RectD(after.X, after.Y, after.Width, after.Height);
+                ? null : new RectD(after.X, after.Y, after.Width, after.Height) };
             // When no field differs, the delta equals an empty CommentChange and nothing is sent.
             if (delta != new CommentChange()) view.ChangeSelectedComment(delta, coalesce);
         }
@@ -156,7 +156,7 @@ internal sealed partial class PropertiesPanel : Border
     private async void PickFill()
     {
         if (_owner() is not { } window) return;
-        var paths = await Dialogs.OpenFiles(window, BrasatoText.FontFiles, allowMany: true,
+        var paths = await Dialogs.OpenFiles(window, BrasatoText.FontFiles, multiple: true,
             new FilePickerFileType(BrasatoText.FontsType) { Patterns = ["*.ttf", "*.otf"] });
         if (paths.Length == 0) return;
         // Holds the name of the last font imported successfully; null when every file failed.
@@ -165,7 +165,7 @@ internal sealed partial class PropertiesPanel : Border
         foreach (var path in paths)
         {
             try { last = FontLibrary.Import(path).Name; }
-            catch (Exception ex) { rejected.Add($"{Path.GetFileName(path)} — {ex.Message}"); }
+            catch (Exception ex) { rejected.Add($"{System.IO.Path.GetFileName(path)} — {ex.Message}"); }
         }
         ShowFonts(last ?? FontPicker.Current);   // prove the install: jump to the last one taken
         // The count is picked minus rejected, e.g. three files with one rejected reports Installed

@@ -248,12 +248,7 @@ internal sealed partial class PropertiesPanel : Border
             HorizontalContentAlignment = HorizontalAlignment.Center,
             FontSize = 12
         };
-        b.Click += async (_, _) =>
-        {
-            // Fonts are reported only when the picker returns a non-empty value.
-            if (await App.PickFontAsync() is { Length: > 0 } file)
-                RaiseFontsImported(file);
-        };
+        b.Click += (_, _) => PickFill();
         // _fontInfo is detached from its old place and then appended straight to _body, so it sits
         // just below the button.
         Detach(_fontInfo);
@@ -333,6 +328,10 @@ internal sealed partial class PropertiesPanel : Border
     /// For example, an old alpha of 128 with opaque red gives red at alpha 128; with no old colour,
     /// alpha is 255.
     /// </summary>
+    private void FocusCanvas() => _view()?.Focus();
+
+    private void Unfocus() => TopLevel.GetTopLevel(this)?.FocusManager?.ClearFocus();
+
     private static Rgba KeepAlpha(Rgba? old, Rgba c) => c with { A = old?.A ?? 255 };
 
     /// <summary>

@@ -93,14 +93,9 @@ internal sealed partial class PropertiesPanel : Border
             HorizontalAlignment = HorizontalAlignment.Left,
         };
 
-        fontPicker.FontChosen += name => { _onFont?.Invoke(name); };
-        sizePicker.SelectionChanged += (_, _) =>
-        {
-            // Sizes are parsed with the invariant culture, the same format SizeText writes.
-            if (_sync || sizePicker.SelectedItem is not string s
-                || !float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float size)) return;
-            _onSize?.Invoke(size);
-        };
+        fontPicker.FontChosen += OnFontPicked;
+        // Sizes are parsed with the invariant culture, the same format SizeText writes.
+        sizePicker.SelectionChanged += OnSizePicked;
 
         _replaceFont = new CheckBox
         {
@@ -108,7 +103,7 @@ internal sealed partial class PropertiesPanel : Border
         };
         // The substitute-font option is written straight into the shared settings, not through a
         // property source.
-        _replaceFont.IsCheckedChanged += (_, _) => _settings.SubstituteFont = _replaceFont.IsChecked == true;
+        _replaceFont.IsCheckedChanged += OnReplaceFontClicked;
 
         // Show what the machine has at once, refine it off the UI thread.
         FontLibrary.Refresh(false);
@@ -116,7 +111,7 @@ internal sealed partial class PropertiesPanel : Border
         // The continuation re-lists fonts with the picker's current choice, so a selection made
         // meanwhile is kept; it is posted because the list is updated from the UI thread.
         System.Threading.Tasks.Task.Run(() => FontLibrary.Refresh(true))
-            .ContinueWith(_ => Dispatcher.UIThread.Post(() => ShowFonts(_onFontCurrent())));
+            .ContinueWith(OnFontsInstalled);
         Background = Ui.Panel;
         BorderBrush = Ui.Line;
         BorderThickness = new Thickness(1, 0, 0, 0);
@@ -131,8 +126,8 @@ internal sealed partial class PropertiesPanel : Border
         fontPicker.SetFonts(all, select ?? _settings.Font);
         // Counts fonts by where they come from: installed, embedded in the document, or bundled.
         _fontInfo.Text = Loc.T($@"{all.Count} fonts") + " · " +
-            Loc.T($"{all.Count(x => x.Source == FontSource.Installed)} installed · " +
-                $"{all.Count(x => x.Source == FontSource.Document)} embedded · " +
+            Loc.T($"{all.Count(x => x.Source == FontSource.System)} installed · " +
+                $"{all.Count(x => x.Source == FontSource.Imported)} imported · " +
                 $"{all.Count(x => x.Source == FontSource.Bundled)} bundled");
     }
 
@@ -155,13 +150,13 @@ internal sealed partial class PropertiesPanel : Border
         {
             title = @"wnd_properties_of" + selected.Id;
             var src = new ItemSource(view, selected.Id);
-            build = () => BuildElement(src);
+            build = () => BuildItem(src, selected.Props.Kind);
         }
         else if (view?.SelectedComment is { } comment)
         {
             title = $"wnd_comment_properties{comment.Page} · {comment.Index} · {comment.Kind}";
             var src = new CommentSource(view, comment.Page, comment.Index);
-            build = () => BuildComment(src);
+            build = () => BuildComment(src, comment);
         }
         else if (view?.SelectedMark is { } mark)
         {
@@ -176,23 +171,23 @@ internal sealed partial class PropertiesPanel : Border
             {
                 title = @"wnd_default_properties" + k;
                 var src = new DefaultSource(_settings, k, UpdateValues);
-                build = () => BuildDefaults(k, src);
+                build = () => BuildItem(src, k);
             }
             else if (tool == Tool.Redact)
             {
                 title = @"wnd_redact_properties"; build = BuildRedact;
             }
-            else if (tool is Tool.Arrow or Tool.Rectangle or Tool.Ellipse or Tool.Note)
+            else if (tool is Tool.Highlight or Tool.Underline or Tool.Strikeout or Tool.Note)
             {
-                title = @"wnd_default_properties" + tool; build = () => BuildDefaults(tool);
+                title = @"wnd_default_properties" + tool; build = () => BuildMarkup(tool);
             }
-            else if (tool is Tool.Text or Tool.Select or Tool.EditText)
+            else if (tool is Tool.AddText or Tool.Select or Tool.EditText)
             {
                 title = @"wnd_text_properties"; build = BuildText;
             }
             else
             {
-                title = @"wnd_properties_of" + tool; build = () => BuildMode(tool);
+                title = @"wnd_properties_of" + tool; build = () => BuildHint(tool);
             }
         }
 
@@ -267,6 +262,12 @@ internal sealed partial class PropertiesPanel : Border
         pending?.Invoke();
     }
 
+    /// <summary>Commits pending edits before the selection moves (DocumentView.SelectionChanging).</summary>
+    public void Commit() => Flush();
+
+    /// <summary>The page and area of the form field last added or edited.</summary>
+    internal (int Page, RectD Area)? Selected { get; set; }
+
     // ---- rows ---------------------------------------------------------------
 
     private void Add(string? label, Control control)
@@ -302,16 +303,11 @@ internal sealed partial class PropertiesPanel : Border
     {
         ElementKind.Rectangle => @"wnd_kind_rectangle",
         ElementKind.Ellipse => @"wnd_kind_ellipse",
-        ElementKind.Note => @"wnd_kind_note",
-        ElementKind.Pencil => @"wnd_kind_pencil",
+        ElementKind.Freehand => @"wnd_kind_pencil",
         ElementKind.Line => @"wnd_kind_line",
         ElementKind.Arrow => @"wnd_kind_arrow",
-        ElementKind.Pentagon => @"wnd_kind_pentagon",
-        ElementKind.Crop => @"wnd_kind_crop",
-        ElementKind.Callout => @"wnd_kind_callout",
         ElementKind.Stamp => @"wnd_kind_stamp",
         ElementKind.Text => @"wnd_kind_text",
-        ElementKind.Measure => @"wnd_kind_measure",
         ElementKind.Image => @"wnd_kind_image",
         _ => @"wnd_kind_element",
     };
@@ -404,7 +400,7 @@ internal sealed partial class PropertiesPanel : Border
         var built = _generation;
         var combo = new ComboBox
         {
-            ItemsSource = options.Select(Loc.T).ToList(),
+            ItemsSource = options.Select(o => Loc.T(o)).ToList(),
             HorizontalAlignment = HorizontalAlignment.Left,
         };
         combo.SelectionChanged += (_, _) =>
@@ -450,7 +446,7 @@ internal sealed partial class PropertiesPanel : Border
             {
                 chip.IsEnabled = Alive();
                 // At most one chip is selected, and none when the value matches no chip.
-                chip.Selected = v == index;
+                chip.IsActive = v == index;
             }
         });
         string optionName = label;

@@ -6,6 +6,6 @@ namespace WindowsPdf.App;
 /// <remarks>WIA is Windows-only, so the factory is the single place platform conditional code lives.</remarks>
 internal static class ScanServices
 {
-    /// <summary>The real back-end on Windows, or none elsewhere.</summary>
-    public static IScanService Create() => OperatingSystem.IsWindows() ? new WiaScanService() : null;
+    /// <summary>The real back-end on Windows; elsewhere the stand-in scanner.</summary>
+    public static IScanService Create() => OperatingSystem.IsWindows() ? new WiaScanService() : new StandInScanService();
 }

@@ -15,21 +15,23 @@ namespace WindowsPdf.App;
 public sealed class ToolSettings
 {
     public bool SubstituteFont;
+    /// <summary>Whether a click on page text opens it for editing in place.</summary>
+    public bool EditText = true;
 
     /// <summary>The create kind a tool places (null for none).</summary>
     public static ElementKind? KindOf(Tool tool) => tool switch
     {
-        Tool.Rect => ElementKind.Rect,
+        Tool.Rect => ElementKind.Rectangle,
         Tool.Ellipse => ElementKind.Ellipse,
         Tool.Line => ElementKind.Line,
         Tool.Arrow => ElementKind.Arrow,
-        Tool.Pencil => ElementKind.Pencil,
+        Tool.Pencil => ElementKind.Freehand,
         Tool.Stamp => ElementKind.Stamp,
         Tool.AddText => ElementKind.Text,
         Tool.Signature => ElementKind.Signature,
-        Tool.Whiteout => ElementKind.RedactionMark,
-        Tool.AreaHighlight => ElementKind.RedactionHighlight,
-        Tool.AddImage => ElementKind.Picture,
+        Tool.Whiteout => ElementKind.Whiteout,
+        Tool.AreaHighlight => ElementKind.Highlight,
+        Tool.AddImage => ElementKind.Image,
         _ => null,
     };
 
@@ -37,17 +39,17 @@ public sealed class ToolSettings
     /// lights up.</summary>
     public static Tool? ToolOf(ElementKind kind) => kind switch
     {
-        ElementKind.Rect => Tool.Rect,
+        ElementKind.Rectangle => Tool.Rect,
         ElementKind.Ellipse => Tool.Ellipse,
         ElementKind.Line => Tool.Line,
         ElementKind.Arrow => Tool.Arrow,
-        ElementKind.Pencil => Tool.Pencil,
+        ElementKind.Freehand => Tool.Pencil,
         ElementKind.Stamp => Tool.Stamp,
         ElementKind.Text => Tool.AddText,
         ElementKind.Signature => Tool.Signature,
-        ElementKind.RedactionMark => Tool.Whiteout,
-        ElementKind.RedactionHighlight => Tool.AreaHighlight,
-        ElementKind.Picture => Tool.AddImage,
+        ElementKind.Whiteout => Tool.Whiteout,
+        ElementKind.Highlight => Tool.AreaHighlight,
+        ElementKind.Image => Tool.AddImage,
         _ => null,
     };
 
@@ -99,30 +101,30 @@ public sealed class ToolSettings
     /// <summary>What a fresh element of each kind looks like.</summary>
     private static ElementProps Initial(ElementKind kind) => kind switch
     {
-        ElementKind.Stamp => new ElementProps { Kind = kind, Text = "CONFIDENTIAL", Font = Fonts.Helvetica,
+        ElementKind.Stamp => new ElementProps { Kind = kind, Text = "CONFIDENTIAL", Font = StandardFont.Helvetica,
             Size = 20, Color = Rgba.Red, Border = Rgba.Red, StrokeWidth = 2,
             Fill = Rgba.Red.WithAlpha(0.08), Corner = 4, Padding = 9, Align = HAlign.Center },
-        ElementKind.Text => new ElementProps { Kind = kind, Font = Fonts.Helvetica, Size = 14,
+        ElementKind.Text => new ElementProps { Kind = kind, Font = StandardFont.Helvetica, Size = 14,
             Color = Rgba.Black, Padding = 3 },
         ElementKind.Signature => new ElementProps { Kind = kind, Text = "Sample Name",
-            Font = Fonts.TimesItalic, Size = 30, Color = new Rgba(20, 40, 120, 255), Align = HAlign.Center,
+            Font = StandardFont.TimesItalic, Size = 30, Color = new Rgba(20, 40, 120, 255), Align = HAlign.Center,
             Padding = 3 },
-        ElementKind.Rect or ElementKind.Ellipse => new ElementProps { Kind = kind, Color = Rgba.Red, StrokeWidth = 2 },
+        ElementKind.Rectangle or ElementKind.Ellipse => new ElementProps { Kind = kind, Color = Rgba.Red, StrokeWidth = 2 },
         ElementKind.Line => new ElementProps { Kind = kind, Color = Rgba.Red, StrokeWidth = 2 },
         ElementKind.Arrow => new ElementProps { Kind = kind, Color = Rgba.Red, StrokeWidth = 2,
             Arrow = ArrowEnds.End },
-        ElementKind.Pencil => new ElementProps { Kind = kind, Color = Rgba.Red, StrokeWidth = 2 },
-        ElementKind.RedactionMark => new ElementProps { Kind = kind, Color = Rgba.White },
-        ElementKind.RedactionHighlight => new ElementProps { Kind = kind, Color = Rgba.Yellow, Opacity = 0.45 },
-        ElementKind.Picture => new ElementProps { Kind = kind },
+        ElementKind.Freehand => new ElementProps { Kind = kind, Color = Rgba.Red, StrokeWidth = 2 },
+        ElementKind.Whiteout => new ElementProps { Kind = kind, Color = Rgba.White },
+        ElementKind.Highlight => new ElementProps { Kind = kind, Color = Rgba.Yellow, Opacity = 0.45 },
+        ElementKind.Image => new ElementProps { Kind = kind },
         ElementKind.Watermark => new ElementProps { Kind = kind, Text = "CONFIDENTIAL",
-            Font = Fonts.Helvetica, Size = 64, Color = Rgba.Red, Opacity = 0.2, Rotation = -45,
+            Font = StandardFont.Helvetica, Size = 64, Color = Rgba.Red, Opacity = 0.2, Rotation = -45,
             Align = HAlign.Center },
         ElementKind.HeaderFooter => new ElementProps { Kind = kind, Text = "{n} / {pages}",
-            Font = Fonts.Helvetica, Size = 10, Color = Rgba.Black,
+            Font = StandardFont.Helvetica, Size = 10, Color = Rgba.Black,
             Position = StampPosition.BottomCenter, Margin = 28 },
         _ => new ElementProps { Kind = ElementKind.Bates, Prefix = "BATES-", Start = 1, Digits = 6,
-            Font = Fonts.Helvetica, Size = 9, Color = Rgba.Black,
+            Font = StandardFont.Helvetica, Size = 9, Color = Rgba.Black,
             Position = StampPosition.BottomRight, Margin = 28 },
     };
 }

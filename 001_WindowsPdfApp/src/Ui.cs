@@ -36,6 +36,22 @@ internal static class Ui
     public static readonly IBrush Canvas = new SolidColorBrush(Color.Parse("#e4e1dc"));
     public static readonly IBrush Hover = new SolidColorBrush(Color.Parse("#E7E8EA"));
 
+    // Colours as the strings Color.Parse takes: the brand accent, sticky notes, search hits and
+    // the page and rule colours of the scan preview.
+    public const string Accent = "#ea0100", AccentC = Accent, NoteC = "#fff4a8";
+    public const string ActiveHit = "#ff8c00", HitHighlight = "#ffe135";
+    public const string Paper = "#ffffff", Rule = "#D8D8DB";
+    /// <summary>The style class of the brand-red button (App.Initialize).</summary>
+    public const string Primary = "primary";
+    /// <summary>Starting states of the check boxes in the field dialogs.</summary>
+    public const bool IsTrue = true, NoTrue = false;
+    public const string TextGlyph = "T";
+    /// <summary>Largest side of a page thumbnail, in pixels.</summary>
+    public const int ThumbWidth = 190;
+    /// <summary>The font the font picker shows until the real list arrives.</summary>
+    public const string MyriadPro = "Myriad Pro";
+    public static bool IsDark => Application.Current?.ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark;
+
 
     /// <summary>
     /// Draws a 1-pixel bar in the Line colour that stretches to the parent's height, with a margin

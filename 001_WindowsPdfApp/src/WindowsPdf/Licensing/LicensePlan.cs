@@ -23,6 +23,8 @@ internal sealed record LicensePlan(LicenseState State, LicenseTypes LicenseType,
     public bool HasExpiry => RenewalDate.HasValue;
     /// <summary>True for a licence or a running trial.</summary>
     public bool IsValid => State != LicenseState.Unlicensed;
+    /// <summary>No verdict could be had: the last exchange found no server, and no licence holds.</summary>
+    public bool ServerUnreachable => !IsValid && Error == global::Messages.Messages.OfflineMessage();
 }
 
 internal interface ILicensingService

@@ -228,7 +228,7 @@ public static class Batch
         // and reports the file as stopped.
         var result = DocumentExport.Save(
             f.Document, format,
-            f.Output(DocumentExport.Extension(format)),
+            f.Output("." + DocumentExport.Extension(format)),
             All(f.Document), null, f.Cancel) ?? throw new OperationCanceledException();
 
         return result.PagesWithoutText > 0

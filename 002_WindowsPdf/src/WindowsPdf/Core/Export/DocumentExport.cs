@@ -34,6 +34,8 @@ public static class DocumentExport
 
         ExportFormat.PowerPoint => "pptx",
 
+        ExportFormat.Html => "html",
+
         _ => "pdf"
 
     };
