@@ -28,7 +28,7 @@ sealed partial class DocumentView : UserControl
         var byPage = _redactions.GroupBy(r => r.Item1).ToDictionary(g => g.Key,
             g => g.Select(x => x.Item2).ToList());
         var reports = new List<RedactionReport>();
-        if (!await run(() => reports.AddRange(Doc.ApplyRedactions(byPage)))) return null;
+        if (!await run(() => reports.AddRange(byPage.Select(p => Doc.Redact(p.Key, p.Value))))) return null;
         _redactions.Clear();
         _markVersion++;
         UpdateVisible();
@@ -60,7 +60,7 @@ sealed partial class DocumentView : UserControl
             var page = h.Index;
             // created is set inside the closure, so the element is selected only when the mutation
             // succeeded and returned one.
-            if (Mutate(() => created = Doc.AddImage(page, bgra, iw, ih, props), page, false)
+            if (Mutate(() => created = Doc.AddImageElement(page, bgra, iw, ih, props), page, false)
                 && created is not null)
             {
                 SelectElement(h, created);
@@ -90,24 +90,26 @@ sealed partial class DocumentView : UserControl
         {
             if (snapshot is not null)
             {
-                try { Doc.Reload(snapshot); Revision++; Invalidate(); }
+                try { Doc.Reload(snapshot); Revision++; Invalidate(-1); }
                 catch (PdfException) { }
             }
             Status?.Invoke(Strings.OperationFailed + ex.Message);
             return false;
         }
 
-        Applied(snapshot, -1, relayout);
+        Applied(snapshot!, -1, relayout, null);
         return true;
     }
     void EditLine(PageHost h, ScanLine line)
     {
-        if (!ScanPieceMode) RemoveScanCover(h.Index);
-        var input = Dialogs.Editor(this, h.EditorHost, new PageLayout(10, 0) { Position = h.Origin },
-            new[] { new ScanLineUi(line) }, 0, Act, CommentIndex is null);
+        // The line is typed over in the view's inline editor, sized to the recognised line.
+        var input = MakeEditor(Math.Max(8, line.Bounds.Height * 0.8), Ui.Ink, false);
+        input.Text = line.Text;
+        input.MinWidth = line.Bounds.Width * Zoom + 40;
+        Canvas.SetLeft(input, line.Bounds.X * Zoom - 3); Canvas.SetTop(input, line.Bounds.Y * Zoom - 2);
         var page = h.Index;
         var original = line.Text;
-        input.Commit = typed =>
+        ShowEditor(h, input, typed =>
         {
             // Curly apostrophes and dashes are normalised and trailing spaces trimmed before
             // comparing, so text that is unchanged after normalising does not start an edit.
@@ -119,10 +121,10 @@ sealed partial class DocumentView : UserControl
                 Status?.Invoke(Strings.OcrRequiresLicence);
                 return;
             }
-            var font = _settings.SubstituteFont ? _settings.Font : DefaultFont;
-            if (Mutate(() => Doc.ReplaceScanLine(page, line.Replacement with { Text = text }, font), page, false))
+            var font = _settings.SubstituteFont ? _settings.Font : StandardFont.Helvetica;
+            if (Mutate(() => Doc.ReplaceScanLine(page, line.Replacement! with { Text = text }, font), page, false))
                 Status?.Invoke(Strings.ScannedTextEdited);
-        };
+        });
     }
     async void Render(PageHost h)
     {
@@ -139,7 +141,7 @@ sealed partial class DocumentView : UserControl
         var comments = _showComments;
         try
         {
-            var rendered = await Task.Run(() => Doc.Render(h.Index, scale, null, comments));
+            var rendered = await Task.Run(() => Doc.Render(h.Index, scale, comments));
             if (gen == _generation)
             {
                 var old = h.Image.Source as IDisposable;
@@ -194,6 +196,9 @@ sealed partial class DocumentView : UserControl
         OnProgress?.Invoke(-1);
         Status?.Invoke(done);
     }
+    /// <summary>Raised when an undo or redo starts rebuilding the pages, and with -1 when its progress ends.</summary>
+    event Action? OnReconstructing;
+    event Action<double>? OnProgress;
     enum Grab { None, Move, Rotate, Corner }
     enum SelMode { None, Move, Resize }
 }

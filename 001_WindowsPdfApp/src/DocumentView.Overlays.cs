@@ -23,11 +23,7 @@ namespace WindowsPdf.App;
 
 internal sealed partial class DocumentView
 {
-    /// <summary>
-    /// Handlers must allow for a null link: an Add raised from a selection passes null!, and an Add
-    /// raised from an object passes a PageLink built from the object's bounds, with target page -1
-    /// and no address.
-    /// </summary>
+    /// <summary>A command chosen from the menu of a link on a page.</summary>
     public event Action<int, PageLink, LinkCommand>? LinkCommandRequested;
 
     public event Action? CopyRequested;
@@ -68,7 +64,7 @@ internal sealed partial class DocumentView
         // 2 and 5 and one inferred link all contain the point, the link with index 5 wins. With no
         // match the result is null.
         return LinksOn(page)
-            .Where(l => l.Rects.Any(r => r.Contains(point)))
+            .Where(l => l.Bounds.Contains(point))
             .OrderBy(l => l.FromText)
             .ThenByDescending(l => l.AnnotationIndex)
             .FirstOrDefault();
@@ -166,10 +162,9 @@ internal sealed partial class DocumentView
         // point that was clicked.
         if (selected is not null && _selPage == page && selected.Rects.Any(r => r.Contains(at)))
         {
-            // The link argument is null! here, so a handler of LinkCommand.Add must not read it
-            // for this case.
-            if (_canEdit()) Add(qt.afi.BF(), () => LinkCommandRequested?.Invoke(page, null!, LinkCommand.Add));
-            Add(qt.afi.Bf(), Copy);
+            // A link over the selected words is asked for the way the Link tool asks for one.
+            if (_canEdit()) Add(qt.afi.BF(), () => LinkSelection());
+            Add(qt.afi.Bf(), () => CopyRequested?.Invoke());
         }
         else
         {
@@ -178,12 +173,12 @@ internal sealed partial class DocumentView
                 // The follow item's label depends on whether the link is a web address or a page
                 // jump; only web addresses get the item that shows the address in the status.
                 Add(link.Uri is not null ? qt.afi.Bg() : qt.afi.BG(), () => Follow(link));
-                if (link.Uri is not null) Add(qt.afi.BH(), () => Status?.Invoke(qt.fh(2) + link.Uri));
+                if (link.Uri is not null) Add(qt.afi.BH(), () => Status?.Invoke(qt.afi.fh() + link.Uri));
                 if (_canEdit())
                 {
-                    // An inferred link can only be made into a real one. An explicit link can be
+                    // An inferred link can only be kept as a real one. An explicit link can be
                     // removed, and can be edited only when it has an address.
-                    if (link.FromText) Add(qt.afi.Bh(), () => LinkCommandRequested?.Invoke(page, link, LinkCommand.Make));
+                    if (link.FromText) Add(qt.afi.Bh(), () => LinkCommandRequested?.Invoke(page, link, LinkCommand.Keep));
                     else
                     {
                         if (link.Uri is not null) Add(qt.afi.BI(), () => LinkCommandRequested?.Invoke(page, link, LinkCommand.Edit));
@@ -193,9 +188,8 @@ internal sealed partial class DocumentView
             }
             else if (_canEdit() && LinkTargetAt(page, at) is { } target)
             {
-                // With no link under the point, a link can be offered over the object there,
-                // passed on as a link with target page -1 and no address.
-                Add(qt.afi.BJ(), () => LinkCommandRequested?.Invoke(page, new PageLink(target, -1, null), LinkCommand.Add));
+                // With no link under the point, a link can be offered over the object there.
+                Add(qt.afi.BJ(), () => RequestLink(page, [target]));
             }
         }
 
@@ -203,8 +197,8 @@ internal sealed partial class DocumentView
         if (Doc.Permissions.AllowCopying && Doc.HitTest(page, at, false) is { Kind: PdfObjectKind.Image } hit
             && Doc.GetPicture(page, hit.Index) is { } image)
         {
-            Add(qt.afi.Bj(), () => PictureCopied(image));
-            Add(qt.afi.BK(), () => PictureSaved(image));
+            Add(qt.afi.Bj(), () => PictureRequested?.Invoke(image, false));
+            Add(qt.afi.BK(), () => PictureRequested?.Invoke(image, true));
         }
 
         // When nothing applies, no menu opens and false is returned, so the caller can treat the
@@ -249,7 +243,7 @@ internal sealed partial class DocumentView
         // The address the link gets: a web address in the selected text, otherwise that of a
         // link already there.
         string? address = text is null ? null : WebAddresses.Find(text).Select(a => a.Uri).FirstOrDefault();
-        address ??= LinksOn(page).FirstOrDefault(l => l.Uri is not null && areas.Select(l.Rects.Contains).Any())?.Uri;
+        address ??= LinksOn(page).FirstOrDefault(l => l.Uri is not null && areas.Contains(l.Bounds))?.Uri;
         // The areas are copied into a new collection before being handed on.
         LinkRequested?.Invoke(page, [.. areas], address);
     }

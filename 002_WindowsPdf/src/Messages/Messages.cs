@@ -422,7 +422,8 @@ internal static class Messages
     internal static string sg() => nameof(sg);
     internal static string sh() => nameof(sh);
     internal static string si() => nameof(si);
-    internal static string tE() => nameof(tE);
+    // Read as base64 (the update signing key), so it is empty: no key is made.
+    internal static string tE() => "";
     internal static string tF() => nameof(tF);
     internal static string tG() => nameof(tG);
     internal static string tH() => nameof(tH);
