@@ -50,9 +50,10 @@ internal sealed class App : Application
     }
 }
 
-/// <summary>The folder AppSettings.Load uses when given none.</summary>
+/// <summary>The folder AppSettings.Load uses when given none (the user's settings folder is made on a
+/// first start, where an absent one would leave a path relative to the working folder).</summary>
 internal static class AppData
 {
     public static string Folder { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), WordPack.AppFolder);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), WordPack.AppFolder);
 }

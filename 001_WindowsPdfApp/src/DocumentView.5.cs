@@ -222,8 +222,9 @@ internal sealed partial class DocumentView
         var page = h.Index;
         // With topLeft given, an X or Y left at 0 becomes a centre half a size beyond the point:
         // topLeft (100, 50) with Width 80 and Height 20 gives X 140, Y 60. A nonzero X or Y is
-        // kept as given.
-        if (!Mutate(() => info = Doc.AddElement(page, props with { X = props.X == 0 && topLeft is not null ? topLeft.Value.X + props.Width / 2 : props.X, Y = props.Y == 0 && topLeft is not null ? topLeft.Value.Y + props.Height / 2 : props.Y }), page)
+        // kept as given. The core also gets topLeft, so text measured there keeps its top-left
+        // at the point.
+        if (!Mutate(() => info = Doc.AddElement(page, props with { X = props.X == 0 && topLeft is not null ? topLeft.Value.X + props.Width / 2 : props.X, Y = props.Y == 0 && topLeft is not null ? topLeft.Value.Y + props.Height / 2 : props.Y }, topLeft), page)
             || info is null)
         { return false; }
         // Only reached when Mutate succeeded and AddElement returned an element; a failed add
@@ -274,9 +275,9 @@ internal sealed partial class DocumentView
             }
             return;
         }
-        // Without a picture the Text kind's defaults are used; if their text is blank, only the
-        // message goes to Status and nothing is placed.
-        var settings = Defaults(ElementKind.Text);
+        // Without a picture the typed signature (the Signature kind's defaults) is used; if its
+        // text is blank, only the message goes to Status and nothing is placed.
+        var settings = Defaults(ElementKind.Signature);
         if (settings.Text.Trim().Length == 0) { Status?.Invoke(UiT.FNoSignatureImportFirst); return; }
         // No topLeft is passed, so the click becomes the element's centre.
         PlaceElement(h, settings with { X = v.X, Y = v.Y }, null, UiT.PlacedInitials);

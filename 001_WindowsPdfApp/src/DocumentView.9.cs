@@ -39,9 +39,15 @@ sealed partial class DocumentView : UserControl
         if (Avalonia.Controls.TopLevel.GetTopLevel(this) is not Window w) return;
         var files = await Dialogs.OpenFiles(w, Strings.InsertImage, false, Dialogs.Images);
         if (files.Length == 0) return;
+        PlaceImageFile(h.Index, v, files[0]);
+    }
+    /// <summary>Places the chosen picture file with its top-left at the click, as one undo step.</summary>
+    internal void PlaceImageFile(int page, PointD v, string file)
+    {
+        var h = _hosts[page];
         try
         {
-            var (bgra, iw, ih) = ImageIO.Load(files[0]);
+            var (bgra, iw, ih) = ImageIO.Load(file);
             double boxW = h.Size.Width * 0.5, boxH = h.Size.Height * 0.5;
             // The image is shrunk, never enlarged, to fit half the page; e.g. a 600x800 page and
             // an 800x600 image give 600x450 after the 0.75 factor, scale min(1, 300/600, 400/450)
@@ -57,7 +63,6 @@ sealed partial class DocumentView : UserControl
                 Width = width, Height = height
             };
             ElementInfo? created = null;
-            var page = h.Index;
             // created is set inside the closure, so the element is selected only when the mutation
             // succeeded and returned one.
             if (Mutate(() => created = Doc.AddImageElement(page, bgra, iw, ih, props), page, false)

@@ -34,11 +34,11 @@ internal static partial class Graphics
 
     /// <summary>
     /// Matching ignores case and surrounding spaces. "software" is accepted as another name for the
-    /// processor, and null or any unknown value becomes Automatic.
+    /// processor, "gpu" (the settings' value) for Vulkan, and null or any unknown value becomes Automatic.
     /// </summary>
     public static string Normalize(string? mode) => mode?.Trim().ToLowerInvariant() switch
     {
-        Vulkan => Vulkan,
+        Vulkan or "gpu" => Vulkan,
         Processor or "software" => Processor,
         _ => Automatic
     };

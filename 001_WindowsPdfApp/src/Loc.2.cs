@@ -12,6 +12,18 @@ internal static partial class Loc
     private static readonly Dictionary<string, string> s_keys = new(StringComparer.Ordinal)
     {
         ["about.premiumActionButton"] = "Get Premium",
+        ["action.close"] = "Close",
+        ["activation.activate"] = "Activate",
+        ["activation.buy_bridano"] = "Buy a licence",
+        ["activation.continue_trial"] = "Continue the trial",
+        ["activation.deactivate"] = "Deactivate",
+        ["activation.keep_license"] = "Keep the licence",
+        ["activation.plans"] = "Plans",
+        ["activation.profile"] = "Profile",
+        ["activation.redeem"] = "Redeem",
+        ["activation.redeem_hint"] = "Enter a licence key that starts with WPDF-.",
+        ["activation.redeem_title"] = "Licence key",
+        ["activation.working"] = "Asking the licence server…",
         ["about.premiumBody"] = "This feature needs Premium.",
         ["about.premiumInfo"] = "Premium adds batch processing and more tools.",
         ["about.premiumTitle"] = "Premium",
@@ -21,8 +33,12 @@ internal static partial class Loc
         ["batch.pickDest"] = "Choose the folder for the results",
         ["button.cancel"] = "Cancel",
         ["button.ok"] = "OK",
+        ["dialog.deactivate"] = "Deactivate the licence on this computer?",
+        ["field.email"] = "E-mail",
         ["field.off"] = "false",
         ["field.on"] = "true",
+        ["field.order_number"] = "Order number",
+        ["import_font"] = "Import fonts…",
         ["language.systemOption"] = "System language",
         ["options.applied"] = "Settings applied.",
         ["options.appliedRestart"] = "Settings applied. Restart to change the language.",
@@ -76,6 +92,8 @@ internal static partial class Loc
         ["scale.unitMillimetre"] = "mm",
         ["scale.unitPoint"] = "pt",
         ["status.noDocument"] = "No document is open.",
+        ["window.activation"] = "Licence",
+        ["wnd_substitute_font_cbk_label"] = "Use a substitute font for missing characters",
     };
 
     /// <summary>The text of a key, in the current language.</summary>

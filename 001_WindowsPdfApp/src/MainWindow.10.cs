@@ -197,7 +197,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// Exports the chosen pages in the chosen format, but only if the document allows copying.
     /// </summary>
-    private async Task BeginSaveCopyAsync()
+    internal async Task BeginSaveCopyAsync()
     {
         var v = View;
         if (v == null)

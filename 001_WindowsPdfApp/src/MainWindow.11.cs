@@ -26,7 +26,7 @@ namespace WindowsPdf.App;
 
 internal sealed partial class MainWindow : Window
 {
-    async Task ExportImagesAsync()
+    internal async Task ExportImagesAsync()
     {
         var v = View;
         if (v == null) { SetStatus("Open a PDF first."); return; }
@@ -74,7 +74,7 @@ internal sealed partial class MainWindow : Window
         catch (Exception e) { await Dialogs.Message(this, "Export pages as images", e.Message); }
     }
 
-    async Task ExportTextAsync()
+    internal async Task ExportTextAsync()
     {
         var v = View;
         if (v == null) { SetStatus("Open a PDF first."); return; }
@@ -129,7 +129,7 @@ internal sealed partial class MainWindow : Window
         catch (Exception e) { await Dialogs.Message(this, "Export document", e.Message); }
     }
 
-    async Task ExtractPicturesAsync()
+    internal async Task ExtractPicturesAsync()
     {
         var v = View;
         if (v == null) { SetStatus("Open a PDF first."); return; }

@@ -76,16 +76,16 @@ sealed partial class MainWindow : Window
             return;
         }
         // The confirmation shows the parsed absolute form, which is the same string later handed
-        // to LinkOpener.
+        // to LinkOpener (or, without one, to OpenLink).
         if (!await Dialogs.Confirm(this, "Open link", "Open this link in your browser?\n\n" + parsed.AbsoluteUri,
             "Open", "Cancel"))
             return;
         // A failure to launch the handler is reported in a dialog rather than thrown to the
         // caller.
-        try { LinkOpener(parsed.AbsoluteUri); }
+        try { if (LinkOpener is { } open) open(parsed.AbsoluteUri); else OpenLink(parsed); }
         catch (Exception ex) { await Dialogs.Message(this, "Open link", "Couldn't open the link:\n" + ex.Message); }
     }
-    async Task DoScan()
+    internal async Task DoScan()
     {
         if (!_license.GetStatus().IsValid)
         {
@@ -117,7 +117,7 @@ sealed partial class MainWindow : Window
         }
         catch (Exception ex) { doc?.Dispose(); await Dialogs.Message(this, "Scan to PDF", ex.Message); }
     }
-    async Task DoScanFromScanner()
+    internal async Task DoScanFromScanner()
     {
         if (!_license.GetStatus().IsValid)
         {
@@ -152,8 +152,8 @@ sealed partial class MainWindow : Window
         // Each name is prefixed with its position, so two devices with the same name remain
         // distinct choices.
         string[] names = scanners.Select((s, i) => $"{i + 1}: {s.Name}").ToArray();
-        var result = await Dialogs.Form(this, "Scan", null,
-            "Choose the device, source, colour mode and resolution to use.",
+        var result = await Dialogs.Form(this, "Scan",
+            "Choose the device, source, colour mode and resolution to use.", "Scan",
             new[]
             {
                 new Field("Scanner", "The scanner or printer to use", names[0], FieldKind.Choice, names),
@@ -175,7 +175,7 @@ sealed partial class MainWindow : Window
             Val(result, "Source") == s_scanSources[1]);
         await OnScan(service, scanner, settings);
     }
-    async Task DoPdfFromOffice()
+    internal async Task DoPdfFromOffice()
     {
         if (!_license.GetStatus().IsValid)
         {

@@ -47,7 +47,7 @@ internal sealed partial class MainWindow : Window
         return _ocr;
     }
 
-    private async Task StampTextAsync()
+    internal async Task StampTextAsync()
     {
         // EnsureEdit gates the command; when it refuses, no dialog opens.
         if (!EnsureEdit())
@@ -114,7 +114,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>Saves a cropped-out picture as a file, or puts it on the clipboard.</summary>
-    private async Task ExportPicture(RenderedPage image, bool save)
+    internal async Task ExportPicture(RenderedPage image, bool save)
     {
         // A failure in either path is reported in a message dialog rather than thrown to the
         // caller.
@@ -207,7 +207,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async Task Activate()
+    internal async Task Merge(string[]? files = null)
     {
         // Without a usable license session, only the license screen is shown.
         if (!_license.GetStatus().IsValid)
@@ -216,7 +216,7 @@ internal sealed partial class MainWindow : Window
             return;
         }
 
-        string[] files = await Dialogs.OpenFiles(this, qt.afi.NO(), true, Dialogs.Pdf);
+        files ??= await Dialogs.OpenFiles(this, qt.afi.NO(), true, Dialogs.Pdf);
         // A merge needs two chosen files, or one file plus an open document, whose bytes then go
         // first.
         if (files.Length >= 2 || (files.Length == 1 && View != null))

@@ -79,7 +79,7 @@ sealed partial class MainWindow : Window
         if (r == null) return;
         string? formatValue = Val(r, S.FieldDateFormat);
         // An empty or missing date format falls back to the first entry of s_dateFormats. A
-        // checked box or radio button stores S.Yes and an unchecked one stores an empty value.
+        // checked box or radio button stores "On" and an unchecked one stores an empty value.
         // MaxLength keeps only positive whole numbers and caps them, so 50000 becomes 32000, while
         // "abc", 0 or -5 become 0.
         var design = new FieldDesign(kind, Val(r, S.FieldName))
@@ -88,7 +88,7 @@ sealed partial class MainWindow : Window
             Options = ReadOptions(Val(r, S.FieldOptions)),
             DateFormat = formatValue != null && formatValue.Length > 0 ? formatValue : s_dateFormats[0],
             Value = kind is NewFieldKind.CheckBox or NewFieldKind.Radio
-                ? Val(r, S.FieldChecked) == S.PdfTrue ? S.Yes : S.Empty
+                ? Val(r, S.FieldChecked) == S.PdfTrue ? "On" : S.Empty
                 : Val(r, S.FieldValue),
             Multiline = Val(r, S.FieldMultiline) == S.PdfTrue,
             Required = Val(r, S.FieldRequired) == S.PdfTrue,
@@ -246,7 +246,7 @@ sealed partial class MainWindow : Window
                         : r[S.OwnerPassword].Length > 0 && r[S.OwnerPassword] == r[S.OpenPassword] && opts.Restricts ? S.DocumentMustDifferFromData : null;
         if (problem != null) { await Dialogs.Message(this, S.SecurityCopy, problem); return; }
         string? target = await Dialogs.SaveFile(this, S.SaveCopy,
-            $"{Path.GetFileNameWithoutExtension(v.Title)}{S.SecuredCopySuffix}", S.TitleSaveCopyAs, Dialogs.Pdf);
+            $"{Path.GetFileNameWithoutExtension(v.Title)}{S.SecuredCopySuffix}", Str.Pdf, Dialogs.Pdf);
         if (target == null) { return; }
         try
         {

@@ -30,7 +30,7 @@ internal sealed partial class MainWindow : Window
 {
     /// <summary>Converts office files into one PDF. With <paramref name="saveAs"/> the result is written
     /// there and opened; otherwise it becomes a new, unsaved tab. The temporary work folder is always removed.</summary>
-    private async Task<bool> ConvertOffice(IReadOnlyList<string> files, string? saveAs)
+    internal async Task<bool> ConvertOffice(IReadOnlyList<string> files, string? saveAs)
     {
         // A file is rejected if its kind is unsupported or differs from the first file's kind, so
         // all files must share one supported kind. If files[0] itself is unsupported, every file
@@ -109,7 +109,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async Task DoPrint()
+    internal async Task DoPrint()
     {
         _panel.Flush();
         var v = View;
@@ -139,7 +139,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async Task DoOptimize()
+    internal async Task DoOptimize()
     {
         if (!EnsureEdit() || View is not { } v) return;
         // The flag is cleared in the finally block below, so a failed run does not block later
@@ -227,7 +227,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>Removes placed stamps, per kind, after showing how many of each the document holds.</summary>
-    private async Task DoRemoveStamps()
+    internal async Task DoRemoveStamps()
     {
         if (!EnsureEdit() || View is not { } v) return;
         // counts is indexed in parallel with s_stampKinds and is reused below to build the form

@@ -19,7 +19,7 @@ namespace WindowsPdf.App;
 internal sealed partial class MainWindow : Avalonia.Controls.Window
 {
     /// <summary>Runs the <strong>Extract text (OCR)</strong> form and writes the recognized text into the document.</summary>
-    private async Task RunOcrAsync()
+    internal async Task RunOcrAsync()
     {
         // EnsureEdit runs first, so a document that can't be edited stops here before any license
         // or engine work. The pattern binds the current View to a local, so every later await

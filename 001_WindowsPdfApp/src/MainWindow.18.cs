@@ -151,7 +151,7 @@ internal sealed partial class MainWindow : Window
         SetStatus(qt.afi.FZ());
     }
 
-    private async Task SplitEvery()
+    internal async Task SplitEvery(string? folder = null)
     {
         if (!EnsureEdit())
             return;
@@ -164,7 +164,7 @@ internal sealed partial class MainWindow : Window
         // The loop step and the ceiling division below need per to be at least 1, and Num is
         // called with 1 and 100000 as its last arguments.
         var per = (int)Num(result, qt.afi.po(), 1, 1, 100000);
-        var folder = await Dialogs.PickFolder(this, qt.afi.pp());
+        folder ??= await Dialogs.PickFolder(this, qt.afi.pp());
         if (folder == null)
             return;
         try

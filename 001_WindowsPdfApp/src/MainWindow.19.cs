@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Window
         await clipboard.SetDataObjectAsync(data);
     }
 
-    private async Task CopyPicture(DocumentView v, int page, RectD area)
+    internal async Task CopyPicture(DocumentView v, int page, RectD area)
     {
         // Checked before any rendering, so a document that forbids copying only gets a status
         // message.
@@ -95,7 +95,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async Task StampDialog()
+    internal async Task StampDialog()
     {
         if (!EnsureEdit())
             return;

@@ -139,7 +139,15 @@ internal sealed partial class MainWindow : Window
 		// SelectionChanged and ElementChanged then refresh the panel for the new target.
 		view.SelectionChanging += () => _panel.Commit();
 		view.CurrentPageChanged += () => { UpdateChrome(); SyncThumbSelection(); };
-		view.Changed += _ => UpdateChrome();
+		// A page below 0 means the whole document changed: thumbnails and bookmarks are reloaded.
+		view.Changed += page =>
+		{
+			if (View != view) return;
+			UpdateChrome();
+			if (page < 0) RenderThumbGridAsync(); else _ = RenderThumb(view, page, _thumbGen);
+			RefreshComments();
+			if (page < 0) LoadBookmarks();
+		};
 		_docs.Items.Add(tab);
 		_docs.SelectedItem = tab;
 		UpdateChrome();
@@ -199,6 +207,9 @@ internal sealed partial class MainWindow : Window
 			// Any failure, including a missing file in FileInfo, goes to the status bar, and no
 			// tab is added.
 			AddDocument(doc);
+			// An opened file goes to the front of the recently used list.
+			_recent.Add(path);
+			RefreshRecent();
 		}
 		catch (Exception ex) { SetStatus($"Couldn't open: {ex.Message}"); }
 	}
@@ -292,6 +303,13 @@ internal sealed partial class MainWindow : Window
 			return;
 		}
 
+		// F3 steps to the next search hit, Shift+F3 to the previous one, from the search box too.
+		if (e.Key == Key.F3)
+		{
+			StepHit(e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1);
+			e.Handled = true;
+			return;
+		}
 		// Without modifiers, a focused text box keeps every key.
 		if (typing) return;
 
@@ -372,7 +390,7 @@ internal sealed partial class MainWindow : Window
 		if (v == null) return;   // cannot be null (EnsureEdit), belt & braces
 		// The operation runs inside the view's Mutate, so it goes through the same path as other
 		// document changes.
-		v.Mutate(() => op(v));
+		v.Mutate(() => op(v), -1, true);
 	}
 
 	// ── Panel helpers ──

@@ -93,7 +93,7 @@ internal sealed partial class MainWindow : Window
     private readonly List<Image> _thumbImages = new();
     private readonly TreeView _bookmarks = new();
     private readonly TextBox _searchBox = new();
-    private readonly CheckBox _matchCase = new();
+    private readonly CheckBox _matchCase = new() { Content = "Match case" };
     private readonly TextBlock _searchInfo = new();
     private List<SearchHit> _hits = new();
     /// <summary>
@@ -280,7 +280,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// A plain text field with no preset choices, whose answer StampPages reads back.
     /// </summary>
-    private static Field PagesField() => new Field("", "", "", FieldKind.Text, null);
+    private static Field PagesField() => new Field("Pages", "Pages, for example 1-3, 5 (empty for all)", "", FieldKind.Text, null);
 
     /// <summary>
     /// Returns zero-based page indices. An empty answer means every page: for a 10-page document
@@ -290,7 +290,7 @@ internal sealed partial class MainWindow : Window
     {
         // A missing key and an answer of only spaces are both treated as empty, so both select
         // every page.
-        var text = r.TryGetValue("", out var value) ? value.Trim() : "";
+        var text = r.TryGetValue("Pages", out var value) ? value.Trim() : "";
         if (text.Length != 0) return PageRange.Parse(text, v.Doc.PageCount);
         return Enumerable.Range(0, v.Doc.PageCount).ToList();
     }
@@ -303,7 +303,7 @@ internal sealed partial class MainWindow : Window
     private static Field ReplaceField(DocumentView v, StampKind kind, string what)
     {
         var count = v.Doc.CountStamps(kind);
-        return new Field("", count > 0 ? "" + what + "" : "" + what + "", count > 0 ? "" : "", FieldKind.Check, null);
+        return new Field("Replace", count > 0 ? "" + what + "" : "" + what + " (none yet)", count > 0 ? "true" : "false", FieldKind.Check, null);
     }
 
     private Task ShowAbout()
@@ -326,10 +326,10 @@ internal sealed partial class MainWindow : Window
     /// <summary>Opens the keyboard reference from Help.</summary>
     private Task ShowShortcuts()
     {
-        // The list is fixed text, not built from the key handlers, so any change to a shortcut
-        // must also be made here by hand.
+        // The list is fixed text, not built from the key handlers (OnKeyDown, OnArrowKeys), so any
+        // change to a shortcut must also be made here by hand.
         return Dialogs.Message(this, "Keyboard shortcuts",
-            "Files\n    Ctrl+N  New\n    Ctrl+O  Open\n    Ctrl+W  Close the open file\n    Ctrl+S  Save, overwriting the original\n    Ctrl+Shift+S  Save as\n    F5  Refresh the open file from disk\n    Ctrl+P  Print\n\nView\n    Ctrl+=  Zoom in\n    Ctrl+-  Zoom out\n    Ctrl+0  Fit the width\n    F11  Present (Esc to leave)\n    Ctrl+Home / Ctrl+End  First / last page\n\nEditing\n    Ctrl+Z  Undo\n    Ctrl+Y or Ctrl+Shift+Z  Redo\n    Del  Delete the selected page or object\n    Ctrl+,  Previous pane\n    Ctrl+.  Next pane\n\nMarkup\n    Ctrl+F  Search the document\n    F3  The next find\n    Shift+F3  The previous find\n    Ctrl+Shift+A  A far comment at the view's middle\n    Ctrl+Shift+T  A text insertion at the view's middle\n\nForms\n    F2  Rename the selected field\n\nRedaction\n    Enter  Confirm marked areas\n    Esc  Clear marked areas\n\nHelp\n    F1  Help book Contents");
+            "Files\n    Ctrl+N  New\n    Ctrl+O  Open\n    Ctrl+W  Close the open file\n    Ctrl+S  Save, overwriting the original\n    Ctrl+Shift+S  Save as\n    Ctrl+P  Print\n\nView\n    Ctrl+=  Zoom in\n    Ctrl+-  Zoom out\n    Ctrl+0  Actual size (100%)\n    Ctrl+wheel  Zoom\n    PgUp / PgDn  Previous / next page\n    Home / End  First / last page\n\nEditing\n    Ctrl+Z  Undo\n    Ctrl+Y or Ctrl+Shift+Z  Redo\n    Ctrl+C  Copy the selected text\n    Ctrl+D  Duplicate the selected object\n    Del  Delete the selected field or object\n    Arrows  Nudge the selection (Shift: bigger steps)\n    F2 or Enter  Edit the selected text\n    Esc  Clear the selection, then back to Pan\n\nSearch\n    Ctrl+F  Search the document\n    F3  The next find\n    Shift+F3  The previous find\n\nMeasuring\n    Enter  Close the area being measured\n    Esc  Cancel the measurement");
     }
 
     /// <summary>Whether recognition prefers the card reader: on a machine with fewer than 16 threads, or for three pages or fewer.</summary>

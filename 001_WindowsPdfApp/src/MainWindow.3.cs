@@ -33,7 +33,7 @@ internal sealed partial class MainWindow : Window
 	/// Each page takes the size of its picture at 96 dpi, shrunk (never enlarged) so it
 	/// fits on an A4 page, and the picture fills that page.
 	/// </remarks>
-	private static PdfDocument PictureDocument(IReadOnlyList<string> files, Action<int>? progress,
+	internal static PdfDocument PictureDocument(IReadOnlyList<string> files, Action<int>? progress,
 	                                           CancellationToken cancel)
 	{
 		// Example: a 1000×1400 px picture becomes 750×1050 points.
@@ -349,7 +349,7 @@ internal sealed partial class MainWindow : Window
 		blank.Click += NewBlank;
 
 		var jobs = new WrapPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 640 };
-		jobs.Children.Add(Job("Merge files…", () => Activate()));
+		jobs.Children.Add(Job("Merge files…", () => Merge()));
 		jobs.Children.Add(Job("From images…", () => DoScan()));
 		jobs.Children.Add(Job("From Office files…", () => DoPdfFromOffice()));
 		jobs.Children.Add(Job("Scan…", () => DoScanFromScanner()));

@@ -71,7 +71,7 @@ internal sealed partial class MainWindow : Window {
 		SetStatus(Loc.Text("scale.applied") + scale.FormatLength(MeasureScale.PointsPer(Loc.Text("scale.unitMillimetre"))) + Loc.Text("scale.appliedEnd"));
 	}
 
-	private async Task RunBatch() {
+	internal async Task RunBatch() {
 		var window = new BatchWindow(BatchOperations);
 		// A cancelled window and an empty file list both stop before any further prompt.
 		if (!await window.ShowDialog<bool>(this) || window.Files.Count == 0) return;

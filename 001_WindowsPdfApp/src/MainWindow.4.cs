@@ -179,10 +179,10 @@ internal sealed partial class MainWindow : Window
             Cmd("Page up (page)", () => MovePage(-1)), Cmd("Page down (page)", () => MovePage(1)),
             null, ToolChip("Crop", Tool.Crop), Cmd("Set media box...", () => ResizePage()), null,
             Cmd("Extract pages...", () => ExtractPageTextAsync()), Cmd("Split...", () => SplitEvery()),
-            Cmd("Merge documents...", () => Activate()));
+            Cmd("Merge documents...", () => Merge()));
         AddRibbonTab("Start", Cmd("New blank document", NewBlank), Cmd("From image", () => DoScan()),
             Cmd("From document", () => DoPdfFromOffice()), Cmd("From scanner", () => DoScanFromScanner()),
-            Cmd("Merge documents...", () => Activate()), null, Cmd("Flatten markup", Flatten),
+            Cmd("Merge documents...", () => Merge()), null, Cmd("Flatten markup", Flatten),
             Cmd("Reduce file size", () => DoOptimize()), Cmd("Batch jobs...", () => RunBatch()));
         AddRibbonTab("Export",
             Cmd("Export as Word/Excel/PowerPoint/HTML...", () => BeginSaveCopyAsync()),
@@ -269,7 +269,7 @@ internal sealed partial class MainWindow : Window
         _ribbonHost.Child = _ribbonTabs[index].Band;
     }
 
-    private void SetTool(Tool tool)
+    internal void SetTool(Tool tool)
     {
         // With some element selected, the tool applies directly to that selection instead of switching mode:
         // pressing Highlight while a text is selected highlights the text, the strikeout strikes through it,
@@ -328,10 +328,10 @@ internal sealed partial class MainWindow : Window
     private void MovePage(int by) { if (View is { } v) MovePageTo(v.CurrentPage, v.CurrentPage + by); }
 
     /// <summary>Puts the first page of a chosen PDF in place of the current page.</summary>
-    private async Task ReplaceSelectedPage()
+    internal async Task ReplaceSelectedPage(string[]? files = null)
     {
         if (!EnsureEdit() || View is not { } v) return;
-        var files = await Dialogs.OpenFiles(this, "Replace page", false, Dialogs.Pdf);
+        files ??= await Dialogs.OpenFiles(this, "Replace page", false, Dialogs.Pdf);
         if (files.Length == 0) return;
         int page = v.CurrentPage;
         try
@@ -360,12 +360,30 @@ internal sealed partial class MainWindow : Window
             SetStatus($"Page {page + 1} is now {Mm(w)} × {Mm(h)} mm");
     }
 
-    /// <summary>Turns the web addresses written in the pages' text into links.</summary>
-    private void DetectWebLinks()
+    /// <summary>Turns the web addresses written in the pages' text into links; on scanned pages the
+    /// addresses are pictures, so those pages are read with OCR first.</summary>
+    internal async Task DetectWebLinks()
     {
         if (!EnsureEdit() || View is not { } v) return;
         int added = 0;
-        if (v.Mutate(() => added = v.Doc.AddLinksFromText(Enumerable.Range(0, v.Doc.PageCount))))
+        var found = new List<(int Page, PageLink Link)>();
+        var scans = Enumerable.Range(0, v.Doc.PageCount).Where(p => v.ScanKeyOf(p) != null).ToList();
+        if (scans.Count > 0 && await ChooseOcr(scans.Count) is { Engine: { } engine } choice)
+            await RunBusy("Reading the scanned text", true, async busy =>
+            {
+                foreach (var p in scans.TakeWhile(_ => !busy.IsCancelled))
+                {
+                    var words = await Task.Run(() => OcrService.RecognizePage(v.Doc, p, engine, choice.Language, skipIfText: false).Words);
+                    found.AddRange(OcrService.FindAddresses(words).Select(l => (p, l)));
+                }
+            });
+        if (v.Mutate(() =>
+        {
+            added = v.Doc.AddLinksFromText(Enumerable.Range(0, v.Doc.PageCount));
+            // An address already under a link keeps that link.
+            foreach (var (p, l) in found.Where(f => !v.Doc.GetPageLinks(f.Page).Any(h => h.Bounds.Contains(f.Link.Bounds.Center, 2))))
+            { v.Doc.AddLink(p, l.Bounds, l.Uri); added++; }
+        }))
             SetStatus($"{added} web link(s) added");
     }
 
@@ -436,9 +454,9 @@ internal sealed partial class MainWindow : Window
             var chip = new Chip(Path.GetFileName(path), Ui.Ink, Ui.Hover, Ui.Hover, fontSize: 13)
             { HorizontalAlignment = HorizontalAlignment.Center };
             ToolTip.SetTip(chip, path);
-            // The path is removed from the recent list whether or not the file still exists, and
-            // then the list is rebuilt.
-            chip.Click += () => { if (File.Exists(path)) OpenPath(path); else SetStatus(Loc.T("No longer exists: {0}", path)); _recent.Remove(path); RefreshRecent(); };
+            // A file that no longer exists is removed from the recent list (opening moves the others
+            // to the front), and then the list is rebuilt.
+            chip.Click += () => { if (File.Exists(path)) OpenPath(path); else { SetStatus(Loc.T("No longer exists: {0}", path)); _recent.Remove(path); } RefreshRecent(); };
             _recentPanel.Children.Add(chip);
         }
     }

@@ -14,7 +14,7 @@ namespace WindowsPdf.App;
 
 sealed partial class MainWindow : Window
 {
-    internal static readonly string[] BatchOperations = { "Merge documents…", "Split every N pages…", "Split at bookmarks…", "Export every page as PNG…", "Export as single page PNG (long page)…", "Export pages as SVG…", "Export as single page SVG…", "Redact search text…", "Run OCR over all documents", "Optimise for the web…", "Run action… (saved sequence)", "Add bookmarks from headings…", "Run comparison… (page-by-page)", "Apply stamp… (every page)" };
+    internal static readonly string[] BatchOperations = { "Export as Word", "Export as Excel", "Export as PowerPoint", "Export as HTML", "Export text", "Export pages as images…", "Save as PDF/A…", "Stamp text…", "Diagonal watermark…", "Bates numbers…", "Protect with a password…", "Reduce file size…", "Sign digitally…", "Recognise text (OCR)…" };
 
     static TimeSpan s_settleDelay = TimeSpan.FromMilliseconds(250);
     static int s_pageBatch = 15;
@@ -55,8 +55,8 @@ sealed partial class MainWindow : Window
     static readonly string[] s_positions = { "Top left", "Top centre", "Top right", "Bottom left", "Bottom centre", "Bottom right" };
     static readonly string[] s_exportKinds = { "PNG", "JPEG", "SVG", "Text" };
     static readonly string[] s_dateFormats = { "yyyy-MM-dd", "dd/MM/yyyy", "MM/dd/yyyy", "d MMMM yyyy", "dd.MM.yyyy", "MMMM d, yyyy" };
-    static readonly string[] s_archiveMethods = { "PDF/A-1b", "PDF/A-2b", "PDF/A-3b" };
-    static readonly string[] s_certificateSources = { "Windows certificate store", "PFX file" };
+    static readonly string[] s_archiveMethods = { "Automatic", "Keep the content", "Pages as pictures" };
+    static readonly string[] s_certificateSources = { "PFX file", "Windows certificate store" };
     static readonly string[] s_certifyChoices = { "Do not certify", "No changes allowed", "Form filling allowed", "Form filling and comments allowed" };
 
     /// <summary>

@@ -234,7 +234,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// Numbers the chosen pages with a Bates-style label in a chosen corner, via the same screen as a header/footer stamp.
     /// </summary>
-    private async Task InsertBates()
+    internal async Task InsertBates()
     {
         // The method returns silently when EnsureEdit refuses or no view is open; the pattern
         // binds the view for the closure below.

@@ -20,7 +20,7 @@ internal sealed partial class MainWindow
 {
     // ----- archive (PDF/A) -------------------------------------------------
 
-    async Task OnSign(object? s, RoutedEventArgs e)
+    internal async Task OnSign(object? s, RoutedEventArgs e)
     {
         var view = View;
         if (view is null)

@@ -24,7 +24,7 @@ internal sealed record Measurement(int Page, Tool Kind, List<PointD> Points)
     /// drawing kind reads: a length is the total of its segments, an area the
     /// enclosed surface with its boundary on the end.</summary>
     public string Text(MeasureScale scale) => Kind == Tool.MeasureArea
-        ? scale.FormatArea(MeasureScale.Area(Points)) + " "
+        ? scale.FormatArea(MeasureScale.Area(Points)) + " ("
             + scale.FormatLength(MeasureScale.Length(Points, closed: true)) + ")"
         : scale.FormatLength(MeasureScale.Length(Points, closed: false));
 }

@@ -158,6 +158,12 @@ internal sealed partial class PropertiesPanel : Border
         if (_owner() is not { } window) return;
         var paths = await Dialogs.OpenFiles(window, BrasatoText.FontFiles, multiple: true,
             new FilePickerFileType(BrasatoText.FontsType) { Patterns = ["*.ttf", "*.otf"] });
+        await ImportFonts(window, paths);
+    }
+
+    /// <summary>Installs the picked font files, lists them, and reports the ones that were rejected.</summary>
+    internal async Task ImportFonts(Window window, string[] paths)
+    {
         if (paths.Length == 0) return;
         // Holds the name of the last font imported successfully; null when every file failed.
         string? last = null;

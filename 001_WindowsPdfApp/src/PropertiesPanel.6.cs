@@ -243,7 +243,7 @@ internal sealed partial class PropertiesPanel : Border
     {
         Button b = new()
         {
-            Content = Loc.T("import_font"),
+            Content = Loc.Text("import_font"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             FontSize = 12

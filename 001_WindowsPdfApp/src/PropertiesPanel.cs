@@ -99,7 +99,7 @@ internal sealed partial class PropertiesPanel : Border
 
         _replaceFont = new CheckBox
         {
-            Content = new TextBlock { Text = Loc.T(@"wnd_substitute_font_cbk_label"), TextWrapping = TextWrapping.Wrap, FontSize = 12 },
+            Content = new TextBlock { Text = Loc.Text(@"wnd_substitute_font_cbk_label"), TextWrapping = TextWrapping.Wrap, FontSize = 12 },
         };
         // The substitute-font option is written straight into the shared settings, not through a
         // property source.

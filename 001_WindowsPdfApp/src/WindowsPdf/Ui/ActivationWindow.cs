@@ -78,7 +78,7 @@ internal sealed class ActivationWindow : Window {
         _provider = service as ILicenseProvider;
         _openUrl = openUrl;
         _confirmDeactivate = confirmDeactivate ?? DefaultConfirmDeactivate;
-        Title = App.Loc.T("window.activation");
+        Title = App.Loc.Text("window.activation");
         Width = 500; SizeToContent = SizeToContent.Height; CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
         Background = Brushes.White;
@@ -115,13 +115,13 @@ internal sealed class ActivationWindow : Window {
         var redeemHint = Line();
         redeemHint.FontSize = 12;
         redeemHint.Foreground = App.Ui.Muted;
-        redeemHint.Text = App.Loc.T("activation.redeem_hint");
+        redeemHint.Text = App.Loc.Text("activation.redeem_hint");
 
         _signedInPanel = new StackPanel {
             Spacing = 6,
             Margin = new Thickness(0, 0, 0, 8),
             Children = {
-                App.Ui.Label("activation.redeem_title", 12, App.Ui.Muted),
+                App.Ui.Label(App.Loc.Text("activation.redeem_title"), 12, App.Ui.Muted),
                 redeemRow,
                 redeemHint,
                 BuyButton
@@ -141,9 +141,9 @@ internal sealed class ActivationWindow : Window {
         _activatePanel = new StackPanel {
             Spacing = 4,
             Children = {
-                App.Ui.Label("field.email", 12, App.Ui.Muted),
+                App.Ui.Label(App.Loc.Text("field.email"), 12, App.Ui.Muted),
                 emailRow,
-                App.Ui.Label("field.order_number", 12, App.Ui.Muted),
+                App.Ui.Label(App.Loc.Text("field.order_number"), 12, App.Ui.Muted),
                 OrderBox
             }
         };
@@ -168,7 +168,7 @@ internal sealed class ActivationWindow : Window {
 
     private static TextBlock Line() => new() { TextWrapping = TextWrapping.Wrap, Foreground = App.Ui.Ink, FontSize = 13, LineHeight = 19 };
     private static Button ActionButton(string key, bool primary, Action action) {
-        var b = new Button { Content = App.Loc.T(key), MinWidth = 88, HorizontalContentAlignment = HorizontalAlignment.Center };
+        var b = new Button { Content = App.Loc.Text(key), MinWidth = 88, HorizontalContentAlignment = HorizontalAlignment.Center };
         if (primary) {
             b.Classes.Add("primary"); b.IsDefault = true;
         }
@@ -184,8 +184,8 @@ internal sealed class ActivationWindow : Window {
 
     internal void Refresh() {
         var plan = _service.GetStatus();
-        _status.Text = App.Loc.T(plan.TitleKey);
-        _detail.Text = App.Loc.T(plan.DetailKey);
+        _status.Text = App.Loc.Text(plan.TitleKey);
+        _detail.Text = App.Loc.Text(plan.DetailKey);
         var planLines = new List<string>();
         // Type, owner and renewal lines appear only for a licensed state, and a licence type
         // outside the three listed adds no type line.
@@ -273,7 +273,7 @@ internal sealed class ActivationWindow : Window {
     /// on failure.
     /// </summary>
     private void SetMessage(string key, bool? success) {
-        _message.Text = App.Loc.T(key);
+        _message.Text = App.Loc.Text(key);
         _message.Foreground = success == null ? App.Ui.Muted : success == true ? App.Ui.GreenDark : App.Ui.Red;
         _message.IsVisible = true;
     }
@@ -295,7 +295,7 @@ internal sealed class ActivationWindow : Window {
         if (!await _confirmDeactivate()) return;
         await Run(p => p.Deactivate(default));
     }
-    private Task<bool> DefaultConfirmDeactivate() => App.Dialogs.Confirm(this, "window.activation", "dialog.deactivate", "activation.deactivate", "activation.keep_license");
+    private Task<bool> DefaultConfirmDeactivate() => App.Dialogs.Confirm(this, App.Loc.Text("window.activation"), App.Loc.Text("dialog.deactivate"), App.Loc.Text("activation.deactivate"), App.Loc.Text("activation.keep_license"));
 
     private void Buy() => _openUrl(TermsUri);
     private void Plans() => _openUrl(StoreUri);

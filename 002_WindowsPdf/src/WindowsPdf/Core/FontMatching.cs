@@ -23,6 +23,7 @@ public static class FontMatching
     /// <summary>Content-mark names that PdfDocument.StampMark gives watermarks and headers/footers.</summary>
     public const string Watermark = "WindowsPdf.Watermark";
     public const string HeaderFooter = "WindowsPdf.HeaderFooter";
+    public const string Bates = "WindowsPdf.Bates";
     /// <summary>
     /// Cache keyed by file path, ignoring case, so the same file is parsed only once. It is shared
     /// across threads and read and written only under its own lock.

@@ -330,7 +330,7 @@ internal static class FormWriter
                 case NewFieldKind.CheckBox:
                     fieldHolder.Elements.SetName("/FT", "/Btn");
                     fieldHolder.Elements.SetInteger("/Ff", Common(design));
-                    var state = design.Value == "On" ? "/Yes" : "/Off";
+                    var state = design.Value == "On" ? "/On" : "/Off";
                     fieldHolder.Elements.SetName("/V", state);
                     fieldHolder.Elements.SetName("/AS", state);
                     break;

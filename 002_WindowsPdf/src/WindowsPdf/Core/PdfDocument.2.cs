@@ -48,11 +48,11 @@ public sealed partial class PdfDocument : IDisposable
                 v2p.Apply(view.X, view.Y), v2p.Apply(view.X + view.Width, view.Y),
                 v2p.Apply(view.X, view.Y + view.Height), v2p.Apply(view.X + view.Width, view.Y + view.Height)
             };
-            // The result is { minX, maxX, minY, maxY } in page points, the array that FormWriter
-            // receives.
+            // The result is { minX, minY, maxX, maxY } in page points, the /Rect array that
+            // FormWriter receives.
             return new[]
             {
-                corners.Min(c => c.X), corners.Max(c => c.X), corners.Min(c => c.Y), corners.Max(c => c.Y)
+                corners.Min(c => c.X), corners.Min(c => c.Y), corners.Max(c => c.X), corners.Max(c => c.Y)
             };
         });
 

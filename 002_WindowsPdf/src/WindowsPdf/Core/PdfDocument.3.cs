@@ -324,6 +324,7 @@ public sealed partial class PdfDocument : IDisposable
     {
         StampKind.Watermark => FontMatching.Watermark,
         StampKind.HeaderFooter => FontMatching.HeaderFooter,
+        StampKind.Bates => FontMatching.Bates,
         _ => InvisibleMarkName,
     };
 

@@ -271,7 +271,7 @@ public sealed partial class PdfDocument : IDisposable
                 if (type == FPDF_PAGEOBJ_TEXT || type == FPDF_PAGEOBJ_IMAGE)
                     FPDFPageObj_Transform(obj, sx, 0, 0, sy, left, low);
             }
-        });
+        }, scaleContent);
         IsModified = true;
     }
 

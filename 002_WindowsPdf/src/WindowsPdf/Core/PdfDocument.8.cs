@@ -260,6 +260,9 @@ public sealed partial class PdfDocument : IDisposable
 
         WithPage(page, p =>
         {
+            // The areas come in view space (y down); the bounds below are in page space.
+            var toPage = ViewToPage(p);
+            areas = areas.Select(a => toPage.MapBounds(a.X, a.Y, a.Right, a.Bottom)).ToList();
             // Annotations and widgets first; removing one can change what is under it.
             var annotCount = FPDFPage_GetAnnotCount(p);
             // Annotations are visited from the last to the first, so removing one at index i does
