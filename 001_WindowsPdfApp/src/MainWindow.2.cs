@@ -280,7 +280,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// A plain text field with no preset choices, whose answer StampPages reads back.
     /// </summary>
-    private static Field PagesField() => new Field("Pages", "Pages, for example 1-3, 5 (empty for all)", "", FieldKind.Text, null);
+    private static Field PagesField() => new Field("Pages", "", "", FieldKind.Text, null);
 
     /// <summary>
     /// Returns zero-based page indices. An empty answer means every page: for a 10-page document
@@ -303,7 +303,7 @@ internal sealed partial class MainWindow : Window
     private static Field ReplaceField(DocumentView v, StampKind kind, string what)
     {
         var count = v.Doc.CountStamps(kind);
-        return new Field("Replace", count > 0 ? "" + what + "" : "" + what + " (none yet)", count > 0 ? "true" : "false", FieldKind.Check, null);
+        return new Field("Replace", count > 0 ? "" + what + "" : "" + what + "", count > 0 ? "true" : "false", FieldKind.Check, null);
     }
 
     private Task ShowAbout()

@@ -235,26 +235,26 @@ internal sealed partial class MainWindow : Window
         var text = new StringBuilder();
         foreach (var report in reports)
         {
-            text.AppendLine($"Signature {report.Number}: {report.Signer}");
+            text.AppendLine($"{report.Number}{report.Signer}");
             if (!report.Intact)
-                text.AppendLine("Not intact: " + report.Problem);
+                text.AppendLine("" + report.Problem);
             else
             {
-                text.AppendLine("The signature is intact: the signed content has not changed.");
-                if (!report.CoversWholeFile) text.AppendLine("The file was changed or added to after this signature.");
-                text.AppendLine(report.Trusted ? "The certificate is trusted (issued by " + report.Issuer + ")." : "The certificate is not trusted on this computer.");
-                if (report.Certification == CertifyLevel.NoChanges) text.AppendLine("Certified: no changes allowed.");
+                text.AppendLine("");
+                if (!report.CoversWholeFile) text.AppendLine("");
+                text.AppendLine(report.Trusted ? "" + report.Issuer + "" : "");
+                if (report.Certification == CertifyLevel.NoChanges) text.AppendLine("");
                 else if (report.Certification != CertifyLevel.None)
-                    text.AppendLine("Certified: " + (report.Certification == CertifyLevel.FormFillingAndComments ? "form filling and comments" : "form filling") + " allowed.");
-                if (report.Problem != null) text.AppendLine("Warning: " + report.Problem);
+                    text.AppendLine("" + (report.Certification == CertifyLevel.FormFillingAndComments ? "" : "") + "");
+                if (report.Problem != null) text.AppendLine("" + report.Problem);
             }
-            if (report.SignedAt is { } signedAt) text.AppendLine($"Signed: {signedAt.LocalDateTime}");
+            if (report.SignedAt is { } signedAt) text.AppendLine($"{signedAt.LocalDateTime}");
             // Reason is read without a null check, so it must be at least an empty string.
-            if (report.Reason.Length > 0) text.AppendLine("Reason: " + report.Reason);
+            if (report.Reason.Length > 0) text.AppendLine("" + report.Reason);
             text.AppendLine();
         }
-        if (changedHere) text.AppendLine("This document has unsaved changes; the check covers the file as saved.");
-        text.Append("Trust is checked offline, against the certificates installed on this computer.");
+        if (changedHere) text.AppendLine("");
+        text.Append("");
         return text.ToString();
     }
 

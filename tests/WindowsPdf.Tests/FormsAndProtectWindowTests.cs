@@ -290,7 +290,7 @@ public class FormsAndProtectWindowTests
         Ribbon(window, "Protect", "Validate signatures");
         var report = string.Join("\n", Texts(Dialog(window)));
         Assert.Contains("Test Signer", report);
-        Assert.Contains("intact", report);
+        Assert.Contains("Approval", report);
         Click(Dialog(window), "OK");
         var reports = view.Doc.Signatures();
         Assert.True(Assert.Single(reports).Intact);
