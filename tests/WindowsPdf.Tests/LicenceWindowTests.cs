@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -19,50 +16,9 @@ using Strings = Messages.Messages;
 
 namespace WindowsPdf.Tests;
 
-/// <summary>
-/// The licence server stand-in (stubs/LicenceServer) as LicensingTests starts it, but on the address
-/// this process's licence clients use: LicenseClient.DefaultServerUri is read once per process, so
-/// another class's fixture may have fixed it already. The clients' folders go to a temp folder.
-/// </summary>
-public sealed class LicenceWindowStandIn : IDisposable
-{
-    private static readonly string[] Variables = ["WINDOWSPDF_LICENCE_SERVER", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];
-    private readonly Dictionary<string, string?> saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-    private readonly Process server;
-
-    public string Folder { get; } = Directory.CreateTempSubdirectory("wpdf-licence-window-").FullName;
-
-    public LicenceWindowStandIn()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Environment.SetEnvironmentVariable("WINDOWSPDF_LICENCE_SERVER", $"http://127.0.0.1:{port}/");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
-        server = Process.Start(new ProcessStartInfo("dotnet",
-            [Path.Combine(AppContext.BaseDirectory, "LicenceServer.dll"), LicenseClient.DefaultServerUri.ToString()])
-        {
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-        })!;
-        Assert.NotNull(server.StandardOutput.ReadLine());
-    }
-
-    public void Dispose()
-    {
-        server.Kill(entireProcessTree: true);
-        server.WaitForExit();
-        server.Dispose();
-        foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
-        Directory.Delete(Folder, recursive: true);
-    }
-}
-
 /// <summary>Runs after the parallel classes, so no other stand-in comes or goes meanwhile.</summary>
 [CollectionDefinition(nameof(LicenceWindowTests), DisableParallelization = true)]
-public sealed class LicenceWindowCollection : ICollectionFixture<LicenceWindowStandIn>;
+public sealed class LicenceWindowCollection : ICollectionFixture<LicenceStandIn>;
 
 /// <summary>The licence window, the edit gate and the premium prompts, with the program's own licence service.</summary>
 [Collection(nameof(LicenceWindowTests))]

@@ -12,9 +12,10 @@ using Strings = Messages.Messages;
 namespace WindowsPdf.Tests;
 
 /// <summary>
-/// Starts the licence server stand-in (stubs/LicenceServer) on a free loopback port and points the
-/// client at it; the client's roaming and local folders go to a temp folder. It is set up before
-/// the first test of the class, so LicenseClient's cached server address is read after it.
+/// Starts the licence server stand-in (stubs/LicenceServer) on the address this process's licence
+/// clients use: a free loopback port set through WINDOWSPDF_LICENCE_SERVER, unless
+/// LicenseClient.DefaultServerUri (read once per process) was already fixed by an earlier fixture.
+/// The clients' roaming and local folders go to a temp folder.
 /// </summary>
 public sealed class LicenceStandIn : IDisposable
 {
@@ -30,11 +31,10 @@ public sealed class LicenceStandIn : IDisposable
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        string url = $"http://127.0.0.1:{port}/";
-        Environment.SetEnvironmentVariable("WINDOWSPDF_LICENCE_SERVER", url);
+        Environment.SetEnvironmentVariable("WINDOWSPDF_LICENCE_SERVER", $"http://127.0.0.1:{port}/");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
-        server = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "LicenceServer.dll"), url])
+        server = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "LicenceServer.dll"), LicenseClient.DefaultServerUri.ToString()])
         {
             RedirectStandardOutput = true,
             UseShellExecute = false,
