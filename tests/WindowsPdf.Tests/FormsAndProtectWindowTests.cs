@@ -482,25 +482,6 @@ public class FormsAndProtectWindowTests
         };
     }
 
-    /// <summary>Clicks a ribbon tab, then the chip with that caption in it, with the mouse.</summary>
-    static void Ribbon(Window window, string tab, string caption)
-    {
-        ClickControl(window, Chip(window, tab));
-        ClickControl(window, Chip(window, caption));
-    }
-
-    static Control Chip(Window window, string text) =>
-        Until(() => window.GetVisualDescendants().OfType<Control>()
-            .FirstOrDefault(c => c.GetType().Name == "Chip" && (string?)c.GetType().GetProperty("Text")!.GetValue(c) == text));
-
-    static void ClickControl(Window window, Control control)
-    {
-        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
-        Settle();
-    }
-
     /// <summary>The canvas over a page that takes the pointer (the last layer of the page's frame).</summary>
     static Canvas Overlay(DocumentView view, int page) =>
         Until(() => view.GetVisualDescendants().OfType<Border>()

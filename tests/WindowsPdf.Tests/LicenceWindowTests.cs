@@ -139,14 +139,4 @@ public class LicenceWindowTests
         Assert.Equal(ActivationWindow.StoreUri, opened);
         window.CloseWithoutAsking();
     }
-
-    // ---- helpers -------------------------------------------------------------------------------
-
-    static void ClickControl(Window window, Control control)
-    {
-        var at = control.TranslatePoint(new Avalonia.Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
-        Settle();
-    }
 }

@@ -17,16 +17,6 @@ public class PagesWindowTests
 {
     // ----- helpers ------------------------------------------------------------------------------
 
-    /// <summary>Clicks a ribbon tab, then the chip with that caption in it, with the mouse.</summary>
-    static void Ribbon(MainWindow window, string tab, string caption)
-    {
-        ClickAt(window, Centre(window, ChipNamed(window, tab)));
-        ClickAt(window, Centre(window, ChipNamed(window, caption)));
-    }
-
-    static Chip ChipNamed(Window window, string text) =>
-        Until(() => window.GetVisualDescendants().OfType<Chip>().FirstOrDefault(c => c.Text == text && c.IsEffectivelyVisible));
-
     static Point Centre(Window window, Control c) =>
         c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), window)!.Value;
 

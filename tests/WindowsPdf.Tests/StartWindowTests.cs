@@ -75,23 +75,6 @@ public class StartWindowTests
         };
     }
 
-    /// <summary>Clicks a ribbon tab, then the chip with that caption in it, with the mouse.</summary>
-    private static void Ribbon(MainWindow window, string tab, string caption)
-    {
-        ClickChip(window, tab);
-        ClickChip(window, caption);
-    }
-
-    private static void ClickChip(MainWindow window, string text)
-    {
-        var chip = Until(() => window.GetVisualDescendants().OfType<Chip>().FirstOrDefault(c => c.Text == text && c.IsEffectivelyVisible));
-        var at = chip.TranslatePoint(new Point(chip.Bounds.Width / 2, chip.Bounds.Height / 2), window)!.Value;
-        window.MouseMove(at);
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
-        Settle();
-    }
-
     private static void Press(MainWindow window, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
     {
         window.KeyPress(key, modifiers, PhysicalKey.None, null);

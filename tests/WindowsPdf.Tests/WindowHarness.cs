@@ -1,5 +1,8 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using WindowsPdf.App;
 using WindowsPdf.Core;
@@ -63,6 +66,27 @@ public static class WindowHarness
         window.OpenFile(path);
         var view = Until(() => window.CurrentView);
         return (window, view);
+    }
+
+    /// <summary>Clicks the middle of a control with the mouse, as a user would.</summary>
+    internal static void ClickControl(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseMove(at);
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Settle();
+    }
+
+    /// <summary>Clicks the shown chip with that caption.</summary>
+    internal static void ClickChip(Window window, string text) =>
+        ClickControl(window, Until(() => window.GetVisualDescendants().OfType<Chip>().FirstOrDefault(c => c.Text == text && c.IsEffectivelyVisible)));
+
+    /// <summary>Opens a ribbon tab and clicks one of its commands.</summary>
+    internal static void Ribbon(Window window, string tab, string caption)
+    {
+        ClickChip(window, tab);
+        ClickChip(window, caption);
     }
 
     /// <summary>Runs the UI jobs that are due.</summary>
