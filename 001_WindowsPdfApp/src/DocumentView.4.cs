@@ -602,11 +602,12 @@ internal sealed partial class DocumentView : UserControl
         tb.Width = para.Bounds.Width * Zoom + 30;                  // headroom past the block so typing reveals what changes
         tb.MinHeight = para.Bounds.Height * Zoom + 6;              // the box covers all of the block's lines
         Canvas.SetLeft(tb, para.Bounds.X * Zoom - 3); Canvas.SetTop(tb, para.Bounds.Y * Zoom - 2);
-        _editingExisting = (page, AnchorOf(para.Bounds));          // style changes target this paragraph
+        var anchor = (page, AnchorOf(para.Bounds));
+        _editingExisting = anchor;                                  // style changes target this paragraph
         if (multiline) Status?.Invoke(Strings.PdfMultilineParagraph);
         // The commit writes the whole paragraph through SetParagraph, using the index snapshot.
         // The click is passed in view pixels so the caret lands where the user pointed.
-        ShowEditor(h, tb, v => { if (v.Trim() != original.Trim()) SetParagraph(page, indexes, v); }, new Avalonia.Point(clicked.X * Zoom, clicked.Y * Zoom));
+        ShowEditor(h, tb, v => { _lastEdited = anchor; if (v.Trim() != original.Trim()) SetParagraph(page, indexes, v); }, new Avalonia.Point(clicked.X * Zoom, clicked.Y * Zoom));
     }
 
     private void BeginEditExisting(PageHost h, PointD v)
@@ -639,7 +640,7 @@ internal sealed partial class DocumentView : UserControl
         var anchor = (page, AnchorOf(picked.Bounds));
         _editingExisting = anchor;                                  // style changes target this object
         // Only a trimmed difference writes back, by the index captured when the editor opened.
-        ShowEditor(h, tb, v => { if (v.Trim() != original.Trim()) EditObjectText(page, index, v); });
+        ShowEditor(h, tb, v => { _lastEdited = anchor; if (v.Trim() != original.Trim()) EditObjectText(page, index, v); });
     }
 
     /// <summary>Revision counter.</summary>

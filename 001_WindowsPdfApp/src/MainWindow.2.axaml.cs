@@ -148,12 +148,32 @@ internal sealed partial class MainWindow : Window
 			RefreshComments();
 			if (page < 0) LoadBookmarks();
 		};
+		// The first zoom is set once the view has been laid out, because page 0's size is needed.
+		EventHandler? firstLayout = null;
+		firstLayout = (_, _) => { view.LayoutUpdated -= firstLayout; OnFirstLayout(view); };
+		view.LayoutUpdated += firstLayout;
 		_docs.Items.Add(tab);
 		_docs.SelectedItem = tab;
 		UpdateChrome();
 		// Focus is posted at Background priority, so it runs after higher-priority dispatcher work
 		// for the new tab has been handled.
 		Dispatcher.UIThread.Post(() => view.Focus(), DispatcherPriority.Background);
+	}
+
+	/// <summary>
+	/// Sets the first zoom once the view has been laid out. An empty document is left alone,
+	/// because page 0's size is needed.
+	/// </summary>
+	private void OnFirstLayout(DocumentView view)
+	{
+		if (view.Doc.PageCount == 0) return;
+		// A saved zoom factor takes priority over the fit modes of the default-zoom preference.
+		if (_prefs.ZoomFactor is double factor) view.SetZoom(factor);
+		else if (_prefs.DefaultZoom == WindowsPdf.Core.Loc.FitWidth) view.FitWidth();
+		else if (_prefs.DefaultZoom == WindowsPdf.Core.Loc.FitPage) view.FitPage();
+		// With no preference set, the view fits the width only when page 0 is wider than the
+		// view minus 60.
+		else if (view.Doc.GetPageSize(0).Width > view.Bounds.Width - 60.0) view.FitWidth();
 	}
 
 	/// <summary>Asks for the address of a new link over the given areas of a page and adds it

@@ -50,9 +50,11 @@ public class EditWindowTests
         Assert.Equal("Quarterly invoice", editor.Text);
         editor.Text = "Yearly invoice";
         view.CommitEditor();
+        Assert.Equal(1, view.ApplyStyle(size: 20));              // a size chosen next restyles the line just edited
         using var saved = Saved(view);
         Assert.Contains("Yearly invoice", saved.GetPageText(0));
         Assert.DoesNotContain("Quarterly", saved.GetPageText(0));
+        Assert.Equal(20, saved.ListParagraphs(0).Single(p => p.EditText.Contains("Yearly")).FontSize, 1);
         window.CloseWithoutAsking();
     }
 

@@ -53,7 +53,9 @@ public static class WindowHarness
     internal static MainWindow NewWindow(bool licensed = true)
     {
         var folder = TempFolder();
-        var window = new MainWindow([], new TestLicence(licensed), new RecentFiles(folder), null, AppSettings.Load(folder));
+        var settings = AppSettings.Load(folder);
+        settings.DefaultZoom = "100%";                  // documents open at 100%, so tests know where things are
+        var window = new MainWindow([], new TestLicence(licensed), new RecentFiles(folder), null, settings);
         window.Show();
         Settle();
         return window;
