@@ -46,6 +46,26 @@ internal sealed partial class PropertiesPanel : Border
                         _ => string.Empty, (q, s) => q with { Text = s == null ? null : TextCommit(s) }, 2, Strings.Blank, false, false);
                 else TextRow(Strings.Prop_Text,
                     q => q.Text ?? string.Empty, (q, s) => q with { Text = TextCommit(s) }, 2, Strings.Blank, false, false);
+                // The ten styles map to indices 0 to 9. Index 0, the first style, is stored as
+                // null, and a null Style reads back as 0, so choosing the first entry clears the
+                // field.
+                ChoiceRow(Strings.Prop_HandwritingStyle,
+                    new[] {
+                        Strings.Prop_HandStyle_Brief, Strings.Prop_HandStyle_Youthful, Strings.Prop_HandStyle_Formal,
+                        Strings.Prop_HandStyle_Cramped, Strings.Prop_HandStyle_Slanted, Strings.Prop_HandStyle_Casual,
+                        Strings.Prop_HandStyle_Heavy, Strings.Prop_HandStyle_Neat, Strings.Prop_HandStyle_Print,
+                        Strings.Prop_HandStyle_Jitter },
+                    q => q.Style ?? 0, (q, i) => q with { Style = i == 0 ? null : i });
+                // The sample is stored exactly as typed, with no trimming, no commit step and no
+                // null mapping, unlike the main text row above.
+                TextRow(Strings.Prop_HandwritingSample, q => q.HandSample ?? string.Empty,
+                    (q, s) => q with { HandSample = s }, 1, "name to mimic", false, false);
+                // The two async actions are started and their tasks discarded, so the click
+                // returns at once and any later result or exception is not observed here. Results
+                // runs synchronously.
+                ButtonRow(("Calibrate my hand", () => _ = CalibrateMyHandAsync()),
+                          ("Results", ShowHandResults),
+                          ("Manage", () => _ = ManageMyAlphabetAsync()));
                 Section(Strings.Prop_Font);
                 FontRows();
                 // Colour rows show only red, green and blue, and writing back always sets alpha to
