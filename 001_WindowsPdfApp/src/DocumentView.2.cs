@@ -170,6 +170,29 @@ internal sealed partial class DocumentView : UserControl
         }
     }
 
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+    private async void Render(PageHost h)
+    {
+        // A dirty page also drops its cached raster.
+        if (h.Dirty) h.Rendered = null;
+        if (!h.Dirty && h.Image.Source != null) return;
+        // Dirty is cleared before the await, while Source stays null until the render finishes. A
+        // second call in that window starts another render, and the Source check below keeps only
+        // the first result to arrive.
+        h.Dirty = false;
+        int gen = _generation;
+        // Rasterising runs off the UI thread, and the code after the await updates the controls.
+        var bmp = await Task.Run(() => Doc.RenderPage(h.Index, Zoom, _settings.RenderAnnotations, _settings.UseAntiAliasing, _settings.LcdTextRendering));
+        // A changed generation means the pages were rebuilt, and a set Source means another render
+        // has already filled this page.
+        if (gen != _generation || h.Image.Source != null) return;
+        h.Rendered = bmp;
+        // Bitmap interpolation is used only when anti-aliasing is also on.
+        h.Image.Source = new Bitmap(bmp.ToAvaloniaFormatAt(bmp.Width, bmp.Height, _settings.UseAntiAliasing && _settings.ImageInterpolation));
+        DrawMarks(h);
+    }
+
+#endif
     private void Invalidate(int page)
     {
         // A page number that is out of range, such as -1, marks every page dirty.

@@ -115,17 +115,88 @@ internal sealed partial class MainWindow : Avalonia.Controls.Window
             }
             await RunBusy("Recognizing text", true, async context =>
             {
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+                // More render threads keep the recognizer busy on a many-core machine.
+                var threads = Math.Clamp(Environment.ProcessorCount / 4 + 1, 1, 3);
+                // Every slot has its own copy of the engine: RapidOCR's ONNX
+                // sessions are documented thread-unsafe, so a shared engine corrupts
+                // results-or-hangs at scale. Copies are heavy (each holds the model
+                // sessions), so only as many are made as slots, and they are copied
+                // up front from the primary (its sessions are proven loaded); a
+                // session is never built on a render thread.
+                threads = Math.Min(threads, PageRender.MaxConcurrent);
+                // Worked thread counts: 8 processors give 8/4+1 = 3, 16 give 5, which is clamped
+                // to 3, and 2 give 1; PageRender.MaxConcurrent can lower the result further.
+                var slotCount = threads;
+                // The primary engine fills one slot and copies fill the rest, so slotCount threads
+                // can each take an engine of their own from the bag.
+                var slots = new ConcurrentBag<IOcrEngine> { choice.Engine };
+                for (var s = 1; s < slotCount; s++)
+                    slots.Add(await choice.Engine.CopyForThreadAsync());
+                // The run's weak path, for reports: span counts, the exact-dot
+                // share, and resource use beside the throughput reports show.
+                var stats = new RunStats(pages.Count, false);
+                // The factory takes a ready engine from the bag and makes a new copy synchronously
+                // only when the bag is empty. The per-page callback posts SetOcrMarks to the UI
+                // thread without awaiting it, and it passes the results list, which is filled only
+                // after Run returns.
+                await OcrPages.Run(view.Doc, pages, choice.Options,
+                    () => slots.TryTake(out var e) ? e : choice.Engine.CopyForThreadAsync().GetAwaiter().GetResult(),
+                    context, threads, skip,
+                    page => _ = Dispatcher.UIThread.InvokeAsync(() => view.SetOcrMarks(page, results)),
+                    stats);
+                // The toggle write failed (its worker is gone): say so once,
+                // not once per converted page.
+                if (stats.AsyncToggleFailures > 0)
+                    await PageRender.EarlyModel.Invoke(
+                        $"The toggle-annotation path degraded {stats.AsyncToggleFailures} time(s) this run — a worker died; affected pages used the editable fallback or the discarded document");
+                // Results, unreadable pages and the stop flag are copied out of stats into locals
+#else
                 // The chosen engine reads choice.AtOnce pages at a time, each on a thread of its
                 // own, and every finished page is reported with the running count.
                 var run = await Task.Run(() => OcrService.ReadPages(view.Doc, pages, choice.Engine, lang, choice.AtOnce, true,
                     done => context.Report("Recognizing text", done, pages.Count), context.Token));
                 // Results, unreadable pages and the stop flag are copied out of the run into locals
+#endif
                 // declared outside the busy callback, so the code after the try can read them.
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+                results.AddRange(stats.Results);
+                unreadable.AddRange(stats.Unreadable);
+                // The native intra-op thread count that the run settled on is stored on the
+                // primary engine.
+                choice.Engine.KeepNativeThreads = stats.Config.NativeIntraOpThreads;
+                stopped = stats.Stopped;
+                // One log event sums up the run's statistics; its pages are written one-based and
+                // its code counts as four-digit hex keys.
+                await RunLog.Event("ocr-exact-weak-run",
+                    $"{stats.Threads} threads; config {stats.Config.PrimaryProfile}/{stats.Config.FallbackProfile}; " +
+                    $"{stats.Config.NativeIntraOpThreads} intra-op; {stats.Config.RapidProcesses} rapid process(es); " +
+                    $"{stats.Units.Count} unit(s); {stats.ExactDotSeconds:0.###}s OCR; cap {stats.ExactSoftCapHits}; " +
+                    $"{stats.FirstEvidenceSeconds:0.###}s first evidence; " +
+                    $"RSS {stats.PeakRssBytes}; child CPU {stats.ChildCpuSeconds:0.###}s; " +
+                    $"spans {stats.Spans}; {stats.ExactDotSpans} exact; mean stroke width {stats.MeanStrokeWidth:0.###}; " +
+                    $"zero-advance splits {stats.ZeroAdvanceSplits}; {stats.StrokeFilterSpans} stroke-filtered; " +
+                    $"{stats.SpliceAlignments} aligned splices; {stats.EarlyDropRuns} early drop(s); " +
+                    $"{stats.RapidFallbackSpans} rapid spans; {stats.SnapshotsSaved} snapshot(s); " +
+                    $"{stats.ReplaySnapshots} replay snapshot(s); {stats.ReplayWins} win(s); {stats.Units.Count} unit(s); {stats.ExactUnits} exact; " +
+                    $"{stats.ExactDotGlyphCount} dot glyphs; {stats.UnitGlyphCount} actual; {stats.EstimatedUnitGlyphCount} estimated; " +
+                    $"{stats.SplitUnits} split; {stats.RapidUnits} rapid; {stats.DenserUnits} denser; " +
+                    $"{stats.DroppedUnits} dropped; {stats.DegradedUnits} degraded;{(stats.Cancelled ? " cancelled;" : "")} " +
+                    $"pages {string.Join(';', pages.Select(page => (page + 1).ToString()))};" +
+                    $" aspect {string.Join(';', stats.Units.Select(unit => unit.AspectKind))};" +
+                    $" longest {string.Join(';', stats.Units.Select(unit => unit.LongestGlyphSeconds.ToString("0.###")))};" +
+                    $" finish {string.Join(';', stats.SlowPages.Select(unit => unit.FinishSeconds.ToString("0.###")))};" +
+                    $" render {string.Join(';', stats.SlowPages.Select(unit => unit.RenderSeconds.ToString("0.###")))};" +
+                    $" code {string.Join(';', stats.CodeCounts.Select(code => $"0x{code.Key:X4}:{code.Value}"))};" +
+                    $" drops {string.Join(';', stats.DropCounts.Select(item => $"{item.Key}:{item.Value}"))}",
+                    [("operation", "ocr-exact-weak")]);
+#else
                 results.AddRange(pages.Where(run.Pages.ContainsKey).Select(page => run.Pages[page]));
                 unreadable.AddRange(run.Failed);
                 stopped = run.Stopped;
                 // Without "Skip the page" the first error ends the run before anything is written.
                 if (!skip && run.FirstProblem is { } problem) throw new InvalidOperationException(problem);
+#endif
             });
         }
         catch (Exception ex)

@@ -176,6 +176,37 @@ internal sealed partial class MainWindow : Window
             // 1-4, 5-8 and 9-10.
             int expected = (total + per - 1) / per;
             var stopped = false;
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+            await RunBusy(qt.afi.pQ(), true, async context =>
+            {
+                await v.WorkAsync(async () =>
+                {
+                    for (var first = 1; first <= total; first += per)
+                    {
+                        var last = Math.Min(total, first + per - 1);
+                        var plan = PdfOperations.Plan(PdfOp.Extract, total, first, last);
+                        // Each chunk opens a new copy from FilePath, which must be non-null, and
+                        // disposes of it after saving.
+                        using var part = Document.Open(v.Doc.FilePath!);
+                        // The fraction is the share of pages before this chunk, so the second
+                        // chunk of 10 at 4 per file reports 0.4.
+                        await context.Progress(Stage(qt.afi.pq(), first, last, expected),
+                            (double)(first - 1) / total);
+                        // A single output file gets no suffix; otherwise the suffix is files+1,
+                        // formatted with qt.afi.M().
+                        var target = UniquePath(folder, stem, qt.afi.mk().ToLowerInvariant(), expected == 1 ? "" : qt.afi.Gv() + (files + 1).ToString(qt.afi.M()));
+                        // The extract plan for first..last is passed into the save options for
+                        // this copy.
+                        part.Save(target, PdfEditor.SaveOptions(part.Structured, ApplyToCopy(plan, true)));
+                        files++;
+                    }
+                    return 0;
+                });
+                // This is read after the work finishes, so the status can report how many files
+                // were saved before a stop.
+                stopped = context.IsCancellationRequested;
+            });
+#else
             await RunBusy(qt.afi.pQ(), true, context => Task.Run(() =>
             {
                 for (var first = 1; first <= total; first += per)
@@ -196,6 +227,7 @@ internal sealed partial class MainWindow : Window
                     files++;
                 }
             }));
+#endif
             SetStatus(stopped ? qt.afi.mI() + files + qt.afi.pr() + folder
                 : qt.afi.pq() + files + qt.afi.pR() + folder);
         }

@@ -59,8 +59,82 @@ internal sealed partial class MainWindow : Window
 	}
 
 	// ── Thumbnails & bookmarks ──
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+	private async void LoadThumbnails()
+	{
+		// Placeholders are created for every page first, so a page's image can later replace its
+		// Border at the same index.
+		_thumbs.Items.Clear();
+		var v = View;
+		if (v == null) return;
+		// Each call bumps the view's ThumbGeneration. A render loop started earlier sees the
+		// mismatch after its next await and stops, so only the newest loop fills the list.
+		var gen = ++v.ThumbGeneration;
+		for (var i = 0; i < v.Doc.PageCount; i++)
+		{
+			var item = new Border
+			{
+				Width = 110, Height = 138, CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(2),
+				BorderBrush = Brushes.Transparent, ClipToBounds = false, Child = new TextBlock
+				{
+					Text = "…", Foreground = Ui.Muted, FontSize = 11,
+					HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+				}
+			};
+			ToolTip.SetTip(item, $"Page {i + 1}");
+			// Right-clicking a thumbnail works on it directly, not on the
+			// pre-sync selection.
+			var index = i;
+			item.PointerPressed += (s, e) =>
+			{
+				if (!e.GetCurrentPoint(item).Properties.IsRightButtonPressed) return;
+				_thumbs.SelectedIndex = index;
+				// The target offset is the page top minus 35% of the viewport height in document
+				// units. For example, a viewport of 800 at zoom 2 gives PageTop(index) − 140.
+				v.GoToPage(index, View?.Doc.PageTop(index) - View!.ViewportHeight / View.Zoom * 0.35 ?? 0);
+				e.Handled = true;
+			};
+			_thumbs.Items.Add(item);
+		}
+		for (var i = 0; i < v.Doc.PageCount; i++)
+		{
+			// Pages render one at a time. The generation is checked before each render so a tab
+			// switch or reload ends this loop early.
+			if (gen != v.ThumbGeneration) return;
+			await RenderThumb(v, i, gen);
+		}
+	}
+
+	private async Task RenderThumb(DocumentView v, int index, int gen)
+	{
+		var bmp = await v.Runner.RunAsync(pvt => v.Doc.RenderPage(index, new WindowsPdf.Core.RenderOptions { MaxSize = Ui.ThumbWidth, Background = 0xFFFFFFFF }));
+		// The render is awaited, so the list may have been rebuilt meanwhile. A stale generation
+		// or an index past the current item count discards the bitmap.
+		if (gen != v.ThumbGeneration || index >= _thumbs.Items.Count) return;
+		var img = new Image
+		{
+			Source = BitmapBridge.ToAvalonia(bmp), Stretch = Stretch.Uniform,
+			Width = 110, Height = 138
+		};
+		// The page-number badge sits in the top-right corner, 116 down inside the 138-high cell,
+		// so it rests near the bottom edge.
+		var badge = new Border
+		{
+			Background = new SolidColorBrush(Color.FromArgb(0xD0, 0x21, 0x21, 0x21)), Padding = new Thickness(4, 1),
+			CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 116, 2, 0),
+			HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+			Child = new TextBlock { Text = $"{index + 1}", Foreground = Brushes.White, FontSize = 10 }
+		};
+		var overlay = new Grid();
+		overlay.Children.Add(img);
+		overlay.Children.Add(badge);
+		overlay.Width = 110; overlay.Height = 138;
+		((Border)_thumbs.Items[index]!).Child = overlay;
+	}
+#else
 	/// <summary>Renders one page of the grid RenderThumbGridAsync builds.</summary>
 	private Task RenderThumb(DocumentView v, int index, int gen) => LoadThumb(v, index, gen);
+#endif
 
 	private void SyncThumbSelection()
 	{
@@ -243,7 +317,72 @@ internal sealed partial class MainWindow : Window
 		AddDocument(doc, $"Untitled-{++_untitled}.pdf");
 	}
 
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+	private async Task<bool> Save(bool saveAs)
+	{
+		var v = View;
+		if (v == null) return false;
+		try
+		{
+			var path = v.Path;
+			// A document with no path always goes through the picker, even on a plain save.
+			if (saveAs || path == null)
+			{
+				var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+				{
+					Title = "Save PDF",
+					SuggestedFileName = v.Title,
+					DefaultExtension = "pdf",
+					FileTypeChoices = [new FilePickerFileType("PDF") { Patterns = ["*.pdf"] }]
+				});
+				// Cancelling the picker, or picking a location with no local path, returns false
+				// so callers such as CloseTab abort.
+				if (file == null) return false;
+				path = file.TryGetLocalPath();
+				if (path == null) return false;
+			}
+			// The last rendered image is captured before the background save and handed to
+			// Doc.Save.
+			var img = v.LastRendered;
+			await v.Runner.RunAsync(p => v.Doc.Save(path, null, true, img, false, true));
+			// Re-renders when no rendered image is held after the save.
+			if (v.LastRendered == null) v.Render();
+			v.UntitledName = null;
+			SetStatus($"Saved → {Path.GetFileName(path)}");
+			UpdateChrome();
+			return true;
+		}
+		catch (Exception ex) { SetStatus($"Save failed: {ex.Message}"); return false; }
+	}
+
+	/// <summary>Close a tab, prompting to save when it has changes.</summary>
+	private async Task<bool> CloseTab(TabItem tab)
+	{
+		if (tab.Content is not DocumentView v) { _docs.Items.Remove(tab); return true; }
+		if (v.Doc.IsModified)
+		{
+			var answer = await new MessageWindow("Save changes?",
+				$"Save your changes to {v.Title} before closing?",
+				"Save", "Discard", "Cancel").ShowDialog<string?>(this);
+			// Closing the prompt window yields null, which counts as Cancel and keeps the tab
+			// open.
+			if (answer == null || answer == "Cancel") return false;
+			if (answer == "Save")
+			{
+				// Save works on View, so an untitled document's tab is selected first so the
+				// picker and save apply to it.
+				if (v.Path == null) _docs.SelectedItem = tab;
+				// An untitled document always gets the Save-As picker; a cancelled or failed save
+				// keeps the tab.
+				if (!await Save(v.Path == null)) return false;
+			}
+		}
+		_docs.Items.Remove(tab);
+		return true;
+	}
+#else
 	private Task<bool> Save(bool saveAs) => SaveAsync(saveAs);
+#endif
 
 	/// <summary>Undo or redo on the current document.</summary>
 	private Task StepBack(bool redo) => StepHistory(redo);
@@ -251,10 +390,30 @@ internal sealed partial class MainWindow : Window
 	/// <summary>Documents past this size load on a background thread.</summary>
 	internal static long LargeFileBytes
 	{
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+		// Backed by awp. OpenPath compares FileInfo.Length against it, so a file of exactly this
+		// size still loads inline.
+		get => awp;
+		set => awp = value;
+	}
+
+	private async void OnClosing(object? sender, WindowClosingEventArgs e)
+	{
+		// Give each dirty tab its own decision (Cancel aborts the close).
+		while (_docs.SelectedItem is TabItem dirty && View?.Doc.IsModified == true)
+		{
+			if (!await CloseTab(dirty))
+			{
+				e.Cancel = true;
+				return;
+			}
+		}
+#else
 		// Backed by s_largeFileBytes. OpenPath compares FileInfo.Length against it, so a file of
 		// exactly this size still loads inline.
 		get => s_largeFileBytes;
 		set => s_largeFileBytes = value;
+#endif
 	}
 
 	private void OnDrop(object? sender, DragEventArgs e)
@@ -376,6 +535,24 @@ internal sealed partial class MainWindow : Window
 
 
 	// ── Find & replace ──
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+	/// <summary>Run (or re-run) a search for the find box's query.</summary>
+	private async Task RunSearch()
+	{
+		var v = View;
+		_hits = [];
+		_hitIndex = -1;
+		// An empty query leaves the hit list cleared and shows nothing.
+		if (v == null || string.IsNullOrEmpty(_searchInfo.Text)) return;
+		var whole = false;
+		// The search runs on the view's Runner, and _hits is replaced only when it completes.
+		_hits = await v.Runner.RunAsync(p => v.Doc.SearchText(_searchInfo.Text!, false, whole));
+		// The first hit is reached by stepping from -1 to 0.
+		if (_hits.Count > 0) StepHit(1);
+		else ShowHitInfo();
+	}
+
+#endif
 	private void StepHit(int delta)
 	{
 		var v = View;
@@ -446,6 +623,79 @@ internal sealed partial class MainWindow : Window
 	}
 
 
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+	/// <summary>Create a fillable field of <paramref name="kind"/> by dragging
+	/// its area: choose name, flags and the kind's own settings.</summary>
+	private async Task NewFormField(DocumentView v, int page, RectD area, NewFieldKind kind)
+	{
+		// The default name counts the existing fields, so with three fields a text field becomes
+		// "Text field_4". It can repeat a name that already exists.
+		var name = $"{FieldWord(kind)}_{v.Doc.FormFields().Count + 1}";
+		var tooltip = "";
+		var options = "";
+		var exportValue = "";
+		// The settings closures below write into these locals, and the Add step reads them after
+		// the dialog closes.
+		var caption = "Press";
+		var on = new SettingsItem.Check("Required", Ui.IsTrue);
+		var ro = new SettingsItem.Check("Read only", Ui.NoTrue);
+		var prog = new SettingsItem.Check("No export", Ui.NoTrue);
+		List<SettingsItem> own;
+		switch (kind)
+		{
+			case NewFieldKind.Signature:
+				own = [new SettingsItem.Text("Name", "", () => name, s => name = s), on, ro, prog];
+				break;
+			case NewFieldKind.Text or NewFieldKind.Multiline or NewFieldKind.Password:
+			{
+				var multi = kind == NewFieldKind.Multiline;
+				// Text kinds replace the shared Required check with one built from Ui.NoTrue
+				// instead of Ui.IsTrue.
+				on = new("Required", Ui.NoTrue);
+				own = [new SettingsItem.Text(multi ? "Field name" : "Name", "", () => name, s => name = s),
+					new SettingsItem.Text("Tooltip", "Hint shown on hover", () => tooltip, s => tooltip = s),
+					on, ro, prog, new SettingsItem.Check("Don't spell-check", Ui.NoTrue)];
+				break;
+			}
+			case NewFieldKind.Checkbox:
+				own = [new SettingsItem.Text("Export value", "Value when checked, e.g. Yes", () => exportValue, s => exportValue = s),
+					new SettingsItem.Text("Caption", "Text shown inside the box", () => caption, s => caption = s),
+					new SettingsItem.Text("Name", "", () => name, s => name = s), on, ro, prog];
+				break;
+			// Dropdown and List fall here, along with any kind not matched above, and get the
+			// Options box.
+			default:
+				own = [new SettingsItem.Text("Options", "Separated by semicolons", () => options, s => options = s),
+					new SettingsItem.Text("Name", "", () => name, s => name = s), on, ro, prog];
+				break;
+		}
+		var dlg = new SettingsDialog($"New {FieldWord(kind).ToLowerInvariant()}", Ui.TextGlyph, "Add",
+		[
+			new SettingsCard($"New {FieldWord(kind).ToLowerInvariant()}", "", own.ToArray())
+		]);
+		// Anything but the "Add" result, including closing the dialog, creates nothing.
+		if (await dlg.ShowDialog<string?>(this) != "Add") return;
+		v.Mutate(() =>
+		{
+			// Font size is 60% of the field height with a floor of 8: a 20-high box gets 12 and a
+			// 10-high box gets 8. Options are parsed only for Dropdown and List; other kinds get
+			// null.
+			v.Doc.AddFormField(page, area, kind, name, tooltip, false, multi: kind == NewFieldKind.Multiline,
+				password: kind == NewFieldKind.Password, required: on.IsChecked, readOnly: ro.IsChecked,
+				noExport: prog.IsChecked, caption: caption,
+				fontSize: Math.Max(8, area.Height * 0.6), exportValue: exportValue,
+				options: kind is NewFieldKind.Dropdown or NewFieldKind.List ? ReadOptions(options) : null);
+			// After adding, the Select tool is active and the panel targets the new field's page
+			// and area.
+			SetTool(Tool.Select);
+			_panel.Selected = (page, area);
+			_panel.Refresh();
+			v.Fields.Refresh();
+			SetStatus(Loc.T($"Added {name} — style it and writers edit it in place"));
+		});
+	}
+
+#endif
 	/// <summary>
 	/// The default arm covers Password and any kind not listed above.
 	/// </summary>
@@ -466,6 +716,49 @@ internal sealed partial class MainWindow : Window
 	private static IReadOnlyList<string> ReadOptions(string text)
 		=> text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().ToList();
 
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+	/// <summary>Edit a fillable field's name, tooltip, options and flags.</summary>
+	private async Task EditFormField(DocumentView v, FormField field)
+	{
+		var name = field.Name;
+		var tooltip = field.TooltipText;
+		var exportValue = field.ExportValue;
+		var caption = field.Caption;
+		var required = new SettingsItem.Check("Required", Ui.IsTrue);
+		var readOnly = new SettingsItem.Check("Read only", Ui.NoTrue);
+		var noExport = new SettingsItem.Check("No export", Ui.NoTrue);
+		// Fields with no Options fall back to RadioOptions, so radio groups show their buttons'
+		// values.
+		var opts = string.Join(";", field.Options.Count == 0 ? field.RadioOptions : field.Options);
+		var opsText = new SettingsItem.Text("Options", "Separated by semicolons", () => opts, s => opts = s);
+		// Only radio buttons, list boxes and combo boxes get an editable Options box. Others show
+		// a note and pass null options.
+		var hasOps = field.Kind is FormFieldKind.RadioButton or FormFieldKind.ListBox or FormFieldKind.ComboBox;
+		var isCheck = field.Kind == FormFieldKind.CheckBox;
+		var dlg = new SettingsDialog("Edit field", Ui.TextGlyph, "Apply",
+			[new SettingsCard($"{field.Kind} — {field.Name}", "",
+				new SettingsItem.Text("Name", "", () => name, s => name = s),
+				new SettingsItem.Text("Tooltip", "Hint shown on hover", () => tooltip, s => tooltip = s),
+				hasOps ? opsText : new SettingsItem.Note("Options", Loc.T(isCheck ? "Check boxes hold no options" : "Text fields hold no options")),
+				isCheck ? new SettingsItem.Text("Export value", "Value when checked, e.g. Yes", () => exportValue, s => exportValue = s) : new SettingsItem.Note("Export value", ""),
+				new SettingsItem.Text("Caption", "Text shown inside a check box", () => caption, s => caption = s),
+				required, readOnly, noExport)]);
+		if (await dlg.ShowDialog<string?>(this) != "Apply") return;
+		v.Mutate(() =>
+		{
+			// The field is found by its page and its old name, so a rename passes both the old
+			// field.Name and the new name.
+			v.Doc.EditFormField(field.PageIndex, field.Name, name, tooltip,
+				hasOps ? ReadOptions(opts) : null, isCheck ? exportValue : null, caption,
+				required.IsChecked, readOnly.IsChecked, noExport.IsChecked);
+			_panel.Selected = (field.PageIndex, field.Area);
+			_panel.Refresh();
+			v.Fields.Refresh();
+			SetStatus(Loc.T("Field updated"));
+		});
+	}
+
+#endif
 	// ── Measure tools ──
 	/// <summary>Measure ribbon: the three measuring tools, scale, page
 	/// clearing, and the ruler/grid/snap view aids.</summary>

@@ -200,6 +200,27 @@ internal sealed partial class MainWindow : Window
 		// once the window is shown.
 		Opened += (_, _) =>
 		{
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+			_license.Changed += _ => NotifyChange();
+
+			RunTests();
+			RunMarkupSmoke();
+			RunComplianceSmoke();
+			RunPasswordSmoke();
+			RunTypewriterSmoke();
+			RunImageToolSmoke();
+			RunCropSmoke();
+			RunChromeSmoke();
+			RunActivation();
+			RunLocalizationCheck();
+			RunInternationalSmoke();
+			RunSmoke(args);
+			RunFontSmoke(args);
+			RunSignPageSmoke(args);
+			RunLicenceSmoke();
+			RunUpdatesSmoke();
+			RunUpgradeSmoke();
+#else
 			_license.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(UpdateLicenseUi);
 
 			// The window has appeared: the graphics marker goes a little later, once drawing has
@@ -210,6 +231,7 @@ internal sealed partial class MainWindow : Window
 			// Every argument that names an existing file is opened; the others are skipped.
 			foreach (var file in args)
 				if (File.Exists(file)) OpenPath(file);
+#endif
 		};
 	}
 

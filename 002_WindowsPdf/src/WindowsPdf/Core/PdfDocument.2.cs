@@ -240,8 +240,36 @@ public sealed partial class PdfDocument : IDisposable
     /// SetCommentText, UpdateComment and DeleteComment take. Each handle is closed after it is
     /// read.
     /// </summary>
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+    public List<PdfComment> GetComments(int page) => WithPage(page, p =>
+    {
+        var comments = new List<PdfComment>();
+        for (int i = 0, n = FPDFPage_GetAnnotCount(p); i < n; i++)
+        {
+            var annot = FPDFPage_GetAnnot(p, i);
+            var kind = KindOf(FPDFAnnot_GetSubtype(annot));
+            if (kind == CommentKind.Other || kind == CommentKind.Link) continue;
+            // A markup comment is placed by the first point (x1, y1) of its first quad, as a 1×1
+            // rectangle. Notes, and markup with no quads, use the annotation rectangle from
+            // ReadBounds.
+            var bounds = kind != CommentKind.Note && FPDFAnnot_GetAttachmentPoints(annot, 0,
+                out var x1, out var y1, out _, out _, out _, out _, out _, out _) != 0
+                ? new RectD(x1, y1, 1, 1) : ReadBounds(annot);
+            // The modified date M is passed as raw text, while CreationDate is parsed through
+            // DateConvert.FromPdf. Only notes get the Note icon.
+            comments.Add(new PdfComment(i, kind, DevicePoint(p, bounds.X, bounds.Bottom),
+                AnnotString(annot, "Contents"), AnnotString(annot, "T"),
+                AnnotString(annot, "M"), DateConvert.FromPdf(AnnotString(annot, "CreationDate")), Confidence.Known,
+                bounds, [bounds], ColorOf(annot),
+                kind == CommentKind.Note ? IconKind.Note : IconKind.None, AlignKind.Left, FormField.NoIndex, string.Empty));
+            FPDFPage_CloseAnnot(annot);
+        }
+        return comments;
+    });
+#else
     public List<PdfComment> GetComments(int page)
         => WithPage<List<PdfComment>>(page, new CommentCollector { page = page, document = this }.CollectComments);
+#endif
 
     /// <summary>
     /// Indexes are per page, so comments from different pages can share an index.
@@ -302,8 +330,33 @@ public sealed partial class PdfDocument : IDisposable
         // that line.
         var bounds = lines[0];
         foreach (var r in lines) bounds = Union(bounds, r);
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+        return CreateAnnot(page, subtype, bounds, (a, v2p) =>
+        {
+            ValidateText(text);
+            foreach (var line in lines)
+            {
+                var p0 = v2p.Apply(line.X, line.Y);
+                var p1 = v2p.Apply(line.Right, line.Bottom);
+                // The x1/y1 and x2/y2 points take the Y of the Bottom corner, and x3/y3 and x4/y4
+                // take the Y of the top-left corner. Example: a line with X 10, Y 20, Right 60 and
+                // Bottom 30, shifted for a bounds origin of (10, 20), gives p0 (0, 0) and p1 (50,
+                // 10), so the quad is (0,10), (50,10), (0,0), (50,0).
+                var quad = new FS_QUADPOINTSF { x1 = (float)p0.X, y1 = (float)p1.Y, x2 = (float)p1.X, y2 = (float)p1.Y,
+                    x3 = (float)p0.X, y3 = (float)p0.Y, x4 = (float)p1.X, y4 = (float)p0.Y };
+                // Every line becomes one quad, and the first quad that the engine refuses aborts
+                // the call.
+                if (FPDFAnnot_AppendAttachmentPoints(a, ref quad) == 0) throw new PdfException(Messages.AnnotCannotDraw(), false);
+            }
+            FPDFAnnot_SetStringValue(a, "Contents", text);
+            FPDFAnnot_SetStringValue(a, "T", author);
+            WritePdfDateTime(a, "CreationDate");
+            StoreColor(a, color);
+        });
+#else
         var writer = new MarkupAnnotationWriter { lines = lines, color = color, author = author, text = text };
         return CreateAnnot(page, subtype, bounds, writer.WriteMarkup);
+#endif
     }
 
     /// <summary>Normalises and checks the address of a new link: a scheme is
@@ -361,8 +414,42 @@ public sealed partial class PdfDocument : IDisposable
         // The address is normalised before the page is opened, so a bad address leaves the comment
         // unchanged.
         var uri = change.Uri == null ? null : CheckLinkAddress(change.Uri);
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+        WithPage(page, p =>
+        {
+            var annot = GetAnnot(p, index);
+            // Text is always written, so a caller that only recolours must pass the current text
+            // to keep it.
+            ValidateText(change.Text);
+            FPDFAnnot_SetStringValue(annot, "Contents", change.Text);
+            // The flag set is replaced by exactly one flag: print when shown, hidden otherwise.
+            FPDFAnnot_SetFlags(annot, change.Shown ? FPDF_ANNOT_FLAG_PRINT : FPDF_ANNOT_FLAG_HIDDEN);
+            if (change.Color is { } color)
+                StoreColor(annot, color);
+            if (uri != null)
+            {
+                var link = FPDFAnnot_GetLink(annot);
+                if (link == IntPtr.Zero) throw new PdfException(Messages.AnnotLinkNoAction(), false);
+                var action = FPDFLink_GetAction(link);
+                // The URI is replaced only when the existing action has type value 3; any other
+                // action is left as it is.
+                if (action != IntPtr.Zero && FPDFAction_GetType(action).Value == 3)
+                {
+                    if (FPDFAnnot_SetURI(annot, uri) == 0) throw new PdfException(Messages.AnnotLinkCannotSet(), false);
+                }
+            }
+            // Bounds are handed to SetRect without conversion, in the same coordinates CreateAnnot
+            // uses.
+            if (change.Bounds is { } b)
+                if (FPDFAnnot_SetRect(annot, (float)b.X, (float)b.Y, (float)(b.X + b.Width), (float)(b.Y + b.Height)) == 0)
+                    throw new PdfException(Messages.AnnotCannotPlace(), false);
+            WritePdfDateTime(annot, "M");
+            FPDFPage_CloseAnnot(annot);
+        });
+#else
         var update = new CommentUpdate { index = index, change = change, uri = uri, current = current };
         WithPage(page, update.ApplyChange);
+#endif
         IsModified = true;
         // The comment is read back, so the caller gets the values as stored, such as the colour
         // parsed from /C.

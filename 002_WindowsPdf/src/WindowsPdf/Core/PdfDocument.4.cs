@@ -52,7 +52,27 @@ public sealed partial class PdfDocument : IDisposable
         WithPage(page, new ObjectInfoReader { index = index }.ReadObjectInfo);
 
     public PdfObjectInfo HitTest(int page, PointD point, bool textOnly) =>
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+        WithPage(page, p =>
+        {
+            var toPage = GeometryFor(p).ViewToPage;
+            // Objects are walked from the highest index down, so the object painted last (on top)
+            // wins when several overlap the point.
+            for (var i = Pdfium.FPDFPage_CountObjects(p) - 1; i >= 0; i--)
+            {
+                var obj = Pdfium.FPDFPage_GetObject(p, i);
+                // With textOnly set, paths, images and other non-text objects are skipped even
+                // when they lie under the point.
+                if (textOnly && Pdfium.FPDFPageObj_GetType(obj) != Pdfium.Type.Text) continue;
+                if (!PdfObjectInfo.HitTest(obj, toPage, point)) continue;
+                return PdfObjectInfo.Parse(obj, i, PdfiumText.Read(p, obj), IsHiddenText(obj), IsRightAligned(p, obj));
+            }
+            // No object under the point gives null.
+            return null;
+        });
+#else
         WithPage(page, new HitTestQuery { textOnly = textOnly, point = point }.FindObjectAt);
+#endif
 
     public void DeleteObject(int page, int index) =>
         WithPage(page, p =>
@@ -121,9 +141,57 @@ public sealed partial class PdfDocument : IDisposable
         // _renumbered carries an index mapping out of the WithPage callback. It is cleared first
         // so that a mapping left over from an earlier call is never used.
         _renumbered = null;
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+        WithPage(page, p =>
+        {
+            var obj = RequireObject(p, index);
+            var t = PdfiumText.Of(p, obj);
+            // Text flagged with IsPdfXchangeLayout is repositioned through SetPlacedTextBounds and
+            // keeps its index.
+            if (t.IsPdfXchangeLayout)
+            {
+                SetPlacedTextBounds(p, obj, newBounds, t.Value);
+                GraphicsEditor.RevisionEnd(p);
+                return;
+            }
+
+            if (Pdfium.FPDFPageObj_GetType(obj) == Pdfium.Type.Text)
+            {
+                // Text is resized directly in two cases. The first is a half-height OCR layout
+                // shrunk below three quarters of its current height: a current height of 20 and a
+                // new height of 14, which is below 15, takes this path. The second is text whose
+                // glyph text is a single surrogate pair.
+                if ((OcrLayout.HalfHeightOf(p, t.Value) && newBounds.Height < NewBounds(obj).Height * 0.75) ||
+                    t.GlyphText(IndirectResourceBytes) is { Length: 2 } glyph &&
+                        char.IsSurrogatePair(glyph[0], glyph[1]))
+                {
+                    var geom = GeometryFor(p);
+                    // The new bounds are clamped to the page in view space, then mapped to page
+                    // space.
+                    ResizeObject(p, obj, geom.ViewToPage.Apply(geom.ClampToPage(newBounds)));
+                    GraphicsEditor.RevisionEnd(p);
+                    return;
+                }
+                // Redrawable paragraphs are moved with ApplyBounds but leave no mapping, so the
+                // caller gets back the same index.
+                if (TextParagraphEditor.IsRedrawable(obj, out _))
+                {
+                    ApplyBounds(p, obj, newBounds);
+                    GraphicsEditor.RevisionEnd(p);
+                    return;
+                }
+            }
+            ApplyBounds(p, obj, newBounds);
+            GraphicsEditor.RevisionEnd(p);
+            // Only this general path sets a mapping. It is called after WithPage returns, to turn
+            // the passed index into the object's current one.
+            _renumbered = a => OldIndexOfObjectNow(p, a);
+        }, dirty: true);
+#else
         // The move is queued through ObjectReshaper and applied when the page is generated; a
         // rewrite of the page's content may leave a mapping for the object's new index.
         WithPage(page, new ObjectReshaper { index = index, newBounds = newBounds, Document = this }.Reshape2, generate: true);
+#endif
         var renumber = _renumbered;
         // With no mapping, the index passed in is returned unchanged.
         var after = renumber is null ? index : renumber(index);
@@ -165,10 +233,64 @@ public sealed partial class PdfDocument : IDisposable
 
     /// <summary>Replaces the text of one object on a page, optionally through a substitute font.</summary>
     private void SetObjectTextCore(int page, int index, string text, bool substituteFont, string font) =>
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+        WithPage(page, p =>
+        {
+            var obj = RequireObject(p, index);
+            // Later checks and in-place edits work on the object that TextTargetObject picks,
+            // which may differ from the indexed object.
+            var target = TextTargetObject(p, obj);
+            // Glyphs that decode to U+00FF or U+FFFD have no usable characters. The edit is
+            // refused before anything changes.
+            if (Pdfium.FPDFPageObj_GetType(target) == Pdfium.Type.Text &&
+                PdfiumText.Of(p, target).GlyphText(IndirectResourceBytes) is { } glyphs &&
+                glyphs.Any(c => c is '\u00FF' or '\uFFFD'))
+            {
+                throw new PdfException("This text has no extractable characters to edit.",
+                    CannotEditCause.UntranscribableText);
+            }
+            // The IsCocoaLayoutText flag both keeps text away from the paragraph rewriter and
+            // allows a redraw of visible text further down.
+            var coco = PdfiumText.Of(p, obj).IsCocoaLayoutText;
+            // The strategies are tried in order: paragraph rewrite, single-line block edit,
+            // redraw, then in-place SetText. The first one that applies ends the edit.
+            if (TextParagraphEditor.IsRedrawable(obj, out _) && !coco)
+            {
+                if (!TextParagraphEditor.TrySetParagraphText(_doc, p, obj, text, substituteFont, out _))
+                    throw new PdfException(
+                        "This paragraph's font layout could not be rewritten. Select one line instead.",
+                        CannotEditCause.ParagraphRewriteFailed);
+                GraphicsEditor.RevisionEnd(p);
+                return;
+            }
+            if (PlainTextBlockEditor.TrySetLineText(_doc, p, page, obj, text, substituteFont))
+            {
+                GraphicsEditor.RevisionEnd(p);
+                return;
+            }
+            if (IsRedrawable(target) || (coco && Pdfium.FPDFText_GetTextRenderMode(target) != Pdfium.TextRenderMode.Invisible))
+            {
+                RedrawReplacedText(p, target, text);
+                GraphicsEditor.RevisionEnd(p);
+                return;
+            }
+            // When the font cannot encode the new text, SubstituteEditedObject may replace the
+            // target object. If that also fails, the edit is refused with a message about the
+            // target.
+            if (!Pdfium.FPDFText_SetText(target, PdfiumText.Utf16Units(text)))
+            {
+                if (SubstituteEditedObject(p, ref target, text)) return;
+                throw new PdfException(EditRefusalMessage(target), CannotEditCause.TextReplaceRefused);
+            }
+            if (!Pdfium.FPDFPage_GenerateContent(p)) throw new PdfException("The page could not be updated.");
+            GraphicsEditor.RevisionEnd(p);
+        }, dirty: true);
+#else
         WithPage(page, new SetObjectTextCoreAction
         {
             index = index, substituteFont = substituteFont, Document = this, text = text, font = font,
         }.ReplaceText, generate: true);
+#endif
 
     /// <summary>
     /// Five random bytes give a 10-character lowercase hex id, unique for practical purposes across

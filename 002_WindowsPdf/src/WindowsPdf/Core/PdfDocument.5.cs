@@ -166,7 +166,28 @@ public sealed partial class PdfDocument : IDisposable
         // Each member is drawn again from the template under its own id and kind, with its
         // position in the set list as its ordinal, and its old objects are removed.
         foreach (var (o, item) in items.Select((item, o) => (o, item)))
+#if UNBUILT // first-commit code left out of the build (README); the part after #else runs
+            WithPage(item.Page, p =>
+            {
+                // Each member's new props come from the template. The creator and border style are
+                // kept from the old member, the creator falls back to the document's Creator, and
+                // ElementIndex becomes the member's position in the set list.
+                var next = template with
+                {
+                    Set = set,
+                    ElementIndex = o,
+                    Creator = item.Props.Creator ?? Creator,
+                    ModificationDate = DateTime.Now,
+                    BorderStyle = item.Props.BorderStyle,
+                };
+                var (img, _) = CreateDrawingObject(p, next, textCapable: IsTextKind(item.Props.Kind));
+                Pdfium.FPDFPage_RemoveObject(p, item.Indices[0]);
+                Pdfium.FPDFPageObj_Destroy(img);
+                GenerateContent(p);
+            }, modify: true);
+#else
             WithPage(item.Page, new ElementCopier { item = item, Ordinal = o, Context = context }.CopyElement, generate: true);
+#endif
         // Returns the number of members found before the update.
         return items.Count;
     }
