@@ -280,7 +280,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// A plain text field with no preset choices, whose answer StampPages reads back.
     /// </summary>
-    private static Field PagesField() => new Field("Pages", "", "", FieldKind.Text, null);
+    private static Field PagesField() => new Field(nameof(PagesField), "", "", FieldKind.Text, null);
 
     /// <summary>
     /// Returns zero-based page indices. An empty answer means every page: for a 10-page document
@@ -290,7 +290,7 @@ internal sealed partial class MainWindow : Window
     {
         // A missing key and an answer of only spaces are both treated as empty, so both select
         // every page.
-        var text = r.TryGetValue("Pages", out var value) ? value.Trim() : "";
+        var text = r.TryGetValue(nameof(PagesField), out var value) ? value.Trim() : "";
         if (text.Length != 0) return PageRange.Parse(text, v.Doc.PageCount);
         return Enumerable.Range(0, v.Doc.PageCount).ToList();
     }
@@ -303,7 +303,7 @@ internal sealed partial class MainWindow : Window
     private static Field ReplaceField(DocumentView v, StampKind kind, string what)
     {
         var count = v.Doc.CountStamps(kind);
-        return new Field("Replace", count > 0 ? "" + what + "" : "" + what + "", count > 0 ? "true" : "false", FieldKind.Check, null);
+        return new Field(nameof(ReplaceField), count > 0 ? "" + what + "" : "" + what + "", count > 0 ? "" : "", FieldKind.Check, null);
     }
 
     private Task ShowAbout()

@@ -232,9 +232,9 @@ public class EditWindowTests
         Finish(first);
         Assert.Equal(2, view.Doc.CountStamps(StampKind.Watermark));
         Assert.DoesNotContain("DRAFT", view.Doc.GetPageText(0));
-        // The replace box starts ticked once there are watermarks, and takes the old ones off.
+        // Once there are watermarks, the replace box takes the old ones off.
         var second = window.StampDialog();
-        Answer(window, "Stamp", "COPY", null, null, null, "1");
+        Answer(window, "Stamp", "COPY", null, null, null, "1", true);
         Finish(second);
         using var saved = Saved(view);
         Assert.Equal(1, saved.CountStamps(StampKind.Watermark));
