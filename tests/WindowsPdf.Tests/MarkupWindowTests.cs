@@ -353,13 +353,13 @@ public class MarkupWindowTests
         var (window, view) = Open(MakePdf("One", "Two"));
         ClickChip(window, "Outline");
         view.GoToPage(1);
-        Settle();
+        Until(() => view.CurrentPage == 1);
         PaneChip(window, "New");
         Answer(window, qt.afi.eg(), "Second");
         Assert.Equal(("Second", 1), Until(() => view.Doc.GetBookmarks().SingleOrDefault()) is { } b ? (b.Title, b.PageIndex) : default);
 
         view.GoToPage(0);
-        Settle();
+        Until(() => view.CurrentPage == 0);
         Click(window, Until(() => window.GetVisualDescendants().OfType<TreeViewItem>().FirstOrDefault(i => i.Tag is BookmarkNode)));
         Until(() => view.CurrentPage == 1);
         PaneChip(window, "Rename");
