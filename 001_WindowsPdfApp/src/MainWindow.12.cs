@@ -192,4 +192,15 @@ sealed partial class MainWindow : Window
             return;
         await ConvertOffice(files, null);
     }
+
+    /// <summary>The shell's "convert to PDF" verb: the file becomes a PDF beside it, which then opens.</summary>
+    internal async Task ConvertFromShell(string file)
+    {
+        if (!_license.GetStatus().IsValid)
+        {
+            await Licence();
+            return;
+        }
+        await ConvertOffice([file], Path.ChangeExtension(file, UiStrings.PdfSuffix()));
+    }
 }

@@ -228,8 +228,11 @@ internal sealed partial class MainWindow : Window
 			Avalonia.Threading.DispatcherTimer.RunOnce(() => Graphics.Succeeded(AppData.Folder), TimeSpan.FromSeconds(3));
 			_ = CheckLicenceAtStart();
 			if (Graphics.Recovered) SetStatus(qt.afi.kO());
-			// Every argument that names an existing file is opened; the others are skipped.
-			foreach (var file in args)
+			// After the shell's convert marker, only the argument right after it is used, and it is
+			// converted; without the marker, every argument that names an existing file is opened.
+			int marker = Array.IndexOf(args, qt.afi.ko());
+			if (marker >= 0) { if (marker + 1 < args.Length) _ = ConvertFromShell(args[marker + 1]); }
+			else foreach (var file in args)
 				if (File.Exists(file)) OpenPath(file);
 #endif
 		};

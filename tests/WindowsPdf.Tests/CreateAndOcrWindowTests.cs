@@ -153,6 +153,19 @@ public class CreateAndOcrWindowTests
         window.CloseWithoutAsking();
     }
 
+    [AvaloniaFact]
+    public void ShellConvertArgumentWritesThePdfBesideTheFileAndOpensIt()
+    {
+        var docx = MakeDocx("Minutes converted from the shell");
+        var folder = TempFolder();
+        var window = new MainWindow([qt.afi.ko(), docx], new TestLicence(true), new RecentFiles(folder), null, AppSettings.Load(folder));
+        window.Show();
+        var view = Until(() => window.CurrentView, 300);
+        Assert.Equal(Path.ChangeExtension(docx, ".pdf"), view.Doc.FilePath);
+        Assert.Contains("Minutes converted from the shell", view.Doc.GetPageText(0));
+        window.CloseWithoutAsking();
+    }
+
     // ----- J01 OCR from the command line --------------------------------------------------------
 
     [Fact]
