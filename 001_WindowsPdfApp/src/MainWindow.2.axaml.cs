@@ -224,7 +224,12 @@ internal sealed partial class MainWindow : Window
 		};
 		// The first zoom is set once the view has been laid out, because page 0's size is needed.
 		EventHandler? firstLayout = null;
-		firstLayout = (_, _) => { view.LayoutUpdated -= firstLayout; OnFirstLayout(view); };
+		firstLayout = (_, _) =>
+		{
+			if (view.Bounds.Width <= 0) return;
+			view.LayoutUpdated -= firstLayout;
+			OnFirstLayout(view);
+		};
 		view.LayoutUpdated += firstLayout;
 		_docs.Items.Add(tab);
 		_docs.SelectedItem = tab;
