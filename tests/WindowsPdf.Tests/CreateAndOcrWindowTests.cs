@@ -157,9 +157,7 @@ public class CreateAndOcrWindowTests
     public void ShellConvertArgumentWritesThePdfBesideTheFileAndOpensIt()
     {
         var docx = MakeDocx("Minutes converted from the shell");
-        var folder = TempFolder();
-        var window = new MainWindow([qt.afi.ko(), docx], new TestLicence(true), new RecentFiles(folder), null, AppSettings.Load(folder));
-        window.Show();
+        var window = NewWindow(args: [qt.afi.ko(), docx]);
         var view = Until(() => window.CurrentView, 300);
         Assert.Equal(Path.ChangeExtension(docx, ".pdf"), view.Doc.FilePath);
         Assert.Contains("Minutes converted from the shell", view.Doc.GetPageText(0));

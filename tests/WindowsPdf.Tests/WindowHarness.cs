@@ -50,12 +50,12 @@ public static class WindowHarness
         return path;
     }
 
-    internal static MainWindow NewWindow(bool licensed = true)
+    internal static MainWindow NewWindow(bool licensed = true, string[]? args = null)
     {
         var folder = TempFolder();
         var settings = AppSettings.Load(folder);
         settings.DefaultZoom = "100%";                  // documents open at 100%, so tests know where things are
-        var window = new MainWindow([], new TestLicence(licensed), new RecentFiles(folder), null, settings);
+        var window = new MainWindow(args ?? [], new TestLicence(licensed), new RecentFiles(folder), null, settings);
         window.Show();
         Settle();
         return window;
