@@ -288,6 +288,9 @@ internal sealed partial class MainWindow : Window
 	/// <summary>Open a document from a filesystem path.</summary>
 	private async void OpenPath(string path)
 	{
+		// A locked file asks for its password, again after a wrong one, until Cancel.
+		string? password = null;
+		while (true)
 		try
 		{
 			// Big files load off the UI thread so the window stays live
@@ -297,11 +300,11 @@ internal sealed partial class MainWindow : Window
 			// ones parse inline.
 			if (new FileInfo(path).Length > LargeFileBytes)
 			{
-				doc = await Task.Run(() => PdfDocument.Open(path));
+				doc = await Task.Run(() => PdfDocument.Open(path, password));
 			}
 			else
 			{
-				doc = PdfDocument.Open(path);
+				doc = PdfDocument.Open(path, password);
 			}
 			// Any failure, including a missing file in FileInfo, goes to the status bar, and no
 			// tab is added.
@@ -309,8 +312,17 @@ internal sealed partial class MainWindow : Window
 			// An opened file goes to the front of the recently used list.
 			_recent.Add(path);
 			RefreshRecent();
+			return;
 		}
-		catch (Exception ex) { SetStatus($"Couldn't open: {ex.Message}"); }
+		catch (PdfException ex) when (ex.PasswordRequired)
+		{
+			SetStatus($"Couldn't open: {ex.Message}");
+			var form = await Dialogs.Form(this, Strings.Password, ex.Message, "Open",
+				new Field(Strings.Password, Path.GetFileName(path), "", FieldKind.Password));
+			if (form == null) return;
+			password = form[Strings.Password];
+		}
+		catch (Exception ex) { SetStatus($"Couldn't open: {ex.Message}"); return; }
 	}
 
 	/// <summary>New blank A4 document in a fresh tab.</summary>

@@ -168,10 +168,12 @@ public class FormsAndProtectWindowTests
         Answer(window, "Save copy", "open-sesame", "open-sesame");
         Until(() => File.Exists(target));
         Until(() => window.StatusText.Contains("secured.pdf"));
+        window.OpenFile(target);                        // asks for the password, again after a wrong one
+        Answer(window, "Open", "open-sesamE");
+        Answer(window, "Open", "open-sesame");
+        var opened = Until(() => window.CurrentView is { } v && v != view ? v : null);
+        Assert.Contains("Private page", opened.Doc.GetPageText(0));
         window.CloseWithoutAsking();
-        Assert.ThrowsAny<Exception>(() => PdfDocument.Open(target).Dispose());
-        using var opened = PdfDocument.Open(target, "open-sesame");
-        Assert.Contains("Private page", opened.GetPageText(0));
     }
 
     [AvaloniaFact]
