@@ -23,7 +23,7 @@ internal static class AppAssociations
             return;
         }
         if (OperatingSystem.IsMacOS()) return;
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "applications");
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "windowspdf.desktop"),
             $"[Desktop Entry]\nType=Application\nName=WindowsPDF\nExec=\"{exe}\" %F\nMimeType=application/pdf;\nTerminal=false\n");

@@ -78,7 +78,9 @@ internal sealed partial class MainWindow : Window
 
         string? set = null;
         // The target pages are worked out before the mutation, outside the busy screen.
-        List<int> pages = StampPages(v, r);
+        List<int> pages;
+        try { pages = StampPages(v, r); }
+        catch (FormatException ex) { await Dialogs.Message(this, qt.afi.hj(), ex.Message); return; }
         await MutateWithScreen(v, qt.afi.NM(), () =>
         {
             // The corner comes from the dialog; a label missing from s_positions gives the first.

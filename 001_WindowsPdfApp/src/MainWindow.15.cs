@@ -151,12 +151,12 @@ internal sealed partial class MainWindow : Window
             [new Field(S.FieldQuality(), S.FieldQualityNote(), s_optimizeLevels[0], FieldKind.Choice, s_optimizeLevels)]);
         if (r is null) return;
         // An index of 0, or -1 when the value matches no level, falls to the default. For example,
-        // index 1 gives 96 ppi at 60% JPEG quality.
+        // index 2 gives 96 ppi at 60% JPEG quality.
         var opts = Array.IndexOf(s_optimizeLevels, Val(r, S.FieldQuality())) switch
         {
-            1 => new OptimizeOptions(96, 60),      // Smaller file
-            2 => new OptimizeOptions(220, 85),     // Best quality
-            _ => new OptimizeOptions(150, 75),     // Better quality (default)
+            1 => new OptimizeOptions(150, 75),     // Balanced
+            2 => new OptimizeOptions(96, 60),      // Maximum: the smallest file
+            _ => new OptimizeOptions(220, 85),     // Light: the best quality (default)
         };
 
         _optimizing = true;

@@ -79,7 +79,7 @@ internal sealed partial class MainWindow : Window
         if (v.Mutate(() =>
         {
             for (int i = 0; i < pages.Count; i++) v.Doc.InsertBlankPage(pages[i] + 1 + i, pw, ph);
-        }))
+        }, relayout: true))
             SetStatus(qt.afi.OT() + pages.Count + qt.afi.LA() + (pw * 25.4 / 72).ToString(qt.afi.p()) + qt.afi.ag() + (ph * 25.4 / 72).ToString(qt.afi.p()) + qt.afi.Ot() + (scale ? qt.afi.OU() : qt.afi.u()) + qt.afi.X());
     }
     async System.Threading.Tasks.Task<List<BatchFileResult>?> RunBatch(IReadOnlyList<string> files, string? folder, Func<BatchFile, string> step)

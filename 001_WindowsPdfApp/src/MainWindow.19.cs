@@ -117,7 +117,9 @@ internal sealed partial class MainWindow : Window
         if (r == null || Val(r, "Text").Length == 0)
             return;
         string? set = null;
-        var pages = StampPages(v, r);
+        List<int> pages;
+        try { pages = StampPages(v, r); }
+        catch (FormatException ex) { await Dialogs.Message(this, "Stamp", ex.Message); return; }
         var ok = await MutateWithScreen(v, "Add stamp", () =>
         {
             ApplyReplace(r, StampKind.Watermark, v);

@@ -163,9 +163,9 @@ internal sealed partial class MainWindow : Window
                     new Field(Tr.CompressStrength, Tr.CompressStrengthIntro, s_optimizeLevels[0], FieldKind.Choice, s_optimizeLevels));
                 if (picked is null) return null;
                 int level = Math.Max(0, Array.IndexOf(s_optimizeLevels, Val(picked, Tr.CompressStrength)));
-                // Index 1 gives (96, 60) and index 2 gives (220, 85); index 0 and unknown answers
-                // give (150, 75), so the order of s_optimizeLevels decides the mapping.
-                OptimizeOptions options = level switch { 1 => new OptimizeOptions(96, 60), 2 => new OptimizeOptions(220, 85), _ => new OptimizeOptions(150, 75) };
+                // Index 1 gives (150, 75) and index 2 gives (96, 60); index 0 and unknown answers
+                // give (220, 85), so the order of s_optimizeLevels decides the mapping.
+                OptimizeOptions options = level switch { 1 => new OptimizeOptions(150, 75), 2 => new OptimizeOptions(96, 60), _ => new OptimizeOptions(220, 85) };
                 return Batch.ReduceSize(options);
             }
             case 12:
@@ -253,7 +253,9 @@ internal sealed partial class MainWindow : Window
         if (picked is null) return;
         string? set = null;
         // The page selection is read from the answers before the view is changed.
-        var pages = StampPages(view, picked);
+        List<int> pages;
+        try { pages = StampPages(view, picked); }
+        catch (FormatException ex) { await Dialogs.Message(this, Tr.BatchBates.Title, ex.Message); return; }
         // AddBates runs inside MutateWithScreen, and set stays null unless the closure assigns it.
         await MutateWithScreen(view, Tr.BatesPanel.Screen, () =>
         {

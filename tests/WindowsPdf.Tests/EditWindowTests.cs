@@ -157,6 +157,10 @@ public class EditWindowTests
     public void WatermarkGoesOnEveryPage()
     {
         var (window, view) = Open(MakePdf("One", "Two"));
+        var refused = window.StampDialog();
+        Answer(window, "Stamp", "DRAFT", null, null, null, "5-7", false);
+        Click(Dialog(window), "OK");                    // the range that doesn't fit is refused in words
+        Finish(refused);
         var task = window.StampDialog();
         Answer(window, "Stamp", "DRAFT", null, null, null, "", false);
         Finish(task);

@@ -294,11 +294,12 @@ public class ExportWindowTests
         }
         var (window, view) = Open(path);
         var task = window.DoOptimize();
-        Answer(window, "Optimize", 1);   // Balanced
+        Answer(window, "Optimize", 2);   // Maximum
         Answer(window, "OK");            // the savings
         Finish(task);
         Assert.True(view.Doc.IsModified);
         Assert.True(view.Doc.ToBytes().Length < new FileInfo(path).Length * 0.98);
+        Assert.True(Assert.Single(view.Doc.GetPictures(0)).Image.Width < 600);   // 96 ppi over 420 points
         window.CloseWithoutAsking();
     }
 
@@ -363,11 +364,10 @@ public class ExportWindowTests
     [AvaloniaFact]
     public void PdfAMethodChoiceReachesTheConverter()
     {
-        // A page with only a picture: kept content keeps the picture as it is, the picture road
-        // renders the whole page into one new picture. (Text would need the converter's writing
-        // face, Liberation Serif, whose fallback name is hidden.)
+        // A page with words and a picture: kept content keeps the picture as it is, the picture
+        // road renders the whole page into one new picture and keeps its words as invisible text.
         var input = Path.Combine(TempFolder(), "picture.pdf");
-        using (var doc = PdfDocument.CreateBlank(595, 842, 1))
+        using (var doc = PdfDocument.Open(MakePdf("Pictured words")))
         {
             doc.AddImage(0, Photo(160, 120), 160, 120, PictureArea);
             doc.Save(input);
@@ -383,6 +383,7 @@ public class ExportWindowTests
         Finish(task);
         using var archived = PdfDocument.Open(path);
         Assert.True(Assert.Single(archived.GetPictures(0)).Image.Width > 160);
+        Assert.Contains("Pictured", archived.GetPageText(0));
         window.CloseWithoutAsking();
     }
 

@@ -113,6 +113,7 @@ public class PagesWindowTests
         Until(() => view.Doc.PageCount == 3);
         Assert.Equal(["One", "", "Two"], Texts(view.Doc));
         Assert.Equal(new SizeD(612, 792), view.Doc.GetPageSize(1));
+        Assert.Equal(3, Frames(view).Length);           // the view lays the new page out too
         window.CloseWithoutAsking();
     }
 

@@ -55,7 +55,7 @@ internal static class S
     internal static string PageLabel => "Page ";
     internal static string SaveButton => "Save";
     internal static string LinkTarget => "Link target";
-    internal static string LinkTargetName => "A web address, or a page number.";
+    internal static string LinkTargetName => "A web or e-mail address.";
     internal static string LinkTargetDefault => "https://";
     internal static string StatusLinkChanged => "Link changed.";
     internal static string OpenTitle => "Open PDF";

@@ -138,7 +138,7 @@ internal static class Str
     internal static string CommentMoveHint => "Drag it to move it, or change it below.";
     internal static string CommentHint => "Change it below.";
     internal static string LinkTarget => "Link target";
-    internal static string LinkPlaceholder => "https://example.com or a page number";
+    internal static string LinkPlaceholder => "https://example.com or an e-mail address";
     internal static string CommentText => "Text";
     internal static string CommentTitle => "Title";
     internal static string Mark => "Mark";

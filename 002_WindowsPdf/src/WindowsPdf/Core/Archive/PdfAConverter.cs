@@ -397,6 +397,9 @@ public static class PdfAConverter
             return;
 
         var descriptor = Dict(font.Elements["/FontDescriptor"]);
+        // A Type0 font keeps its descriptor on its descendant CIDFont.
+        if (descriptor is null && subtype == "/Type0")
+            descriptor = Dict(Dict(List(font.Elements["/DescendantFonts"])?.Elements.FirstOrDefault())?.Elements["/FontDescriptor"]);
         bool embedded = descriptor is not null && (descriptor.Elements.ContainsKey("/FontFile") || descriptor.Elements.ContainsKey("/FontFile2") || descriptor.Elements.ContainsKey("/FontFile3"));
         // A Type0 font that carries its own font file but names no encoding is given /Identity-H.
         if (subtype == "/Type0" && !font.Elements.ContainsKey("/Encoding")
