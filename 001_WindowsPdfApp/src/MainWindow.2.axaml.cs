@@ -316,10 +316,9 @@ internal sealed partial class MainWindow : Window
 		}
 		catch (PdfException ex) when (ex.PasswordRequired)
 		{
-			SetStatus($"Couldn't open: {ex.Message}");
 			var form = await Dialogs.Form(this, Strings.Password, ex.Message, "Open",
 				new Field(Strings.Password, Path.GetFileName(path), "", FieldKind.Password));
-			if (form == null) return;
+			if (form == null) { SetStatus($"Couldn't open: {ex.Message}"); return; }
 			password = form[Strings.Password];
 		}
 		catch (Exception ex) { SetStatus($"Couldn't open: {ex.Message}"); return; }
