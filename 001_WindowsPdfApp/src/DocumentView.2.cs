@@ -181,14 +181,16 @@ internal sealed partial class DocumentView : UserControl
         // the first result to arrive.
         h.Dirty = false;
         int gen = _generation;
+        var prev = h.Image.Source;
         // Rasterising runs off the UI thread, and the code after the await updates the controls.
         var bmp = await Task.Run(() => Doc.RenderPage(h.Index, Zoom, _settings.RenderAnnotations, _settings.UseAntiAliasing, _settings.LcdTextRendering));
-        // A changed generation means the pages were rebuilt, and a set Source means another render
-        // has already filled this page.
-        if (gen != _generation || h.Image.Source != null) return;
+        // A changed generation means the pages were rebuilt, and a changed Source means another
+        // render has already filled this page.
+        if (gen != _generation || h.Image.Source != prev) return;
         h.Rendered = bmp;
         // Bitmap interpolation is used only when anti-aliasing is also on.
         h.Image.Source = new Bitmap(bmp.ToAvaloniaFormatAt(bmp.Width, bmp.Height, _settings.UseAntiAliasing && _settings.ImageInterpolation));
+        (prev as IDisposable)?.Dispose();
         DrawMarks(h);
     }
 
