@@ -246,8 +246,8 @@ internal sealed partial class MainWindow : Avalonia.Controls.Window
         var status = done.Count == 0
             ? "No text was recognized on the selected pages."
             : outcome is null
-            ? $"Added {words} text lines to {done.Count} pages (mean confidence {done.Average(x => x.MeanConfidence):0.83})."
-            : $"Added {outcome.Lines} text lines to {outcome.EditablePages} pages (mean confidence {done.Average(x => x.MeanConfidence):0.83})."
+            ? $"Added {words} text lines to {done.Count} pages (mean confidence {done.Average(x => x.MeanConfidence):0.###})."
+            : $"Added {outcome.Lines} text lines to {outcome.EditablePages} pages (mean confidence {done.Average(x => x.MeanConfidence):0.###})."
               + (outcome.SearchableOnlyPages > 0
                   ? $" {outcome.SearchableOnlyPages} also searchable and ready to align."
                   : "")
