@@ -181,7 +181,7 @@ internal sealed partial class MainWindow : Window
             {
                 await v.WorkAsync(async () =>
                 {
-                    for (var first = 1; first <= total; first += per)
+                    for (var first = 1; first <= total && !context.IsCancellationRequested; first += per)
                     {
                         var last = Math.Min(total, first + per - 1);
                         var plan = PdfOperations.Plan(PdfOp.Extract, total, first, last);
@@ -265,9 +265,9 @@ internal sealed partial class MainWindow : Window
         {
             await RunBusy(redo ? qt.afi.ps() : qt.afi.pS(), false, async context =>
             {
-                // On large documents this keeps stepping until the user cancels or no step
-                // remains, and it reports each change's text.
-                while (!context.IsCancellationRequested && v.CanStepBack(redo))
+                // On large documents this takes a single step when one remains, and it reports
+                // the change's text.
+                if (!context.IsCancellationRequested && v.CanStepBack(redo))
                 {
                     // The reload of each step runs on the thread pool.
                     await v.UndoInBackground(redo);

@@ -293,6 +293,24 @@ public class StartWindowTests
     }
 
     [AvaloniaFact]
+    public void BackOnALargeDocumentUndoesOneStep()
+    {
+        var (window, view) = Open(MakePdf("History", "More"));
+        AddLine(view, "Second line");
+        AddLine(view, "Third line", 1);
+        var large = MainWindow.LargeDocumentPages;
+        MainWindow.LargeDocumentPages = 0;   // every document counts as large, so Back runs in the background
+        try
+        {
+            Ribbon(window, "File", "Back");
+            Until(() => !window.IsBusy && !view.Doc.GetPageText(1).Contains("Third line"));
+            Assert.Contains("Second line", view.Doc.GetPageText(0));
+        }
+        finally { MainWindow.LargeDocumentPages = large; }
+        window.CloseWithoutAsking();
+    }
+
+    [AvaloniaFact]
     public void SearchFindsEveryHitF3StepsThroughThemAndMatchCaseCounts()
     {
         var (window, view) = Open(MakePdf("apple tart", "pear pie", "apple jam"));
