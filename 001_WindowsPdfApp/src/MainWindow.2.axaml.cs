@@ -100,7 +100,7 @@ internal sealed partial class MainWindow : Window
 		{
 			// Pages render one at a time. The generation is checked before each render so a tab
 			// switch or reload ends this loop early.
-			if (gen != v.ThumbGeneration) return;
+			if (gen != v.ThumbGeneration || v != View) return;
 			await RenderThumb(v, i, gen);
 		}
 	}
@@ -110,7 +110,7 @@ internal sealed partial class MainWindow : Window
 		var bmp = await v.Runner.RunAsync(pvt => v.Doc.RenderPage(index, new WindowsPdf.Core.RenderOptions { MaxSize = Ui.ThumbWidth, Background = 0xFFFFFFFF }));
 		// The render is awaited, so the list may have been rebuilt meanwhile. A stale generation
 		// or an index past the current item count discards the bitmap.
-		if (gen != v.ThumbGeneration || index >= _thumbs.Items.Count) return;
+		if (gen != v.ThumbGeneration || v != View || index >= _thumbs.Items.Count) return;
 		var img = new Image
 		{
 			Source = BitmapBridge.ToAvalonia(bmp), Stretch = Stretch.Uniform,
@@ -385,9 +385,9 @@ internal sealed partial class MainWindow : Window
 			if (answer == null || answer == "Cancel") return false;
 			if (answer == "Save")
 			{
-				// Save works on View, so an untitled document's tab is selected first so the
-				// picker and save apply to it.
-				if (v.Path == null) _docs.SelectedItem = tab;
+				// Save works on View, so the tab is selected first so the picker and save apply
+				// to it.
+				_docs.SelectedItem = tab;
 				// An untitled document always gets the Save-As picker; a cancelled or failed save
 				// keeps the tab.
 				if (!await Save(v.Path == null)) return false;
@@ -416,14 +416,15 @@ internal sealed partial class MainWindow : Window
 	private async void OnClosing(object? sender, WindowClosingEventArgs e)
 	{
 		// Give each dirty tab its own decision (Cancel aborts the close).
-		while (_docs.SelectedItem is TabItem dirty && View?.Doc.IsModified == true)
+		var dirtyTabs = _docs.Items.OfType<TabItem>()
+			.Where(t => t.Content is DocumentView { Doc.IsModified: true }).ToList();
+		if (dirtyTabs.Count == 0) return;
+		e.Cancel = true;
+		foreach (var dirty in dirtyTabs)
 		{
-			if (!await CloseTab(dirty))
-			{
-				e.Cancel = true;
-				return;
-			}
+			if (!await CloseTab(dirty)) return;
 		}
+		Close();
 #else
 		// Backed by s_largeFileBytes. OpenPath compares FileInfo.Length against it, so a file of
 		// exactly this size still loads inline.
