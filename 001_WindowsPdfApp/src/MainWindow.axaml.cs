@@ -265,7 +265,7 @@ internal sealed partial class MainWindow : Window
     // whatever that call leaves there.
     AppSettings.RestoreColours();
     // Percent answers are divided by 100, so "70" becomes 0.7. The font size keeps its current
-    // value when the answer is not an integer. Indices 25 to 29 and 31 are saved in the next call,
+    // value when the answer is not an integer. Index 18, indices 25 to 29 and 31 are saved in the next call,
     // and 32 is acted on after saving.
     var next = AppSettings.ColourDefaults with
     {
@@ -287,7 +287,7 @@ internal sealed partial class MainWindow : Window
     };
     // The translated option text differs from the stored setting, so it is matched back to its
     // setting value.
-    AppSettings.Save(next with { LeftMouseAction = AppSettings.ParsePreferenceControl(choices[25]), RightMouseAction = AppSettings.ParsePreferenceControl(choices[26]), DoubleClickAction = AppSettings.ParsePreferenceControl(choices[27]), ThreeStateCheckboxes = choices[28] == "true", PersistentHighlights = choices[29] == "true", ScanLanguage = choices[31] });
+    AppSettings.Save(next with { MaxRecentFiles = int.Parse(choices[18], System.Globalization.CultureInfo.InvariantCulture), LeftMouseAction = AppSettings.ParsePreferenceControl(choices[25]), RightMouseAction = AppSettings.ParsePreferenceControl(choices[26]), DoubleClickAction = AppSettings.ParsePreferenceControl(choices[27]), ThreeStateCheckboxes = choices[28] == "true", PersistentHighlights = choices[29] == "true", ScanLanguage = choices[31] });
     AppSettings.RecentFilesChanged();
     // File associations are installed only when the user picks true; the task is not awaited, so
     // the method goes on straight away.
@@ -410,7 +410,7 @@ internal sealed partial class MainWindow : Window
         }
       // Deletes one character at each non-negative anchor, only when text removal was chosen and
       // only after every region has been applied.
-      foreach (var (_, point) in chunks) if (rects is not null && point >= 0) doc.DeleteText(point, 1, out _);
+      foreach (var (_, point) in chunks.OrderByDescending(c => c.Item2)) if (rects is not null && point >= 0) doc.DeleteText(point, 1, out _);
       doc.RewriteTextOps(page);
       // Returns the region count and the applied rectangles; the array is empty when text removal
       // was off.
