@@ -131,8 +131,8 @@ internal sealed partial class PropertiesPanel : Border
 
         public void Change(Func<ElementProps, ElementProps> change, string? coalesce)
         {
-            // Only existence is checked here; Props still throws if the mark sits on another page.
-            if (view.SelectedMark is null) return;
+            // A mark that has moved to another page is ignored, so Props below cannot throw.
+            if (view.SelectedMark is not (var markPage, _) || markPage != page) return;
             var edited = change(Props);
             // Only the geometry of the edited props is kept; the coalesce key is not passed on.
             view.ChangeSelectedMark(new RectD(edited.X, edited.Y, edited.Width, edited.Height));
