@@ -58,6 +58,7 @@ internal sealed partial class PropertiesPanel : Border
     /// rebuilding and refilling.
     /// </summary>
     private string _shown = "";
+    private DocumentView? _shownView;
     private ISource? _source;
     private DispatcherTimer? _timer;
     /// <summary>
@@ -194,11 +195,12 @@ internal sealed partial class PropertiesPanel : Border
         // The controls depend on the tool and the element's kind, never on its
         // values - rebuilding on every tick would send keyboard focus to the
         // panel while editing a deferred text box, so they are kept.
-        if (title == _shown && title != @"wnd_measurement_properties") { UpdateValues(); return; }
+        if (title == _shown && ReferenceEquals(view, _shownView) && title != @"wnd_measurement_properties") { UpdateValues(); return; }
 
         // Reaching this point means the layout key changed, or the measurement layout is shown;
         // that layout is always rebuilt because its key is the same for every mark.
         _shown = title;
+        _shownView = view;
         // Event handlers of the rows about to be removed now see an older generation and do
         // nothing.
         _generation++;
