@@ -74,7 +74,8 @@ internal sealed class WindowsPrintService : IPrintService
                 return PaperInfo.A4;
             }
 
-            var page = ps.DefaultPageSettings;
+            var page = (PageSettings)ps.DefaultPageSettings.Clone();
+            page.Landscape = false;
             var width = page.PaperSize.Width * 0.72;
             var height = page.PaperSize.Height * 0.72;
 
