@@ -225,8 +225,10 @@ public class ExportWindowTests
         Assert.Contains("<pdfaid:part>2</pdfaid:part>", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(path)));
         using var archived = PdfDocument.Open(path);
         Assert.Equal(2, archived.PageCount);
-        Assert.Contains("Closing remarks", archived.GetPageText(1));
-        Assert.Empty(archived.GetPictures(1));  // the content was kept, not pictured
+        // Helvetica is named but not carried, so the pages become pictures over their words.
+        Assert.Contains("Closing", archived.GetPageText(1));
+        Assert.Contains("remarks", archived.GetPageText(1));
+        Assert.NotEmpty(archived.GetPictures(1));
         window.CloseWithoutAsking();
     }
 

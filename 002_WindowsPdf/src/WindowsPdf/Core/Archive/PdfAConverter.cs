@@ -307,7 +307,7 @@ public static class PdfAConverter
         // document while this loop runs.
         foreach (var o in doc.Internals.GetAllObjects().OfType<PdfDictionary>().ToList())
         {
-            if (o.Elements.GetName("/Type") == "/Metadata" && o.Elements.ContainsKey("/Subtype")) { o.Elements.Remove("/Subtype"); AddChange(SignatureLeftOut); }
+            if (o.Elements.GetName("/Type") == "/Metadata" && o.Elements.ContainsKey("/Subtype") && o.Elements.GetName("/Subtype") != "/XML") { o.Elements.SetName("/Subtype", "/XML"); AddChange("the document summary is rewritten to match this standard"); }
             if (o.Elements.ContainsKey("/Type") && o.Elements.ContainsKey("/AA")) { o.Elements.Remove("/AA"); AddChange("scripted actions in annotations"); }
 
             var type = o.Elements.GetName("/Type");
@@ -372,6 +372,7 @@ public static class PdfAConverter
             // A stream whose filter could not be undone, a stream over 20 000 000 bytes, and any
             // exception all count as no CMYK; Latin-1 again gives one character per byte for the
             // text searches.
+            if (NameOf(stream, "/ColorSpace").Contains("/DeviceCMYK")) return true;
             if (!stream.Stream.TryUncompress() && stream.Elements.ContainsKey("/Filter")) return false;
             if (stream.Stream.Value.Length > 20_000_000) return false;
             var text = Encoding.Latin1.GetString(stream.Stream.Value);
@@ -392,8 +393,8 @@ public static class PdfAConverter
         var subtype = font.Elements.GetName("/Subtype");
         var baseFont = font.Elements.GetName("/BaseFont").TrimStart('/');
 
-        // Type3 and Type1 fonts are returned untouched, embedded or not.
-        if (subtype is "/Type3" or "/Type1")
+        // Type3 fonts are returned untouched, embedded or not.
+        if (subtype is "/Type3")
             return;
 
         var descriptor = Dict(font.Elements["/FontDescriptor"]);
@@ -414,7 +415,7 @@ public static class PdfAConverter
             ? NameOf(font, "/Encoding") : "";
         var path = donor is null ? null : FontLibrary.Resolve(donor);
         // Only a font with a byte encoding can be given a face of its own.
-        if (!(subtype is "/MMType1" or "/TrueType" or "/Type0") || path is null || variant is not ("" or "/WinAnsiEncoding"))
+        if (!(subtype is "/Type1" or "/MMType1" or "/TrueType" or "/Type0") || path is null || variant is not ("" or "/WinAnsiEncoding"))
         {
             // Each unfixable font adds one obstacle naming it, which makes Clean return null and
             // sends Convert down the picture road.
@@ -550,8 +551,8 @@ public static class PdfAConverter
 
         var offset = about.Now.Offset;
         // The offset is written as a sign and an absolute value, so a clock at UTC minus five
-        // hours gives "-05:00" after the fourteen date and time digits.
-        var z2 = (offset < TimeSpan.Zero ? "-" : "+") + offset.Duration().ToString(@"hh\:mm", System.Globalization.CultureInfo.InvariantCulture);
+        // hours gives "-05'00'" after the fourteen date and time digits.
+        var z2 = (offset < TimeSpan.Zero ? "-" : "+") + offset.Duration().ToString(@"hh\'mm\'", System.Globalization.CultureInfo.InvariantCulture);
         var stamp = WindowsPdf.Core.Signing.IncrementalUpdate.String(
             "D:" + about.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + z2);
 
@@ -595,7 +596,7 @@ public static class PdfAConverter
     private static string Xmp(Description about)
     {
         static string E(string s) => Export.Package.Esc(s);
-        // CreateDate and MetadataDate use the same captured time as the Info dictionary, in ISO
+        // CreateDate, ModifyDate and MetadataDate use the same captured time as the Info dictionary, in ISO
         // form with its offset, so the two directories agree.
         var xml = about.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK", System.Globalization.CultureInfo.InvariantCulture);
         var dc = new StringBuilder();
@@ -610,7 +611,8 @@ public static class PdfAConverter
         if (about.Author.Length > 0) dc.Append($"<dc:creator><rdf:Seq><rdf:li>{E(about.Author)}</rdf:li></rdf:Seq></dc:creator>");
         if (about.Subject.Length > 0) dc.Append($"<dc:description><rdf:Alt><rdf:li xml:lang=\"x-default\">{E(about.Subject)}</rdf:li></rdf:Alt></dc:description>");
         dc.Append("<dc:format>application/pdf</dc:format>");
-        dc.Append($"<xmp:CreateDate>{xml}</xmp:CreateDate><xmp:MetadataDate>{xml}</xmp:MetadataDate>");
+        dc.Append($"<xmp:CreateDate>{xml}</xmp:CreateDate><xmp:ModifyDate>{xml}</xmp:ModifyDate><xmp:MetadataDate>{xml}</xmp:MetadataDate>");
+        dc.Append($"<xmp:CreatorTool>{E(Writing.Producer)}</xmp:CreatorTool>");
         // The producer string is inserted as it stands, without passing through E.
         dc.Append($"<pdf:Producer>{Writing.Producer}</pdf:Producer>");
         if (about.Keywords.Length > 0) dc.Append($"<pdf:Keywords>{E(about.Keywords)}</pdf:Keywords>");
