@@ -145,7 +145,7 @@ internal static class ContentSurgeon
                         var other = units[change.ReplaceWith];
                         // The other unit's bytes are drawn in place of this one, with a matrix
                         // that relates the other unit's CTM to this unit's.
-                        ReplaceUnitText(u, $"q {ContentScanner.FormatMatrix(other.Ctm.Then(u.Ctm.Invert()))} cm {ReadUnitText(other)} ");
+                        ReplaceUnitText(u, $"q {ContentScanner.FormatMatrix(other.Ctm.Then(u.Ctm.Invert()))} cm {ReadUnitText(other)} Q ");
                     }
                     else
                         ReplaceUnitText(u, "");
@@ -156,7 +156,7 @@ internal static class ContentSurgeon
                         throw new FormatException(Messages.LiftDependsOnWinding);
                     if (u.InText)
                         throw new FormatException(Messages.ModifyingShowingOperator);
-                    ReplaceUnitText(u, $"q {Cm()}{colour}{ReadUnitText(u)} ");
+                    ReplaceUnitText(u, $"q {Cm()}{colour}{ReadUnitText(u)} Q ");
                 }
                 continue;
             }
