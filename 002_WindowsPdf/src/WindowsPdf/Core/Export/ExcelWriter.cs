@@ -409,7 +409,7 @@ internal sealed class ExcelWriter : IDisposable
 
             value /= 100;
 
-            format += "\\%";
+            format += "%";
 
         }
 
