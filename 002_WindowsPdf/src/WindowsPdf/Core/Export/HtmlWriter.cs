@@ -31,10 +31,10 @@ internal sealed class HtmlWriter
     public void AddPage(PageLayout page, RenderedPage background)
     {
         var (data, ext) = Package.Encode(background);
-        // The page font-size is the page width times 4/3, the points-to-CSS-pixels ratio.
+        // The page keeps the inherited font-size, so em units in the stylesheet stay text-sized.
         // data-page is one-based, from page.Page.
         _pages.Append($"""
-        <div class="page" style="width:{Package.N(page.Size.Width)}pt;height:{Package.N(page.Size.Height)}pt;font-size:{Package.N(page.Size.Width * 4.0 / 3.0)}px;" data-page="{page.Page + 1}">
+        <div class="page" style="width:{Package.N(page.Size.Width)}pt;height:{Package.N(page.Size.Height)}pt;" data-page="{page.Page + 1}">
         """);
         // Encode's second value picks the MIME type: "webp" gives image/webp and anything else
         // image/png. The bytes go inline as base64.
