@@ -154,7 +154,8 @@ public static class FontLibrary
                 return existing; // bundled/standard names keep their path (the clean-host copy wins)
             var entry = new FontEntry(name, dest, FontSource.Imported);
 
-            var list = s_all.Where(f => !string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
+            var list = s_all.Where(f => !string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)
+                                     && !(f.Path is not null && string.Equals(Path.GetFullPath(f.Path), Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))).ToList();
             // Inserts just after the last non-system entry, which is before the first system font.
             // For example, with the list [Standard, Standard, Bundled, Imported, System],
             // FindLastIndex gives 3, so the new entry goes in at 4.
@@ -176,7 +177,7 @@ public static class FontLibrary
             // The sfnt header is 12 bytes: a 4-byte version tag, then the table count at offset 4.
             if (fs.Read(head) != 12) return null;
             var sfnt = BinaryPrimitives.ReadUInt32BigEndian(head);
-            if (sfnt is not (0x00010000 or 0x74727565 /* 'true' */)) return null; // raw sfnt only
+            if (sfnt is not (0x00010000 or 0x74727565 /* 'true' */ or 0x4F54544F /* 'OTTO' */)) return null; // raw sfnt only
 
             var numTables = BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(4));
             // The count is capped at 200 to bound the 16-byte-per-table directory read. Each
