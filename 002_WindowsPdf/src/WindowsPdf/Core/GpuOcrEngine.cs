@@ -59,8 +59,7 @@ public sealed class GpuOcrEngine : IOcrEngine, IDisposable
     /// exact form of a regional tag must match.
     /// </summary>
     private static readonly HashSet<string> s_latin = new(StringComparer.Ordinal)
-        { "bg", // Bulgarian
-            "cs", // Czech
+        { "cs", // Czech
             "da", // Danish
             "de", // German
             "en", // English
@@ -76,15 +75,12 @@ public sealed class GpuOcrEngine : IOcrEngine, IDisposable
             "it", // Italian
             "lt", // Lithuanian
             "lv", // Latvian
-            "mk", // Macedonian
-            "mn", // Mongolian (Cyrillic)
             "nl", // Dutch
             "no", // Norwegian
             "pl", // Polish
             "pt", // Portuguese
             "pt-BR", // Portuguese (Brazil)
             "ro", // Romanian
-            "ru", // Russian
             "sk", // Slovak
             "sl", // Slovenian
             "sq", // Albanian
@@ -93,12 +89,7 @@ public sealed class GpuOcrEngine : IOcrEngine, IDisposable
             "sw", // Swahili
             "tl", // Tagalog
             "tr", // Turkish
-            "uk", // Ukrainian
-            "uz", // Uzbek (Cyrillic)
             "vi", // Vietnamese
-            "yue", // Cantonese
-            "zh", // Simplified Chinese
-            "zh-Hant", // Traditional Chinese
             "zu", // Zulu
         };
 
