@@ -67,16 +67,16 @@ public sealed partial class PdfDocument : IDisposable
 
         var parts = streams.Select(d => d.Stream.UnfilteredValue).ToArray();
         // The wrap test reads each stream's unfiltered bytes as trimmed text; it needs at least
-        // three streams, a first one that trims to "Q", and a later one that trims to "q".
+        // three streams, a first one that trims to "q", and a later one that trims to "Q".
         alreadyWrapped = parts.Length >= 3
-            && Encoding.ASCII.GetString(parts[0]).Trim() == "Q"
-            && parts.Skip(1).Any(x => Encoding.ASCII.GetString(x).Trim() == "q");
+            && Encoding.ASCII.GetString(parts[0]).Trim() == "q"
+            && parts.Skip(1).Any(x => Encoding.ASCII.GetString(x).Trim() == "Q");
         // A page that is already wrapped, or whose streams fail KeepsSettings, keeps its content
         // untouched.
         if (alreadyWrapped || !KeepsSettings(parts)) return null;
 
         var next = new PdfArray(doc);
-        next.Elements.Add(Stream(" Q\n").Reference);
+        next.Elements.Add(Stream(" q\n").Reference);
         // Every existing stream must be an indirect object to be listed by reference; a direct
         // stream throws here, and the catch below turns that into null.
         foreach (var d in streams) next.Elements.Add(d.Reference ?? throw new FormatException(Strings.FH()));
@@ -120,8 +120,8 @@ public sealed partial class PdfDocument : IDisposable
         // Reload replaces the document; the modified flag is saved and restored around it, and
         // false tells the caller this page changed under it.
         if (wrapped != null) { var m = IsModified; Reload(wrapped); IsModified = m; return false; }
-        // With no rewrite, the page is ready only if it was not found already wrapped.
-        return !alreadyWrapped;
+        // With no rewrite, the page is ready as it is.
+        return true;
     }
 
     /// <summary>
