@@ -165,6 +165,8 @@ public class PagesWindowTests
         var size = view.Doc.GetPageSize(0);
         Assert.Equal(300, size.Width, 0);
         Assert.Equal(400, size.Height, 0);
+        // The words 100 points from the top were inside the dragged area, so they stay in view.
+        Assert.NotEmpty(view.Doc.TextRectsIn(0, new RectD(0, 0, 300, 400)));
         window.CloseWithoutAsking();
     }
 

@@ -236,10 +236,10 @@ public sealed partial class PdfDocument : IDisposable
         if (right - x < 10 || bottom - y < 10) throw new PdfException("The crop area is too small.");
         WithPage(page, current =>
         {
-            (float left, float low, _, _) = VisibleBox(current);
-            // The offsets are added to the lower-left corner of the current visible box, so
+            (float left, _, _, float high) = VisibleBox(current);
+            // The offsets are measured from the upper-left corner of the current visible box, so
             // cropping an already cropped page works relative to what is shown.
-            FPDFPage_SetCropBox(current, (float)(left + x), (float)(low + y), (float)(left + right), (float)(low + bottom));
+            FPDFPage_SetCropBox(current, (float)(left + x), (float)(high - bottom), (float)(left + right), (float)(high - y));
         });
         IsModified = true;
     }
@@ -269,7 +269,7 @@ public sealed partial class PdfDocument : IDisposable
                 // Only text and image objects get the scaling transform; other object types keep
                 // their geometry.
                 if (type == FPDF_PAGEOBJ_TEXT || type == FPDF_PAGEOBJ_IMAGE)
-                    FPDFPageObj_Transform(obj, sx, 0, 0, sy, left, low);
+                    FPDFPageObj_Transform(obj, sx, 0, 0, sy, left - left * sx, low - low * sy);
             }
         }, scaleContent);
         IsModified = true;
