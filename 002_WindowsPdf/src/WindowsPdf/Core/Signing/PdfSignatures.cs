@@ -110,8 +110,8 @@ public static class PdfSignatures
         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
         chain.ChainPolicy.DisableCertificateDownloads = true;
         chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);
-        if (signedAt is not null)
-            chain.ChainPolicy.VerificationTime = signedAt.Value.LocalDateTime;
+        // The signing time comes from the signer, so the chain is judged at the current time.
+        chain.ChainPolicy.VerificationTime = DateTime.Now;
         var trusted = chain.Build(signerCert);
 
         // A SHA-1 digest is reported as a problem, not buried with the trust verdict.
