@@ -217,11 +217,11 @@ public class EditWindowTests
     [AvaloniaFact]
     public void WebAddressesInTheTextBecomeLinks()
     {
-        var (window, view) = Open(MakePdf("See https://example.com/docs for more"));
+        var (window, view) = Open(MakePdf("See https://example.com/docs or example.org for more"));
         Finish(window.DetectWebLinks());
         using var saved = Saved(view);
-        var link = Assert.Single(saved.GetPageLinks(0), l => !l.FromText);
-        Assert.Equal("https://example.com/docs", link.Uri);
+        Assert.Equal(["https://example.com/docs", "https://example.org"],
+            saved.GetPageLinks(0).Where(l => !l.FromText).Select(l => l.Uri).Order());
         window.CloseWithoutAsking();
     }
 

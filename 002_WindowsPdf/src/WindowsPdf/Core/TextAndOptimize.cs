@@ -66,9 +66,9 @@ public static partial class WebAddresses
             // The winning named group says how to resolve it; the alternation's leftmost-first
             // order already chose, so re-deriving that here only invites disagreement.
             string url;
-            if (match.Groups["www"].Success)
+            if (match.Groups["www"].Success || match.Groups["bare"].Success)
             {
-                // A www host has no scheme, so https is assumed, while a full link keeps the
+                // A www host or bare domain has no scheme, so https is assumed, while a full link keeps the
                 // scheme it was written with.
                 url = "https://" + raw;
             }
