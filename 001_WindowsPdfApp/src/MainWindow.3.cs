@@ -137,7 +137,7 @@ internal sealed partial class MainWindow : Window
 		// Right-to-left languages mirror the whole window layout.
 		FlowDirection = Loc.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
 
-		// New stamps and redactions start from what was used last time (issue #12).
+		// New stamps and redactions start from what was used last time.
 		_settings.Author   = _prefs.Author;
 		// Tool settings start from the saved preferences.
 		_settings.Font     = _prefs.DefaultFont;

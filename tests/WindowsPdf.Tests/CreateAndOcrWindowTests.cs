@@ -98,7 +98,7 @@ public class CreateAndOcrWindowTests
         return engine.Languages.Select(OcrLanguages.Display).OrderBy(n => n).ToList().IndexOf(OcrLanguages.Display("eng"));
     }
 
-    // ----- J49 From images ----------------------------------------------------------------------
+    // ----- From images --------------------------------------------------------------------------
 
     [AvaloniaFact]
     public void TwoPicturesBecomeATwoPagePdfFittedToA4()
@@ -117,7 +117,7 @@ public class CreateAndOcrWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ----- J50 Scan to PDF ----------------------------------------------------------------------
+    // ----- Scan to PDF --------------------------------------------------------------------------
 
     [AvaloniaFact]
     public void TwoScansFromTheGlassMakeTwoPages()
@@ -138,7 +138,7 @@ public class CreateAndOcrWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ----- J51 From Office files ----------------------------------------------------------------
+    // ----- From Office files --------------------------------------------------------------------
 
     [AvaloniaFact]
     public void WordFileBecomesAPdfWhoseTextReadsBack()
@@ -164,7 +164,7 @@ public class CreateAndOcrWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ----- J01 OCR from the command line --------------------------------------------------------
+    // ----- OCR from the command line ------------------------------------------------------------
 
     [Fact]
     public void CommandLineOcrWritesASearchablePdfAndItsReport()
@@ -181,7 +181,7 @@ public class CreateAndOcrWindowTests
         Assert.Contains(OcrEngines.Detect(out _)!.Name, report);
     }
 
-    // ----- J63 OCR in the window ----------------------------------------------------------------
+    // ----- OCR in the window --------------------------------------------------------------------
 
     [AvaloniaFact]
     public void OcrGivesTheScannedPageATextLayer()

@@ -154,7 +154,7 @@ public class ExportWindowTests
     private static string DialogText(Window window) =>
         string.Join("\n", Dialog(window).GetVisualDescendants().OfType<TextBox>().Select(t => t.Text));
 
-    // ----- J56-J62: the Export tab --------------------------------------------------------------
+    // ----- The Export tab -----------------------------------------------------------------------
 
     [AvaloniaFact]
     public void ExportToWordExcelPowerPointAndHtmlWritesEachFormatWithTheText()
@@ -283,7 +283,7 @@ public class ExportWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ----- J69-J71, J02: size, batch, print -----------------------------------------------------
+    // ----- Size, batch, print -------------------------------------------------------------------
 
     [AvaloniaFact]
     public void ReduceFileSizeMakesAPictureHeavyDocumentSmaller()

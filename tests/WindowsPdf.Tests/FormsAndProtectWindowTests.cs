@@ -20,7 +20,7 @@ namespace WindowsPdf.Tests;
 /// <summary>The Forms and Protect tabs through the window: fields, flatten, security, signatures, redaction.</summary>
 public class FormsAndProtectWindowTests
 {
-    // ---- J52 fill in a form -----------------------------------------------------------------
+    // ---- Fill in a form ---------------------------------------------------------------------
 
     [AvaloniaFact]
     public void FillFormTicksBoxPicksChoiceAndTypesText()
@@ -46,7 +46,7 @@ public class FormsAndProtectWindowTests
         Assert.Equal("Blue", fields["Colour"].Value);
     }
 
-    // ---- J53 create fields -------------------------------------------------------------------
+    // ---- Create fields -----------------------------------------------------------------------
 
     [AvaloniaFact]
     public void NewTextFieldIsPlacedFilledAndReadsBackFromTheSavedFile()
@@ -119,7 +119,7 @@ public class FormsAndProtectWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ---- J54 edit, move or delete a field ------------------------------------------------------
+    // ---- Edit, move or delete a field ----------------------------------------------------------
 
     [AvaloniaFact]
     public void EditFieldToolMovesRenamesAndDeletesAField()
@@ -140,7 +140,7 @@ public class FormsAndProtectWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ---- J55 flatten ---------------------------------------------------------------------------
+    // ---- Flatten -------------------------------------------------------------------------------
 
     [AvaloniaFact]
     public void FlattenFormLeavesNoFieldsAndKeepsTheValuesAsPageText()
@@ -156,7 +156,7 @@ public class FormsAndProtectWindowTests
         Assert.Empty(back.GetFormFields(0));
     }
 
-    // ---- J64 password-protected copy -----------------------------------------------------------
+    // ---- Password-protected copy ---------------------------------------------------------------
 
     [AvaloniaFact]
     public void EncryptWritesACopyThatOpensOnlyWithItsPassword()
@@ -209,7 +209,7 @@ public class FormsAndProtectWindowTests
         Assert.False(opened.Permissions.AllowChanges);
     }
 
-    // ---- J65 visible hand signature ------------------------------------------------------------
+    // ---- Visible hand signature ----------------------------------------------------------------
 
     [AvaloniaFact]
     public void TypedSignatureIsPlacedWhereThePageIsClicked()
@@ -273,7 +273,7 @@ public class FormsAndProtectWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ---- J66 digital signature, J67 validate ---------------------------------------------------
+    // ---- Digital signature, validate -----------------------------------------------------------
 
     [AvaloniaFact]
     public void CertificateSignatureValidatesIntactAndFailsOnceTheFileIsChanged()
@@ -354,7 +354,7 @@ public class FormsAndProtectWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ---- J68 redaction -----------------------------------------------------------------------
+    // ---- Redaction ---------------------------------------------------------------------------
 
     [AvaloniaFact]
     public void MarkedAreaIsRedactedAndOnlyItsTextLeavesTheSavedFile()

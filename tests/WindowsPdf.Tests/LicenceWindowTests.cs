@@ -26,7 +26,7 @@ public class LicenceWindowTests
 {
     private const string Key = "WPDF-AAAAA-BBBBB-CCCCC-DDDDD";
 
-    // ---- J80 licence window ---------------------------------------------------------------------
+    // ---- Licence window -------------------------------------------------------------------------
 
     [AvaloniaFact]
     public void NewUserSeesActivationAndActivateRedeemAndTrialShowTheServersRefusals()
@@ -119,7 +119,7 @@ public class LicenceWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ---- J81 premium prompts --------------------------------------------------------------------
+    // ---- Premium prompts ------------------------------------------------------------------------
 
     [AvaloniaFact]
     public void UnlicensedScanBarOffersThePlansAndOpensTheStore()

@@ -98,7 +98,6 @@ public class MarkupWindowTests
 
     static RectD TextOn(DocumentView view) => view.Doc.TextRectsIn(0, new RectD(0, 0, 595, 842))[0];
 
-    // J16
     [AvaloniaFact]
     public void HighlightToolMarksTheDraggedTextAndTheSavedFileKeepsIt()
     {
@@ -113,7 +112,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J16: with text selected, the chip strikes it out at once and the tool stays.
+    // With text selected, the chip strikes it out at once and the tool stays.
     [AvaloniaFact]
     public void StrikeoutChipStrikesOutTheSelectedText()
     {
@@ -128,7 +127,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J16: a drag over empty paper finds no text and adds nothing.
+    // A drag over empty paper finds no text and adds nothing.
     [AvaloniaFact]
     public void UnderlineOverEmptyPaperAddsNothing()
     {
@@ -139,7 +138,6 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J17
     [AvaloniaFact]
     public void AreaHighlightDragPlacesAHighlightBox()
     {
@@ -152,7 +150,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J18 and J24: a typed note shows in the comments pane, where Edit and Del change it.
+    // A typed note shows in the comments pane, where Edit and Del change it.
     [AvaloniaFact]
     public void NoteToolAddsTheTypedNoteAndTheCommentsPaneEditsAndDeletesIt()
     {
@@ -176,7 +174,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J24: in the view, the selection tool drags a note to a new place.
+    // In the view, the selection tool drags a note to a new place.
     [AvaloniaFact]
     public void SelectionToolDragsANote()
     {
@@ -188,7 +186,6 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J19
     [AvaloniaFact]
     public void TextToolPlacesTheTypedText()
     {
@@ -204,7 +201,6 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J20
     [AvaloniaFact]
     public void ShapeAndInkToolsPlaceTheirElements()
     {
@@ -225,7 +221,6 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J21
     [AvaloniaFact]
     public void StampToolPlacesAStampAtTheClick()
     {
@@ -238,7 +233,6 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J22
     [AvaloniaFact]
     public void LinkToolAsksForTheAddressAndAddsTheLink()
     {
@@ -251,7 +245,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J22: with text selected, the link chip asks at once, offering the address in the text.
+    // With text selected, the link chip asks at once, offering the address in the text.
     [AvaloniaFact]
     public void LinkChipOverSelectedTextOffersTheAddressInIt()
     {
@@ -267,7 +261,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J22: an address that is not one is refused and adds nothing.
+    // An address that is not one is refused and adds nothing.
     [AvaloniaFact]
     public void LinkWithABadAddressIsRefused()
     {
@@ -280,7 +274,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J23: the page menu of a link edits and removes it; a click follows it after asking.
+    // The page menu of a link edits and removes it; a click follows it after asking.
     [AvaloniaFact]
     public void LinkMenuEditsAndRemovesALinkAndAClickFollowsIt()
     {
@@ -305,7 +299,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J23: an address found in the text becomes a real link with "keep".
+    // An address found in the text becomes a real link with "keep".
     [AvaloniaFact]
     public void AddressInTheTextIsKeptAsALink()
     {
@@ -327,7 +321,6 @@ public class MarkupWindowTests
         Settle();
     }
 
-    // J25
     [AvaloniaFact]
     public void AttachedFileIsSavedWithTheDocumentAndRemoved()
     {
@@ -346,7 +339,7 @@ public class MarkupWindowTests
         window.CloseWithoutAsking();
     }
 
-    // J48: New adds at the current page, Rename renames the chosen one, Del removes it; choosing one jumps to its page.
+    // New adds at the current page, Rename renames the chosen one, Del removes it; choosing one jumps to its page.
     [AvaloniaFact]
     public void OutlinePaneAddsRenamesAndDeletesBookmarks()
     {

@@ -16,7 +16,7 @@ namespace WindowsPdf.Tests;
 /// <summary>The properties panel through the window: restyling a selection or a tool's defaults, and fonts.</summary>
 public class PropertiesWindowTests
 {
-    // ---- J72 restyle the selection or a tool's defaults ------------------------------------------
+    // ---- Restyle the selection or a tool's defaults ----------------------------------------------
 
     [AvaloniaFact]
     public void SelectedTextBoxTakesTheFontSizeAndColourPickedInThePanel()
@@ -77,7 +77,7 @@ public class PropertiesWindowTests
         window.CloseWithoutAsking();
     }
 
-    // ---- J73 choose and import fonts ------------------------------------------------------------
+    // ---- Choose and import fonts ----------------------------------------------------------------
 
     [AvaloniaFact]
     public void ImportedFontIsListedAndChosenInThePickerAndAFileThatIsNoFontIsReported()
