@@ -161,10 +161,10 @@ internal sealed partial class MainWindow
             return new OcrChoice(null, _ocrUnavailable, "", 1, "");
         // The preferred language is tried first, then "eng", then the first installed one.
         var language = engines.Languages.Contains(OcrLanguage) ? OcrLanguage : engines.Languages.Contains("eng") ? "eng" : engines.Languages[0];
-        // && binds tighter than ||, so the card is tried when the device is set to Local, or set
+        // && binds tighter than ||, so the card is tried when the device is set to the card, or set
         // to Automatic and PreferCard agrees, and in both cases only if the card engine reads the
         // language.
-        if ((_prefs.OcrDevice == Strings.OcrLocal || _prefs.OcrDevice == Strings.OcrAutomatic && PreferCard(pages, Environment.ProcessorCount)) && GpuOcrEngine.CanRead(language))
+        if ((_prefs.OcrDevice == Strings.OcrGraphicsCard || _prefs.OcrDevice == Strings.OcrAutomatic && PreferCard(pages, Environment.ProcessorCount)) && GpuOcrEngine.CanRead(language))
         {
             // The static cache is filled on first use; a null result leaves it empty, so the next
             // call tries again.

@@ -1,6 +1,6 @@
 /*
  * Text of the properties panel, the signature, update and close dialogs, and the page view's
- * status messages. OcrLocal and OcrAutomatic are the saved OCR device values they are compared with.
+ * status messages. OcrGraphicsCard and OcrAutomatic are the saved OCR device values they are compared with.
  */
 namespace WindowsPdf.App;
 
@@ -105,7 +105,7 @@ internal static class Strings
     internal static string Load => "Load";
     internal static string Password => "Password";
     internal static string OpenCertificatePassword => "The password that protects the certificate file.";
-    internal static string OcrLocal => "gpu";
+    internal static string OcrGraphicsCard => "gpu";
     internal static string OcrAutomatic => "auto";
     internal static string CloseTitle => "Close";
     internal static string UnsavedChanges => " has unsaved changes.";
