@@ -2,7 +2,7 @@
  * Text of the sign, save-copy and field dialogs and of the properties panel. Members named for
  * their text hold short English; members whose names hide their text return their own name.
  */
-// MainWindow.10.cs uses Str without naming this namespace.
+// MainWindow.DialogCommands.cs uses Str without naming this namespace.
 global using WindowsPdf.App.Localization;
 
 namespace WindowsPdf.App.Localization;

@@ -1,6 +1,6 @@
 /*
- * Members of PdfDocument that the picture, redaction and restyle code of PdfDocument.7/.8 calls:
- * PDFium's page-object type numbers, picture lookups, the JPEG loader over an in-memory buffer,
+ * Members of PdfDocument that the picture, redaction and restyle code of
+ * PdfDocument.OptimizeAndCrop and PdfDocument.Redaction calls: PDFium's page-object type numbers, picture lookups, the JPEG loader over an in-memory buffer,
  * and the per-object steps of a redaction and of a text restyle. Each takes an open page handle
  * from WithPage and queues removals through Discard/Substitute like the code around it.
  */
