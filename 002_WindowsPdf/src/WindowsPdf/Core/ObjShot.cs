@@ -4,9 +4,9 @@
  */
 namespace WindowsPdf.Core;
 
-internal readonly record struct ObjShot(int Kind, float Left3, float Bottom3, float Right3, float Top3,
+internal readonly record struct ObjShot(int Kind, float Left, float Bottom, float Right, float Top,
     bool HasMatrix, float MatrixE, float MatrixF)
 {
     public PdfObjectKind Type => (PdfObjectKind)Kind;
-    public bool HasBounds => Left3 != 0 || Bottom3 != 0 || Right3 != 0 || Top3 != 0;
+    public bool HasBounds => Left != 0 || Bottom != 0 || Right != 0 || Top != 0;
 }

@@ -190,7 +190,7 @@ public sealed partial class PdfDocument : IDisposable
 #else
         // The move is queued through ObjectReshaper and applied when the page is generated; a
         // rewrite of the page's content may leave a mapping for the object's new index.
-        WithPage(page, new ObjectReshaper { index = index, newBounds = newBounds, Document = this }.Reshape2, generate: true);
+        WithPage(page, new ObjectReshaper { index = index, newBounds = newBounds, Document = this }.ReshapeObject, generate: true);
 #endif
         var renumber = _renumbered;
         // With no mapping, the index passed in is returned unchanged.

@@ -144,7 +144,7 @@ public sealed partial class PdfDocument : IDisposable
                 throw new FormatException($"the snapshot listed {live.Count} objects but its own shot ledger says {shots.Count} were drawn");
             for (int i = 0; i < shots.Count; i++)
                 if (shots[i].Kind != live[i].Kind || !Near(shots[i], live[i], 0.5f))
-                    throw new FormatException($"the snapshot contradicts itself at object {i} of the page's {shots.Count}: listed kind {live[i].Kind} but its own shot says kind {shots[i].Kind}, bounds ({live[i].Left3:0.##}, {live[i].Bottom3:0.##}, {live[i].Right3:0.##}, {live[i].Top3:0.##}) against ({shots[i].Left3:0.##}, {shots[i].Bottom3:0.##}, {shots[i].Right3:0.##}, {shots[i].Top3:0.##}) — so the mapping below would be arithmetic against numbers that disagree");
+                    throw new FormatException($"the snapshot contradicts itself at object {i} of the page's {shots.Count}: listed kind {live[i].Kind} but its own shot says kind {shots[i].Kind}, bounds ({live[i].Left:0.##}, {live[i].Bottom:0.##}, {live[i].Right:0.##}, {live[i].Top:0.##}) against ({shots[i].Left:0.##}, {shots[i].Bottom:0.##}, {shots[i].Right:0.##}, {shots[i].Top:0.##}) — so the mapping below would be arithmetic against numbers that disagree");
             // PdfSharp below is opened without a password, so encrypted documents go straight to
             // the fallback.
             if (!string.IsNullOrEmpty(_password))
@@ -236,7 +236,7 @@ public sealed partial class PdfDocument : IDisposable
                             // unit. If the object would stick out by more than 0.5 on any side, it
                             // is lifted out to escape that clip. b.Bottom is the upper y edge
                             // here, matching ClipT.
-                            RectD b = ch.Transform.MapBounds(shots[index].Left3, shots[index].Bottom3, shots[index].Right3, shots[index].Top3);
+                            RectD b = ch.Transform.MapBounds(shots[index].Left, shots[index].Bottom, shots[index].Right, shots[index].Top);
                             lift = b.X < u.ClipL - 0.5 || b.Y < u.ClipB - 0.5 || b.Right > u.ClipR + 0.5 || b.Bottom > u.ClipT + 0.5;
                             // Non-text objects covering more than a quarter of the page stay in
                             // place. On a 612 x 792 page, that threshold is 121176 square units.
@@ -317,16 +317,16 @@ public sealed partial class PdfDocument : IDisposable
                     if (model.relocated.TryGetValue(i, out int to)) { expected.Add((shots[to], 1f)); continue; }
                     if (!directiveOf.TryGetValue(i, out UnitChange d)) { expected.Add((shots[i], 0.35f)); continue; }
                     if (d.Remove) continue;
-                    RectD b = d.Transform.MapBounds(shots[i].Left3, shots[i].Bottom3, shots[i].Right3, shots[i].Top3);
-                    expected.Add((shots[i] with { Left3 = (float)b.X, Bottom3 = (float)b.Y, Right3 = (float)b.Right, Top3 = (float)b.Bottom }, 1f));
+                    RectD b = d.Transform.MapBounds(shots[i].Left, shots[i].Bottom, shots[i].Right, shots[i].Top);
+                    expected.Add((shots[i] with { Left = (float)b.X, Bottom = (float)b.Y, Right = (float)b.Right, Top = (float)b.Bottom }, 1f));
                 }
                 model.movedTo = new Dictionary<int, int>();
                 foreach (int i in lifted)
                 {
-                    RectD b = directiveOf[i].Transform.MapBounds(shots[i].Left3, shots[i].Bottom3, shots[i].Right3, shots[i].Top3);
+                    RectD b = directiveOf[i].Transform.MapBounds(shots[i].Left, shots[i].Bottom, shots[i].Right, shots[i].Top);
                     // movedTo records where each lifted index now sits in the page's object order.
                     model.movedTo[i] = expected.Count;
-                    expected.Add((shots[i] with { Left3 = (float)b.X, Bottom3 = (float)b.Y, Right3 = (float)b.Right, Top3 = (float)b.Bottom }, 1f));
+                    expected.Add((shots[i] with { Left = (float)b.X, Bottom = (float)b.Y, Right = (float)b.Right, Top = (float)b.Bottom }, 1f));
                 }
                 using (PdfDocument after = FromBytes(result2))
                 {
@@ -371,8 +371,8 @@ public sealed partial class PdfDocument : IDisposable
     {
         // The slack grows with the larger side of a: tolerance 0.35 on a 100 x 50 box gives 0.35 +
         // 0.002 x 100 = 0.55.
-        float ulp = tolerance + 2e-3f * Math.Max(Math.Abs(a.Right3 - a.Left3), Math.Abs(a.Top3 - a.Bottom3));
-        return Math.Abs(a.Left3 - b.Left3) <= ulp && Math.Abs(a.Right3 - b.Right3) <= ulp && Math.Abs(a.Bottom3 - b.Bottom3) <= ulp && Math.Abs(a.Top3 - b.Top3) <= ulp;
+        float ulp = tolerance + 2e-3f * Math.Max(Math.Abs(a.Right - a.Left), Math.Abs(a.Top - a.Bottom));
+        return Math.Abs(a.Left - b.Left) <= ulp && Math.Abs(a.Right - b.Right) <= ulp && Math.Abs(a.Bottom - b.Bottom) <= ulp && Math.Abs(a.Top - b.Top) <= ulp;
     }
 
     /// <summary>
@@ -399,7 +399,7 @@ public sealed partial class PdfDocument : IDisposable
         var bounds = new SelectionBounds();
         bounds.from = from;
         bounds.to = to;
-        return WithPage(page, new Func<nint, TextSelection>(bounds.SelectText2));
+        return WithPage(page, new Func<nint, TextSelection>(bounds.SelectBetween));
     }
 
     public List<PdfObjectInfo> ListTextObjects(int page, int max = 3000)

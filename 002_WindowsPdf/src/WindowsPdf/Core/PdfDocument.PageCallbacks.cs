@@ -239,7 +239,7 @@ public sealed partial class PdfDocument : IDisposable
         /// Returns the text and view-space line rectangles between two view points, in either
         /// order, or null when the text page cannot load or either point hits no character.
         /// </summary>
-        internal TextSelection SelectText2(nint page)
+        internal TextSelection SelectBetween(nint page)
         {
             nint text = Pdfium.FPDFText_LoadPage(page);
             if (text == IntPtr.Zero)

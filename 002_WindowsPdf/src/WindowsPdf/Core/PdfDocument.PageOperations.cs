@@ -287,7 +287,7 @@ public sealed partial class PdfDocument
         public RectD newBounds;
         public PdfDocument Document;
 
-        internal void Reshape2(nint p)
+        internal void ReshapeObject(nint p)
         {
             nint obj = Pdfium.FPDFPage_GetObject(p, index);
             if (obj == nint.Zero || Pdfium.FPDFPageObj_GetBounds(obj, out float left, out float bottom, out float right, out float top) == 0)
@@ -505,7 +505,7 @@ public sealed partial class PdfDocument
 
     private sealed class ElementEmitter
     {
-        public Affine ViewToPage2;
+        public Affine viewToPage;
         public ElementProps props;
         public PdfDocument Document;
         public string id;
@@ -524,7 +524,7 @@ public sealed partial class PdfDocument
         /// </summary>
         internal PointD ToPagePoint(double lx, double ly)
         {
-            return ViewToPage2.Apply(ElementGeometry.ToPage(props, lx, ly));
+            return viewToPage.Apply(ElementGeometry.ToPage(props, lx, ly));
         }
 
         internal void EmitAndInsert(nint obj)
@@ -575,7 +575,7 @@ public sealed partial class PdfDocument
             return e.Id == id;
         }
 
-        internal void UpdateElement2(nint p)
+        internal void UpdateElement(nint p)
         {
             var resolver = new ObjectResolver();
             resolver.Page = p;
@@ -596,7 +596,7 @@ public sealed partial class PdfDocument
             // Old objects are resolved to handles before anything changes, so the discard loop
             // works on handles rather than on indices that could move as the page's object list
             // changes.
-            List<nint> previous = found.Indices.Select(resolver.GetObject2).ToList();
+            List<nint> previous = found.Indices.Select(resolver.ObjectAt).ToList();
             // The element is re-emitted under the same id, keeping the Set it already belonged to,
             // and the old objects are removed only afterwards.
             Document.EmitElement(resolver.Page, ViewToPage(resolver.Page), id, props with { Set = found.Props.Set }, page, null, ordinal);
@@ -616,7 +616,7 @@ public sealed partial class PdfDocument
     {
         public nint Page;
 
-        internal nint GetObject2(int i)
+        internal nint ObjectAt(int i)
         {
             return Pdfium.FPDFPage_GetObject(Page, i);
         }

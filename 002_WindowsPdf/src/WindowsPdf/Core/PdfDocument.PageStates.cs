@@ -151,7 +151,7 @@ public sealed partial class PdfDocument : IDisposable
         /// paragraphs of lines and attaches the links. The text page is always closed, even when
         /// the scan throws.
         /// </summary>
-        internal PageLayout Build2(nint pageHandle)
+        internal PageLayout Build(nint pageHandle)
         {
             var scan = new LayoutScan
             {
@@ -384,7 +384,7 @@ public sealed partial class PdfDocument : IDisposable
         }
     }
 
-    private sealed class PageRenderer2
+    private sealed class TextlessPageRenderer
     {
         public double scale;
 
@@ -394,7 +394,7 @@ public sealed partial class PdfDocument : IDisposable
         /// carrying toView. For example, a page 612 wide at scale 1.5 gives 918 pixels, and each
         /// side is at least 1 pixel.
         /// </summary>
-        internal RenderedPage Render2(nint page)
+        internal RenderedPage RenderWithoutText(nint page)
         {
             PageContext context;
             context.toView = ViewToPage(page).Invert();
@@ -821,9 +821,9 @@ public sealed partial class PdfDocument : IDisposable
     {
         public double pageWidth;
 
-        internal TextParagraph Describe2(List<Row> rows)
+        internal TextParagraph DescribeRows(List<Row> rows)
         {
-            // Fixes pageWidth so that Describe can be passed where a function of rows alone is
+            // Fixes pageWidth so that DescribeRows can be passed where a function of rows alone is
             // expected.
             return Describe(rows, pageWidth);
         }

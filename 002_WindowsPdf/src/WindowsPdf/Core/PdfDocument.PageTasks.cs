@@ -109,7 +109,7 @@ public sealed partial class PdfDocument
         public int quarterTurns;
 
         /// <summary>Adds the quarter turns to the page's /Rotate, wrapping into 0 to 3.</summary>
-        internal void RotatePage2(nint page)
+        internal void Rotate(nint page)
             => Pdfium.FPDFPage_SetRotation(page, (((Pdfium.FPDFPage_GetRotation(page) + quarterTurns) % 4) + 4) % 4);
     }
 

@@ -238,7 +238,7 @@ public sealed partial class PdfDocument : IDisposable
         var rotator = new PageRotator { quarterTurns = quarterTurns };
         // The rotation runs through WithPage with the flag false, and the document is then marked
         // modified.
-        WithPage(index, rotator.RotatePage2, false);
+        WithPage(index, rotator.Rotate, false);
         IsModified = true;
     }
 

@@ -292,7 +292,7 @@ public sealed partial class PdfDocument : IDisposable
                 var s = shots[i];
                 // Objects whose bounds could not be measured are never removed.
                 if (!s.HasBounds) continue;
-                var b = new Box(s.Left3, s.Bottom3, s.Right3, s.Top3);
+                var b = new Box(s.Left, s.Bottom, s.Right, s.Top);
                 bool overlap = areas.Any(a => b.Intersects(new Box(a.Left, a.Top, a.Right, a.Bottom)));
                 if (!overlap) continue;
 
@@ -346,8 +346,8 @@ public sealed partial class PdfDocument : IDisposable
             var h = FPDFBitmap_GetHeight(bitmap);
             var stride = FPDFBitmap_GetStride(bitmap);
             var buffer = FPDFBitmap_GetBuffer(bitmap);
-            var bw = bounds.Right2 - bounds.Left2;
-            var bh = bounds.Top2 - bounds.Bottom2;
+            var bw = bounds.Right - bounds.Left;
+            var bh = bounds.Top - bounds.Bottom;
             if (w <= 0 || h <= 0 || buffer == IntPtr.Zero || bw <= 0 || bh <= 0) return true;
 
             unsafe
@@ -358,12 +358,12 @@ public sealed partial class PdfDocument : IDisposable
                     // Page coordinates are mapped proportionally onto the rendered bitmap, padded
                     // by one pixel on each side and clamped to the bitmap. For example, bounds
                     // from 100 to 300 with w=400 map a region left edge of 150 to floor(100)-1=99.
-                    var x0 = Math.Clamp((int)Math.Floor((region.Left2 - bounds.Left2) / bw * w) - 1, 0, w);
-                    var x1 = Math.Clamp((int)Math.Ceiling((region.Right2 - bounds.Left2) / bw * w) + 1, 0, w);
+                    var x0 = Math.Clamp((int)Math.Floor((region.Left - bounds.Left) / bw * w) - 1, 0, w);
+                    var x1 = Math.Clamp((int)Math.Ceiling((region.Right - bounds.Left) / bw * w) + 1, 0, w);
                     // Bitmap rows run from the top down while page y runs upward, so y is measured
-                    // down from bounds.Top2.
-                    var y0 = Math.Clamp((int)Math.Floor((bounds.Top2 - region.Top2) / bh * h) - 1, 0, h);
-                    var y1 = Math.Clamp((int)Math.Ceiling((bounds.Top2 - region.Bottom2) / bh * h) + 1, 0, h);
+                    // down from bounds.Top.
+                    var y0 = Math.Clamp((int)Math.Floor((bounds.Top - region.Top) / bh * h) - 1, 0, h);
+                    var y1 = Math.Clamp((int)Math.Ceiling((bounds.Top - region.Bottom) / bh * h) + 1, 0, h);
                     for (var y = y0; y < y1; y++)
                     {
                         // The pointer starts at the alpha byte, offset 3, of the first pixel in
@@ -441,7 +441,7 @@ public sealed partial class PdfDocument : IDisposable
             {
                 // All four corners are transformed, because under a rotated or skewed matrix any
                 // of them can give the minimum or the maximum.
-                var quad = new[] { invert.Apply(region.Left2, region.Bottom2), invert.Apply(region.Right2, region.Bottom2), invert.Apply(region.Left2, region.Top2), invert.Apply(region.Right2, region.Top2) };
+                var quad = new[] { invert.Apply(region.Left, region.Bottom), invert.Apply(region.Right, region.Bottom), invert.Apply(region.Left, region.Top), invert.Apply(region.Right, region.Top) };
                 // Unit-square coordinates are scaled to pixels and padded by one pixel. For
                 // example, with matrix a=200 and e=50, a page x of 100 becomes 0.25, which with
                 // iw=400 gives 100 and then 99.

@@ -303,16 +303,16 @@ public sealed partial class PdfDocument : IDisposable
 		public float Size => Runs.MaxBy(r => r.Text.Length)!.Size;
 	}
 
-	private readonly record struct Box(double Left2, double Bottom2, double Right2, double Top2)
+	private readonly record struct Box(double Left, double Bottom, double Right, double Top)
 	{
-		public double Area => Math.Max(0.0, Right2 - Left2) * Math.Max(0.0, Top2 - Bottom2);
+		public double Area => Math.Max(0.0, Right - Left) * Math.Max(0.0, Top - Bottom);
 
 		public bool Intersects(Box o)
 		{
 			// The comparisons are strict, so boxes that only share an edge do not intersect.
-			if (Left2 < o.Right2 && Right2 > o.Left2 && Bottom2 < o.Top2)
+			if (Left < o.Right && Right > o.Left && Bottom < o.Top)
 			{
-				return Top2 > o.Bottom2;
+				return Top > o.Bottom;
 			}
 
 			return false;
@@ -321,9 +321,9 @@ public sealed partial class PdfDocument : IDisposable
 		public bool Inside(Box o)
 		{
 			// Each edge may stick out by up to 0.5 and still count as inside.
-			if (Left2 >= o.Left2 - 0.5 && Right2 <= o.Right2 + 0.5 && Bottom2 >= o.Bottom2 - 0.5)
+			if (Left >= o.Left - 0.5 && Right <= o.Right + 0.5 && Bottom >= o.Bottom - 0.5)
 			{
-				return Top2 <= o.Top2 + 0.5;
+				return Top <= o.Top + 0.5;
 			}
 
 			return false;
@@ -333,7 +333,7 @@ public sealed partial class PdfDocument : IDisposable
 		{
 			// Gives the area of the intersection; (0,0,10,10) against (5,5,20,20) gives 25, and
 			// disjoint boxes give 0.
-			return Math.Max(0.0, Math.Min(Right2, o.Right2) - Math.Max(Left2, o.Left2)) * Math.Max(0.0, Math.Min(Top2, o.Top2) - Math.Max(Bottom2, o.Bottom2));
+			return Math.Max(0.0, Math.Min(Right, o.Right) - Math.Max(Left, o.Left)) * Math.Max(0.0, Math.Min(Top, o.Top) - Math.Max(Bottom, o.Bottom));
 		}
 	}
 

@@ -151,7 +151,7 @@ public sealed partial class PdfDocument : IDisposable
         // A null link list becomes an empty one, so layout building never checks for null.
         links ??= Array.Empty<LayoutLink>();
         var request = new LayoutRequest { pictures = pictures, LayoutDocument = this, links = links, page = page };
-        return WithPage<PageLayout>(request.page, request.Build2, false);
+        return WithPage<PageLayout>(request.page, request.Build, false);
     }
 
     /// <summary>Turns one row of characters into a line of styled spans.</summary>
@@ -668,11 +668,11 @@ public sealed partial class PdfDocument : IDisposable
     /// <summary>Renders one page on its own, at the given scale.</summary>
     public RenderedPage RenderWithoutText(int page, double scale)
     {
-        var renderer = new PageRenderer2 { scale = scale };
+        var renderer = new TextlessPageRenderer { scale = scale };
         // The page is copied into a one-page document, rendered as its page 0, and that document
         // is disposed afterwards.
         using var single = ExtractPages(new[] { page });
-        return single.WithPage<RenderedPage>(0, renderer.Render2, false);
+        return single.WithPage<RenderedPage>(0, renderer.RenderWithoutText, false);
     }
 
     /// <summary>
