@@ -416,8 +416,7 @@ namespace WindowsPdf.App
                 bool flag = num >= 0;
                 if (flag)
                 {
-                    bool flag2 = num + 1 < args.Length;
-                    if (flag2)
+                    if (num + 1 < args.Length)
                     {
                         owner.ConvertFromShell(args[num + 1]);
                     }
@@ -512,8 +511,7 @@ namespace WindowsPdf.App
                 if (flag)
                 {
                     WindowsPdf.Core.BookmarkNode? bookmarkNode = treeViewItem.Tag as WindowsPdf.Core.BookmarkNode;
-                    bool flag2 = bookmarkNode != null && bookmarkNode.PageIndex >= 0;
-                    if (flag2)
+                    if (bookmarkNode != null && bookmarkNode.PageIndex >= 0)
                     {
                         owner.View?.GoToPage(bookmarkNode.PageIndex, 0.0);
                     }
@@ -875,8 +873,7 @@ namespace WindowsPdf.App
                 if (!flag)
                 {
                     owner.UpdateChrome();
-                    bool flag2 = page < 0;
-                    if (flag2)
+                    if (page < 0)
                     {
                         owner.LoadThumbnails();
                     }
@@ -885,8 +882,7 @@ namespace WindowsPdf.App
                         owner.RenderThumb(view, page, owner._thumbGen);
                     }
                     owner.RefreshComments();
-                    bool flag3 = page < 0;
-                    if (flag3)
+                    if (page < 0)
                     {
                         owner.LoadBookmarks();
                     }
@@ -910,15 +906,13 @@ namespace WindowsPdf.App
                     }
                     else
                     {
-                        bool flag4 = this.owner._prefs.DefaultZoom == qt.afi.da();
-                        if (flag4)
+                        if (this.owner._prefs.DefaultZoom == qt.afi.da())
                         {
                             this.view.FitWidth();
                         }
                         else
                         {
-                            bool flag6 = this.owner._prefs.DefaultZoom == qt.afi.db();
-                            if (flag6)
+                            if (this.owner._prefs.DefaultZoom == qt.afi.db())
                             {
                                 this.view.FitPage();
                             }
@@ -928,8 +922,7 @@ namespace WindowsPdf.App
                                 // is wider than the view minus 60. For example, an 800-wide page
                                 // in a 780-wide view fits (800 > 720), while in a 900-wide view it
                                 // keeps the current zoom (800 > 840 is false).
-                                bool flag8 = view.Doc.GetPageSize(0).Width * 1.0 > view.Bounds.Width - 60.0;
-                                if (flag8)
+                                if (view.Doc.GetPageSize(0).Width * 1.0 > view.Bounds.Width - 60.0)
                                 {
                                     this.view.FitWidth();
                                 }
