@@ -77,6 +77,36 @@ public class PropertiesWindowTests
         window.CloseWithoutAsking();
     }
 
+    /// <summary>Switching to a tab whose selected comment has the same page, index and kind edits that tab's comment.</summary>
+    [AvaloniaFact]
+    public void CommentEditLandsInTheTabShownAfterASwitch()
+    {
+        var (window, first) = Open(MakePdf("First"));
+        window.OpenFile(MakePdf("Second"));
+        var second = Until(() => window.CurrentView != first ? window.CurrentView : null);
+        foreach (var view in new[] { second, first })
+        {
+            Click(window, view);
+            Assert.True(view.Mutate(() => view.Doc.AddNote(0, new PointD(300, 300), "note"), 0));
+            Assert.True(view.SelectComment(0, 0));
+            Settle();
+        }
+        Click(window, second);
+
+        var text = Assert.IsType<TextBox>(window.Panel.Option(WindowsPdf.App.Localization.Str.CommentText));
+        text.Text = "edited";
+        Settle();
+        window.Panel.Flush();
+        Settle();
+
+        Assert.Equal("edited", second.Doc.GetComments(0)[0].Text);
+        Assert.Equal("note", first.Doc.GetComments(0)[0].Text);
+        window.CloseWithoutAsking();
+
+        static void Click(MainWindow window, DocumentView view) =>
+            ClickControl(window, window.GetVisualDescendants().OfType<TabItem>().First(t => t.Content == view));
+    }
+
     // ---- Choose and import fonts ----------------------------------------------------------------
 
     [AvaloniaFact]
