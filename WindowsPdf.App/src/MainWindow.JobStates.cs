@@ -413,8 +413,7 @@ namespace WindowsPdf.App
                 // is used, and it goes to ConvertFromShell. If the marker is the last argument,
                 // nothing is converted or opened.
                 int num = System.Array.IndexOf<string>(args, qt.afi.ko());
-                bool flag = num >= 0;
-                if (flag)
+                if (num >= 0)
                 {
                     if (num + 1 < args.Length)
                     {
@@ -461,8 +460,7 @@ namespace WindowsPdf.App
             /// </summary>
             internal void OnThumbSelected(object? sender, SelectionChangedEventArgs e)
             {
-                bool flag = !owner._syncing && owner._thumbs.SelectedIndex >= 0;
-                if (flag)
+                if (!owner._syncing && owner._thumbs.SelectedIndex >= 0)
                 {
                     owner.View?.GoToPage(owner._thumbs.SelectedIndex, 0.0);
                 }
@@ -507,8 +505,7 @@ namespace WindowsPdf.App
             internal void OnBookmarkSelected(object? sender, SelectionChangedEventArgs e)
             {
                 TreeViewItem? treeViewItem = owner._bookmarks.SelectedItem as TreeViewItem;
-                bool flag = treeViewItem != null;
-                if (flag)
+                if (treeViewItem != null)
                 {
                     WindowsPdf.Core.BookmarkNode? bookmarkNode = treeViewItem.Tag as WindowsPdf.Core.BookmarkNode;
                     if (bookmarkNode != null && bookmarkNode.PageIndex >= 0)
@@ -520,8 +517,7 @@ namespace WindowsPdf.App
 
             internal void OnSearchKey(object? sender, KeyEventArgs e)
             {
-                bool flag = e.Key == Key.Return;
-                if (flag)
+                if (e.Key == Key.Return)
                 {
                     // Return starts a search whose task is not awaited, and the key is marked
                     // handled so it goes no further.
@@ -558,8 +554,7 @@ namespace WindowsPdf.App
                 this.host.Child = this.contents[index];
                 // Pane 2 gets keyboard focus in the search box. The focus call is posted to the UI
                 // dispatcher so that it runs after the new pane is in place.
-                bool flag = index == 2;
-                if (flag)
+                if (index == 2)
                 {
                     Dispatcher.UIThread.Post(delegate ()
                     {
@@ -820,8 +815,7 @@ namespace WindowsPdf.App
             /// </summary>
             internal void OnPanelRefresh()
             {
-                bool flag = owner.View == view;
-                if (flag)
+                if (owner.View == view)
                 {
                     owner._panel.Refresh();
                 }
@@ -832,8 +826,7 @@ namespace WindowsPdf.App
             /// </summary>
             internal void OnValuesChanged()
             {
-                bool flag = owner.View == view;
-                if (flag)
+                if (owner.View == view)
                 {
                     owner._panel.UpdateValues();
                 }
@@ -853,8 +846,7 @@ namespace WindowsPdf.App
             /// </summary>
             internal void OnPageChanged()
             {
-                bool flag = owner.View != view;
-                if (!flag)
+                if (owner.View == view)
                 {
                     owner.UpdateChrome();
                     owner.SyncThumbSelection();
@@ -869,8 +861,7 @@ namespace WindowsPdf.App
             /// </summary>
             internal void OnDocumentChanged(int page)
             {
-                bool flag = owner.View != view;
-                if (!flag)
+                if (owner.View == view)
                 {
                     owner.UpdateChrome();
                     if (page < 0)
@@ -895,8 +886,7 @@ namespace WindowsPdf.App
             /// </summary>
             internal void OnFirstLayout()
             {
-                bool flag = view.Doc.PageCount == 0;
-                if (!flag)
+                if (view.Doc.PageCount != 0)
                 {
                     // A saved zoom factor takes priority over the default-zoom preference.
                     double? zoomFactor = this.owner._prefs.ZoomFactor;
