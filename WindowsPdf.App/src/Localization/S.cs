@@ -1,6 +1,7 @@
 /*
  * Text of the field, close, link, open and secured-copy actions of
- * MainWindow.FieldsLinksAndClose.cs, which names this class S without an alias. PdfTrue and PdfFalse are the values a check field reports.
+ * MainWindow.FieldsLinksAndClose.cs, which names this class S without an alias. PdfTrue and PdfFalse
+ * are the values a check field reports.
  */
 namespace WindowsPdf.App.Localization;
 
