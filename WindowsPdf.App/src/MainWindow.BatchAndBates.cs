@@ -253,9 +253,7 @@ internal sealed partial class MainWindow : Window
         if (picked is null) return;
         string? set = null;
         // The page selection is read from the answers before the view is changed.
-        List<int> pages;
-        try { pages = StampPages(view, picked); }
-        catch (FormatException ex) { await Dialogs.Message(this, Tr.BatchBates.Title, ex.Message); return; }
+        if (await StampPagesOrRefuse(view, picked, Tr.BatchBates.Title) is not { } pages) return;
         // AddBates runs inside MutateWithScreen, and set stays null unless the closure assigns it.
         await MutateWithScreen(view, Tr.BatesPanel.Screen, () =>
         {

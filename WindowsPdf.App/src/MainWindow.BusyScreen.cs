@@ -295,6 +295,14 @@ internal sealed partial class MainWindow : Window
         return Enumerable.Range(0, v.Doc.PageCount).ToList();
     }
 
+    /// <summary>StampPages, or null once a range that doesn't fit is shown in a message under the
+    /// command's title.</summary>
+    private async Task<List<int>?> StampPagesOrRefuse(DocumentView v, IReadOnlyDictionary<string, string> r, string title)
+    {
+        try { return StampPages(v, r); }
+        catch (FormatException ex) { await Dialogs.Message(this, title, ex.Message); return null; }
+    }
+
     /// <summary>
     /// A check field whose label and starting value depend on whether the document already has
     /// stamps of this kind. CountStamps runs each time a form is built, so the field matches the

@@ -117,9 +117,7 @@ internal sealed partial class MainWindow : Window
         if (r == null || Val(r, "Text").Length == 0)
             return;
         string? set = null;
-        List<int> pages;
-        try { pages = StampPages(v, r); }
-        catch (FormatException ex) { await Dialogs.Message(this, "Stamp", ex.Message); return; }
+        if (await StampPagesOrRefuse(v, r, "Stamp") is not { } pages) return;
         var ok = await MutateWithScreen(v, "Add stamp", () =>
         {
             ApplyReplace(r, StampKind.Watermark, v);

@@ -78,9 +78,7 @@ internal sealed partial class MainWindow : Window
 
         string? set = null;
         // The target pages are worked out before the mutation, outside the busy screen.
-        List<int> pages;
-        try { pages = StampPages(v, r); }
-        catch (FormatException ex) { await Dialogs.Message(this, qt.afi.hj(), ex.Message); return; }
+        if (await StampPagesOrRefuse(v, r, qt.afi.hj()) is not { } pages) return;
         await MutateWithScreen(v, qt.afi.NM(), () =>
         {
             // The corner comes from the dialog; a label missing from s_positions gives the first.
