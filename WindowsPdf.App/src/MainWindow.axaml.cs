@@ -265,8 +265,8 @@ internal sealed partial class MainWindow : Window
     // whatever that call leaves there.
     AppSettings.RestoreColours();
     // Percent answers are divided by 100, so "70" becomes 0.7. The font size keeps its current
-    // value when the answer is not an integer. Index 18, indices 25 to 29 and 31 are saved in the next call,
-    // and 32 is acted on after saving.
+    // value when the answer is not an integer. Index 18, indices 25 to 29 and 31 are saved in the
+    // next call, and 32 is acted on after saving.
     var next = AppSettings.ColourDefaults with
     {
       Colour = choices[0], Heading = choices[1], Subheading = choices[2], Body = choices[3], Background = choices[4],

@@ -1,6 +1,7 @@
 /*
  * Text of the properties panel, the signature, update and close dialogs, and the page view's
- * status messages. OcrGraphicsCard and OcrAutomatic are the saved OCR device values they are compared with.
+ * status messages. OcrGraphicsCard and OcrAutomatic are the saved OCR device values they are
+ * compared with.
  */
 namespace WindowsPdf.App;
 

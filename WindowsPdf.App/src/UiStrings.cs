@@ -1,5 +1,6 @@
 /*
- * Text of the convert, print, optimize and remove-stamps commands (MainWindow.PrintAndOptimize.cs names it S).
+ * Text of the convert, print, optimize and remove-stamps commands (MainWindow.PrintAndOptimize.cs
+ * names it S).
  */
 namespace WindowsPdf.App;
 

@@ -1,8 +1,9 @@
 /*
  * Members of PdfDocument that the picture, redaction and restyle code of
- * PdfDocument.OptimizeAndCrop and PdfDocument.Redaction calls: PDFium's page-object type numbers, picture lookups, the JPEG loader over an in-memory buffer,
- * and the per-object steps of a redaction and of a text restyle. Each takes an open page handle
- * from WithPage and queues removals through Discard/Substitute like the code around it.
+ * PdfDocument.OptimizeAndCrop and PdfDocument.Redaction calls: PDFium's page-object type numbers,
+ * picture lookups, the JPEG loader over an in-memory buffer, and the per-object steps of a
+ * redaction and of a text restyle. Each takes an open page handle from WithPage and queues removals
+ * through Discard/Substitute like the code around it.
  */
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;

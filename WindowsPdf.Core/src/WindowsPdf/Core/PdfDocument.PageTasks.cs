@@ -1,8 +1,8 @@
 /*
  * The page operations that PdfDocument.PagesAndText hands to WithPage: searching, collecting text
- * rectangles in a region, rotating, counting and removing marked objects, probing a font for missing glyphs,
- * and drawing text lines, invisible words, rectangles and ellipses. Like the other nested classes,
- * each holds its inputs as fields and exposes one method that takes an open PDFium page handle.
+ * rectangles in a region, rotating, counting and removing marked objects, probing a font for
+ * missing glyphs, and drawing text lines, invisible words, rectangles and ellipses. Like the other
+ * nested classes, each holds its inputs as fields and exposes one method that takes an open PDFium page handle.
  * Positions arrive in view coordinates and are mapped through ViewToPage(p), or back through its
  * inverse when results are reported.
  */

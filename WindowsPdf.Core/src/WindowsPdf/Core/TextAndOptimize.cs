@@ -68,8 +68,8 @@ public static partial class WebAddresses
             string url;
             if (match.Groups["www"].Success || match.Groups["bare"].Success)
             {
-                // A www host or bare domain has no scheme, so https is assumed, while a full link keeps the
-                // scheme it was written with.
+                // A www host or bare domain has no scheme, so https is assumed, while a full link
+                // keeps the scheme it was written with.
                 url = "https://" + raw;
             }
             else if (match.Groups["full"].Success)

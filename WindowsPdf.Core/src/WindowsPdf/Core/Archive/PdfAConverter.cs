@@ -596,8 +596,8 @@ public static class PdfAConverter
     private static string Xmp(Description about)
     {
         static string E(string s) => Export.Package.Esc(s);
-        // CreateDate, ModifyDate and MetadataDate use the same captured time as the Info dictionary, in ISO
-        // form with its offset, so the two directories agree.
+        // CreateDate, ModifyDate and MetadataDate use the same captured time as the Info dictionary,
+        // in ISO form with its offset, so the two directories agree.
         var xml = about.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK", System.Globalization.CultureInfo.InvariantCulture);
         var dc = new StringBuilder();
         dc.Append("<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">");
