@@ -162,11 +162,7 @@ internal sealed partial class MainWindow : Window
                 Dictionary<string, string>? picked = await Dialogs.Form(this, Tr.CompressTitle, null, Tr.Apply,
                     new Field(Tr.CompressStrength, Tr.CompressStrengthIntro, s_optimizeLevels[0], FieldKind.Choice, s_optimizeLevels));
                 if (picked is null) return null;
-                int level = Math.Max(0, Array.IndexOf(s_optimizeLevels, Val(picked, Tr.CompressStrength)));
-                // Index 1 gives (150, 75) and index 2 gives (96, 60); index 0 and unknown answers
-                // give (220, 85), so the order of s_optimizeLevels decides the mapping.
-                OptimizeOptions options = level switch { 1 => new OptimizeOptions(150, 75), 2 => new OptimizeOptions(96, 60), _ => new OptimizeOptions(220, 85) };
-                return Batch.ReduceSize(options);
+                return Batch.ReduceSize(OptimizeLevel(Val(picked, Tr.CompressStrength)));
             }
             case 12:
                 // BatchSigning asks its own questions, and its step or null is returned unchanged.

@@ -44,6 +44,17 @@ sealed partial class MainWindow : Window
     static readonly string[] s_signatureSources = { "Type", "Draw", "Image", "Certificate" };
     static readonly string[] OcrModes = { "Fast", "Accurate" };
     static readonly string[] s_optimizeLevels = { "Light", "Balanced", "Maximum" };
+
+    /// <summary>
+    /// The picture settings (ppi, JPEG quality) of an s_optimizeLevels answer. An answer that
+    /// matches no level gives -1 and falls to the default, as Light does.
+    /// </summary>
+    static OptimizeOptions OptimizeLevel(string? answer) => Array.IndexOf(s_optimizeLevels, answer) switch
+    {
+        1 => new OptimizeOptions(150, 75),     // Balanced
+        2 => new OptimizeOptions(96, 60),      // Maximum: the smallest file
+        _ => new OptimizeOptions(220, 85),     // Light: the best quality (default)
+    };
     static readonly string[] s_scanSources = { "Flatbed", "Document feeder" };
     static readonly string[] s_scanColours = { "Colour", "Greyscale", "Black and white" };
 

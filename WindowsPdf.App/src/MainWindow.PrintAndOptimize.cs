@@ -150,14 +150,7 @@ internal sealed partial class MainWindow : Window
         var r = await Dialogs.Form(this, S.OptimizeTitle(), S.OptimizeNote(), S.BtnOptimize(),
             [new Field(S.FieldQuality(), S.FieldQualityNote(), s_optimizeLevels[0], FieldKind.Choice, s_optimizeLevels)]);
         if (r is null) return;
-        // An index of 0, or -1 when the value matches no level, falls to the default. For example,
-        // index 2 gives 96 ppi at 60% JPEG quality.
-        var opts = Array.IndexOf(s_optimizeLevels, Val(r, S.FieldQuality())) switch
-        {
-            1 => new OptimizeOptions(150, 75),     // Balanced
-            2 => new OptimizeOptions(96, 60),      // Maximum: the smallest file
-            _ => new OptimizeOptions(220, 85),     // Light: the best quality (default)
-        };
+        var opts = OptimizeLevel(Val(r, S.FieldQuality()));
 
         _optimizing = true;
         SetStatus(S.OptimizeWork());
