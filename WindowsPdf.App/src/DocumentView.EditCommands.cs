@@ -112,9 +112,8 @@ internal sealed partial class DocumentView : UserControl
         {
             // An unchanged text commits nothing.
             if (value == original) return;
-            // The edited text is placed through PlaceElement with the element's other properties
-            // kept.
-            PlaceElement(h, props with { Text = value }, topLeft: null, SpecStrings.EditText);
+            // The edited text replaces the selected element's own, its other properties kept.
+            if (ChangeSelected(p => p with { Text = value })) Status?.Invoke(SpecStrings.EditText);
         });
     }
 
@@ -423,6 +422,9 @@ internal sealed partial class DocumentView : UserControl
     {
         CloseChoiceEditor();
         string format = field.DateFormat;
+        // Dates are written in the field's format turned into a .NET format string, as ReadDate
+        // reads them.
+        string net = PdfDocument.NetDateFormat(format);
         // A value that does not read back leaves the calendar with no selection, showing today.
         var preset = ReadDate(field.Value, format);
         // typed input: the value as it stands, in the format the field uses. Enter takes a date
@@ -444,9 +446,9 @@ internal sealed partial class DocumentView : UserControl
             // to the text box.
             if (e.Key is Key.Enter or Key.Return && ReadDate(typed.Text, format) is { } d)
             {
-                // The date is written with the field's format string in the current culture, and
+                // The date is written in the field's format in the current culture, and
                 // the picker closes only when ApplyFieldValue succeeds.
-                if (ApplyFieldValue(page, index, d.ToString(format, CultureInfo.CurrentCulture))) CloseChoiceEditor();
+                if (ApplyFieldValue(page, index, d.ToString(net, CultureInfo.CurrentCulture))) CloseChoiceEditor();
                 e.Handled = true;
             }
         };
@@ -454,14 +456,14 @@ internal sealed partial class DocumentView : UserControl
         {
             if (calendar.SelectedDate is { } d)
             {
-                if (ApplyFieldValue(page, index, d.ToString(format, CultureInfo.CurrentCulture))) CloseChoiceEditor();
+                if (ApplyFieldValue(page, index, d.ToString(net, CultureInfo.CurrentCulture))) CloseChoiceEditor();
             }
         };
         var ok = new Button { Content = SpecStrings.Format };
         ok.Click += (_, _) =>
         {
             if (ReadDate(typed.Text, format) is { } d)
-                if (ApplyFieldValue(page, index, d.ToString(format, CultureInfo.CurrentCulture))) CloseChoiceEditor();
+                if (ApplyFieldValue(page, index, d.ToString(net, CultureInfo.CurrentCulture))) CloseChoiceEditor();
         };
         var clear = new Button { Content = SpecStrings.CleanButton };
         // Clearing writes an empty string as the field's value.

@@ -188,11 +188,11 @@ sealed partial class DocumentView : UserControl
         try
         {
             var previous = from[^1];
-            from.RemoveAt(from.Count - 1);
-            // The current state is pushed onto the opposite stack before the popped snapshot is
-            // reloaded.
+            // The current state is pushed onto the opposite stack before the last snapshot is
+            // reloaded; the snapshot leaves its stack only once it has been reloaded.
             if (background) await Task.Run(() => { to.Add(Doc.ToBytes()); Doc.Reload(previous); });
             else { to.Add(Doc.ToBytes()); Doc.Reload(previous); }
+            from.RemoveAt(from.Count - 1);
             Doc.IsModified = true;
         }
         catch (Exception ex) { Status?.Invoke(Strings.ReconstructionFailed + ex.Message); }

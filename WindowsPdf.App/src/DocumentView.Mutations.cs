@@ -160,6 +160,8 @@ internal sealed partial class DocumentView
     {
         // An empty history or a locked document does nothing, and no status message is given.
         if (from.Count == 0 || !_canEdit()) { return; }
+        // A step back or forward ends any run of keyed changes, so the next one is a step of its own.
+        _lastCoalesce = null;
         // Taken on the calling thread before the reload, so the state being left can be stepped
         // back to.
         var snapshot = Doc.ToBytes();

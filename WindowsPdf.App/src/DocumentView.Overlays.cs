@@ -439,9 +439,8 @@ internal sealed partial class DocumentView
         if (_showRuler) DrawRuler(h);
 
         // The measurement in progress is appended to the finished ones; OfType drops it when it is
-        // null.
-        foreach (var m in _measurements.Append(_measuring).OfType<Measurement>().Where(m => ReferenceEquals(m, _measuring)
-            || m.Page == h.Index))
+        // null, and each is drawn on its own page only.
+        foreach (var m in _measurements.Append(_measuring).OfType<Measurement>().Where(m => m.Page == h.Index))
         {
             // Only the measurement in progress gets the moving end appended, which gives its live
             // last segment.

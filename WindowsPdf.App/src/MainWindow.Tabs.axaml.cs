@@ -560,10 +560,10 @@ internal sealed partial class MainWindow : Window
 		_hits = [];
 		_hitIndex = -1;
 		// An empty query leaves the hit list cleared and shows nothing.
-		if (v == null || string.IsNullOrEmpty(_searchInfo.Text)) return;
+		if (v == null || string.IsNullOrEmpty(_searchBox.Text)) return;
 		var whole = false;
 		// The search runs on the view's Runner, and _hits is replaced only when it completes.
-		_hits = await v.Runner.RunAsync(p => v.Doc.SearchText(_searchInfo.Text!, false, whole));
+		_hits = await v.Runner.RunAsync(p => v.Doc.SearchText(_searchBox.Text!, false, whole));
 		// The first hit is reached by stepping from -1 to 0.
 		if (_hits.Count > 0) StepHit(1);
 		else ShowHitInfo();

@@ -514,6 +514,7 @@ internal sealed partial class MainWindow : Window
         $"\nNotice: a full rewrite of the {verdict.Vectors} vector drawing group(s) in the redaction area performs better. Use async File/Memory flatten to Fix All redaction failing pages.",
       _ => string.Empty
     };
+    SetStatus(_statusKey + readinessMessage);
 #else
     await DoApplyRedactions(v, flattenUncleanPages);
 #endif

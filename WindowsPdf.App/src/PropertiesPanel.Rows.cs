@@ -116,11 +116,11 @@ internal sealed partial class PropertiesPanel : Border
         // How many decimals a step of this size is worth showing.
         static int DecimalsFor(double step)
         {
-            // Counts how many times the step is multiplied by 10 before it reaches 1, capped at 6.
-            // For example, 0.25 becomes 2.5 and then 25, so the count is 2; any step of 1 or more
-            // gives 0.
+            // Counts how many times the step is multiplied by 10 before it is whole, capped at 6.
+            // For example, 0.25 becomes 2.5 and then 25, so the count is 2; any whole step gives
+            // 0.
             int decimals = 0;
-            while (decimals < 6 && step < 1)
+            while (decimals < 6 && Math.Abs(step - Math.Round(step)) > 1e-9)
             {
                 step *= 10;
                 decimals++;
@@ -278,9 +278,9 @@ internal sealed partial class PropertiesPanel : Border
             };
             b.PointerPressed += (_, e) =>
             {
-                // A palette colour keeps the element's current alpha, and the "none" swatch sets
-                // null.
-                Edit(p => set(p, c is null ? null : KeepAlpha(get(p), c.Value)), label);
+                // A palette colour keeps the element's current alpha, the "none" swatch sets null,
+                // and the custom swatch keeps the colour it shows.
+                Edit(p => set(p, c is null ? null : b.Tag is "custom" ? get(p) : KeepAlpha(get(p), c.Value)), label);
                 e.Handled = true;
             };
             return b;

@@ -109,6 +109,9 @@ public class MarkupWindowTests
         Assert.Equal(CommentKind.Highlight, Assert.Single(view.Doc.GetComments(0)).Kind);
         using var saved = SaveAndReopen(window, view);
         Assert.Equal(CommentKind.Highlight, Assert.Single(saved.GetComments(0)).Kind);
+        // The file's /C entry is the colour array that viewers read.
+        using (var raw = PdfSharp.Pdf.IO.PdfReader.Open(view.Doc.FilePath!, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            Assert.IsType<PdfSharp.Pdf.PdfArray>(raw.Pages[0].Annotations[0].Elements["/C"]);
         window.CloseWithoutAsking();
     }
 
@@ -198,6 +201,11 @@ public class MarkupWindowTests
         // The typed text keeps its top-left at the click, where its editor was.
         Assert.InRange(box.Bounds.X, 100, 110);
         Assert.InRange(box.Bounds.Y, 250, 265);
+        // Editing its text changes the box in place.
+        Assert.True(view.EditSelectedText());
+        Until(() => view.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()).Text = "Typed again";
+        view.CommitEditor();
+        Assert.Equal("Typed again", Assert.Single(view.Doc.GetElements(0)).Props.Text);
         window.CloseWithoutAsking();
     }
 

@@ -237,7 +237,7 @@ public class PagesWindowTests
     [AvaloniaFact]
     public void AreaPerimeterAndSnapRules()
     {
-        var (window, view) = Open(MakePdf("Plan"));
+        var (window, view) = Open(MakePdf("Plan", "Second"));
         // An area: three corners, the last one double-clicked, closes a ring and reads its boundary too.
         Ribbon(window, "Measure", "Area");
         ClickAt(window, OnPage(window, view, 0, 100, 100));
@@ -271,6 +271,13 @@ public class PagesWindowTests
         }
         Ribbon(window, "Measure", "Clear this page");
         Assert.Empty(view.Measurements);
+        // A perimeter in progress is drawn on its own page only, not on the next page shown: three
+        // dots, its two points and the moving end.
+        view.SetZoom(0.3);
+        Ribbon(window, "Measure", "Perimeter");
+        ClickAt(window, OnPage(window, view, 0, 100, 700));
+        ClickAt(window, OnPage(window, view, 0, 200, 700));
+        Assert.Equal(3, view.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Ellipse>().Count());
         window.CloseWithoutAsking();
     }
 

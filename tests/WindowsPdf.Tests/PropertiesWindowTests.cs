@@ -41,6 +41,21 @@ public class PropertiesWindowTests
         Assert.Equal((font, 18f, new Rgba(37, 99, 235, 255)), (props.Font, props.Size, props.Color));
     }
 
+    /// <summary>The extra swatch shows a colour from no palette, and clicking it keeps that colour.</summary>
+    [AvaloniaFact]
+    public void CustomSwatchKeepsTheColourItShows()
+    {
+        var (window, view) = Open(MakePdf("Page"));
+        var box = Place(view, "Own colour", 200);
+        var own = new Rgba(90, 40, 10, 255);
+        Assert.True(view.Mutate(() => view.Doc.UpdateElement(0, box.Id, box.Props with { Color = own }), 0));
+        Assert.True(view.SelectElement(0, box.Id));
+        Settle();
+        ClickSwatch(window, window.Panel, own);
+        Assert.Equal(own, view.Doc.GetElement(0, box.Id)!.Props.Color);
+        window.CloseWithoutAsking();
+    }
+
     [AvaloniaFact]
     public void ToolDefaultsEditedInThePanelAreWhatTheToolDrawsNext()
     {

@@ -292,6 +292,23 @@ public class StartWindowTests
         window.CloseWithoutAsking();
     }
 
+    /// <summary>A slider's keyed change made again after an undo is a step of its own.</summary>
+    [AvaloniaFact]
+    public void KeyedChangeAfterAnUndoIsItsOwnStep()
+    {
+        var (window, view) = Open(MakePdf("History"));
+        ElementInfo? box = null;
+        Assert.True(view.Mutate(() => box = view.Doc.AddElement(0, new ElementProps
+            { Kind = ElementKind.Rectangle, X = 200, Y = 300, Width = 100, Height = 50 }), 0));
+        Assert.True(view.SelectElement(0, box!.Id));
+        Assert.True(view.ChangeSelected(p => p with { Opacity = 0.5 }, "Opacity"));
+        view.Undo();
+        Assert.True(view.ChangeSelected(p => p with { Opacity = 0.3 }, "Opacity"));
+        view.Undo();
+        Assert.Equal(1, Assert.Single(view.Doc.GetElements(0)).Props.Opacity, 2);
+        window.CloseWithoutAsking();
+    }
+
     [AvaloniaFact]
     public void BackOnALargeDocumentUndoesOneStep()
     {

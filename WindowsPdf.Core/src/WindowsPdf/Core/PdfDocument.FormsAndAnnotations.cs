@@ -100,11 +100,11 @@ public sealed partial class PdfDocument : IDisposable
             if (!taken.Contains($"{stem}{Messages.FormNumber()}{n}")) return $"{stem}{Messages.FormNumber()}{n}";
     }
 
-    // The "#rrggbbaa" form kept in /C is read back first; the annotation's
+    // The "#rrggbbaa" form kept in /RGBA is read back first; the annotation's
     // own colour is the fallback.
     private static Rgba? ColorOf(IntPtr annot)
     {
-        if (TryReadColor(AnnotString(annot, "C"), out var color)) return color;
+        if (TryReadColor(AnnotString(annot, "RGBA"), out var color)) return color;
         // A zero return means no colour could be read, and the comment is then reported with no
         // colour (null).
         if (FPDFAnnot_GetColor(annot, 0, out var r, out var g, out var b, out var a) == 0) return null;
@@ -127,14 +127,14 @@ public sealed partial class PdfDocument : IDisposable
     }
 
     /// <summary>
-    /// The colour is written twice: once to the engine's colour slot and once as a /C string in the
-    /// form TryReadColor parses. This lets ColorOf return the exact bytes that were stored, alpha
-    /// included.
+    /// The colour is written twice: once to the engine's colour slot (/C) and once as a /RGBA
+    /// string in the form TryReadColor parses. This lets ColorOf return the exact bytes that were
+    /// stored, alpha included.
     /// </summary>
     private static void StoreColor(IntPtr annot, Rgba color)
     {
         FPDFAnnot_SetColor(annot, 0, color.R, color.G, color.B, color.A);
-        FPDFAnnot_SetStringValue(annot, "C", $"#{color.R:X2}{color.G:X2}{color.B:X2}{color.A:X2}");
+        FPDFAnnot_SetStringValue(annot, "RGBA", $"#{color.R:X2}{color.G:X2}{color.B:X2}{color.A:X2}");
     }
 
     /// <summary>

@@ -36,8 +36,10 @@ public sealed partial class PdfDocument : IDisposable
         WithPage(page, p =>
         {
             var img = Pdfium.FPDFPageObj_NewImageObj(_doc);
-            // The bitmap wraps the caller's array with a stride of pixelWidth*4. It is destroyed
-            // in the finally block whether or not SetBitmap succeeds.
+            // The bitmap wraps the caller's array, pinned, with a stride of pixelWidth*4. It is
+            // destroyed and the array released in the finally block whether or not SetBitmap
+            // succeeds.
+            var pin = GCHandle.Alloc(bgra, GCHandleType.Pinned);
             var bitmap = Pdfium.FPDFBitmap_CreateEx(pixelWidth, pixelHeight, Pdfium.FPDFBitmap_BGRA,
                 Marshal.UnsafeAddrOfPinnedArrayElement(bgra, 0), pixelWidth * 4).OrThrow(LocaleRes.bcn());
             try
@@ -47,6 +49,7 @@ public sealed partial class PdfDocument : IDisposable
             finally
             {
                 Pdfium.FPDFBitmap_Destroy(bitmap);
+                pin.Free();
             }
             // Placement and marking happen before insertion, so the object enters the page already
             // positioned and tagged with its kind, id and props.
@@ -181,8 +184,9 @@ public sealed partial class PdfDocument : IDisposable
                     BorderStyle = item.Props.BorderStyle,
                 };
                 var (img, _) = CreateDrawingObject(p, next, textCapable: IsTextKind(item.Props.Kind));
-                Pdfium.FPDFPage_RemoveObject(p, item.Indices[0]);
-                Pdfium.FPDFPageObj_Destroy(img);
+                var old = Pdfium.FPDFPage_GetObject(p, item.Indices[0]);
+                Pdfium.FPDFPage_RemoveObject(p, old);
+                Pdfium.FPDFPageObj_Destroy(old);
                 GenerateContent(p);
             }, modify: true);
 #else
